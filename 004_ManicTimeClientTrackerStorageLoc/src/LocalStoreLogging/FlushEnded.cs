@@ -1,0 +1,9 @@
+namespace ManicTime.Client.Tracker.Storage.LocalStoreWriting.LocalStoreLogging
+{
+    /// <summary>
+    /// Empty marker; only its type name ends up in the log line.
+    /// </summary>
+    public class FlushEnded
+    {
+    }
+}

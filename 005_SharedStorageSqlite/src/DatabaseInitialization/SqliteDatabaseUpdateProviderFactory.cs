@@ -1,0 +1,33 @@
+using Oblatix.ManicTime.Shared;
+using Shared.Storage.DatabaseInitialization;
+using Shared.Storage.DatabaseInitialization.Sql;
+using Shared.Storage.DocumentDb.Sql;
+
+namespace Shared.Storage.Sqlite.DatabaseInitialization
+{
+	public class SqliteDatabaseUpdateProviderFactory : ISqlDatabaseUpdaterProviderFactory
+	{
+		private readonly TempFileHandler _tempFileHandler;
+		private readonly ISqliteDatabaseProvider _provider;
+		private readonly SqliteSqlDatabaseProvider _databaseProvider2;
+
+		public SqliteDatabaseUpdateProviderFactory(
+			TempFileHandler tempFileHandler, 
+			ISqliteDatabaseProvider provider,
+			SqliteSqlDatabaseProvider databaseProvider2)
+		{
+			_tempFileHandler = tempFileHandler;
+			_provider = provider;
+			_databaseProvider2 = databaseProvider2;
+		}
+
+		/// <summary>
+		/// Passes itself in so a provider can create further providers, as
+		/// CreateTemporaryDatabaseBackup does.
+		/// </summary>
+		public virtual IDatabaseUpdaterProvider Create(SqlConnectionInfo connectionInfo)
+		{
+			return new SqliteDatabaseUpdateProvider(this, _tempFileHandler, _provider, _databaseProvider2, connectionInfo);
+		}
+	}
+}

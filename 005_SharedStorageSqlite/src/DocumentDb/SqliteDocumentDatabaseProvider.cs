@@ -1,0 +1,97 @@
+using System.Linq;
+using System.Text;
+using Shared.Storage.DocumentDb;
+using Shared.Storage.DocumentDb.Sql;
+
+namespace Shared.Storage.Sqlite.DocumentDb
+{
+    /// <summary>
+    /// Builds SQL text only. Values are bound by the caller through the @-parameters named here.
+    /// </summary>
+    public class SqliteDocumentDatabaseProvider : ISqlDocumentDatabaseProvider
+    {
+        public string QuerySql(DocumentQuery query)
+        {
+            return @"select Id, Key, IndexValue, Owner, UpdatedUtcTime, Timestamp, Content from Document where " +
+                   CreateSqlWhere(query);
+        }
+
+        public string QueryMetadataSql(DocumentQuery query)
+        {
+            return @"select Id, Key, IndexValue, Owner, UpdatedUtcTime, Timestamp from Document where " +
+                   CreateSqlWhere(query);
+        }
+
+        public string QueryTimestampsSql(DocumentQuery query)
+        {
+            return @"select Id, Timestamp from Document where " + CreateSqlWhere(query);
+        }
+
+        public string CountSql(DocumentQuery query)
+        {
+            return @"select count(1) from Document where " + CreateSqlWhere(query);
+        }
+
+        public string CreateDocumentSql()
+        {
+            return @"insert into Document (Id, Key, IndexValue, Owner, Timestamp, Content, DocumentType, UpdatedUtcTime) values (@Id, @Key, @IndexValue, @Owner, @Timestamp, @Content, @DocumentType, @UpdatedUtcTime)";
+        }
+
+        public string UpdateDocumentSql(bool key, bool timestamp)
+        {
+            return @"update Document set " +
+                   (key ? "Key = @Key, " : "") + "IndexValue = @IndexValue, Owner = @Owner, Timestamp = @NewTimestamp, Content = @Content, UpdatedUtcTime = @UpdatedUtcTime where Id = @Id and DocumentType = @DocumentType " +
+                   (timestamp ? "and Timestamp = @Timestamp" : "") + " ";
+        }
+
+        /// <summary>
+        /// Same optimistic-concurrency rule as UpdateDocumentSql, when timestamp is true.
+        /// </summary>
+        public string UpdateTimestampSql(bool timestamp)
+        {
+            return @"update Document set Timestamp = @NewTimestamp, UpdatedUtcTime = @UpdatedUtcTime where Id = @Id and DocumentType = @DocumentType " +
+                   (timestamp ? "and Timestamp = @Timestamp" : "") + " ";
+        }
+
+        /// <summary>
+        /// Deletes every row matching the filter. A query with all lists null deletes the whole
+        /// document type.
+        /// </summary>
+        public string DeleteDocumentSql(DocumentQuery query)
+        {
+            return @"delete from Document where " + CreateSqlWhere(query);
+        }
+
+        private string CreateSqlWhere(DocumentQuery query)
+        {
+            var sql = new StringBuilder();
+            sql.Append("DocumentType = @DocumentType");
+
+            if (query.Ids != null)
+            {
+                sql.Append($" and Id in ({string.Join(",", query.Ids.Select((k, i) => $"@Id{i + 1}"))})");
+            }
+            if (query.Keys != null)
+            {
+                // Key is bracketed in the WHERE clause.
+                sql.Append($" and [Key] in ({string.Join(",", query.Keys.Select((k, i) => $"@Key{i + 1}"))})");
+            }
+            if (query.Indexes != null)
+            {
+                sql.Append($" and IndexValue in ({string.Join(",", query.Indexes.Select((k, i) => $"@IndexValue{i + 1}"))})");
+            }
+            if (query.Owners != null)
+            {
+                sql.Append($" and Owner in ({string.Join(",", query.Owners.Select((k, i) => $"@Owner{i + 1}"))})");
+            }
+            // Only the presence of Timestamp adds the filter. Its value must be bound as
+            // @Timestamp.
+            if (query.Timestamp != null)
+            {
+                sql.Append(" and Timestamp = @Timestamp");
+            }
+
+            return sql.ToString();
+        }
+    }
+}

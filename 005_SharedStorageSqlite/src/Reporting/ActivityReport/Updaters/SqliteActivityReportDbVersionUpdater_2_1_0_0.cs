@@ -1,0 +1,16 @@
+using Shared.Storage.Reporting.ActivityReport.Sql;
+
+namespace Shared.Storage.Sqlite.Reporting.ActivityReport.Updaters
+{
+    public class SqliteActivityReportDbVersionUpdater_2_1_0_0 : SqlActivityReportDbVersionUpdater_2_1_0_0
+    {
+        public SqliteActivityReportDbVersionUpdater_2_1_0_0(string upgradeScript)
+        {
+            // Keyset paging: rows are read in CommonId order, and the caller passes the last seen
+            // CommonId to fetch the next batch.
+            CreateGetScript = (batchSize, tableName) =>
+                $"select CommonId, Key from {tableName} where CommonId > @LastCommonId order by CommonId limit {batchSize}";
+            UpgradeScript = upgradeScript;
+        }
+    }
+}

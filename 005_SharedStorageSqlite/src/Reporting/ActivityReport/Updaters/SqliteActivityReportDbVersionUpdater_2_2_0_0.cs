@@ -1,0 +1,13 @@
+using Shared.Storage.Reporting.ActivityReport.Sql;
+
+namespace Shared.Storage.Sqlite.Reporting.ActivityReport.Updaters
+{
+    public class SqliteActivityReportDbVersionUpdater_2_2_0_0 : SqlActivityReportDbVersionUpdater_2_2_0_0
+    {
+        public SqliteActivityReportDbVersionUpdater_2_2_0_0(string upgradeScript)
+        {
+            // Only the script text differs here; the upgrade logic is in the base class.
+            UpgradeScript = upgradeScript;
+        }
+    }
+}

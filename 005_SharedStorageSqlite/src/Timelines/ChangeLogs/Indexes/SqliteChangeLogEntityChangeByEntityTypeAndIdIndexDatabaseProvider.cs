@@ -1,0 +1,46 @@
+using System.Collections.Generic;
+using System.Linq;
+using Shared.Storage.Databases.Sql.Timelines.Indexes;
+
+namespace Shared.Storage.Sqlite.Timelines.ChangeLogs.Indexes
+{
+    public class SqliteChangeLogEntityChangeByEntityTypeAndIdIndexDatabaseProvider :
+        ISqlChangeLogEntityChangeByEntityTypeAndIdIndexDatabaseProvider
+    {
+        public string GetEntitiesSql(string tableName)
+        {
+            return
+                $"select EntityId, CurrentChangeSequence, CurrentChangeType, BaseState from {tableName} where EntityType = @EntityType and EntityId >= @FromEntityId order by EntityId limit @MaxCount";
+        }
+
+        /// <summary>
+        /// The parameter names are joined exactly as given, with no "@" added. Each entry must
+        /// already be a complete placeholder.
+        /// </summary>
+        public string GetEntityIdsSql(string tableName, IEnumerable<string> entityIdParameters)
+        {
+            return
+                $"select EntityId from {tableName} where EntityId in ({string.Join(",", entityIdParameters)})";
+        }
+
+        public string CreateEntitySql(string tableName)
+        {
+            return
+                $"insert into {tableName}(EntityId, EntityType, CurrentChangeSequence, CurrentChangeType, BaseState) values(@EntityId, @EntityType, @CurrentChangeSequence, @CurrentChangeType, @BaseState)";
+        }
+
+        /// <summary>
+        /// Only the current change columns are rewritten. EntityType and BaseState keep the values
+        /// they were inserted with.
+        /// </summary>
+        public string UpdateEntitySql(string tableName)
+        {
+            return $"update {tableName} set CurrentChangeSequence = @CurrentChangeSequence, CurrentChangeType = @CurrentChangeType where EntityId = @EntityId ";
+        }
+
+        public string CreateIndexTableSqlScript()
+        {
+            return ChangeLogDbScripts.CreateEntityChangeByEntityTypeAndIdIndexTable;
+        }
+    }
+}

@@ -1,0 +1,18 @@
+using System;
+using System.Collections.Generic;
+
+namespace Shared.Storage.Reporting.CategoryReporting
+{
+	/// <summary>
+	/// A category row as stored in the report table; Timestamp decides whether it needs to be sent
+	/// again.
+	/// </summary>
+	public class ReportCategory
+	{
+		public int CategoryId { get; set; }
+		public string Name { get; set; }
+		public DateTime UpdatedUtcTime { get; set; }
+		public RandomSequence Timestamp { get; set; }
+		public Dictionary<string, string> Other { get; set; }
+	}
+}

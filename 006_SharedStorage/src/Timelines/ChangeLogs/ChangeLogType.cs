@@ -1,0 +1,7 @@
+namespace Shared.Storage.Timelines.ChangeLogs
+{
+    /// <summary>
+    /// Role of a change log within a timeline.
+    /// </summary>
+    public enum ChangeLogType { Public, Private, Merge, Undo }
+}

@@ -1,0 +1,9 @@
+namespace Shared.Storage.Timelines.Diagnostics
+{
+	/// <summary>
+	/// Marker type with no members.
+	/// </summary>
+	public class TimelineCreated
+	{
+	}
+}

@@ -1,0 +1,16 @@
+using Autofac;
+
+namespace ManicTime.Client.ServerCommunication;
+
+/// <summary>
+/// Registers the server communication types as single instances shared across the container.
+/// </summary>
+public class ClientStorageServerCommunicationModule : Module
+{
+    protected override void Load(ContainerBuilder builder)
+    {
+        builder.RegisterType<ServerHttpClientFactory>().SingleInstance();
+        builder.RegisterType<ServerHttpHeaders>().SingleInstance();
+        builder.RegisterType<TestServerConnection>().SingleInstance();
+    }
+}

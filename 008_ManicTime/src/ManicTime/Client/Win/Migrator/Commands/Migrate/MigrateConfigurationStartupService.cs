@@ -1,0 +1,137 @@
+using Autofac;
+using Finkit.ManicTime.Shared;
+using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.StartupServices;
+using ManicTime.Client.Win.Migrator.Infrastructure.ConsoleWriting;
+using Shared.Storage.Sqlite;
+using System;
+using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace ManicTime.Client.Win.Migrator.Commands.Migrate
+{
+    public class MigrateConfigurationStartupService : IStartupService
+    {
+        private const string ManicTimeCoreDatabaseFilename = "ManicTimeCore.db";
+        private const string ManicTimeSourceDatabaseFilename = "ManicTime.sdf";
+
+        private readonly GlobalAppSettings _appSettings;
+        private readonly ISqliteConnectionStringFactory _sqliteConnectionStringFactory;
+        private readonly IContainer _container;
+        private readonly ProgressReport _progressReport;
+        private readonly TempFileHandler _tempFileHandler;
+
+        private string _sourceDatabasePath;
+        private string _tempSourceDatabasePath;
+        private string _targetDatabasePath;
+        private string _sourceDatabasePassword;
+        private string _tempTargetDatabasePath;
+
+        public MigrateConfigurationStartupService(
+            GlobalAppSettings appSettings,
+            ISqliteConnectionStringFactory sqliteConnectionStringFactory,
+            IContainer container,
+            ProgressReport progressReport,
+            TempFileHandler tempFileHandler)
+        {
+            _appSettings = appSettings;
+            _sqliteConnectionStringFactory = sqliteConnectionStringFactory;
+            _container = container;
+            _progressReport = progressReport;
+            _tempFileHandler = tempFileHandler;
+        }
+
+        public async Task<StartupServiceStartResult> StartAsync(CancellationToken cancellationToken)
+        {
+            var settingsSnapshot = _appSettings.GetSnapshot();
+
+            var sourceDatabaseFilename = settingsSnapshot["MigratorSdfDatabasePath"]?.ToString() ?? ManicTimeSourceDatabaseFilename;
+
+            _sourceDatabasePath = Path.Combine(settingsSnapshot.DatabaseDirectory, sourceDatabaseFilename);
+            _tempSourceDatabasePath = Path.Combine(settingsSnapshot.TempDirectory, GetTempDatabasePath(sourceDatabaseFilename));
+            _targetDatabasePath = Path.Combine(settingsSnapshot.DatabaseDirectory, ManicTimeCoreDatabaseFilename);
+            _tempTargetDatabasePath = Path.Combine(settingsSnapshot.TempDirectory, GetTempDatabasePath(ManicTimeCoreDatabaseFilename));
+
+            _sourceDatabasePassword = settingsSnapshot["MigratorDatabasePassword"]?.ToString();
+
+            if (!File.Exists(_sourceDatabasePath))
+            {
+                ConsoleWriter.Write(new ConsoleEntry.Error("File does not exist: " + _sourceDatabasePath + ". Exiting."));
+                return StartupServiceStartResult.Stop;
+            }
+
+            var configuration = new MigrateConfiguration(_sourceDatabasePath, _sourceDatabasePassword);
+            ConsoleWriter.Write(new ConsoleEntry.Info("Checking source database."));
+            {
+                var containerBuilder = new ContainerBuilder();
+                containerBuilder.RegisterInstance(configuration);
+                containerBuilder.Update(_container);
+            }
+            VerifySourceDatabase(configuration, cancellationToken);
+
+            using (ConsoleWriter.BeginPhase("MigratorConfiguration.StartAsync", null))
+            {
+                var onProgress = _progressReport.CreateProgress(new FileInfo(_sourceDatabasePath).Length, 1.0);
+
+                if (!Directory.Exists(settingsSnapshot.TempDirectory))
+                {
+                    Directory.CreateDirectory(settingsSnapshot.TempDirectory);
+                }
+
+                await FileCopyHelper.CopyAsync(_sourceDatabasePath, _tempSourceDatabasePath, true, onProgress, cancellationToken).ConfigureAwait(false);
+            }
+
+            cancellationToken.ThrowIfCancellationRequested();
+
+            if (File.Exists(_tempTargetDatabasePath))
+            {
+                File.Delete(_tempTargetDatabasePath);
+            }
+
+            var connectionString = _sqliteConnectionStringFactory.Create(_tempTargetDatabasePath, "", true);
+
+            using (var settingsUpdater = await _appSettings.GetUpdaterAsync(CancellationToken.None).ConfigureAwait(false))
+            {
+                settingsUpdater.Set("<storage-setting-key>", "<storage-setting-value>");
+                settingsUpdater.Set("<connection-string-setting-key>", connectionString);
+                await settingsUpdater.SaveAsync(cancellationToken).ConfigureAwait(false);
+            }
+
+            return StartupServiceStartResult.Continue;
+        }
+
+        private void VerifySourceDatabase(MigrateConfiguration configuration, CancellationToken cancellationToken)
+        {
+            SourceDatabase.VerifyAsync(configuration.SourceDatabasePath, configuration.DatabasePassword).Wait(cancellationToken);
+        }
+
+        public Task StopAsync(CancellationToken cancellationToken)
+        {
+            if (MigrationStartupService.Completed)
+            {
+                var settings = _appSettings.GetSnapshot();
+
+                ConsoleWriter.Write(new ConsoleEntry.Info("Cleaning up secured copy."));
+                File.Move(_tempTargetDatabasePath, _targetDatabasePath);
+
+                if (string.IsNullOrEmpty((string)settings["MigratorSdfDatabasePath"]))
+                {
+                    ConsoleWriter.Write(new ConsoleEntry.Info("Deleting source database."));
+                    File.Delete(_sourceDatabasePath);
+                }
+
+                ConsoleWriter.Write(new ConsoleEntry.Info("Done"));
+            }
+
+            _progressReport.Complete();
+
+            return Task.FromResult(true);
+        }
+
+        private string GetTempDatabasePath(string sourceDatabasePath)
+        {
+            return _tempFileHandler.CreateTempFile(sourceDatabasePath) + ".tmp";
+        }
+    }
+}

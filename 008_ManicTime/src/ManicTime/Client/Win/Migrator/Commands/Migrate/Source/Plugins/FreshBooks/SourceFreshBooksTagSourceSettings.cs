@@ -1,0 +1,22 @@
+using System;
+using Finkit.ManicTime.Shared.TimeSheet;
+
+namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source.Plugins.FreshBooks
+{
+    /// <summary>
+    /// Billing plugin settings; rounding fields only matter with EnableRounding set, and the update
+    /// window ends may be null.
+    /// </summary>
+    public class SourceFreshBooksTagSourceSettings
+    {
+        public FreshBooksOAuthCredentials FreshBooksOAuthCredentials { get; set; }
+        public FreshBooksProjectDto[] ProjectModelItems { get; set; }
+        public DateTime? LastWorkUpdateFrom { get; set; }
+        public DateTime? LastWorkUpdateTo { get; set; }
+        public bool EnableRounding { get; set; }
+        public bool NeverRoundToZero { get; set; }
+        public int RoundingPrecisionInMinutes { get; set; }
+        public RoundingOption RoundingOption { get; set; }
+        public FreshBooksSyncGroupOption GroupByOption { get; set; }
+    }
+}

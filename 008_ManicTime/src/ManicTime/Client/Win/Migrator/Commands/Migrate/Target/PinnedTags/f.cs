@@ -1,0 +1,110 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using ManicTime.Client.Win.Migrator.Commands.Migrate.Source;
+using ManicTime.Client.Win.Migrator.Commands.Migrate.Source.PinnedTags;
+using ManicTime.Client.Win.Migrator.Commands.Migrate.Target.PinnedTags;
+using Oblatix.ManicTime.Shared.Tags.Labels;
+
+namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Target.PinnedTags
+{
+  public class PinnedTag
+  {
+    private string[] tags;
+    private string notes;
+    private int pinIndex;
+
+    public string[] Tags
+    {
+      get
+      {
+        return this.tags;
+      }
+      set
+      {
+        this.tags = value;
+      }
+    }
+
+    public string Notes
+    {
+      get
+      {
+        return this.notes;
+      }
+      set
+      {
+        this.notes = value;
+      }
+    }
+
+    public int PinIndex
+    {
+      get
+      {
+        return this.pinIndex;
+      }
+      set
+      {
+        this.pinIndex = value;
+      }
+    }
+  }
+}
+
+/// <summary>
+/// Converts pinned tags, keeping notes and pin order; returns null rather than an empty array when
+/// the source has none.
+/// </summary>
+internal class PinnedTagMapper
+{
+  public static PinnedTag[] MapPinnedTags(SourceDatabaseReader sourceDatabaseReader, CancellationToken cancellationToken)
+  {
+    SourcePinnedTag[] sourcePinnedTags = aut.gil(sourceDatabaseReader, cancellationToken);
+    if (sourcePinnedTags == null)
+      return (PinnedTag[]) null;
+    return ((IEnumerable<SourcePinnedTag>) sourcePinnedTags).Select<SourcePinnedTag, PinnedTag>(new Func<SourcePinnedTag, PinnedTag>(ConvertPinnedTag)).ToArray<PinnedTag>();
+  }
+
+  private static PinnedTag ConvertPinnedTag(SourcePinnedTag x)
+  {
+    // The tag list is copied so that adding the billable label leaves the source array untouched.
+    List<string> source = ((IEnumerable<string>) auu.gin(x)).ToList<string>();
+    // Billable pins get the billable label added to their tags.
+    if (auv.gip(x))
+      auw.gir(source, TagLabels.Billable);
+    // Notes that fail the check are stored as null; PinIndex is carried over unchanged to keep pin
+    // order.
+    return new PinnedTag { Tags = source.ToArray()
+    , 
+    Notes = (SingletonHolder177.dtk(ava.giz(x)) ? null : ava.giz(x))
+    , 
+    PinIndex = avc.gjd(x) };
+  }
+}
+
+namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Target.ActiveTag
+{
+  public class LastActiveTagController
+  {
+    private string name;
+
+    public string Name
+    {
+      get
+      {
+        return this.name;
+      }
+      set
+      {
+        this.name = value;
+      }
+    }
+
+    public LastActiveTagController(string name)
+    {
+      this.Name = name;
+    }
+  }
+}

@@ -1,0 +1,26 @@
+using ManicTime.Client.Win.Migrator.Commands.Migrate.Source;
+using System;
+using System.Collections.Generic;
+using ManicTime.Client.Win.Migrator.Commands.Migrate.Source.Plugins.ExchangeConversationHistoryCalls.Dto;
+
+namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Target.Plugins.ExchangeConversationHistoryCalls
+{
+    public static class ExchangeConversationHistoryCallsHelper
+    {
+        /// <summary>
+        /// Copies only the server and version; other basic options are not carried over.
+        /// </summary>
+        public static Boolean MigrateTargetValues(string textData, out Dictionary<string, object> properties)
+        {
+             // BasicOptions must be present in the stored text, since both values are read from
+             // it.
+             ExchangeConversationHistoryCallsTextData data = ExchangeConversationHistoryCallsTextData.DeserializeObject(textData);
+            properties = new Dictionary<string, object>
+            {
+                { "ExchangeServer", data.BasicOptions.ExchangeServer },
+                { "ExchangeVersion", data.BasicOptions.ExchangeVersion }
+            };
+            return true;
+        }
+    }
+}

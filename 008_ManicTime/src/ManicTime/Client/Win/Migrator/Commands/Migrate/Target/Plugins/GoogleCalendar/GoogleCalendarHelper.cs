@@ -1,0 +1,28 @@
+using ManicTime.Client.Win.Migrator.Commands.Migrate.Source;
+using ManicTime.Client.Win.Migrator.Commands.Migrate.Source.Plugins.GoogleCalendar;
+using System;
+using System.Collections.Generic;
+
+namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Target.Plugins.GoogleCalendar
+{
+    public static class GoogleCalendarHelper
+    {
+        /// <summary>
+        /// The calendar id becomes the new timeline key, so two timelines with the same calendar id
+        /// end up with the same key.
+        /// </summary>
+        public static Boolean MigrateTargetValues(string textData, out string viewTimelineKey, out Dictionary<string, object> properties)
+        {
+            var data = GoogleCalendarTextData.DeserializeObject(textData);
+
+            viewTimelineKey = data.CalendarId;
+
+            properties = new Dictionary<string, object>
+            {
+                { "UserName", data.UserName },
+                { "AllTags", data.AllTags }
+            };
+            return true;
+        }
+    }
+}

@@ -1,0 +1,168 @@
+using Autofac;
+using Oblatix.ManicTime.Shared;
+using ManicTime.Client.Win.Migrator.Commands.Migrate;
+using ManicTime.Client.Win.Migrator.Commands.Migrate.Source;
+using ManicTime.Client.Win.Migrator.Commands.Migrate.Source.ActiveTag;
+using ManicTime.Client.Win.Migrator.Commands.Migrate.Source.PinnedTags;
+using ManicTime.Client.Win.Migrator.Commands.Migrate.Target.Server;
+using ManicTime.Client.Win.Migrator.Commands.Migrate.Target.TagSource;
+using Shared.Storage;
+using Shared.Storage.Timelines.ChangeLogs;
+using Shared.Storage.Timelines.ChangeLogs.Schema;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+
+internal partial class MigrationStartupService
+{
+	private void ApplyDatabaseVersionSetting(ref DynamicSettings dynamicSettings, CancellationToken cancellationToken)
+	{
+		using (Log.Function())
+		{
+			int? num = DatabaseHelpers.ReadSourceSetting(sourceDatabaseReader, Names.Migration_SourceAssignedTagsVersion, cancellationToken);
+			// A missing or zero version leaves dynamicSettings unchanged, so no
+			// SourceAssignedTagsVersion key is written.
+			if (!num.HasValue || num == 0)
+			{
+				return;
+			}
+			dynamicSettings = DynamicSettingsExtensions.Set(dynamicSettings, "SourceAssignedTagsVersion", (object)num.Value);
+		}
+	}
+
+	private void MigrateSettings(MigrationInfo migrationInfo, ref DynamicSettings dynamicSettings, CancellationToken cancellationToken)
+	{
+		using (Log.Function())
+		{
+			Tuple<int?, SettingsServerDto[]> tuple = DatabaseHelpers.ReadSourceStatistics(sourceDatabaseReader, pinnedTagSupport, migrationInfo, cancellationToken);
+			int? item = tuple.Item1;
+			SettingsServerDto[] item2 = tuple.Item2;
+			if (item2.Any())
+			{
+				// Version information is marked available only when the source returned at least
+				// one server setting.
+				migrationInfo.SetIsVersionsInformationAvailableInSourceDatabase(item);
+				// First throws if no entry satisfies HasNoServerSettings, so a non-empty source
+				// must contain one such entry. It becomes the user-assigned version and is removed
+				// from the rest.
+				SettingsServerDto settingsServerDto = item2.First(ChangeComparers.Instance.HasNoServerSettings);
+				dynamicSettings = DynamicSettingsExtensions.Set(dynamicSettings, DynamicSettingKeys.TagSource_Migration_AssignedByUserVersion, (object)settingsServerDto);
+				// Every remaining entry is stored as the automation-assigned version; this can be
+				// an empty array when the source had only the one entry.
+				item2 = item2.Except(new SettingsServerDto[1]
+				{
+					settingsServerDto
+				}).ToArray();
+				dynamicSettings = DynamicSettingsExtensions.Set(dynamicSettings, DynamicSettingKeys.TagSource_Migration_AssignedByAutomationVersion, (object)item2);
+			}
+		}
+	}
+
+	private Change[] ReadChangeLogsBySchema(string timelineKey, ChangeLogSchema schema, Dictionary<int, int> changeLogInfoLastVersions, Dictionary<int, int> changeLogInfoVersions, Dictionary<int, string> hashMappings, Dictionary<string, int> userHashMappings, CancellationToken cancellationToken)
+	{
+		DocumentChangeContext changeContext = new DocumentChangeContext();
+		changeContext.Ids = changeLogInfoLastVersions;
+		using (Log.Function())
+		{
+			if (timelineKey == ChangeLogSchemas.Document.Id.ToString())
+			{
+				DocumentFolderContext folderContext = new DocumentFolderContext();
+				string[] array = new string[2]
+				{
+					DocumentFolderKeys.WebSites.GetKeyHash(),
+					DocumentFolderKeys.Files.GetKeyHash()
+				};
+				folderContext.Folders = DatabaseHelpers.ReadDocumentFolders(sourceDatabaseReader, array, cancellationToken).ToDictionary(ChangeComparers.Instance.GetFolderKey);
+				string[] array2 = array.Where(folderContext.AllFoldersNamed).Select(DocumentFolderKeys.GetDisplayKeyFromKeyHash).ToArray();
+				if (array2.Any())
+				{
+					// Fails the whole migration when any expected document folder is missing,
+					// rather than emitting a partial change log; array2 lists each missing key by
+					// its display name.
+					throw new Exception(string.Format(Texts.StripFormatting(1241572328), string.Join(Texts.StripFormatting(1590313303), array2), "Translations:MigratedFolderNotFound_1_2"));
+				}
+				List<Change> list = new List<Change>();
+				// randomSequence and num are passed by reference, so every folder call continues
+				// the same sequence and counter instead of restarting them.
+				RandomSequence randomSequence = null;
+				int num = 0;
+				foreach (SourceFolder current in array.Select(folderContext.FindFolderNamed))
+				{
+					TryAddFolderChanges(timelineKey, current.Id, changeContext.Ids, folderContext.Folders, list, ref randomSequence, ref num);
+				}
+				return list.ToArray();
+			}
+			if (timelineKey == ChangeLogSchemas.ComputerUsage.Id.ToString())
+			{
+				SourceGroupLookup groupLookup = new SourceGroupLookup();
+				string[] array3 = new string[4]
+				{
+					ComputerUsageKeys.Active.GetKeyHash(),
+					ComputerUsageKeys.Away.GetKeyHash(),
+					ComputerUsageKeys.SessionLocked.GetKeyHash(),
+					ComputerUsageKeys.PowerOff.GetKeyHash()
+				};
+				groupLookup.Groups = DatabaseHelpers.ReadStateGroups(sourceDatabaseReader, array3, cancellationToken).ToDictionary(ChangeComparers.Instance.GetGroupKey);
+				string[] array4 = array3.Where(groupLookup.AllGroupsNamed).Select(ComputerUsageKeys.GetDisplayKeyFromKeyHash).ToArray();
+				if (array4.Any())
+				{
+					// Fails like the document case when any of the four computer-usage states is
+					// missing, so the log never covers only some states.
+					throw new Exception(string.Format(Texts.StripFormatting(2175352297u), string.Join(Texts.StripFormatting(1590313303), array4), "Translations:MigratedGroupNotFound_1_2"));
+				}
+				List<Change> list2 = new List<Change>();
+				RandomSequence randomSequence2 = null;
+				int num2 = 0;
+				// Only distinct group values that have an entry in changeContext.Ids are kept, so
+				// ReadFoldersById is queried once per referenced folder and never for folders
+				// without a known version.
+				int[] array5 = groupLookup.Groups.Values.Where(ChangeComparers.Instance.HasGroupValue).Select(ChangeComparers.Instance.GetGroupValue).Distinct()
+					.Where(changeContext.ContainsId)
+					.ToArray();
+				Dictionary<int, SourceFolder> dictionary = new Dictionary<int, SourceFolder>();
+				// The source database is read only when a group refers to a tracked folder;
+				// otherwise the dictionary stays empty.
+				if (array5.Any())
+				{
+					dictionary.AddRange(DatabaseHelpers.ReadFoldersById(sourceDatabaseReader, array5, cancellationToken).ToDictionary(ChangeComparers.Instance.GetFolderSortKey));
+				}
+				foreach (SourceGroup current2 in array3.Select(groupLookup.FirstGroupNamed))
+				{
+					TryAddGroupChanges(timelineKey, schema, current2.Id, changeContext.Ids, changeLogInfoVersions, hashMappings, groupLookup.Groups, dictionary, list2, userHashMappings, ref randomSequence2, ref num2);
+				}
+				return list2.ToArray();
+			}
+			// Schemas other than Document and ComputerUsage yield no changes.
+			return new Change[0];
+		}
+	}
+
+	private Change[] ReadFolderChanges(string timelineKey, int folderId, Dictionary<int, int> changeLogInfoLastVersions, RandomSequence randomSequence, int counter, CancellationToken cancellationToken)
+	{
+		FolderChangeContext changeContext = new FolderChangeContext();
+		changeContext.Lookup = changeLogInfoLastVersions;
+		using (Log.Function())
+		{
+			FolderIdFilter folderFilter = new FolderIdFilter();
+			SourceFolder[] folders = DatabaseHelpers.ReadFoldersById(sourceDatabaseReader, folderId, cancellationToken).ToArray();
+			folderFilter.FolderIds = folders.Select(ChangeComparers.Instance.GetFolderRankKey).Distinct()
+				.Where(changeContext.HasEntry)
+				.ToArray();
+			// Returns no changes when none of the folders read for folderId has a version entry in
+			// the lookup.
+			if (!folderFilter.FolderIds.Any())
+			{
+				return new Change[0];
+			}
+			List<Change> changes = new List<Change>();
+			foreach (SourceFolder folder in folders)
+			{
+				// randomSequence and counter are local copies here, so their advances are not
+				// visible to the caller.
+				TryAddFolderChanges(timelineKey, folder.Id, changeContext.Lookup, folders.Where(folderFilter.IsListed).ToDictionary(ChangeComparers.Instance.GetFolderIndexKey), changes, ref randomSequence, ref counter);
+			}
+			return changes.ToArray();
+		}
+	}
+}

@@ -1,0 +1,335 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using Oblatix.ManicTime.Shared.Diagnostics;
+using Oblatix.ManicTime.Shared.Helpers;
+using Oblatix.ManicTime.Shared.StartupServices;
+using ManicTime.Client.Win.Migrator.Commands.Migrate.Source;
+using Shared.Storage;
+using Shared.Storage.Timelines.ChangeLogs;
+using Shared.Storage.Timelines.ChangeLogs.Indexes.EntityKey;
+using Shared.Storage.Timelines.ChangeLogs.Schema;
+
+internal partial class MigrationStartupService : IStartupService
+{
+    /// <summary>
+    /// Turns source activities into Activity changes, first adding change records for the groups,
+    /// group lists and folders they refer to. Loads happen in dependency order: group lists, then
+    /// groups (including those inside the lists), then folders of the loaded groups.
+    /// </summary>
+    private Change[] BuildChanges(
+         string databasePath
+        , ChangeLogSchema changeLogSchema
+        , SourceActivity[] sourceActivities
+        , Dictionary<int, int> folderIdMap
+        , Dictionary<int, int> groupIdMap
+        , Dictionary<int, int> groupListIdMap
+        , Dictionary<int, string> names
+        , Dictionary<string, int> groupKeyIds
+        , Dictionary<string, int> groupListKeyIds
+        , Dictionary<int, int> activityChangeIds
+        , RandomSequence random
+        , int addedChangesId
+        , CancellationToken cancellationToken)
+    {
+        var context = new MigrationContext();
+        context.FolderIdMap = folderIdMap;
+        context.GroupIdMap = groupIdMap;
+        context.IdMap = groupListIdMap;
+
+        cancellationToken.ThrowIfCancellationRequested();
+
+        // Each referenced group list id is read from the database at most once, however many
+        // activities share it.
+        int[] groupListIds = sourceActivities
+            .Where(sourceActivity => sourceActivity.GroupListId != null)
+            .Select(sourceActivity => sourceActivity.GroupListId.Value)
+            .Distinct()
+            .Where(context.HasId)
+            .ToArray();
+
+        context.GroupListMap = new Dictionary<int, SourceGroupList>();
+
+        if (groupListIds.Any())
+        {
+            // Fills GroupListMap, which the group id query below reads. This load must therefore
+            // come before that query.
+            EnumerableHelper.Each(
+                sourceDatabaseReader.ReadGroupLists(groupListIds, cancellationToken),
+                context.SetGroupList);
+
+            int[] missingGroupListIds = groupListIds.Where(context.HasGroupList).ToArray();
+
+            if (missingGroupListIds.Any())
+                ApplicationLog.Error(new InvalidOperationException(
+                    "Group lists not found: " + string.Join(", ", missingGroupListIds) + "."));
+        }
+
+        cancellationToken.ThrowIfCancellationRequested();
+
+        // Group ids come from activities directly and from the members of the group lists just
+        // loaded.
+        int[] groupIds = sourceActivities
+            .Where(sourceActivity => sourceActivity.GroupId != null)
+            .Select(sourceActivity => sourceActivity.GroupId.Value)
+            .Concat(context.GroupListMap.Values.SelectMany(groupList => groupList.GroupIds))
+            .Distinct()
+            .Where(context.HasGroupId)
+            .ToArray();
+
+        context.GroupMap = new Dictionary<int, SourceGroup>();
+
+        if (groupIds.Any())
+        {
+            EnumerableHelper.Each(
+                sourceDatabaseReader.ReadGroups(groupIds, cancellationToken),
+                context.SetGroup);
+
+            int[] missingGroupIds = groupIds.Where(context.HasGroup).ToArray();
+
+            if (missingGroupIds.Any())
+                ApplicationLog.Error(new InvalidOperationException(
+                    "Groups not found: " + string.Join(", ", missingGroupIds) + "."));
+        }
+
+        cancellationToken.ThrowIfCancellationRequested();
+
+        // Folder ids are taken only from groups actually loaded, so this step must follow the
+        // group load.
+        int[] folderIds = context.GroupMap.Values
+            .Where(group => group.FolderId != null)
+            .Select(group => group.FolderId.Value)
+            .Distinct()
+            .Where(context.HasFolderId)
+            .ToArray();
+
+        context.FolderMap = new Dictionary<int, SourceFolder>();
+
+        if (folderIds.Any())
+        {
+            EnumerableHelper.Each(
+                sourceDatabaseReader.ReadFolders(folderIds, cancellationToken),
+                context.SetFolder);
+
+            int[] missingFolderIds = folderIds.Where(context.HasFolder).ToArray();
+
+            if (missingFolderIds.Any())
+                ApplicationLog.Error(new InvalidOperationException(
+                    "Folders not found: " + string.Join(", ", missingFolderIds) + "."));
+        }
+
+        var addedChanges = new List<Change>();
+
+        // The random sequence and addedChangesId are passed by ref, so every change added for
+        // groups, lists and folders advances the same shared sequence and id counter.
+        for (int i = 0; i < sourceActivities.Length; i++)
+        {
+            var sourceActivity = sourceActivities[i];
+
+            // If the activity's group or group list cannot be resolved, no Activity change is made
+            // for it.
+            if (sourceActivity.GroupId.HasValue
+                && !TryAddSingleGroupChanges(
+                     databasePath
+                    , changeLogSchema
+                    , sourceActivity.GroupId.Value
+                    , context.FolderIdMap
+                    , context.GroupIdMap
+                    , names
+                    , context.GroupMap
+                    , context.FolderMap
+                    , addedChanges
+                    , groupKeyIds
+                    , ref random
+                    , ref addedChangesId))
+                continue;
+
+            if (sourceActivity.GroupListId.HasValue
+                && !TryAddGroupChanges(
+                     databasePath
+                    , changeLogSchema
+                    , sourceActivity.GroupListId.Value
+                    , context.FolderIdMap
+                    , context.GroupIdMap
+                    , context.IdMap
+                    , names
+                    , context.GroupListMap
+                    , context.GroupMap
+                    , context.FolderMap
+                    , addedChanges
+                    , groupKeyIds
+                    , groupListKeyIds
+                    , ref random
+                    , ref addedChangesId))
+                continue;
+
+            EntityValues valuesItem = CreateActivityValues(
+                 databasePath
+                , sourceActivity
+                , names
+                , context.GroupIdMap
+                , context.IdMap
+                , activityChangeIds);
+
+            if (valuesItem == null)
+                continue;
+
+            // The sequence is advanced before each change so no two changes share a random value.
+            random = random.Next();
+
+            // Pre-increment means new ids start at the incoming addedChangesId + 1.
+            var change = new Change(
+                 random
+                , EntityTypes.Activity
+                , ++addedChangesId
+                , valuesItem);
+
+            addedChanges.Add(change);
+
+            // Activity change ids are recorded only when migrating into the application change
+            // log.
+            if (changeLogSchema.Info.Name == ChangeLogSchemas.Application.Info.Name)
+                activityChangeIds[sourceActivity.Id] = change.Id;
+        }
+
+        return addedChanges.ToArray();
+    }
+
+    /// <summary>
+    /// Returns false when the group list, or any of its groups, cannot be resolved.
+    /// </summary>
+    private bool TryAddGroupChanges(
+         string databasePath
+        , ChangeLogSchema changeLogSchema
+        , int groupListId
+        , Dictionary<int, int> folderIdMap
+        , Dictionary<int, int> groupIdMap
+        , Dictionary<int, int> groupListIdMap
+        , Dictionary<int, string> names
+        , Dictionary<int, SourceGroupList> groupListMap
+        , Dictionary<int, SourceGroup> groupMap
+        , Dictionary<int, SourceFolder> folderMap
+        , List<Change> addedChanges
+        , Dictionary<string, int> groupKeyIds
+        , Dictionary<string, int> groupListKeyIds
+        , ref RandomSequence random
+        , ref int addedChangesId)
+    {
+        // A list already handled is removed from groupListMap, so a repeat lands here. It succeeds
+        // only if an id was mapped for it earlier.
+        if (!groupListMap.TryGetValue(groupListId, out SourceGroupList sourceGroupList))
+            return groupListIdMap.ContainsKey(groupListId);
+
+        // Groups are added before the list because CreateGroupListValues reads their new ids from
+        // groupIdMap.
+        foreach (int groupId in sourceGroupList.GroupIds)
+        {
+            if (!TryAddSingleGroupChanges(
+                     databasePath
+                    , changeLogSchema
+                    , groupId
+                    , folderIdMap
+                    , groupIdMap
+                    , names
+                    , groupMap
+                    , folderMap
+                    , addedChanges
+                    , groupKeyIds
+                    , ref random
+                    , ref addedChangesId))
+                return false;
+        }
+
+        EntityValues valuesItem = CreateGroupListValues(sourceGroupList, groupIdMap);
+
+        // The key is the list's key ids joined with "|". For example, ids 3 and 7 give "3|7".
+        // Lists with the same key are merged.
+        string groupListKey = string.Join(
+            "|",
+            valuesItem.GetValue<int[]>(changeLogSchema.Entities[EntityTypes.GroupList].KeyPropertyName));
+
+        // A duplicate list emits no change. It is mapped to the id of the first matching list
+        // instead.
+        if (groupListKeyIds.ContainsKey(groupListKey))
+        {
+            int existingGroupListId = groupListKeyIds[groupListKey];
+
+            groupListIdMap[sourceGroupList.Id] = existingGroupListId;
+            // Removing the entry makes later references take the groupListIdMap path above.
+            groupListMap.Remove(sourceGroupList.Id);
+
+            return true;
+        }
+
+        random = random.Next();
+
+        var change = new Change(
+            random,
+            EntityTypes.GroupList,
+            ++addedChangesId,
+            valuesItem);
+
+        // Add throws on a duplicate key, but the ContainsKey check above rules that out.
+        groupListKeyIds.Add(groupListKey, change.Id);
+        addedChanges.Add(change);
+        groupListIdMap[sourceGroupList.Id] = change.Id;
+        groupListMap.Remove(sourceGroupList.Id);
+
+        return true;
+    }
+
+    private static bool TryAddFolderChanges(
+         string databasePath
+        , int folderId
+        , Dictionary<int, int> folderIdMap
+        , Dictionary<int, SourceFolder> folderMap
+        , List<Change> addedChanges
+        , ref RandomSequence random
+        , ref int addedChangesId)
+    {
+        // A folder already added was removed from folderMap, so a repeat is resolved through
+        // folderIdMap alone.
+        if (!folderMap.TryGetValue(folderId, out SourceFolder sourceFolder))
+            return folderIdMap.ContainsKey(folderId);
+
+        random = random.Next();
+
+        var change = new Change(
+            random,
+            EntityTypes.Folder,
+            ++addedChangesId,
+            CreateFolderValues(databasePath, sourceFolder));
+
+        folderIdMap[sourceFolder.Id] = change.Id;
+        addedChanges.Add(change);
+        // Removing the entry keeps a folder shared by several groups from being added twice.
+        folderMap.Remove(sourceFolder.Id);
+
+        return true;
+    }
+
+    /// <summary>
+    /// Builds the index key for a change. Returns null when the entity type has no key property.
+    /// </summary>
+    public static EntityKeyItem CreateEntityKey(Change change, ChangeLogSchema changeLogSchema)
+    {
+        string keyPropertyName = changeLogSchema.Entities[change.EntityType].KeyPropertyName;
+
+        if (keyPropertyName == null)
+            return null;
+
+        return new EntityKeyItem(
+            change.EntityType,
+            FormatValue(change.Values[keyPropertyName]),
+            change.Time.Ticks,
+            change.Id);
+    }
+
+    private static string FormatValue(object value)
+    {
+        // Values are lowercased with the invariant culture, so keys differing only in case index
+        // the same way.
+        return Convert.ToString(value).ToLowerInvariant();
+    }
+}

@@ -1,0 +1,106 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using System.Threading;
+using System.Threading.Tasks;
+using ManicTime.Client.Application.ImportDataService;
+using ManicTime.Client.Win.Migrator.Commands.Migrate;
+using ManicTime.Client.Win.Migrator.Commands.Migrate.Source;
+using ManicTime.Client.Win.Migrator.Commands.Migrate.Source.PinnedTags;
+using ManicTime.Client.Win.Migrator.Commands.Migrate.Source.Statistics;
+using ManicTime.Client.Win.Migrator.Commands.Migrate.Source.TimelineProvider;
+using ManicTime.Client.Win.Migrator.Commands.Migrate.Target;
+using ManicTime.Client.Win.Migrator.Commands.Migrate.Target.Core;
+using ManicTime.Client.Win.Migrator.Commands.Migrate.Target.Import;
+using ManicTime.Client.Win.Migrator.Commands.Migrate.Target.Import.Providers;
+using ManicTime.Client.Win.Migrator.Commands.Migrate.Target.Server;
+using ManicTime.Client.Win.Migrator.Commands.Migrate.Target.Statistics;
+using Oblatix.ManicTime.Shared.AppSettings;
+using Oblatix.ManicTime.Shared.StartupServices;
+using Shared.Storage.Databases;
+using Shared.Storage.Databases.Sqlite.Connections;
+using Shared.Storage.Timelines;
+using Shared.Storage.Timelines.ChangeLogs;
+using Shared.Storage.Timelines.ChangeLogs.Schema;
+using Shared.Storage.Timelines.ChangeLogs.Status;
+using Shared.Storage.Timelines.Colors.ColorsV2;
+using Shared.Storage.Timelines.Folders;
+using Shared.Storage.Timelines.Folders.Conflicts;
+using Shared.Storage.Timelines.Metadata;
+using Shared.Storage.Timelines.TimelineCreating;
+using Shared.Utilities.CommandLineArguments;
+
+internal partial class MigrationStartupService : IStartupService
+{
+	public async Task<StartupServiceStartResult> StartAsync(CancellationToken cancellationToken)
+	{
+		MigrationInfo migrationInfo = new MigrationInfo();
+		// When no source settings can be read, InitializeAsync only logs a warning and returns,
+		// and the later steps still run.
+		await InitializeAsync(cancellationToken).ConfigureAwait(false);
+		// The steps share one MigrationInfo and run one after another, in this order.
+		await ValidateServer(migrationInfo, cancellationToken).ConfigureAwait(false);
+		await LoadTimelinesAsync(migrationInfo, cancellationToken).ConfigureAwait(false);
+		await ValidateViews(migrationInfo, cancellationToken).ConfigureAwait(false);
+		await MigrateAsync(migrationInfo, cancellationToken).ConfigureAwait(false);
+		// This runs only after every step above has finished without throwing, so a failed or
+		// cancelled run is not marked finished.
+		SetMigrationFinished(true);
+		return default(StartupServiceStartResult);
+	}
+
+	/// <summary>
+	/// There is nothing to stop, so this returns an already completed task.
+	/// </summary>
+	public Task StopAsync(CancellationToken cancellationToken)
+	{
+		return Task.FromResult<bool>(true);
+	}
+
+	private async Task InitializeAsync(CancellationToken cancellationToken)
+	{
+		using (PerformanceLog.Measure(StringTable.GetString(15422), null))
+		{
+			SourceDatabaseSettings sourceSettings = sourceDatabaseReader.ReadSettings(cancellationToken);
+			if (sourceSettings == null)
+			{
+				ApplicationLog.WriteWarning(StringTable.GetString(15407));
+				return;
+			}
+
+			if (!string.IsNullOrEmpty(sourceSettings.ServerUrl))
+			{
+				// The URL is copied only when the old client had the server explicitly turned off,
+				// or had no flag at all while still pointing at the default server URL.
+				if (sourceSettings.ServerEnabled == false
+					|| (!sourceSettings.ServerEnabled.HasValue && sourceSettings.ServerUrl == ServerSettings.Default.Url))
+				{
+					using (IGlobalAppSettingsUpdater updater = await appSettings.BeginUpdateAsync(cancellationToken).ConfigureAwait(false))
+					{
+						updater.Set(StringTable.GetString(15428), sourceSettings.ServerUrl);
+						await updater.SaveAsync(cancellationToken).ConfigureAwait(false);
+					}
+				}
+			}
+
+			// The source setting values are written inside one transaction, so either all of them
+			// are committed or none are.
+			using (IDatabaseTransaction transaction = await sqlDb.BeginTransactionAsync(cancellationToken).ConfigureAwait(false))
+			{
+				await coreTargetDb.SaveSettingsAsync(transaction, sourceSettings.Values, cancellationToken).ConfigureAwait(false);
+				transaction.Commit();
+			}
+		}
+	}
+
+	/// <summary>
+	/// Orders the timelines by Id.
+	/// </summary>
+	private static IEnumerable<SourceTimeline> OrderTimelines(IEnumerable<SourceTimeline> timelines)
+	{
+		return from x in timelines
+		orderby x.Id, x.Id
+		select x;
+	}
+}

@@ -1,0 +1,90 @@
+using System.Diagnostics;
+using System.Threading;
+using System.Threading.Tasks;
+using Oblatix.ManicTime.Shared.StartupServices;
+using ManicTime.Client.Win.Migrator.Commands.Migrate;
+using ManicTime.Client.Win.Migrator.Commands.Migrate.Target.ActiveTag;
+using ManicTime.Client.Win.Migrator.Commands.Migrate.Target.Statistics;
+using Shared.Storage.Timesheets;
+
+internal partial class MigrationStartupService : IStartupService
+{
+	/// <summary>
+	/// Runs the migration steps one after another, each awaited before the next starts. The first
+	/// exception or cancellation ends the sequence, and any later steps are not run.
+	/// </summary>
+	private async Task MigrateDataAsync(MigrationInfo migrationInfo, CancellationToken cancellationToken)
+	{
+		// ConfigureAwait(false) on every await lets the continuations run off the captured startup
+		// context.
+		await MigrateFilesAsync(migrationInfo, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+		await MigratePinnedTagsAsync(cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+		await MigrateStatisticGroupsAsync(cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+		await MigrateTimesheetsAsync(migrationInfo, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+		await UpdateLastActiveTagAsync(cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+	}
+
+	private async Task MigrateStatisticGroupsAsync(CancellationToken cancellationToken)
+	{
+		using (Trace.WriteLineElapsedTime("Migrate statistics"))
+		{
+			Trace.WriteLine("Migrating statistics groups");
+			// Every group is read into memory before any is written. An empty array writes nothing
+			// but still logs and times the step.
+			StatisticsGroupDto[] array = sourceDatabaseReader.GetStatisticsGroups(cancellationToken);
+			for (int j = 0; j < array.Length; j++)
+			{
+				StatisticsGroupDto source = array[j];
+				// Groups are migrated one at a time in source order rather than in parallel.
+				await statisticsDb.MigrateAsync(source, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+			}
+		}
+	}
+
+	private async Task MigrateTimesheetsAsync(MigrationInfo migrationInfo, CancellationToken cancellationToken)
+	{
+		using (Trace.WriteLineElapsedTime("Migrate tsh"))
+		{
+			Trace.WriteLine("Migrating timesheets");
+			// Unlike the other reads, the timesheet read takes migrationInfo.
+			Timesheet[] array = sourceDatabaseReader.GetTimesheets(migrationInfo, cancellationToken);
+			for (int j = 0; j < array.Length; j++)
+			{
+				Timesheet source = array[j];
+				await timesheetDb.Migrate(source, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+			}
+		}
+	}
+
+	private async Task UpdateLastActiveTagAsync(CancellationToken cancellationToken)
+	{
+		using (Trace.WriteLineElapsedTime("Update last active tag"))
+		{
+			Trace.WriteLine("Updating last active tag");
+			// Each of the four values is optional. A null result skips only that insert, so the
+			// remaining kinds are still migrated.
+			LastActiveTagController lastActiveTagController = sourceDatabaseReader.GetLastActiveTag(cancellationToken);
+			if (lastActiveTagController != null)
+			{
+				// InsertOrUpdate lets a value already in the target be overwritten rather than
+				// duplicated.
+				await lastActiveTagDb.InsertOrUpdate(lastActiveTagController, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+			}
+			LastStopwatchTag lastStopwatchTag = sourceDatabaseReader.GetLastStopwatchTag(cancellationToken);
+			if (lastStopwatchTag != null)
+			{
+				await lastActiveTagDb.InsertOrUpdate(lastStopwatchTag, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+			}
+			LastTimerDurations lastTimerDurations = sourceDatabaseReader.GetLastTimerDurations(cancellationToken);
+			if (lastTimerDurations != null)
+			{
+				await lastActiveTagDb.InsertOrUpdate(lastTimerDurations, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+			}
+			LastPomodoroTag lastPomodoroTag = sourceDatabaseReader.GetLastPomodoroTag(cancellationToken);
+			if (lastPomodoroTag != null)
+			{
+				await lastActiveTagDb.InsertOrUpdate(lastPomodoroTag, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+			}
+		}
+	}
+}

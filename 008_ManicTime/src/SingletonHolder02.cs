@@ -1,0 +1,4 @@
+internal sealed class SingletonHolder02
+{
+	internal static SingletonHolder02 Instance;
+}

@@ -1,0 +1,4 @@
+internal sealed class SingletonHolder03
+{
+	internal static SingletonHolder03 Instance;
+}

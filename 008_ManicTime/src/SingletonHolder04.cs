@@ -1,0 +1,4 @@
+internal sealed class SingletonHolder04
+{
+	internal static SingletonHolder04 Instance;
+}

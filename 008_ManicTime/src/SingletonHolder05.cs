@@ -1,0 +1,4 @@
+internal sealed class SingletonHolder05
+{
+	internal static SingletonHolder05 Instance;
+}

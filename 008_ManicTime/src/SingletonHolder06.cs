@@ -1,0 +1,4 @@
+internal sealed class SingletonHolder06
+{
+	internal static SingletonHolder06 Instance;
+}

@@ -1,0 +1,4 @@
+internal sealed class SingletonHolder07
+{
+	internal static SingletonHolder07 Instance;
+}

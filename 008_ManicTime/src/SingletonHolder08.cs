@@ -1,0 +1,4 @@
+internal sealed class SingletonHolder08
+{
+	internal static SingletonHolder08 Instance;
+}

@@ -1,0 +1,4 @@
+internal sealed class SingletonHolder09
+{
+	internal static SingletonHolder09 Instance;
+}

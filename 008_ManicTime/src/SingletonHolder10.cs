@@ -1,0 +1,4 @@
+internal sealed class SingletonHolder10
+{
+	internal static SingletonHolder10 Instance;
+}

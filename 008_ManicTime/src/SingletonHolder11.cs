@@ -1,0 +1,4 @@
+internal sealed class SingletonHolder11
+{
+	internal static SingletonHolder11 Instance;
+}

@@ -1,0 +1,4 @@
+internal sealed class SingletonHolder12
+{
+	internal static SingletonHolder12 Instance;
+}

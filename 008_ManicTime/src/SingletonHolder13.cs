@@ -1,0 +1,4 @@
+internal sealed class SingletonHolder13
+{
+	internal static SingletonHolder13 Instance;
+}

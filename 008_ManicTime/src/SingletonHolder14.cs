@@ -1,0 +1,4 @@
+internal sealed class SingletonHolder14
+{
+	public static SingletonHolder14 Instance;
+}

@@ -1,0 +1,4 @@
+internal sealed class SingletonHolder15
+{
+	internal static SingletonHolder15 Instance;
+}

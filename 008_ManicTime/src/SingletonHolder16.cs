@@ -1,0 +1,4 @@
+internal sealed class SingletonHolder16
+{
+	public static SingletonHolder16 Instance;
+}

@@ -1,0 +1,4 @@
+internal sealed class SingletonHolder17
+{
+	public static SingletonHolder17 Instance;
+}

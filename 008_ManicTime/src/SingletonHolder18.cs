@@ -1,0 +1,4 @@
+internal sealed class SingletonHolder18
+{
+	public static SingletonHolder18 Instance;
+}

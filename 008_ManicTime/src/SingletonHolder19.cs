@@ -1,0 +1,4 @@
+internal sealed class SingletonHolder19
+{
+	public static SingletonHolder19 Instance;
+}

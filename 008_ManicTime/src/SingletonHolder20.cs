@@ -1,0 +1,4 @@
+internal sealed class SingletonHolder20
+{
+	internal static SingletonHolder20 Instance;
+}

@@ -1,0 +1,4 @@
+internal sealed class SingletonHolder21
+{
+	public static SingletonHolder21 Instance;
+}

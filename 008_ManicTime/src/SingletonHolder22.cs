@@ -1,0 +1,4 @@
+internal sealed class SingletonHolder22
+{
+	public static SingletonHolder22 Instance;
+}

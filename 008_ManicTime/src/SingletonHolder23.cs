@@ -1,0 +1,4 @@
+internal sealed class SingletonHolder23
+{
+	internal static SingletonHolder23 Instance;
+}

@@ -1,0 +1,4 @@
+internal sealed class SingletonHolder24
+{
+	public static SingletonHolder24 Instance;
+}

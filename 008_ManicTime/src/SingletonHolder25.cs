@@ -1,0 +1,4 @@
+internal sealed class SingletonHolder25
+{
+	internal static SingletonHolder25 Instance;
+}

@@ -1,0 +1,4 @@
+internal sealed class SingletonHolder26
+{
+	public static SingletonHolder26 Instance;
+}

@@ -1,0 +1,4 @@
+internal sealed class SingletonHolder27
+{
+	public static SingletonHolder27 Instance;
+}

@@ -1,0 +1,4 @@
+internal sealed class SingletonHolder28
+{
+	public static SingletonHolder28 Instance;
+}

@@ -1,0 +1,8 @@
+/// <summary>
+/// Holds only an empty entry point, so the assembly has one to run; the plugin types below never
+/// call it.
+/// </summary>
+internal class Module1 {
+    private static void Main() {
+    }
+}
