@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ServiceModel;
 using Oblatix.ManicTime.Client.Exchange365WebService;
-using Oblatix.ManicTime.Shared.Logging;
+using Finkit.ManicTime.Shared.Logging;
 
 namespace ClientPlugins.Timelines.ExchangeCalendar.LegacyApi
 {

@@ -1,8 +1,8 @@
 using System;
 using System.IO;
 using System.Reactive.Subjects;
-using Oblatix.ManicTime.Shared.Helpers;
-using Oblatix.ManicTime.Shared.Screenshots.Storage.Observer;
+using Finkit.ManicTime.Shared.Helpers;
+using Finkit.ManicTime.Shared.Screenshots.Storage.Observer;
 using Microsoft.Extensions.Logging;
 
 namespace Shared.ScreenshotStorage.LocalDisk

@@ -2,10 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using Oblatix.ManicTime.Shared.Helpers;
-using Oblatix.ManicTime.Shared.Logging;
-using Oblatix.ManicTime.Shared.Screenshots.Storage;
-using Oblatix.ManicTime.Shared.Screenshots.Storage.Entities;
+using Finkit.ManicTime.Shared.Helpers;
+using Finkit.ManicTime.Shared.Logging;
+using Finkit.ManicTime.Shared.Screenshots.Storage;
+using Finkit.ManicTime.Shared.Screenshots.Storage.Entities;
 
 namespace Shared.ScreenshotStorage.LocalDisk
 {

@@ -1,5 +1,5 @@
 using System.IO;
-using Oblatix.ManicTime.Shared.Screenshots.Storage.Store;
+using Finkit.ManicTime.Shared.Screenshots.Storage.Store;
 
 namespace Shared.ScreenshotStorage.LocalDisk
 {

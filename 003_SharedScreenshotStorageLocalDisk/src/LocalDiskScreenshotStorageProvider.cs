@@ -1,13 +1,13 @@
 using System;
 using System.IO;
 using System.Linq;
-using Oblatix.ManicTime.Shared.Screenshots.Storage;
-using Oblatix.ManicTime.Shared.Screenshots.Storage.Observer;
-using Oblatix.ManicTime.Shared.Screenshots.Storage.Store;
+using Finkit.ManicTime.Shared.Screenshots.Storage;
+using Finkit.ManicTime.Shared.Screenshots.Storage.Observer;
+using Finkit.ManicTime.Shared.Screenshots.Storage.Store;
 using Microsoft.Extensions.Logging;
 using System.Threading;
 using System.Threading.Tasks;
-using Oblatix.ManicTime.Shared.Screenshots.Storage.Entities;
+using Finkit.ManicTime.Shared.Screenshots.Storage.Entities;
 
 namespace Shared.ScreenshotStorage.LocalDisk
 {

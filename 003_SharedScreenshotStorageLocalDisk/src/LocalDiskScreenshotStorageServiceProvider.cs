@@ -1,6 +1,6 @@
 using Autofac;
-using Oblatix.ManicTime.Shared.Screenshots.Storage;
-using Oblatix.ManicTime.Shared.Screenshots.Storage.Store;
+using Finkit.ManicTime.Shared.Screenshots.Storage;
+using Finkit.ManicTime.Shared.Screenshots.Storage.Store;
 
 namespace Shared.ScreenshotStorage.LocalDisk
 {

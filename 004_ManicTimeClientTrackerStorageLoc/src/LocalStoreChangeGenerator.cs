@@ -12,10 +12,10 @@ using Shared.Storage.Timelines;
 using Shared.Storage.Timelines.ChangeLogs;
 using Shared.Storage.Timelines.ChangeLogs.Schema;
 using Shared.Storage.Timelines.Locking;
-using Oblatix.ManicTime.Shared;
-using Oblatix.ManicTime.Shared.DocumentTracking;
-using Oblatix.ManicTime.Shared.Helpers;
-using Oblatix.ManicTime.Shared.Profiling;
+using Finkit.ManicTime.Shared;
+using Finkit.ManicTime.Shared.DocumentTracking;
+using Finkit.ManicTime.Shared.Helpers;
+using Finkit.ManicTime.Shared.Profiling;
 
 namespace ManicTime.Client.Tracker.Storage.LocalStoreWriting
 {

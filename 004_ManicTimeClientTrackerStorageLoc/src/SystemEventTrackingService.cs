@@ -1,5 +1,5 @@
-using Oblatix.ManicTime.Shared.AppSettings;
-using Oblatix.ManicTime.Shared.StartupServices;
+using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.StartupServices;
 using ManicTime.Client.Tracker.LocalStoreWriting;
 using System;
 using System.Threading;

@@ -1,5 +1,5 @@
-using Oblatix.ManicTime.Shared;
-using Oblatix.ManicTime.Shared.Database;
+using Finkit.ManicTime.Shared;
+using Finkit.ManicTime.Shared.Database;
 using Microsoft.Data.Sqlite;
 using System.Collections.Generic;
 using System.Data.Common;

@@ -1,7 +1,7 @@
 using Autofac;
-using Oblatix.ManicTime.Shared;
-using Oblatix.ManicTime.Shared.Database;
-using Oblatix.ManicTime.Shared.Helpers;
+using Finkit.ManicTime.Shared;
+using Finkit.ManicTime.Shared.Database;
+using Finkit.ManicTime.Shared.Helpers;
 using Shared.Storage.DatabaseBackup;
 using Shared.Storage.DatabaseEncryption;
 using Shared.Storage.DatabaseInitialization.Sql;

@@ -1,11 +1,12 @@
-using Oblatix.ManicTime.Shared;
-using Oblatix.ManicTime.Shared.AsyncHelpers;
-using Oblatix.ManicTime.Shared.Database;
+using Finkit.ManicTime.Shared;
+using Finkit.ManicTime.Shared.AsyncHelpers;
+using Finkit.ManicTime.Shared.Database;
 using Shared.Storage.Databases;
 using Shared.Storage.Databases.Sql;
 using System;
 using System.Data.Common;
 using System.Threading;
+using System.Reactive.Disposables;
 using System.Threading.Tasks;
 
 namespace Shared.Storage.Sqlite

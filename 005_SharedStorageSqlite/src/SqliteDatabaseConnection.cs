@@ -1,4 +1,4 @@
-using Oblatix.ManicTime.Shared.Database;
+using Finkit.ManicTime.Shared.Database;
 using Shared.Storage.Databases;
 using System;
 using System.Collections.Generic;

@@ -1,5 +1,5 @@
-using Oblatix.ManicTime.Shared;
-using Oblatix.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared;
+using Finkit.ManicTime.Shared.AppSettings;
 using Microsoft.Data.Sqlite;
 using Shared.Storage.Databases.Sql;
 using Shared.Storage.DocumentDb.Sql;
@@ -90,7 +90,7 @@ namespace Shared.Storage.Sqlite
                 // 19 is SQLITE_CONSTRAINT; every constraint failure is reported as a unique
                 // constraint failure.
                 if (sqliteException.SqliteErrorCode == 19)
-                    return SqlDatabaseExceptionType.UniqueConstraintFailed;
+                    return SqlDatabaseExceptionType.Constraint;
 
                 // 8 is SQLITE_READONLY.
                 if (sqliteException.SqliteErrorCode == 8)

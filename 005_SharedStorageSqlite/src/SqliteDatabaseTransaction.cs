@@ -1,4 +1,4 @@
-using Oblatix.ManicTime.Shared.Database;
+using Finkit.ManicTime.Shared.Database;
 using Shared.Storage.Databases;
 using System;
 using System.Collections.Generic;
@@ -68,7 +68,7 @@ namespace Shared.Storage.Sqlite
                 throw new ArgumentException($"Invalid number of columns. Expected {table.Columns.Length}.");
 
             using (var cancellationTokenSource = CreateCancellationTokenSourceIfNeeded(cancellationToken))
-            using (var command = CreateCommand(CreateInsertSql(table), CreateInsertCommandParameters(table.Columns)))
+            using (var command = CreateCommand(CreateInsertSql(table, 0), CreateInsertCommandParameters(table.Columns, 1)))
             {
                 foreach (var row in rows)
                 {

@@ -1,5 +1,5 @@
-using Oblatix.ManicTime.Shared;
-using Oblatix.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared;
+using Finkit.ManicTime.Shared.AppSettings;
 using Shared.Storage.Databases.Sql;
 using Shared.Storage.DocumentDb.Sql;
 using System.IO;
@@ -15,7 +15,7 @@ namespace Shared.Storage.Sqlite
                                                                   string databaseType, string defaultDatabaseFileName = "ManicTimeCore.db", string password = null)
         {
             // A password given here replaces any stored one; null keeps the stored one.
-            var connectionInfo = appSettingsSnapshot.GetConnectionInfo(databaseType);
+            var connectionInfo = appSettingsSnapshot.GetConnectionInfo(null, databaseType);
 
             if (password != null)
                 connectionInfo = connectionInfo.WithPassword(password);
@@ -24,7 +24,7 @@ namespace Shared.Storage.Sqlite
             // named by the "name" setting or by the default file name.
             if (connectionInfo.ConnectionString == null)
             {
-                var databaseName = appSettingsSnapshot.GetDatabaseSetting(databaseType, "name") ?? defaultDatabaseFileName;
+                var databaseName = appSettingsSnapshot.GetDatabaseSetting(null, databaseType, "name") ?? defaultDatabaseFileName;
                 var connectionString = connectionStringFactory.CreateConnectionString(Path.Combine(appSettingsSnapshot.DataDir(), databaseName), password);
 
                 connectionInfo = connectionInfo.WithConnectionString(connectionString);

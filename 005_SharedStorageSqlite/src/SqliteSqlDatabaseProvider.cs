@@ -4,15 +4,13 @@ using System.Data.Common;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
-using Oblatix.ManicTime.Shared;
-using Oblatix.ManicTime.Shared.AppSettings;
-using Oblatix.ManicTime.Shared.AsyncHelpers;
-using Oblatix.ManicTime.Shared.Database;
+using Finkit.ManicTime.Shared;
+using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.AsyncHelpers;
+using Finkit.ManicTime.Shared.Database;
 using Shared.Storage.Databases;
 using Shared.Storage.Databases.Sql;
 using Shared.Storage.DocumentDb.Sql;
-using Shared.Storage.DocumentDb.Sql.Expressions;
-using Shared.Storage.DocumentDb.Sql.Expressions.Operands;
 using Shared.Storage.Sqlite.DocumentDb;
 using Shared.Storage.Sqlite.Timelines.ChangeLogs;
 
@@ -70,7 +68,7 @@ namespace Shared.Storage.Sqlite
 				connectionOpener: (c, ct) => _databaseProvider.OpenAsync(c, connectionInfo.Password, ct),
 				maxConnections: connectionInfo.ConnectionPoolInfo?.MaxConnections ?? 10,
 				maxConnectionIdleTime: connectionInfo.ConnectionPoolInfo?.MaxConnectionIdleTime ?? TimeSpan.FromMinutes(1),
-				maxConnectionAge: connectionInfo.ConnectionPoolInfo?.MaxConnectionAge ?? TimeSpan.FromHours(1),
+				maxConnectionAge: TimeSpan.FromHours(1),
 				poolName: $"SQLite:{Path.GetFileNameWithoutExtension(_databaseProvider.GetDatabasePath(connectionInfo.ConnectionString))}");
 		}
 

@@ -4,6 +4,7 @@ using Shared.Storage.Databases.Sql;
 using Shared.Storage.Databases.Sql.Timelines;
 using Shared.Storage.DatabaseInitialization.Sql;
 using Shared.Storage.DatabaseRegistry;
+using Shared.Storage.DocumentCaching;
 using Shared.Storage.DocumentDb;
 using Shared.Storage.Sequences;
 using Shared.Storage.Sqlite.DocumentDb;
@@ -30,16 +31,16 @@ namespace Shared.Storage.Sqlite
 			builder.RegisterType<SqliteTimelineDatabaseProvider>().AsSelf().As<ISqlTimelineDatabaseProvider>().SingleInstance();
 			builder.RegisterType<ChangeLogCache>().SingleInstance();
 
-			// The SqlTimelineDatabase singleton is exposed both as ITimelineDatabase and as
-			// ICacheThingsAsync, so both resolve to the same instance and cache.
+			// The SqlTimelineDatabase singleton keeps its timelines in the shared timeline cache.
 			builder.Register(c => new SqlTimelineDatabase(
-				c.Resolve<Oblatix.ManicTime.Shared.AppSettings.IGlobalAppSettingsSnapshot>(),
+				c.Resolve<Finkit.ManicTime.Shared.AppSettings.IGlobalAppSettingsSnapshot>(),
 				c.Resolve<SqliteSqlDatabaseProvider>(),
 				c.Resolve<ISqlTimelineDatabaseProvider>(),
 				CreateSqlDocumentDatabase(c),
 				c.Resolve<ChangeLogCache>(),
-				c.Resolve<SqliteSequence>()))
-				.As<ITimelineDatabase>().As<ICacheThingsAsync>().SingleInstance();
+				c.Resolve<SqliteSequence>(),
+				c.Resolve<TimestampedDocumentWithAgeCache<Timeline>>()))
+				.As<ITimelineDatabase>().SingleInstance();
 
 			// The updater list has a single script-based step at version 1.0.0.0.
 			builder.RegisterDatabaseUpdater(c => c.Resolve<SqliteTimelineDatabaseProvider>().ConnectionInfo, "Timeline",

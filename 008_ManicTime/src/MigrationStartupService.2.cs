@@ -1,5 +1,5 @@
 using Autofac;
-using Oblatix.ManicTime.Shared;
+using Finkit.ManicTime.Shared;
 using ManicTime.Client.Win.Migrator.Commands.Migrate;
 using ManicTime.Client.Win.Migrator.Commands.Migrate.Source;
 using ManicTime.Client.Win.Migrator.Commands.Migrate.Source.ActiveTag;

@@ -1,9 +1,9 @@
-using Oblatix.ManicTime.Common;
-using Oblatix.ManicTime.Common.Extensions;
-using Oblatix.ManicTime.Shared.DeviceInformation;
-using Oblatix.ManicTime.Shared.Migrations;
-using Oblatix.ManicTime.Shared.StartupServices;
-using Oblatix.ManicTime.Shared.SystemInformation;
+using Finkit.ManicTime.Common;
+using Finkit.ManicTime.Common.Extensions;
+using Finkit.ManicTime.Shared.DeviceInformation;
+using Finkit.ManicTime.Shared.Migrations;
+using Finkit.ManicTime.Shared.StartupServices;
+using Finkit.ManicTime.Shared.SystemInformation;
 using ManicTime.Client.Win.Migrator.Commands.Migrate;
 using ManicTime.Client.Win.Migrator.Commands.Migrate.Source;
 using ManicTime.Client.Win.Migrator.Commands.Migrate.Target.Core;

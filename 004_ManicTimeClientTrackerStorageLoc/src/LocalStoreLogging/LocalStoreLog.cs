@@ -1,7 +1,7 @@
-using Oblatix.ManicTime.Shared.Json;
-using Oblatix.ManicTime.Shared.Logging;
-using Oblatix.ManicTime.Shared.Logging.LogEntries;
-using Oblatix.ManicTime.Shared.SystemInformation;
+using Finkit.ManicTime.Shared.Json;
+using Finkit.ManicTime.Shared.Logging;
+using Finkit.ManicTime.Shared.Logging.LogEntries;
+using Finkit.ManicTime.Shared.SystemInformation;
 using Newtonsoft.Json;
 
 namespace ManicTime.Client.Tracker.Storage.LocalStoreWriting.LocalStoreLogging

@@ -1,16 +1,15 @@
 using System.Threading;
 using System.Threading.Tasks;
-using Oblatix.ManicTime.Shared;
-using Oblatix.ManicTime.Shared.ConsoleWriting;
-using Oblatix.ManicTime.Shared.Database;
-using Oblatix.ManicTime.Shared.Logging;
+using Finkit.ManicTime.Shared;
+using Finkit.ManicTime.Shared.ConsoleWriting;
+using Finkit.ManicTime.Shared.Database;
+using Finkit.ManicTime.Shared.Logging;
 using Shared.Storage.Databases;
 using Shared.Storage.DatabaseInitialization;
 using Shared.Storage.DatabaseInitialization.Sql;
 using Shared.Storage.DatabaseVersioning;
 using Shared.Storage.DocumentDb.Sql;
-using Shared.Storage.Properties;
-using static Oblatix.ManicTime.Shared.ConsoleWriting.ConsoleWriter;
+using static Finkit.ManicTime.Shared.ConsoleWriting.ConsoleWriter;
 using static System.String;
 using File = System.IO.File;
 
@@ -60,7 +59,7 @@ namespace Shared.Storage.Sqlite.DatabaseInitialization
 			return _databaseProvider2.CloseConnectionPoolAsync(cancellationToken);
 		}
 
-		public IDatabaseQueryable StartUpdate()
+		public IDatabaseTransaction StartUpdate()
 		{
 			return _database.StartTransactionAsync(CancellationToken.None).Result;
 		}
@@ -68,6 +67,18 @@ namespace Shared.Storage.Sqlite.DatabaseInitialization
 		public void CommitUpdate(IDatabaseQueryable queryable)
 		{
 			((SqliteDatabaseTransaction) queryable).Commit();
+		}
+
+		/// <summary>
+		/// Null when SQLite's quick check finds the file sound; otherwise what it found.
+		/// </summary>
+		public string CheckDatabaseForErrors()
+		{
+			using (var connection = OpenConnection())
+			{
+				var result = connection.ExecuteScalarAsync("PRAGMA quick_check", CancellationToken.None).Result.AsString();
+				return result == "ok" ? null : $"Database '{DatabasePath}' is damaged: {result}";
+			}
 		}
 
 		public virtual bool DatabaseExists()

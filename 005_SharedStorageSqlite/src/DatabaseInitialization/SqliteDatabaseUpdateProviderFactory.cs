@@ -1,4 +1,4 @@
-using Oblatix.ManicTime.Shared;
+using Finkit.ManicTime.Shared;
 using Shared.Storage.DatabaseInitialization;
 using Shared.Storage.DatabaseInitialization.Sql;
 using Shared.Storage.DocumentDb.Sql;

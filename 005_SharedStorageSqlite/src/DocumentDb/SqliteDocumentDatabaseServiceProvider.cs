@@ -17,22 +17,8 @@ namespace Shared.Storage.Sqlite.DocumentDb
 
 			builder.RegisterType<SqliteDocumentDatabaseConnectionInfoProvider>().SingleInstance();
 
-			// Both the database and the caching factories build their own SqlDocumentDatabase
-			// through CreateSqlDocumentDatabase, so each singleton gets a separate instance rather
-			// than sharing one.
+			// The database builds its own SqlDocumentDatabase through CreateSqlDocumentDatabase.
 			builder.Register(c => new DocumentDatabase(c.Resolve<SqliteSqlDatabaseProvider>(), CreateSqlDocumentDatabase(c), c.Resolve<SqliteDocumentDatabaseConnectionInfoProvider>().ConnectionInfo)).SingleInstance();
-
-			// Registered as itself and as ICacheThingsAsync, so consumers that resolve all
-			// ICacheThingsAsync services receive this factory and the one below.
-			builder.Register(c => new DocumentDatabaseWithCachingFactory(CreateSqlDocumentDatabase(c), c.Resolve<SqliteSqlDatabaseProvider>(), c.Resolve<SqliteDocumentDatabaseConnectionInfoProvider>().ConnectionInfo))
-				.AsSelf()
-				.As<ICacheThingsAsync>()
-				.SingleInstance();
-
-			builder.Register(c => new SqlDocumentDatabaseWithCachingFactory(CreateSqlDocumentDatabase(c)))
-				.AsSelf()
-				.As<ICacheThingsAsync>()
-				.SingleInstance();
 		}
 
 		/// <summary>

@@ -1,4 +1,4 @@
-using Oblatix.ManicTime.Shared;
+using Finkit.ManicTime.Shared;
 
 namespace Shared.Storage.Sqlite.Reporting
 {

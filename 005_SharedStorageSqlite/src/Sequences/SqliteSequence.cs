@@ -1,8 +1,8 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using Oblatix.ManicTime.Shared;
-using Oblatix.ManicTime.Shared.Profiling;
+using Finkit.ManicTime.Shared;
+using Finkit.ManicTime.Shared.Profiling;
 using Shared.Storage.Databases;
 using Shared.Storage.Sequences;
 

@@ -28,8 +28,8 @@ namespace Shared.Storage.Sqlite.Sequences
             // the given connection.
             builder.RegisterDatabaseUpdater(
                 getConnectionInfo: getConnectionInfo,
-                discriminant: "Sequence",
-                databaseVersionUpdaters: new ISqlDatabaseVersionUpdater[]
+                databaseName: "Sequence",
+                updaters: new ISqlDatabaseVersionUpdater[]
                 {
                     new SqlScriptDatabaseVersionUpdater(
                         new System.Version(1, 0, 0, 0), SequenceScripts.V1_0_0_0, null, null),

@@ -1,6 +1,6 @@
-using Oblatix.ManicTime.Shared;
-using Oblatix.ManicTime.Shared.AsyncHelpers;
-using Oblatix.ManicTime.Shared.Helpers;
+using Finkit.ManicTime.Shared;
+using Finkit.ManicTime.Shared.AsyncHelpers;
+using Finkit.ManicTime.Shared.Helpers;
 using Shared.Storage.DocumentDb;
 using System;
 using System.Collections.Generic;

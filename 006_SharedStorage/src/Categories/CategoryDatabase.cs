@@ -2,8 +2,8 @@ using System;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Oblatix.ManicTime.Shared.Helpers;
-using Oblatix.ManicTime.Shared.Profiling;
+using Finkit.ManicTime.Shared.Helpers;
+using Finkit.ManicTime.Shared.Profiling;
 using Shared.Storage.DocumentDb;
 
 namespace Shared.Storage.Categories
@@ -23,11 +23,11 @@ namespace Shared.Storage.Categories
             // advances the stored timestamp to the next value in its sequence.
             _documentDatabase.Configure(DocumentConfiguration.Create<CategoryDto>()
                 .SetDocumentType("Category")
-                .SetId(u => u.CategoryId, sequence: false)
+                .SetId(u => u.CategoryId, serialize: false)
                 .SetComputedKey(u => GetCategoryKey(u.Name))
                 .SetComputedTimestamp(c => c.Timestamp, t => RandomSequence.Parse(t).Next().Format())
                 .DoNotSerialize(t => t.Timestamp)
-                .SetUpdatedUtcTime(t => t.UpdatedUtcTime, serialized: false)
+                .SetUpdatedUtcTime(t => t.UpdatedUtcTime, serialize: false)
                 .SetUpdateDocumentMetadata((c, dm) =>
                 {
                     c.CategoryId = Convert.ToInt32(dm.Id);
@@ -47,7 +47,7 @@ namespace Shared.Storage.Categories
                 .DoNotSerialize(u => u.TimelineType)
                 .DoNotSerialize(u => u.CategoryId)
                 .SetComputedIndex(i => i.CategoryId.ToString())
-                .SetUpdatedUtcTime(t => t.UpdatedUtcTime, serialized: false)
+                .SetUpdatedUtcTime(t => t.UpdatedUtcTime, serialize: false)
                 .SetUpdateDocumentMetadata((ct, dm) =>
                 {
                     var id = CategoryGroupKey.Parse(dm.Id);

@@ -1,5 +1,5 @@
 using System;
-using Oblatix.ManicTime.Shared.Helpers;
+using Finkit.ManicTime.Shared.Helpers;
 
 namespace Shared.Storage.Categories
 {

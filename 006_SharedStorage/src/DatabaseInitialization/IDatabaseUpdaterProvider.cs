@@ -23,7 +23,7 @@ namespace Shared.Storage.DatabaseInitialization
         /// <summary>
         /// The queryable from StartUpdate is passed back to CommitUpdate to apply the changes.
         /// </summary>
-        IDatabaseQueryable StartUpdate();
+        IDatabaseTransaction StartUpdate();
 
         void CommitUpdate(IDatabaseQueryable queryable);
 

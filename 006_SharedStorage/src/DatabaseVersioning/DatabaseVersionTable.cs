@@ -2,7 +2,7 @@ namespace Shared.Storage.DatabaseVersioning
 {
     using Databases;
     using DatabaseRegistry;
-    using Oblatix.ManicTime.Shared;
+    using Finkit.ManicTime.Shared;
     using Newtonsoft.Json;
     using System;
     using System.Linq;
@@ -67,7 +67,7 @@ namespace Shared.Storage.DatabaseVersioning
         {
             // The value is stored as JSON, and CreateLastUseRow reads it back with the default
             // deserializer settings.
-            string value = JsonConvert.SerializeObject(details, Json.JsonSettings.Default);
+            string value = JsonConvert.SerializeObject(details, Finkit.ManicTime.Shared.Json.JsonSettings.Default);
             var createdRegistryEntry = await registry
                 .SetAsync(queryable, FormatDatabaseLastUseKey(databaseName), value, currentTimestamp, cancellationToken)
                 .ConfigureAwait(false);

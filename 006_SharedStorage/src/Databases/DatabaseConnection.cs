@@ -1,8 +1,8 @@
 namespace Shared.Storage.Databases
 {
-    using Oblatix.ManicTime.Shared;
-    using Oblatix.ManicTime.Shared.Database;
-    using Oblatix.ManicTime.Shared.Logging;
+    using Finkit.ManicTime.Shared;
+    using Finkit.ManicTime.Shared.Database;
+    using Finkit.ManicTime.Shared.Logging;
     using System;
     using System.Collections.Generic;
     using System.Data;

@@ -1,9 +1,9 @@
 namespace Shared.Storage.Databases
 {
     using Autofac;
-    using Oblatix.ManicTime.Shared;
-    using Oblatix.ManicTime.Shared.AppSettings;
-    using Oblatix.ManicTime.Shared.Helpers;
+    using Finkit.ManicTime.Shared;
+    using Finkit.ManicTime.Shared.AppSettings;
+    using Finkit.ManicTime.Shared.Helpers;
     using System;
     using System.Collections.Generic;
     using System.Linq;

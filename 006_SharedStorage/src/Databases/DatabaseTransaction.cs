@@ -1,10 +1,10 @@
 namespace Shared.Storage.Databases
 {
-    using Oblatix.ManicTime.Shared;
-    using Oblatix.ManicTime.Shared.Database;
-    using Oblatix.ManicTime.Shared.Helpers;
-    using Oblatix.ManicTime.Shared.Logging;
-    using Oblatix.ManicTime.Shared.Profiling;
+    using Finkit.ManicTime.Shared;
+    using Finkit.ManicTime.Shared.Database;
+    using Finkit.ManicTime.Shared.Helpers;
+    using Finkit.ManicTime.Shared.Logging;
+    using Finkit.ManicTime.Shared.Profiling;
     using System;
     using System.Collections.Generic;
     using System.Data;

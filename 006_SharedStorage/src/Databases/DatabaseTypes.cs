@@ -6,6 +6,7 @@ namespace Shared.Storage.Databases
     /// </summary>
     public static class DatabaseTypes
     {
+        public static string Core = "Core";
         public static string Reporting = "Reporting";
         public static string Other = null;
     }

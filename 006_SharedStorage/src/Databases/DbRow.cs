@@ -1,6 +1,6 @@
 namespace Shared.Storage.Databases
 {
-    using Oblatix.ManicTime.Shared;
+    using Finkit.ManicTime.Shared;
     using System;
     using System.Collections;
     using System.Collections.Generic;

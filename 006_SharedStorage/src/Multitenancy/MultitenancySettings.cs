@@ -1,4 +1,4 @@
-using Oblatix.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.AppSettings;
 
 namespace Shared.Storage.Multitenancy
 {

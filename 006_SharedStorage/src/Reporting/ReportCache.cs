@@ -2,8 +2,8 @@ using System;
 using System.Reactive.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Oblatix.ManicTime.Shared;
-using Oblatix.ManicTime.Shared.Profiling;
+using Finkit.ManicTime.Shared;
+using Finkit.ManicTime.Shared.Profiling;
 using Shared.Storage.Caching;
 
 namespace Shared.Storage.Reporting {

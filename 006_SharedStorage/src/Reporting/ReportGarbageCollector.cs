@@ -2,8 +2,8 @@ using System;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Oblatix.ManicTime.Shared.Logging;
-using Oblatix.ManicTime.Shared.Profiling;
+using Finkit.ManicTime.Shared.Logging;
+using Finkit.ManicTime.Shared.Profiling;
 using Shared.Storage.Timelines;
 using Shared.Storage.Timelines.Caching;
 

@@ -1,5 +1,5 @@
 using System;
-using Oblatix.ManicTime.Shared.DocumentTracking;
+using Finkit.ManicTime.Shared.DocumentTracking;
 using Shared.Storage.Timelines.ChangeLogs.Schema;
 
 namespace Shared.Storage.Reporting

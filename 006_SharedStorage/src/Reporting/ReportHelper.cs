@@ -1,5 +1,5 @@
 using System;
-using Oblatix.ManicTime.Shared;
+using Finkit.ManicTime.Shared;
 
 namespace Shared.Storage.Reporting
 {

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Oblatix.ManicTime.Shared;
+using Finkit.ManicTime.Shared;
 using Shared.Storage.Reporting.ReportQueries;
 
 namespace Shared.Storage.Reporting

@@ -1,5 +1,5 @@
 using System;
-using Oblatix.ManicTime.Shared.Tags;
+using Finkit.ManicTime.Shared.Tags;
 using Shared.Storage.Timelines.ChangeLogs;
 
 namespace Shared.Storage.Tagging

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
-using Oblatix.ManicTime.Shared.Helpers;
+using Finkit.ManicTime.Shared.Helpers;
 
 namespace Shared.Storage.Teams
 {

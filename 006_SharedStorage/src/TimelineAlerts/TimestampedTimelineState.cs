@@ -1,9 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Oblatix.ManicTime.Shared;
-using Oblatix.ManicTime.Shared.Helpers;
-using Oblatix.ManicTime.Shared.Intervals;
+using Finkit.ManicTime.Shared;
+using Finkit.ManicTime.Shared.Helpers;
+using Finkit.ManicTime.Shared.Intervals;
 using Shared.Storage.Reporting;
 using Shared.Storage.Reporting.ActivityReport;
 using Shared.Storage.Reporting.ActivityReport.ActivityReader;

@@ -1,7 +1,7 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using Oblatix.ManicTime.Shared.Intervals;
+using Finkit.ManicTime.Shared.Intervals;
 using Shared.Storage.Reporting;
 using Shared.Storage.Reporting.ActivityReport;
 using Shared.Storage.Reporting.ActivityReport.ActivityReader;

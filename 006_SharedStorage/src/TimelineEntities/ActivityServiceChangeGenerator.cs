@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Oblatix.ManicTime.Shared.Intervals;
+using Finkit.ManicTime.Shared.Intervals;
 using JetBrains.Annotations;
 using Shared.Storage.Reporting.ActivityReport;
 using Shared.Storage.Reporting.ActivityReport.ActivityReader;

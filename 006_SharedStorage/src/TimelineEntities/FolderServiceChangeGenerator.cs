@@ -3,8 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Oblatix.ManicTime.Shared;
-using Oblatix.ManicTime.Shared.Helpers;
+using Finkit.ManicTime.Shared;
+using Finkit.ManicTime.Shared.Helpers;
 using Shared.Storage.Reporting.ActivityReport;
 using Shared.Storage.Timelines;
 using Shared.Storage.Timelines.ChangeLogs;
@@ -82,7 +82,7 @@ namespace Shared.Storage.TimelineEntities
 
 			// On the documents timeline the folders keyed as Website or File may never be deleted;
 			// other keys and other timelines pass.
-			if (timeline.Schema.Type.Name.Equals("ManicTime/Documents") && folderChange.NewValues.GetValueOrDefault<string>("key", null).IsAnyOf(Oblatix.ManicTime.Shared.DocumentTracking.DocumentTypes.WebSite, Oblatix.ManicTime.Shared.DocumentTracking.DocumentTypes.File))
+			if (timeline.Schema.Type.Name.Equals("ManicTime/Documents") && folderChange.NewValues.GetValueOrDefault<string>("key", null).IsAnyOf(Finkit.ManicTime.Shared.DocumentTracking.DocumentTypes.WebSite, Finkit.ManicTime.Shared.DocumentTracking.DocumentTypes.File))
 			{
 				throw new InvalidOperationException("Deleting Website or File document folders is not allowed.");
 			}

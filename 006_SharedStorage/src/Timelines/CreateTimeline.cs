@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
-using Oblatix.ManicTime.Shared;
-using Oblatix.ManicTime.Shared.SystemInformation;
+using Finkit.ManicTime.Shared;
+using Finkit.ManicTime.Shared.SystemInformation;
 using Shared.Storage.Timelines.ChangeLogs;
 using Shared.Storage.Timelines.ChangeLogs.Schema;
 

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Oblatix.ManicTime.Shared.SystemInformation;
+using Finkit.ManicTime.Shared.SystemInformation;
 using Shared.Storage.Timelines.ChangeLogs;
 using Shared.Storage.Timelines.Diagnostics;
 

@@ -4,11 +4,9 @@ using System.Linq;
 using Shared.Storage.Timelines.ChangeLogs;
 using Finkit.ManicTime.Shared;
 using System.Collections.Concurrent;
-using Shared.Storage.Timelines.Fragments;
 using Finkit.ManicTime.Shared.Helpers;
 using Shared.Storage.Timelines.ChangeLogs.Schema;
 using Finkit.ManicTime.Shared.SystemInformation;
-using Shared.Storage.Timelines.ChangeLogs.Fragments.Schema.Base;
 using Shared.Storage.Timelines.Diagnostics;
 
 namespace Shared.Storage.Timelines

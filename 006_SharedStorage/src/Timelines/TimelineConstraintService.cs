@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Linq;
 using System.Threading;
+using System.Reactive.Disposables;
 using System.Threading.Tasks;
 using Finkit.ManicTime.Shared;
 using Finkit.ManicTime.Shared.AppSettings;

@@ -1,5 +1,5 @@
 using Shared.Storage.Timelines.ChangeLogs.Indexes;
-using Oblatix.ManicTime.Shared.StartupServices;
+using Finkit.ManicTime.Shared.StartupServices;
 using System.Threading;
 using System.Threading.Tasks;
 

@@ -1,4 +1,4 @@
-using Oblatix.ManicTime.Shared.SystemInformation;
+using Finkit.ManicTime.Shared.SystemInformation;
 using System;
 
 namespace Shared.Storage.Timelines

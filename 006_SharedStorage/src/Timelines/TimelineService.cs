@@ -22,7 +22,6 @@ using Shared.Storage.Timelines.ChangeLogs.Indexes.EntityKey;
 using Shared.Storage.Timelines.ChangeLogs.Indexes.EntityReferenceCount;
 using Shared.Storage.Timelines.ChangeLogs.Schema;
 using Shared.Storage.Timelines.Diagnostics;
-using Shared.Storage.Transactions;
 using Timeline = Shared.Storage.Timelines.Timeline;
 using Finkit.ManicTime.Shared.DeviceInformation;
 
@@ -84,12 +83,12 @@ namespace Shared.Storage.Timelines
                     // created as master with only a public log.
                     if (create.UpdateProtocol.HasValue || !create.CreatePrivateChangeLog)
                     {
-                        timeline = Timeline.CreateMaster(create.TimelineKey, timestamp, create.SingleInstanceKey, create.HomeEnvironment.EnvironmentId, create.OwnerId, create.Name, create.Schema, publicChangeLog, create.UpdateProtocol, create.CreatedFromEnvironment);
+                        timeline = Timeline.CreateMaster(create.TimelineKey, timestamp, create.SingleInstanceKey, create.HomeEnvironment.EnvironmentId, create.OwnerId, create.Name, create.Schema, publicChangeLog, create.UpdateProtocol, create.CreatedFromEnvironment, null);
                     }
                     else
                     {
                         var privateChangeLog = ChangeLog.CreateEmpty(CreateChangeLogKey());
-                        timeline = Timeline.CreateReplica(create.TimelineKey, timestamp, create.HomeEnvironment.EnvironmentId, create.OwnerId, create.Name, create.Schema, publicChangeLog, privateChangeLog, create.CreatedFromEnvironment);
+                        timeline = Timeline.CreateReplica(create.TimelineKey, timestamp, create.HomeEnvironment.EnvironmentId, create.OwnerId, create.Name, create.Schema, publicChangeLog, privateChangeLog, create.CreatedFromEnvironment, null);
                     }
 
                     timeline = timeline.SetDeviceUpdateState(create.DeviceUpdateState);

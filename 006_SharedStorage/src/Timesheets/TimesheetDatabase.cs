@@ -22,7 +22,7 @@ namespace Shared.Storage.Timesheets
             _documentDatabase.Configure<Timesheet>(
                 DocumentConfiguration.Create<Timesheet>()
                     .SetDocumentType("Timesheet")
-                    .SetId(t => t.TimesheetId, isAutoIncrement: false)
+                    .SetId(t => t.TimesheetId, serialize: false)
                     .SetComputedOwner(t => t.OwnerId.ToString())
                     .SetComputedTimestamp(t => t.Timestamp?.Format(), t => RandomSequence.Parse(t).Next().Format())
                     .DoNotSerialize(t => t.Timestamp)

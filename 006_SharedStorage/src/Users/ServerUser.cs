@@ -1,5 +1,5 @@
-using Oblatix.ManicTime.Shared.AsyncHelpers;
-using Oblatix.ManicTime.Shared.Helpers;
+using Finkit.ManicTime.Shared.AsyncHelpers;
+using Finkit.ManicTime.Shared.Helpers;
 using System;
 using System.Threading;
 

@@ -1,9 +1,8 @@
-using Oblatix.ManicTime.Shared.AsyncHelpers;
-using Oblatix.ManicTime.Shared.Helpers;
-using Oblatix.ManicTime.Shared.Profiling;
+using Finkit.ManicTime.Shared.AsyncHelpers;
+using Finkit.ManicTime.Shared.Helpers;
+using Finkit.ManicTime.Shared.Profiling;
 using Shared.Storage.DocumentCaching;
 using Shared.Storage.DocumentDb;
-using Shared.Storage.MySql;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -107,7 +106,7 @@ namespace Shared.Storage.Users
 								.Each(u =>
 							{
 								result.Add(u.UserId.ToString(), u);
-								_userCache.Update(u);
+								_userCache.Update(u, null);
 							});
 						}
 					}
@@ -178,7 +177,7 @@ namespace Shared.Storage.Users
 						savedUser = await _documentDatabase.UpdateAsync(user, cancellationToken).ConfigureAwait(false);
 					}
 
-					_userCache.Update(savedUser);
+					_userCache.Update(savedUser, TimeSpan.Zero);
 				}
 
 				// Observers are notified outside the lock, with the before and after states.
@@ -210,7 +209,7 @@ namespace Shared.Storage.Users
 						throw new DBConcurrencyException($"User {userId} not deleted.");
 					}
 
-					_userCache.Delete(userId.ToString());
+					_userCache.Delete(userId.ToString(), TimeSpan.Zero);
 				}
 
 				_userSavedObserver.OnNext(new UserSaved(user, null));

@@ -76,7 +76,7 @@ namespace Shared.Storage.Users
                 }
             }
 
-            return new UserDetails { DisplayName = displayName };
+            return new UserDetails(displayName);
         }
     }
 }

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Text;
-using Oblatix.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.AppSettings;
 using Shared.Storage.Databases;
 using Shared.Storage.DocumentDb.Sql;
 using Shared.Storage.Reporting.ActivityReport;

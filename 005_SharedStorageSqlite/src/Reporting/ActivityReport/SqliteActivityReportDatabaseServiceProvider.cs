@@ -1,7 +1,7 @@
 using System;
 using System.Threading;
 using Autofac;
-using Oblatix.ManicTime.Shared.Helpers;
+using Finkit.ManicTime.Shared.Helpers;
 using Microsoft.Extensions.Logging;
 using Shared.Storage.Databases;
 using Shared.Storage.Databases.Sql;

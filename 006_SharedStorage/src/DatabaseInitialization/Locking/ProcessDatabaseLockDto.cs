@@ -3,8 +3,8 @@ using System.Diagnostics;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Oblatix.ManicTime.Shared.Json;
-using Oblatix.ManicTime.Shared.Logging;
+using Finkit.ManicTime.Shared.Json;
+using Finkit.ManicTime.Shared.Logging;
 using Newtonsoft.Json;
 
 namespace Shared.Storage.DatabaseInitialization.Locking

@@ -72,7 +72,7 @@ namespace Shared.Storage.Databases.Timelines
             }
         }
 
-        public static byte[] SerializeChanges(ChangeDto[] changes)
+        public static byte[] SerializeChanges(this ChangeDto[] changes)
         {
             using (Profiler.Task("SerializeChanges"))
             {

@@ -3,7 +3,7 @@ using System.Data;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Oblatix.ManicTime.Shared;
+using Finkit.ManicTime.Shared;
 using Shared.Storage.Sequences;
 using Shared.Storage.Databases;
 

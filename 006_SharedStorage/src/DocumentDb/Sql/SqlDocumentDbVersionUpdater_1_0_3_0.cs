@@ -47,7 +47,7 @@ namespace Shared.Storage.DocumentDb.Sql
         {
             // Only the first Environment document returned is used; if there is none, nothing is
             // patched.
-            var environmentId = queryable.ExecuteScalarAsync("select Id from Document where DocumentType = 'Environment'").Result.AsString();
+            var environmentId = queryable.ExecuteScalarAsync("select Id from Document where DocumentType = 'Environment'", System.Threading.CancellationToken.None).Result.AsString();
             if (environmentId == null)
             {
                 return;
@@ -78,7 +78,7 @@ namespace Shared.Storage.DocumentDb.Sql
                 // The new key has the form "tag-" plus the owner id, so owner 42 gives 'tag-42'.
                 queryable.ExecuteNonQueryAsync(
                     $"update Document set {_keyColumnName} = 'tag-{timeline.OwnerId}' "
-                    + "where DocumentType = 'Timeline' and Id = '" + timeline.TimelineKey?.Replace("'", "''") + "'").Wait();
+                    + "where DocumentType = 'Timeline' and Id = '" + timeline.TimelineKey?.Replace("'", "''") + "'", System.Threading.CancellationToken.None).Wait();
             }
         }
     }

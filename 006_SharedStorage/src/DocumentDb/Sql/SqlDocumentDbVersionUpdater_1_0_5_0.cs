@@ -70,7 +70,7 @@ namespace Shared.Storage.DocumentDb.Sql
             {
                 // Single quotes are doubled because the id is spliced into the SQL text; a null id
                 // yields an empty literal.
-                queryable.ExecuteNonQueryAsync("delete from Document where DocumentType = 'StatisticsGroup' and Id = '" + group.DocumentId?.Replace("'", "''") + "'").Wait();
+                queryable.ExecuteNonQueryAsync("delete from Document where DocumentType = 'StatisticsGroup' and Id = '" + group.DocumentId?.Replace("'", "''") + "'", System.Threading.CancellationToken.None).Wait();
             }
         }
     }

@@ -1,4 +1,4 @@
-using Oblatix.ManicTime.Shared.Tags.Labels;
+using Finkit.ManicTime.Shared.Tags.Labels;
 using Shared.Storage.Timelines.ChangeLogs;
 using System.Collections.Generic;
 

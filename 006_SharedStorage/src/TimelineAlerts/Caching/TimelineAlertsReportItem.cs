@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Oblatix.ManicTime.Shared.Helpers;
+using Finkit.ManicTime.Shared.Helpers;
 using Shared.Storage.Reporting;
 
 namespace Shared.Storage.TimelineAlerts.Caching

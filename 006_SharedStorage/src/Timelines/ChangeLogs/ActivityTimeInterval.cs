@@ -1,5 +1,4 @@
 using Finkit.ManicTime.Shared.Helpers;
-using Finkit.ManicTime.Shared.ObservableClocks;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

@@ -1,6 +1,6 @@
 using System;
 using System.Linq;
-using Oblatix.ManicTime.Shared;
+using Finkit.ManicTime.Shared;
 
 namespace Shared.Storage.Timelines.ChangeLogs
 {

@@ -1,4 +1,4 @@
-using Oblatix.ManicTime.Shared.Helpers;
+using Finkit.ManicTime.Shared.Helpers;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

@@ -11,7 +11,6 @@ using Finkit.ManicTime.Shared.SystemInformation;
 using Shared.Storage.Databases.Sql.Timelines;
 using Shared.Storage.DocumentCaching;
 using Shared.Storage.DocumentDb;
-using Shared.Storage.Timelines.Documents;
 
 
 namespace Shared.Storage.Timelines.Diagnostics

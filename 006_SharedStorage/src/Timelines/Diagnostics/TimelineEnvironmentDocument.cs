@@ -1,6 +1,6 @@
 using System;
 using Finkit.ManicTime.Shared.SystemInformation;
-using Shared.Storage.Timelines.Documents;
+using Shared.Storage.Databases.Sql.Timelines;
 
 namespace Shared.Storage.Timelines.Diagnostics
 {

@@ -5,8 +5,8 @@ using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using System.Threading;
 using System.Threading.Tasks;
-using Oblatix.ManicTime.Shared;
-using Oblatix.ManicTime.Shared.Helpers;
+using Finkit.ManicTime.Shared;
+using Finkit.ManicTime.Shared.Helpers;
 using Shared.Storage.Caching;
 
 namespace Shared.Storage.Users.Caching

@@ -1,4 +1,4 @@
-using Oblatix.CyveTor.Shared.SystemInformation;
+using Finkit.ManicTime.Shared.SystemInformation;
 using Shared.Storage;
 using Shared.Storage.Timelines;
 using Shared.Storage.Timelines.ChangeLogs.Schema;

@@ -1,6 +1,6 @@
 using System.Threading;
 using System.Threading.Tasks;
-using Oblatix.ManicTime.Shared.SystemInformation;
+using Finkit.ManicTime.Shared.SystemInformation;
 using Shared.Storage;
 using Shared.Storage.Timelines.ChangeLogs;
 using Shared.Storage.Timelines.ChangeLogs.Schema;

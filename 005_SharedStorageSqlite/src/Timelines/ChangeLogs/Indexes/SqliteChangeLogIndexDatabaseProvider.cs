@@ -1,4 +1,4 @@
-using Oblatix.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.AppSettings;
 using Shared.Storage.DocumentDb.Sql;
 using Shared.Storage.Databases;
 using Shared.Storage.Databases.Sql.Timelines.Indexes;

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Oblatix.ManicTime.Shared;
+using Finkit.ManicTime.Shared;
 using Shared.Storage.Reporting.CommonQueries;
 
 namespace Shared.Storage.Reporting.ReportQueries.GroupReportByHours

@@ -1,4 +1,4 @@
-using Oblatix.ManicTime.Shared.Tags;
+using Finkit.ManicTime.Shared.Tags;
 
 namespace Shared.Storage.Reporting.ReportQueries.RecentTags
 {

@@ -1,5 +1,5 @@
 using System;
-using Oblatix.ManicTime.Shared;
+using Finkit.ManicTime.Shared;
 using Shared.Storage.Reporting.ActivityReport;
 using Shared.Storage.Reporting.CommonQueries;
 using Shared.Storage.Reporting.ReportQueries;

@@ -3,10 +3,10 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Oblatix.ManicTime.Shared;
-using Oblatix.ManicTime.Shared.Helpers;
-using Oblatix.ManicTime.Shared.Profiling;
-using Oblatix.ManicTime.Shared.Tags;
+using Finkit.ManicTime.Shared;
+using Finkit.ManicTime.Shared.Helpers;
+using Finkit.ManicTime.Shared.Profiling;
+using Finkit.ManicTime.Shared.Tags;
 using Shared.Storage.Reporting.ActivityReport;
 using Shared.Storage.Reporting.CommonQueries;
 

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 using Finkit.ManicTime.Shared.Profiling;
-using Shared.Storage.Timelines.ChangeLogs.Indexes.ComputerUsage;
 using Shared.Storage.Timelines.ChangeLogs.Indexes.EntityKey;
 using Shared.Storage.Timelines.ChangeLogs.Schema;
 

@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using Finkit.ManicTime.Shared.Helpers;
 using Finkit.ManicTime.Shared.Logging;
 using Finkit.ManicTime.Shared.Profiling;
-using Shared.Storage.Timelines.Core;
 
 namespace Shared.Storage.Timelines.ChangeLogs.Indexes {
   /// <summary>

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
-using Oblatix.ManicTime.Shared;
-using Oblatix.ManicTime.Shared.Helpers;
+using Finkit.ManicTime.Shared;
+using Finkit.ManicTime.Shared.Helpers;
 
 namespace Shared.Storage.Timelines.ChangeLogs.Schema
 {

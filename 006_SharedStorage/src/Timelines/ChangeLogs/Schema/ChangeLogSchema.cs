@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
-using Oblatix.ManicTime.Shared;
-using Oblatix.ManicTime.Shared.Helpers;
+using Finkit.ManicTime.Shared;
+using Finkit.ManicTime.Shared.Helpers;
 
 namespace Shared.Storage.Timelines.ChangeLogs.Schema
 {

@@ -1,7 +1,7 @@
 using System.Reactive.Concurrency;
-using Oblatix.CyveTor.Shared.Helpers;
-using Oblatix.CyveTor.Shared.Logging;
-using Oblatix.CyveTor.Shared.StartupServices;
+using Finkit.ManicTime.Shared.Helpers;
+using Finkit.ManicTime.Shared.Logging;
+using Finkit.ManicTime.Shared.StartupServices;
 using CyveTor.Client.ErrorCodeHandling;
 using CyveTor.Client.Licensing;
 using CyveTor.Client.Licensing.Cloud;

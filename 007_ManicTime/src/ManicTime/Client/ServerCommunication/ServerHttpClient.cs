@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
-using Oblatix.ManicTime.Shared.Http;
+using Finkit.ManicTime.Shared.Http;
 using ManicTime.Client.HttpRequestSending;
 using ManicTime.Client.ServerCommunication.V2;
 using ManicTime.Client.ServerCommunication.V2.Resources;

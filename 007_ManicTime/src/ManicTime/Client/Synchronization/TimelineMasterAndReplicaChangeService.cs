@@ -3,9 +3,9 @@ using System.Reactive.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Timers;
-using Oblatix.ManicTime.Shared.AppSettings;
-using Oblatix.ManicTime.Shared.Logging;
-using Oblatix.ManicTime.Shared.StartupServices;
+using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.Logging;
+using Finkit.ManicTime.Shared.StartupServices;
 using Timer = System.Timers.Timer;
 
 namespace ManicTime.Client.Synchronization

@@ -1,9 +1,9 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using Oblatix.ManicTime.Shared.AppSettings;
-using Oblatix.ManicTime.Shared.AsyncHelpers;
-using Oblatix.ManicTime.Shared.DeviceInformation;
+using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.AsyncHelpers;
+using Finkit.ManicTime.Shared.DeviceInformation;
 using Shared.Storage.Timelines;
 using Shared.Storage.Timelines.Caching;
 using Shared.Storage.Timelines.Locking;

@@ -1,5 +1,5 @@
 using System.Linq;
-using Oblatix.ManicTime.Shared.Tags;
+using Finkit.ManicTime.Shared.Tags;
 using Shared.Storage;
 namespace ManicTime.Client.TagCombinations
 {

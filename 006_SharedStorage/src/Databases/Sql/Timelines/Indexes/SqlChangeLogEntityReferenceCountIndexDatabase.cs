@@ -1,8 +1,8 @@
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Oblatix.ManicTime.Shared;
-using Oblatix.ManicTime.Shared.Helpers;
+using Finkit.ManicTime.Shared;
+using Finkit.ManicTime.Shared.Helpers;
 using Shared.Storage.Timelines.ChangeLogs.Indexes;
 using Shared.Storage.Timelines.ChangeLogs.Indexes.EntityReferenceCount;
 

@@ -5,12 +5,12 @@ using System.Diagnostics;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Oblatix.ManicTime.Shared;
-using Oblatix.ManicTime.Shared.AppSettings;
-using Oblatix.ManicTime.Shared.Helpers;
-using Oblatix.ManicTime.Shared.Logging;
-using Oblatix.ManicTime.Shared.Profiling;
-using Oblatix.ManicTime.Shared.StartupServices;
+using Finkit.ManicTime.Shared;
+using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.Helpers;
+using Finkit.ManicTime.Shared.Logging;
+using Finkit.ManicTime.Shared.Profiling;
+using Finkit.ManicTime.Shared.StartupServices;
 using Shared.Storage.DocumentDb;
 using Shared.Storage.Timelines.ChangeLogs.Indexes;
 
@@ -279,12 +279,12 @@ namespace Shared.Storage.Databases.Sql.Timelines.Indexes
     {
         private static readonly TimeSpan MaxGarbageTime = TimeSpan.FromMinutes(1);
 
-        private readonly AsyncHelpers.AsyncLock _lock = new AsyncHelpers.AsyncLock();
+        private readonly Finkit.ManicTime.Shared.AsyncHelpers.AsyncLock _lock = new Finkit.ManicTime.Shared.AsyncHelpers.AsyncLock();
         private readonly SqlChangeLogIndexDatabase _changeLogIndexDatabase;
         private readonly System.Timers.Timer _timer;
         private bool _isStopped;
 
-        public SqlChangeLogIndexGarbageCollectorService(Oblatix.ManicTime.Shared.AppSettings.GlobalAppSettings appSettings, IChangeLogIndexDatabase timelineDatabase = null)
+        public SqlChangeLogIndexGarbageCollectorService(Finkit.ManicTime.Shared.AppSettings.GlobalAppSettings appSettings, IChangeLogIndexDatabase timelineDatabase = null)
         {
             _changeLogIndexDatabase = timelineDatabase as SqlChangeLogIndexDatabase;
 

@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using Finkit.ManicTime.Shared;
 using Finkit.ManicTime.Shared.Helpers;
 using Shared.Storage.Timelines.ChangeLogs.Schema;
-using Shared.Storage.Timelines.Core;
 
 namespace Shared.Storage.Timelines.ChangeLogs.Indexes.EntityReferenceCount {
   /// <summary>

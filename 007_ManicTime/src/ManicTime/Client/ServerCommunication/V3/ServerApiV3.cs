@@ -6,16 +6,16 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Threading;
 using System.Threading.Tasks;
-using Oblatix.ManicTime.Shared;
-using Oblatix.ManicTime.Shared.Helpers;
-using Oblatix.ManicTime.Shared.Http;
-using Oblatix.ManicTime.Shared.Logging;
-using Oblatix.ManicTime.Shared.SystemInformation;
+using Finkit.ManicTime.Shared;
+using Finkit.ManicTime.Shared.Helpers;
+using Finkit.ManicTime.Shared.Http;
+using Finkit.ManicTime.Shared.Logging;
+using Finkit.ManicTime.Shared.SystemInformation;
 using ManicTime.Client.ServerCommunication.V3.Resources;
 using ManicTime.Client.Storage.ServerCommunication;
 using ManicTime.Client.Storage.ServerCommunication.V3.Resources;
 using Shared.Storage.Timelines.ChangeLogs.Schema;
-using StringExtensions = Oblatix.ManicTime.Shared.Helpers.StringExtensions;
+using StringExtensions = Finkit.ManicTime.Shared.Helpers.StringExtensions;
 
 namespace ManicTime.Client.ServerCommunication.V3
 {

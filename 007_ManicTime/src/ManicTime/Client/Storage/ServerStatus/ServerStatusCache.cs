@@ -1,9 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Oblatix.ManicTime.Shared.AppSettings;
-using Oblatix.ManicTime.Shared.AppSettings.Settings;
-using Oblatix.ManicTime.Shared.Helpers;
+using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.AppSettings.Settings;
+using Finkit.ManicTime.Shared.Helpers;
 using ManicTime.Client.Licensing;
 using ManicTime.Client.Storage.Synchronization;
 using ManicTime.Client.Synchronization;

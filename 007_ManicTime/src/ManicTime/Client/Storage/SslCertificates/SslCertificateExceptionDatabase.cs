@@ -1,7 +1,7 @@
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Oblatix.ManicTime.Shared.Profiling;
+using Finkit.ManicTime.Shared.Profiling;
 using Shared.Storage;
 using Shared.Storage.DocumentDb;
 

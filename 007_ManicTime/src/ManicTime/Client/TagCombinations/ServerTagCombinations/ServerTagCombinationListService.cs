@@ -1,8 +1,8 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using Oblatix.ManicTime.Shared.AppSettings;
-using Oblatix.ManicTime.Shared.Profiling;
+using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.Profiling;
 using ManicTime.Client.ServerCommunication;
 using ManicTime.Client.Synchronization;
 namespace ManicTime.Client.TagCombinations.ServerTagCombinations

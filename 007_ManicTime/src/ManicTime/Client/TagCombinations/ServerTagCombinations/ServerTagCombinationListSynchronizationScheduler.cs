@@ -1,8 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.Timers;
-using Oblatix.ManicTime.Shared;
-using Oblatix.ManicTime.Shared.Helpers;
+using Finkit.ManicTime.Shared;
+using Finkit.ManicTime.Shared.Helpers;
 using ManicTime.Client.Licensing;
 using System.Threading;
 using System.Threading.Tasks;

@@ -1,6 +1,6 @@
 using System.Threading;
 using System.Threading.Tasks;
-using Oblatix.ManicTime.Shared.StartupServices;
+using Finkit.ManicTime.Shared.StartupServices;
 
 namespace ManicTime.Client.TagCombinations.ServerTagCombinations
 {

@@ -2,7 +2,7 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 
-using Oblatix.ManicTime.Shared.StartupServices;
+using Finkit.ManicTime.Shared.StartupServices;
 using ManicTime.Client.Win.Migrator.CommandLineParsing;
 
 namespace ManicTime.Client.Win.Migrator

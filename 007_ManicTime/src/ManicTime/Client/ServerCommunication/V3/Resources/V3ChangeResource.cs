@@ -1,4 +1,4 @@
-using Oblatix.ManicTime.Shared;
+using Finkit.ManicTime.Shared;
 using Shared.Storage;
 using Shared.Storage.Timelines.ChangeLogs;
 using System;

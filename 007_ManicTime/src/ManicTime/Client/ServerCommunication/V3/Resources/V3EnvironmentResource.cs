@@ -1,4 +1,4 @@
-using Oblatix.ManicTime.Shared.SystemInformation;
+using Finkit.ManicTime.Shared.SystemInformation;
 
 namespace ManicTime.Client.ServerCommunication.V3.Resources
 {

@@ -3,8 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Oblatix.ManicTime.Shared.DeviceInformation;
-using Oblatix.ManicTime.Shared.Profiling;
+using Finkit.ManicTime.Shared.DeviceInformation;
+using Finkit.ManicTime.Shared.Profiling;
 using ManicTime.Client.ServerCommunication;
 using ManicTime.Client.Storage.ServerCommunication.V3.Resources;
 

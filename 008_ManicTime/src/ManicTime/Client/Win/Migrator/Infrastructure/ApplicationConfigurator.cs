@@ -6,8 +6,8 @@ using System.Reflection;
 using Autofac;
 using Autofac.Builder;
 
-using Oblatix.ManicTime.Shared.Ioc;
-using Oblatix.ManicTime.Shared.Helpers;
+using Finkit.ManicTime.Shared.Ioc;
+using Finkit.ManicTime.Shared.Helpers;
 using Shared.Storage.Sqlite;
 
 namespace ManicTime.Client.Win.Migrator.Infrastructure

@@ -2,8 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
-using Oblatix.CyveTor.Common.Extensions;
-using Oblatix.CyveTor.Common.Storage.Dto.Query.AdHoc;
+using Finkit.ManicTime.Common.Extensions;
+using Finkit.ManicTime.Common.Storage.Dto.Query.AdHoc;
 using CyveTor.Client.Win.Migrator.Commands.Migrate.Source.Group;
 
 namespace CyveTor.Client.Win.Migrator.Commands.Migrate.Source

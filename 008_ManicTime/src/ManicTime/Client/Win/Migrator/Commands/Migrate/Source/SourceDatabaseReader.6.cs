@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data.SqlServerCe;
 using System.Threading;
-using Oblatix.ManicTime.Common;
+using Finkit.ManicTime.Common;
 using Oblatix.ManicTime.Storage;
 using ManicTime.Client.Win.Migrator.Commands.Migrate.Source.ActiveTag;
 using ManicTime.Client.Win.Migrator.Commands.Migrate.Source.Plugins.FreshBooks;

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Oblatix.ManicTime.Common;
+using Finkit.ManicTime.Common;
 
 namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Target.Core
 {

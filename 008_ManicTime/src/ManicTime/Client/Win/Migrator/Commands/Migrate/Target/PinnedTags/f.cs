@@ -5,7 +5,7 @@ using System.Threading;
 using ManicTime.Client.Win.Migrator.Commands.Migrate.Source;
 using ManicTime.Client.Win.Migrator.Commands.Migrate.Source.PinnedTags;
 using ManicTime.Client.Win.Migrator.Commands.Migrate.Target.PinnedTags;
-using Oblatix.ManicTime.Shared.Tags.Labels;
+using Finkit.ManicTime.Shared.Tags.Labels;
 
 namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Target.PinnedTags
 {

@@ -1,5 +1,5 @@
 using System;
-using Oblatix.ManicTime.Shared.TimeSheet;
+using Finkit.ManicTime.Shared.TimeSheet;
 using ManicTime.Client.Win.Migrator.Commands.Migrate.Source.Plugins.FreshBooks;
 
 namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Target.TagSource.FreshBooks

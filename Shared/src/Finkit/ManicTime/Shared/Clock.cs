@@ -1,0 +1,17 @@
+using System;
+
+namespace Finkit.ManicTime.Shared
+{
+    public static class Clock
+    {
+        public static DateTime DateTimeUtcNow()
+        {
+            return DateTime.UtcNow;
+        }
+
+        public static DateTimeOffset UtcNow()
+        {
+            return DateTimeOffset.UtcNow;
+        }
+    }
+}

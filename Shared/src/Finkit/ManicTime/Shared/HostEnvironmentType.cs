@@ -1,0 +1,8 @@
+namespace Finkit.ManicTime.Shared
+{
+    public enum HostEnvironmentType
+    {
+        Application,
+        WindowsService
+    }
+}

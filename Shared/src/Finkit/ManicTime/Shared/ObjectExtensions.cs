@@ -1,0 +1,12 @@
+using System.Linq;
+
+namespace Finkit.ManicTime.Shared
+{
+    public static class ObjectExtensions
+    {
+        public static bool IsAnyOf<T>(this T value, params T[] values)
+        {
+            return values.Contains(value);
+        }
+    }
+}

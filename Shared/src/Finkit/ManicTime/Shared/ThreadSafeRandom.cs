@@ -1,0 +1,17 @@
+using System;
+
+namespace Finkit.ManicTime.Shared
+{
+    public class ThreadSafeRandom
+    {
+        public int Next()
+        {
+            return Random.Shared.Next();
+        }
+
+        public int Next(int maxValue)
+        {
+            return Random.Shared.Next(maxValue);
+        }
+    }
+}
