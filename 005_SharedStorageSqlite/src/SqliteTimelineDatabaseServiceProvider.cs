@@ -42,6 +42,9 @@ namespace Shared.Storage.Sqlite
 				c.Resolve<TimestampedDocumentWithAgeCache<Timeline>>()))
 				.As<ITimelineDatabase>().SingleInstance();
 
+			builder.Register(c => new TimelineDocumentDatabase(c.Resolve<SqliteSqlDatabaseProvider>(), CreateSqlDocumentDatabase(c), c.Resolve<SqliteTimelineDatabaseProvider>().ConnectionInfo))
+				.SingleInstance();
+
 			// The updater list has a single script-based step at version 1.0.0.0.
 			builder.RegisterDatabaseUpdater(c => c.Resolve<SqliteTimelineDatabaseProvider>().ConnectionInfo, "Timeline",
 				new ISqlDatabaseVersionUpdater[] { new SqlScriptDatabaseVersionUpdater(new Version(1, 0, 0, 0), null, null, null) });

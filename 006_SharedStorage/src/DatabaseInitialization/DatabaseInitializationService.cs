@@ -30,9 +30,9 @@ namespace Shared.Storage.DatabaseInitialization
 		/// <param name="cancellationToken">Cancellation token</param>
 		public async Task<StartupServiceStartResult> StartAsync(CancellationToken cancellationToken)
 		{
-			// Interactive hosts wait at most 30 seconds; a Windows service has no limit, since it
-			// can wait for the database longer.
-			var timeout = (HostEnvironment.Type != HostEnvironmentType.WindowsService ? TimeSpan.FromSeconds(30) : (TimeSpan?)null);
+			// A Windows service retries every 30 seconds, since it can wait for the database longer;
+			// an interactive host gives up at the first failed pass.
+			var timeout = (HostEnvironment.Type == HostEnvironmentType.WindowsService ? TimeSpan.FromSeconds(30) : (TimeSpan?)null);
 			var result = await _databaseInitializer.InitializeAsync(timeout, cancellationToken).ConfigureAwait(false);
 			// False from the initializer means the timeout elapsed, reported as Timeout instead of
 			// failure.
