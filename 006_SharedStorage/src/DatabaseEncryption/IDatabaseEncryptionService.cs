@@ -8,7 +8,7 @@ namespace Shared.Storage.DatabaseEncryption
         /// <summary>
         /// The two flags choose which databases get encrypted with newPassword.
         /// </summary>
-        Task EncryptAsync(string newPassword, bool encryptCoreDatabase, bool encryptReportsDatabase, CancellationToken cancellationToken);
+        Task EncryptAsync(string newPassword, string oldPassword, bool encryptCoreDatabase, bool encryptReportsDatabase, CancellationToken cancellationToken);
 
         Task<bool> CheckPasswordAsync(string password, CancellationToken cancellationToken);
     }

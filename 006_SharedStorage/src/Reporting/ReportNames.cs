@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using Finkit.ManicTime.Shared;
 using Finkit.ManicTime.Shared.Helpers;
 
 

@@ -155,7 +155,7 @@ namespace Shared.Storage.Sqlite.Reporting.ActivityReport
                         "from " +
                         "( " +
                             "select datetime(date(@minTimeYear), time(Hour)) Hour, " +
-                            "case when strftime('%w', Hour) = 0 then 7 else strftime('%w', Hour) end DayOfWeek, " +
+                            "case when strftime('%w', Hour) = '0' then 7 else strftime('%w', Hour) end DayOfWeek, " +
                             "CommonId, TotalSeconds " +
                             "from " + GetGroupTimeTableName(ActivityReportTimeGrouping.Day, reportGroupType) +
                             " where Hour < datetime(@minTime) and  Hour >= @minTimeYear" +
@@ -171,7 +171,7 @@ namespace Shared.Storage.Sqlite.Reporting.ActivityReport
                 "where(Hour, DayOfWeek, CommonId) in " +
                 "( " +
                    "select datetime(date(@minTimeYear), time(Hour)) Hour, " +
-                   "case when strftime('%w', Hour) = 0 then 7 else strftime('%w', Hour) end DayOfWeek, " +
+                   "case when strftime('%w', Hour) = '0' then 7 else strftime('%w', Hour) end DayOfWeek, " +
                    "CommonId " +
                    "from " + GetGroupTimeTableName(ActivityReportTimeGrouping.Day, reportGroupType) +
                    " where Hour < datetime(@minTime) and Hour >= @minTimeYear" +

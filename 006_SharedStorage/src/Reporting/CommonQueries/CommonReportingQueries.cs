@@ -57,7 +57,7 @@ namespace Shared.Storage.Reporting.CommonQueries
 
         public async Task<CommonReportTimeline[]> GetTimelinesAsync(ReportGroupType[] groupTypes, CommonReportTeamQuery teamQuery, CancellationToken cancellationToken)
         {
-            var timelines = await _timelineService.GetTimelinesAsync(cancellationToken).ConfigureAwait(false);
+            IEnumerable<Timeline> timelines = await _timelineService.GetTimelinesAsync(cancellationToken).ConfigureAwait(false);
             var e = await _timelineEnvironmentDatabase.GetAllAsync(cancellationToken).ConfigureAwait(false);
             // ToDictionary throws if two environments share an EnvironmentId.
             var timelineEnvironments = e.ToDictionary(x => x.Environment.EnvironmentId);
@@ -220,7 +220,7 @@ namespace Shared.Storage.Reporting.CommonQueries
             }
 
             var teams = (await _teamDatabase.GetAllAsync(cancellationToken).ConfigureAwait(false)).
-                Where(t => (teamIdFilterArray == null || teamIdFilterArray.Contains(t.TeamId)) && timelines.Any(ti => t.Includes(ti.Owner.UserId, ti.DeviceName))).ToArray();
+                Where(t => (teamIdFilterArray == null || teamIdFilterArray.Contains(t.TeamId)) && timelines.Any(ti => t.Members.Any(tm => tm.Includes(ti.Owner.UserId, ti.DeviceName)))).ToArray();
 
             return CreateCommonReportTeams(teams);
         }

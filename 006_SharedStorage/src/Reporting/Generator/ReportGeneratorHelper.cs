@@ -146,7 +146,7 @@ namespace Shared.Storage.Reporting.Generator
                 // Yields create, update and delete entries for one entity type, plus phantom
                 // deletes when asked. Old-state caches pass false because phantom-deleted entities
                 // had no prior state in the report.
-                Func<string, bool, IEnumerable<ReportChange>> getChanges = (entityType, returnPhantomDeletes) =>
+                IEnumerable<ReportChange> getChanges(string entityType, bool returnPhantomDeletes) =>
                     (reportChanges.CreateByEntityTypeAndId.GetValueOrDefault(entityType)?.Values ?? Enumerable.Empty<ReportChange>())
                             .Concat(reportChanges.UpdateByEntityTypeAndId.GetValueOrDefault(entityType)?.Values ?? Enumerable.Empty<ReportChange>())
                             .Concat(reportChanges.DeleteByEntityTypeAndId.GetValueOrDefault(entityType)?.Values ?? Enumerable.Empty<ReportChange>())

@@ -43,7 +43,7 @@ namespace Shared.Storage.Reporting.ActivityReport.ActivityReader
 
 		public async Task<ActivityUpdateResult> GetUpdatesAsync(
 			Timeline timeline,
-			Report.Report report,
+			Report report,
 			DateTime fromTime,
 			DateTime toTime,
 			bool getAllFolders,

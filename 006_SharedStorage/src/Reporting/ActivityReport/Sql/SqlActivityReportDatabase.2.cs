@@ -137,7 +137,7 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
 
             var rows = queryable
                 .EnumerateValues(sql,
-                    keyStartParameters.Concat(GetTenantParameters()).AppendItem(DbQueryParameter.Create("ReportGroupType", (byte)reportGroupType))
+                    keyStartParameters.Concat(GetReportParameters()).AppendItem(DbQueryParameter.Create("ReportGroupType", (byte)reportGroupType))
                         .ToArray())
                 .Select(ActivityReportCommonGroupList.Create)
                 .Where(g => keyStarts.Any(keyStart =>

@@ -245,12 +245,12 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
                 return;
             }
 
-            using (Profiler.Task())
+            using (Profiler.Task(nameof(UpdateActivityTimesByHourAsync)))
             {
                 var insertRows =
                     activityTimeTableDeltas
                         .Inserts
-                        .Select(i => DbRow.Create(reportId, i.Hour, i.TotalActiveDurationSeconds))
+                        .Select(i => DbRow.Create(reportId, i.Hour, i.ActivityId))
                         .ToArray();
 
                 // Parameter names carry the query index so that the batched queries do not collide
@@ -261,14 +261,12 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
                         .Select(
                             (td, i) =>
                                 DbQuery.Create(
-                                    _activityDatabaseProvider.DeleteActivityTimesByHourSql(i),
-                                    new[]
-                                    {
-                                        DbQueryParameter.Create("reportId", reportId),
-                                        DbQueryParameter.Create(
-                                            "hour" + i,
-                                            DateTime.SpecifyKind(td.Hour, DateTimeKind.Unspecified))
-                                    }))
+                                    _activityDatabaseProvider.DeleteActivityTimeByHourSql(i),
+                                    GetReportParameters(
+                                        reportId,
+                                        DateTime.SpecifyKind(td.Hour, DateTimeKind.Unspecified),
+                                        td.ActivityId,
+                                        i).ToArray()))
                         .ToArray();
 
                 // Deletions run before inserts, so an hour that is both deleted and re-inserted in

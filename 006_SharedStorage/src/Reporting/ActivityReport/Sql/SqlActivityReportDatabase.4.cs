@@ -9,7 +9,6 @@ using Finkit.ManicTime.Shared.Profiling;
 using Shared.Storage.Databases;
 using Shared.Storage.Databases.Sql;
 using Shared.Storage.Multitenancy;
-using Shared.Storage.Multitenancy.Sql;
 using Shared.Storage.Reporting.Generator;
 using Shared.Storage.Reporting.Sql;
 
@@ -163,85 +162,55 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql {
 
         private IEnumerable<ActivityReportCommonGroup> EnumerateCommonGroups(IDatabaseConnection connection,
             ReportGroupType groupType, IEnumerable<string> keyHashes) {
-            // Batch() yields a pair: index 1 holds the values used to name parameters in the SQL;
-            // GroupType is sent as a byte.
-            foreach (var keyHashBatch in keyHashes.Batch()) {
+            // Key hashes and the group type are written into the SQL text; a user tenant reads
+            // the groups of its own reports.
+            foreach (var keyHashBatch in keyHashes.Batch(SqlSettings.ParameterBatchSize)) {
                 object[][] commonGroups = connection.EnumerateValues(
-                    _activityDatabaseProvider.GetCommonGroups(
-                        keyHashBatch[1].Expand("KeyHash").Select(p => p.Name),
-                        groupType),
-                    DbQueryParameter.Create("GroupType", (byte)groupType),
-                    keyHashBatch[1].Expand("KeyHash").ToArray()).ToArray();
-                // Columns are read by position: id, key, name, billable, two optional icons,
-                // colour; the SQL must return them in this order.
+                    Tenant == null
+                        ? _activityDatabaseProvider.GetGroupReportCommonGroupsSql(keyHashBatch, (byte)groupType)
+                        : _activityDatabaseProvider.GetGroupReportUserCommonGroupsSql(keyHashBatch, (byte)groupType),
+                    GetReportParameters().ToArray()).ToArray();
                 foreach (var commonGroupId in commonGroups) {
-                    yield return new ActivityReportCommonGroup {
-                        CommonId = commonGroupId.AsInt32(0),
-                        Key = commonGroupId.AsString(1),
-                        Name = commonGroupId.AsString(2),
-                        IsBillable = commonGroupId.AsBoolean(3),
-                        Icon16 = commonGroupId.AsNullableByteArray(4),
-                        Icon32 = commonGroupId.AsNullableByteArray(5),
-                        Color = commonGroupId.AsInt32(6),
-                    };
+                    yield return ActivityReportCommonGroup.Create(commonGroupId);
                 }
             }
         }
 
         private IEnumerable<ActivityReportCommonGroup> EnumerateCommonGroups(IDatabaseConnection connection,
             IEnumerable<int> commonIds) {
-            foreach (var commonIdBatch in commonIds.Batch()) {
+            foreach (var commonIdBatch in commonIds.Batch(SqlSettings.ParameterBatchSize)) {
                 object[][] commonGroups;
-                // A user tenant sends no CommonId parameters; only the generated SQL carries the
-                // batch, unlike the else branch, which also passes commonIdBatch[0] expanded as
-                // parameters.
-                if (Tenant is UserTenant) {
+                // A user tenant reads the groups of its own reports, by the UserId parameter; the
+                // ids are written into the SQL text.
+                if (Tenant != null) {
                     commonGroups = connection.EnumerateValues(
-                        _activityDatabaseProvider.GetUserCommonGroupsById(commonIdBatch[1].Expand("CommonId").Select(p => p.Name))
-                    ).ToArray();
+                        _activityDatabaseProvider.GetGroupReportUserCommonGroupsSql(commonIdBatch),
+                        GetReportParameters().ToArray()).ToArray();
                 } else {
                     commonGroups = connection.EnumerateValues(
-                        _activityDatabaseProvider.GetCommonGroupsById(commonIdBatch[1].Expand("CommonId").Select(p => p.Name)),
-                        commonIdBatch[0].Expand("CommonId").ToArray()).ToArray();
+                        _activityDatabaseProvider.GetGroupReportCommonGroupsSql(commonIdBatch)).ToArray();
                 }
                 foreach (var commonGroupId in commonGroups) {
-                    yield return new ActivityReportCommonGroup {
-                        CommonId = commonGroupId.AsInt32(0),
-                        Key = commonGroupId.AsString(1),
-                        Name = commonGroupId.AsString(2),
-                        IsBillable = commonGroupId.AsBoolean(3),
-                        Icon16 = commonGroupId.AsNullableByteArray(4),
-                        Icon32 = commonGroupId.AsNullableByteArray(5),
-                        Color = commonGroupId.AsInt32(6)
-                    };
+                    yield return ActivityReportCommonGroup.Create(commonGroupId);
                 }
             }
         }
 
         private IEnumerable<ActivityReportCommonGroupList> EnumerateCommonGroupLists(IDatabaseConnection connection,
             IEnumerable<int> commonIds) {
-            foreach (var commonIdBatch in commonIds.Batch()) {
+            foreach (var commonIdBatch in commonIds.Batch(SqlSettings.ParameterBatchSize)) {
                 object[][] commonGroupLists;
-                if (Tenant is UserTenant) {
+                if (Tenant != null) {
                     commonGroupLists = connection.EnumerateValues(
-                        _activityDatabaseProvider.GetUserCommonGroupListsById(commonIdBatch[1].Expand("CommonId").Select(p => p.Name))
-                    ).ToArray();
+                        _activityDatabaseProvider.GetUserCommonGroupListSql(commonIdBatch),
+                        GetReportParameters().ToArray()).ToArray();
                 } else {
                     commonGroupLists = connection.EnumerateValues(
-                        _activityDatabaseProvider.GetCommonGroupListsById(
-                            commonIdBatch[1].Expand("CommonId").Select(p => p.Name)),
-                        commonIdBatch[0].Expand("CommonId").ToArray()).ToArray();
+                        _activityDatabaseProvider.GetCommonGroupListSql(commonIdBatch)).ToArray();
                 }
 
-                // Group lists have no icons, so colour is column 4 here.
                 foreach (var commonGroupListId in commonGroupLists) {
-                    yield return new ActivityReportCommonGroupList {
-                        CommonId = commonGroupListId.AsInt32(0),
-                        Key = commonGroupListId.AsString(1),
-                        Name = commonGroupListId.AsString(2),
-                        IsBillable = commonGroupListId.AsBoolean(3),
-                        Color = commonGroupListId.AsInt32(4),
-                    };
+                    yield return ActivityReportCommonGroupList.Create(commonGroupListId);
                 }
             }
         }
@@ -261,22 +230,6 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql {
             IDatabaseConnection connection, string[] timelinePublishKeys, CancellationToken cancellationToken) {
             return _reportingDatabase.GetTimelinePublishKeysByReportIdsAsync(
                 connection, ReportName, timelinePublishKeys, cancellationToken: cancellationToken);
-        }
-        
-        /// <summary>
-        /// Yields TenantId for a SQL tenant and TenantId plus UserId for a user tenant; any other
-        /// tenant type gets no parameters.
-        /// </summary>
-        private IEnumerable<DbQueryParameter> GetTenantParameters() {
-            switch (Tenant) {
-                case SqlTenant sqlTenant:
-                    yield return DbQueryParameter.Create("TenantId", sqlTenant.TenantId);
-                    break;
-                case UserTenant userTenant:
-                    yield return DbQueryParameter.Create("TenantId", userTenant.TenantId);
-                    yield return DbQueryParameter.Create("UserId", userTenant.UserId);
-                    break;
-            }
         }
     }
 }

@@ -1,5 +1,8 @@
 using System;
 using System.Linq;
+using System.Threading;
+using Finkit.ManicTime.Shared;
+using Finkit.ManicTime.Shared.Helpers;
 using Shared.Storage.DatabaseInitialization.Sql;
 using Shared.Storage.DatabaseRegistry;
 using Shared.Storage.DatabaseVersioning;
@@ -27,9 +30,9 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
                 throw new ArgumentException("Queryable must be transactional.");
             }
             // The script runs first so the UpperKey column exists before Patch fills it.
-            queryable.ExecuteScriptAsync(UpgradeScript).Wait();
+            queryable.ExecuteScriptAsync(UpgradeScript, CancellationToken.None).Wait();
             Patch(queryable, databaseName);
-            return setDatabaseVersion(queryable, databaseName, Version);
+            return setDatabaseVersion(queryable, databaseName, Version, null, null);
         }
 
         public void Patch(IDatabaseQueryable queryable, string databaseName)
@@ -59,7 +62,7 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
                     new DbQueryParameter($"UpperKey{i}", b.Key.ToUpperKey()),
                     new DbQueryParameter($"CommonId{i}", b.CommonId)
                 ));
-                transactional.ExecuteNonQueryAsync(cmds).Wait();
+                transactional.ExecuteNonQueryAsync(cmds, CancellationToken.None).Wait();
                 // A short batch means the table is exhausted; otherwise the last CommonId is the
                 // keyset cursor for the next read, so the get script must order by CommonId and
                 // take rows above LastCommonId.

@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 using Shared.Storage.DatabaseInitialization.Sql;
 using Shared.Storage.DatabaseRegistry;
 using Shared.Storage.DatabaseVersioning;
@@ -18,9 +19,9 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
             SetDatabaseVersion setDatabaseVersion)
         {
             // Unlike the other steps, no transaction check is done here because Patch needs none.
-            queryable.ExecuteScriptAsync(UpgradeScript).Wait();
+            queryable.ExecuteScriptAsync(UpgradeScript, CancellationToken.None).Wait();
             Patch(queryable, databaseName);
-            return setDatabaseVersion(queryable, databaseName, Version);
+            return setDatabaseVersion(queryable, databaseName, Version, null, null);
         }
 
         public void Patch(IDatabaseQueryable queryable, string databaseName)

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Threading;
 using Finkit.ManicTime.Shared;
 using Finkit.ManicTime.Shared.Helpers;
 using Newtonsoft.Json;
@@ -36,10 +37,10 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
             // An empty script is allowed, so a subclass may supply only the patch.
             if (!String.IsNullOrEmpty(UpgradeScript))
             {
-                queryable.ExecuteScriptAsync(UpgradeScript).Wait();
+                queryable.ExecuteScriptAsync(UpgradeScript, CancellationToken.None).Wait();
             }
             Patch(queryable, databaseName);
-            return setDatabaseVersion(queryable, databaseName, Version);
+            return setDatabaseVersion(queryable, databaseName, Version, null, null);
         }
 
         public void Patch(IDatabaseQueryable queryable, string databaseName)
@@ -83,7 +84,7 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
                         )),
                         new DbQueryParameter($"GroupId{i}", b.GroupId)
                     ));
-                    transactional.ExecuteNonQueryAsync(cmds).Wait();
+                    transactional.ExecuteNonQueryAsync(cmds, CancellationToken.None).Wait();
                     // Stops when a batch is shorter than the limit; exactly 1000 rows cost one
                     // extra empty read.
                     lastGroupId = batch.Length < limit ? 0 : batch.Last().GroupId;
@@ -93,7 +94,7 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
 
         private void PatchUpperKey(IDatabaseQueryable queryable)
         {
-            ((IDatabaseTransaction)queryable).ExecuteNonQueryAsync(PatchUpperKeyScript).Wait();
+            ((IDatabaseTransaction)queryable).ExecuteNonQueryAsync(PatchUpperKeyScript, CancellationToken.None).Wait();
         }
 
         public Version Version { get; } = new Version(2, 3, 0, 0);

@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
+using System.Threading;
 using Finkit.ManicTime.Shared;
 using Finkit.ManicTime.Shared.Helpers;
 using Finkit.ManicTime.Shared.Logging;
@@ -52,7 +53,7 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
                 throw new ArgumentException("Queryable must be transactional.");
             }
             Patch(queryable, databaseName);
-            return setDatabaseVersion(queryable, databaseName, Version);
+            return setDatabaseVersion(queryable, databaseName, Version, null, null);
         }
 
         public void Patch(IDatabaseQueryable queryable, string databaseName)
@@ -73,13 +74,13 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
                 };
                 queryable.ExecuteNonQueryAsync(
                     "update Ar_CommonGroupList set KeyHash = @KeyHash, " + _keyColumnName + " = @Key, UpperKey = @UpperKey where CommonId = @CommonId",
-                    parameters
+                    parameters, CancellationToken.None
                 ).Wait();
                 // Ar_GroupList rows linked by CommonId get the same hash and key so they stay in
                 // step with the common row.
                 queryable.ExecuteNonQueryAsync(
                     "update Ar_GroupList set KeyHash = @KeyHash, " + _keyColumnName + " = @Key where CommonId = @CommonId",
-                    parameters
+                    parameters, CancellationToken.None
                 ).Wait();
             }
         }

@@ -42,7 +42,7 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
                 queryable.ExecuteScriptAsync(UpgradeScript, CancellationToken.None).Wait();
 
             Patch(queryable, databaseName);
-            return setDatabaseVersion(queryable, databaseName, Version);
+            return setDatabaseVersion(queryable, databaseName, Version, null, null);
         }
 
         public void Patch(IDatabaseQueryable queryable, string databaseName)

@@ -80,7 +80,7 @@ namespace Shared.Storage.Reporting.ReportQueries.Tags
 				if (!string.IsNullOrEmpty(query.StartTags))
 				{
 					// Keyed by CommonId, so each time row can be joined to its tag combination.
-					groupLists = (await _activityReportDatabase.GetCommonGroupListsAsync(ReportGroupType.Tags, query.StartTags, cancellationToken).ConfigureAwait(false)).ToDictionary(gl => gl.CommonId);
+					groupLists = (await _activityReportDatabase.GetCommonGroupListsAsync(ReportGroupType.Tag, query.StartTags, cancellationToken).ConfigureAwait(false)).ToDictionary(gl => gl.CommonId);
 				}
 				else
 				{

@@ -34,5 +34,29 @@ namespace Finkit.ManicTime.Shared.Helpers
             var index = value.LastIndexOf(separator, StringComparison.Ordinal);
             return index < 0 ? Tuple.Create(value, "") : Tuple.Create(value.Substring(0, index), value.Substring(index + separator.Length));
         }
+
+        /// <summary>
+        /// The first length characters, or the whole value when it is shorter.
+        /// </summary>
+        public static string Left(this string value, int length)
+        {
+            return value.Length <= length ? value : value.Substring(0, length);
+        }
+
+        /// <summary>
+        /// The value without the given ending; a value without it is returned unchanged.
+        /// </summary>
+        public static string RemoveEnd(this string value, string end)
+        {
+            return value.EndsWith(end, StringComparison.Ordinal) ? value.Substring(0, value.Length - end.Length) : value;
+        }
+
+        /// <summary>
+        /// The upper-cased first 400 characters, as stored for key searches.
+        /// </summary>
+        public static string ToUpperKey(this string value)
+        {
+            return value.Left(400).ToUpperInvariant();
+        }
     }
 }

@@ -1,0 +1,2 @@
+drop table if exists {tablePrefix}Activity;
+drop table if exists {tablePrefix}GroupByDay;

@@ -1,0 +1,1 @@
+create index IX_{tablePrefix}Activity_GroupListId on {tablePrefix}Activity (ReportId, GroupListId);

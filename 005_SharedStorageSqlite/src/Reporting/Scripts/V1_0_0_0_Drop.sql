@@ -1,0 +1,2 @@
+drop table if exists {tablePrefix}Timeline;
+drop table if exists {tablePrefix}Group;

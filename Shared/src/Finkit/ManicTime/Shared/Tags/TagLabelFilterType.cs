@@ -1,0 +1,9 @@
+namespace Finkit.ManicTime.Shared.Tags
+{
+    public enum TagLabelFilterType
+    {
+        ShouldContainAny,
+        ShouldContainOnly,
+        ShouldNotContain
+    }
+}
