@@ -35,9 +35,9 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source
         /// </summary>
         public SourceDatabaseSettings GetDatabaseSettings(CancellationToken cancellationToken)
         {
-            // There is no filter on Name, so this reads whatever single Value the scalar call
-            // returns from BackupSettings, not one named entry.
-            const string SqlQuery = "SELECT Value FROM BackupSettings";
+            // The settings are the BackupSettings row named "DatabaseSettings", as the other
+            // settings below are read by their Name.
+            const string SqlQuery = "SELECT Value FROM BackupSettings WHERE Name = @name";
 
             string value = null;
             using (SqlCeConnection connection = OpenConnection(cancellationToken))
@@ -45,7 +45,7 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source
                 // Opening can take a while, so cancellation is checked again before the query
                 // runs.
                 cancellationToken.ThrowIfCancellationRequested();
-                value = connection.ExecuteScalar<string>(SqlQuery);
+                value = connection.ExecuteScalar<string>(SqlQuery, new KeyValuePair<string, object>("name", "DatabaseSettings"));
             }
 
             // Returns null, not default settings, when there is no row or the Value is null.
