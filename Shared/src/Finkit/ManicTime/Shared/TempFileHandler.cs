@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using Finkit.ManicTime.Shared.AppSettings;
 
@@ -23,6 +24,15 @@ namespace Finkit.ManicTime.Shared
         public string GetFullPath(string path)
         {
             return Path.Combine(TempDirectory, Path.GetFileName(path));
+        }
+
+        /// <summary>
+        /// A new, unused path in the temp folder for a file named like the given one.
+        /// </summary>
+        public string CreateTempFile(string fileName)
+        {
+            EnsureTempDirectoryExists();
+            return PathGenerator.GetNextFreeFilePath(GetFullPath(fileName), "." + Guid.NewGuid().ToString("N").Substring(0, 8));
         }
 
         public void EnsureTempDirectoryExists()

@@ -19,9 +19,13 @@ namespace Finkit.ManicTime.Shared.AppSettings
 
         public object this[string path] => Get(path);
 
+        /// <summary>
+        /// A plain value (text, number, flag) as itself; an object or array as its JSON token.
+        /// </summary>
         public object Get(string path)
         {
-            return _settings.Get(path);
+            var token = _settings.Get(path);
+            return token is JValue value ? value.Value : token;
         }
 
         public T Get<T>(string path)

@@ -2,6 +2,7 @@ using System;
 using System.Reactive.Subjects;
 
 using Finkit.ManicTime.Shared;
+using Finkit.ManicTime.Shared.SystemInformation;
 
 namespace Finkit.ManicTime.Shared.AppSettings
 {
@@ -26,6 +27,17 @@ namespace Finkit.ManicTime.Shared.AppSettings
                 _settings = value ?? throw new ArgumentNullException(nameof(value));
                 _subject.OnNext(value);
             }
+        }
+
+        /// <summary>
+        /// Stores the settings, with the program's installation folder as the database folder
+        /// where they name none.
+        /// </summary>
+        protected void ForceInstallationDirectoryAsDefault(DynamicSettings settings)
+        {
+            Settings = settings.Get("DatabaseDirectory") == null
+                ? settings.Set("DatabaseDirectory", SystemInfo.Current.ApplicationLocation)
+                : settings;
         }
 
         public IDisposable Subscribe(IObserver<DynamicSettings> observer)

@@ -1,0 +1,10 @@
+namespace Finkit.ManicTime.Shared.Ioc
+{
+    /// <summary>
+    /// Hands out the program's services.
+    /// </summary>
+    public interface IServiceLocator
+    {
+        T Resolve<T>();
+    }
+}
