@@ -5,7 +5,7 @@ internal interface IStringConverter
 {
 	string Convert(string value);
 
-	string Transform(string value);
+	string Decrypt(string value);
 
 	string Resolve(string value);
 }

@@ -14,30 +14,30 @@ internal class LastTagMapper
 {
   public static LastActiveTagController MapLastActiveTag(SourceDatabaseReader sourceDatabaseReader, CancellationToken cancellationToken)
   {
-    SourceLastActiveTagController local = aty.ggv(sourceDatabaseReader, cancellationToken);
+    SourceLastActiveTagController local = sourceDatabaseReader.GetLastActiveTagController(cancellationToken);
     if (local == null)
       return (LastActiveTagController) null;
     // The controller is built only from the source record; the null check above means this never
     // receives a null record.
-    return aua.ggz(atz.ggx(local));
+    return new LastActiveTagController(local.Name);
   }
 
   public static LastStopwatchTag MapLastStopwatchTag(SourceDatabaseReader sourceDatabaseReader, CancellationToken cancellationToken)
   {
-    SourceLastStopwatchTag local = aub.ghb(sourceDatabaseReader, cancellationToken);
+    SourceLastStopwatchTag local = sourceDatabaseReader.GetLastStopwatchTag(cancellationToken);
     if (local == null)
       return (LastStopwatchTag) null;
     // Both arguments come from the same source record, so a single read feeds the whole target
     // object.
-    return aue.ghh(auc.ghd(local), aud.ghf(local));
+    return new LastStopwatchTag(local.Tags, local.Notes);
   }
 
   public static LastTimerDurations MapLastTimerDurations(SourceDatabaseReader sourceDatabaseReader, CancellationToken cancellationToken)
   {
-    SourceLastTimerDurations local = auf.ghj(sourceDatabaseReader, cancellationToken);
+    SourceLastTimerDurations local = sourceDatabaseReader.GetLastTimerDurations(cancellationToken);
     if (local == null)
       return (LastTimerDurations) null;
-    List<SourceLastDurationKeyValuePair> list = aug.ghl(local);
+    List<SourceLastDurationKeyValuePair> list = local.DurationList;
     // The selector delegate is created once and stored in a static field, so later calls reuse it
     // instead of allocating a new delegate.
     Func<SourceLastDurationKeyValuePair, LastDurationKeyValuePair> selector = LastTagMapper.DurationPairConverter.CachedDurationSelector;
@@ -47,17 +47,17 @@ internal class LastTagMapper
       LastTagMapper.DurationPairConverter.CachedDurationSelector = selector;
     }
     // Pairs keep their source order; an empty source list yields an empty target list, not null.
-    return auh.ghn(((IEnumerable<SourceLastDurationKeyValuePair>) list).Select<SourceLastDurationKeyValuePair, LastDurationKeyValuePair>(selector).ToList<LastDurationKeyValuePair>());
+    return new LastTimerDurations(((IEnumerable<SourceLastDurationKeyValuePair>) list).Select<SourceLastDurationKeyValuePair, LastDurationKeyValuePair>(selector).ToList<LastDurationKeyValuePair>());
   }
 
   public static LastPomodoroTag MapLastPomodoroTag(SourceDatabaseReader sourceDatabaseReader, CancellationToken cancellationToken)
   {
-    SourceLastPomodoroTag local = aui.ghp(sourceDatabaseReader, cancellationToken);
+    SourceLastPomodoroTag local = sourceDatabaseReader.GetLastPomodoroTag(cancellationToken);
     if (local == null)
       return (LastPomodoroTag) null;
     // Two values are each built from a pair of fields of the same source record and then combined
     // into one tag.
-    return auo.gib(aul.ghv(auj.ghr(local), auk.ght(local)), aul.ghv(aum.ghx(local), aun.ghz(local)));
+    return new LastPomodoroTag(new TagNoteCombination(local.WorkTags, local.WorkNotes), new TagNoteCombination(local.BreakTags, local.BreakNotes));
   }
 
   [Serializable]
@@ -66,12 +66,12 @@ internal class LastTagMapper
     /// <summary>
     /// Single shared instance whose ConvertPair method backs the cached selector.
     /// </summary>
-    public static readonly LastTagMapper.DurationPairConverter Instance = aup.gid();
+    public static readonly LastTagMapper.DurationPairConverter Instance = new LastTagMapper.DurationPairConverter();
     public static Func<SourceLastDurationKeyValuePair, LastDurationKeyValuePair> CachedDurationSelector;
 
     internal LastDurationKeyValuePair ConvertPair(SourceLastDurationKeyValuePair item)
     {
-      return aus.gij(auq.gif(item), aur.gih(item));
+      return new LastDurationKeyValuePair(item.Key, item.Value);
     }
   }
 }

@@ -11,27 +11,26 @@ internal class QuickBooksSettingsBuilder
 {
   public static QuickBooksSettings BuildSettings(SourceDatabaseReader reader, CancellationToken cancellationToken)
   {
-    var qbExport = reader.GetQuickBooksSettings(cancellationToken);
+    var qbExport = reader.GetQuickBooksExportSettings(cancellationToken);
     // No stored settings yields null rather than an empty settings object, so callers must handle
     // null.
     if (qbExport == null)
       return null;
 
     var settings = new QuickBooksSettings();
-    settings.DuplicateDiscoveryTimestamp = qbExport.DuplicateDiscoveryTimestamp;
-    // The target property name is spelled differently from the source one; both must stay as they
-    // are to bind.
-    settings.DuplicateIngnoredBatchesJson = qbExport.DuplicateIgnoredBatchesJson;
-    settings.SkipSendingForInterruptionsUnder = qbExport.SkipSendingForInterruptionsUnder;
-    settings.DontGroupTrackingActivities = qbExport.DontGroupTrackingActivities;
-    settings.ExportStoppedTrackingBetweenWork = qbExport.ExportStoppedTrackingBetweenWork;
-    settings.MergedActivitiesJson = qbExport.MergedActivitiesJson;
-    settings.SyncExportData = qbExport.SyncExportData;
-    settings.SelectedActivityGroupNames = qbExport.SelectedActivityGroupNames;
-    settings.QBServiceInfoJson = qbExport.QBServiceInfoJson;
-    settings.CheckedActivityGroupsJson = qbExport.CheckedActivityGroupsJson;
-    settings.IsVisibleDurationJson = qbExport.IsVisibleDurationJson;
-    settings.TotalDurationJson = qbExport.TotalDurationJson;
+    settings.JobItem = qbExport.JobItem;
+    settings.JobText = qbExport.JobText;
+    settings.EmployeeItem = qbExport.EmployeeItem;
+    settings.EmployeeText = qbExport.EmployeeText;
+    settings.ServiceItemItem = qbExport.ServiceItemItem;
+    settings.ServiceItemText = qbExport.ServiceItemText;
+    settings.IsItemUnderJob = qbExport.IsItemUnderJob;
+    settings.PayrollItemItem = qbExport.PayrollItemItem;
+    settings.PayrollItemText = qbExport.PayrollItemText;
+    settings.NotesItem = qbExport.NotesItem;
+    settings.NotesText = qbExport.NotesText;
+    settings.BillableItem = qbExport.BillableItem;
+    settings.Billable = qbExport.Billable;
     return settings;
   }
 }

@@ -15,7 +15,7 @@ class RecentSearchLoader
     {
         // A null result means there are no recent searches to migrate, and the caller then
         // receives null instead of an empty set.
-        var searches = source.ReadRecentSearches(token);
+        var searches = source.GetRecentSearches(token);
 
         if (searches == null)
         {
@@ -29,10 +29,10 @@ class RecentSearchLoader
                 {
                     // Searches whose timeline was not migrated have no target timeline and are
                     // dropped.
-                    ViewTimeline viewTimeline = migrationInfo.GetTargetTimelines().GetValueOrDefault(search.TimelineKey);
+                    ViewTimeline viewTimeline = migrationInfo.SourceTimelineIdToTargetTimelineMap.GetValueOrDefault(search.TimelineId);
                     if (viewTimeline != null)
                     {
-                        return new RecentSearch(search.Text, viewTimeline.Key);
+                        return new RecentSearch(search.SearchText, viewTimeline.TimelineKey);
                     }
 
                     return null; //WhereNotNull later

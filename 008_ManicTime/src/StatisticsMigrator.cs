@@ -2,13 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
-using Finkit.ManicTime.Common.Structs;
 using Finkit.ManicTime.Shared;
 using Finkit.ManicTime.Shared.Helpers;
 using ManicTime.Client.Win.Migrator.Commands.Migrate.Source;
 using ManicTime.Client.Win.Migrator.Commands.Migrate.Source.Statistics;
 using ManicTime.Client.Win.Migrator.Commands.Migrate.Target.Statistics;
-using Shared.Storage.IO;
+using ManicTime.Client.Win.Migrator.Commands.Migrate.Target.Core;
+using Shared.Storage.Reporting;
 using Shared.Storage.Timelines.ChangeLogs.Schema;
 
 internal static partial class StatisticsMigrator
@@ -37,22 +37,22 @@ internal static partial class StatisticsMigrator
 		var sourceStatistics = sourceDatabaseReader.GetStatistics(cancellationToken).ToArray();
 		var sourceTopStatistics = sourceDatabaseReader.GetTopStatistics(cancellationToken).ToArray();
 		var sourceGroupStatistics = sourceDatabaseReader.GetGroupStatistics(cancellationToken).ToArray();
-		var sourceGroupsStatisticsesGroups = sourceDatabaseReader.GetGroupStatisticsGroups(cancellationToken).ToArray();
+		var sourceGroupsStatisticsesGroups = sourceDatabaseReader.GetGroupStatisticsGroup(cancellationToken).ToArray();
 		var sourceTimelines = sourceDatabaseReader.GetTimelines(cancellationToken).ToArray();
 
 		List<StatisticsGroupDto> statisticsGroups = new List<StatisticsGroupDto>();
 		foreach (var sourceStatisticsGroup in sourceStatisticsGroups)
 		{
-			var sourceStatisticsItems = sourceStatistics.Where(s => sourceStatisticsGroup.Id == s.StatisticsGroupId);
+			var sourceStatisticsItems = sourceStatistics.Where(s => sourceStatisticsGroup.StatisticsGroupId == s.StatisticsGroupId);
 			List<StatisticsDto> statisticsItems = new List<StatisticsDto>();
 			foreach (var sourceStatisticsItem in sourceStatisticsItems)
 			{
 				// Per-item matches are linear scans over the preloaded arrays, so cost grows with
 				// the product of statistics rows and each side table; only the first match by Id
 				// is used.
-				var sourceTopStatisticsItem = sourceTopStatistics.FirstOrDefault(s => s.Id == sourceStatisticsItem.Id);
-				var sourceGroupStatistic = sourceGroupStatistics.FirstOrDefault(s => s.Id == sourceStatisticsItem.Id);
-				var sourceTimeline = sourceTimelines.FirstOrDefault(s => s.Id == sourceStatisticsItem.SourceTimelineId);
+				var sourceTopStatisticsItem = sourceTopStatistics.FirstOrDefault(s => s.TopStatisticsId == sourceStatisticsItem.StatisticsId);
+				var sourceGroupStatistic = sourceGroupStatistics.FirstOrDefault(s => s.GroupStatisticsId == sourceStatisticsItem.StatisticsId);
+				var sourceTimeline = sourceTimelines.FirstOrDefault(s => s.TimelineId == sourceStatisticsItem.TimelineId);
 
 				// A fresh Guid per item means the same source data produces different ids on every
 				// run.
@@ -65,52 +65,51 @@ internal static partial class StatisticsMigrator
 				if (sourceGroupStatistic != null)
 				{
 					var idFilter = sourceGroupsStatisticsesGroups
-						.Where(s => s.Id == sourceStatisticsItem.Id)
+						.Where(s => s.GroupStatisticsId == sourceStatisticsItem.StatisticsId)
+						.ToArray();
+					var sourceGroupIds = idFilter
+						.Where(s => s.GroupId != null)
+						.Select(s => s.GroupId.Value)
 						.ToArray();
 					var sourceFolderIds = idFilter
 						.Where(s => s.FolderId != null)
 						.Select(s => s.FolderId.Value)
 						.ToArray();
-					var sourceTagIds = idFilter
-						.Where(s => s.TagId != null)
-						.Select(s => s.TagId.Value)
-						.ToArray();
 
-					// Skips the reader call when no folder ids are linked, returning an empty set
+					// Skips the reader call when no group ids are linked, returning an empty set
 					// instead.
-					var sourceGroups = sourceFolderIds.Any()
-						? sourceDatabaseReader.GetGroups(sourceFolderIds, cancellationToken).ToArray()
+					var sourceGroups = sourceGroupIds.Any()
+						? sourceDatabaseReader.GetGroups(sourceGroupIds, cancellationToken).ToArray()
 						: new SourceGroup[0];
 
 					var sourceFolderGroupIds = sourceGroups.Where(s => s.FolderId != null).Select(s => s.FolderId.Value).ToArray();
 
-					// Folder ids from groups and tag ids share one lookup, so a tag id must also
-					// be a folder id; ids missing from the result map to null through
-					// GetValueOrDefault.
-					var sourceGroupFolders = !sourceFolderGroupIds.Any() && !sourceTagIds.Any()
+					// The folders of the groups and the linked folders share one lookup; ids missing
+					// from the result map to null through GetValueOrDefault.
+					var sourceGroupFolders = !sourceFolderGroupIds.Any() && !sourceFolderIds.Any()
 						? new Dictionary<int, string>()
-						: sourceDatabaseReader.GetFolders(sourceFolderGroupIds.Union(sourceTagIds).Distinct().ToArray(), cancellationToken)
-						.ToDictionary(s => s.Id, s => GetFolderIdentifier(timelineIdentifier, s));
+						: sourceDatabaseReader.GetFolders(sourceFolderGroupIds.Union(sourceFolderIds).Distinct().ToArray(), cancellationToken)
+						.ToDictionary(s => s.FolderId, s => GetFolderIdentifier(timelineIdentifier, s));
 
 					var groupIdentifiers = sourceGroups.Select(s => new StatisticsGroupKeyDto(
 						GetSourceGroupIdentifier(timelineIdentifier, s),
-						(int)GetKeyOrder(timelineIdentifier, null, s.FolderId != null ? sourceGroupFolders.GetValueOrDefault(s.FolderId.Value) : null)))
+						(int)ReportGroupTypeMap.GetGroupType(timelineIdentifier, null, s.FolderId != null ? sourceGroupFolders.GetValueOrDefault(s.FolderId.Value) : null)))
 						.ToArray();
 
-					// Keeps one entry per tag link, in link order, including nulls for tags with
-					// no folder row.
-					var tags = sourceTagIds.Select(s => sourceGroupFolders.GetValueOrDefault(s)).ToArray();
+					// Keeps one entry per folder link, in link order, including nulls for folders
+					// with no folder row.
+					var folders = sourceFolderIds.Select(s => sourceGroupFolders.GetValueOrDefault(s)).ToArray();
 
-					statisticsItems.Add(new StatisticsDto(
+					statisticsItems.Add(StatisticsDto.CreateGroupStatisticsDto(
 						$"{joinedId}",
-						sourceStatisticsItem.Type,
-						sourceStatisticsItem.Time,
-						timelineIdentifier,
 						sourceStatisticsItem.Name,
+						sourceStatisticsItem.Color,
+						timelineIdentifier,
+						sourceStatisticsItem.StatisticsType,
 						groupIdentifiers,
-						tags,
-						sourceGroupStatistic.Delta,
-						sourceStatisticsItem.Category));
+						folders,
+						sourceGroupStatistic.Operator,
+						sourceStatisticsItem.IsVisible));
 					continue;
 				}
 
@@ -119,25 +118,25 @@ internal static partial class StatisticsMigrator
 					// Single throws unless the reader returns exactly one folder for the id, so a
 					// dangling FolderId aborts the whole read.
 					var folderIdentifier = sourceTopStatisticsItem.FolderId != null ? GetFolderIdentifier(timelineIdentifier, sourceDatabaseReader.GetFolders(new[] { sourceTopStatisticsItem.FolderId.Value }, cancellationToken).Single()) : null;
-					statisticsItems.Add(new StatisticsDto(
-						sourceStatisticsItem.Type,
-						sourceStatisticsItem.Time,
-						sourceTimeline != null ? GetTimelineIdentifier(sourceTimeline) : null,
+					statisticsItems.Add(StatisticsDto.CreateTopStatisticsDto(
 						sourceStatisticsItem.Name,
-						sourceTopStatisticsItem.TagUsed,
-						Convert.ToInt32(sourceTopStatisticsItem.Order),
+						sourceStatisticsItem.Color,
+						timelineIdentifier,
+						sourceStatisticsItem.StatisticsType,
+						sourceTopStatisticsItem.TopCount,
+						GetKeyType(sourceTopStatisticsItem.TopType),
 						folderIdentifier));
 					continue;
 				}
 
-				// Items in neither table keep only type, time and name; the timeline identifier is
+				// Items in neither table keep only name, color and type; the timeline identifier is
 				// dropped even when a timeline was found.
 				statisticsItems.Add(new StatisticsDto(
 					null,
-					sourceStatisticsItem.Type,
-					sourceStatisticsItem.Time,
-					null,
 					sourceStatisticsItem.Name,
+					sourceStatisticsItem.Color,
+					null,
+					sourceStatisticsItem.StatisticsType,
 					null,
 					null,
 					null,
@@ -147,16 +146,13 @@ internal static partial class StatisticsMigrator
 					null));
 			}
 
-			// Each group gets a new Guid, so repeated runs never reuse group ids.
+			// A new group: id 0, so the store assigns the id when it is saved.
 			StatisticsGroupDto statisticsGroup = new StatisticsGroupDto(
-				0,
-				sourceStatisticsGroup.FromTimeUtc,
-				sourceStatisticsGroup.ToTimeUtc,
-				sourceStatisticsGroup.SchemaVersionMajor,
-				sourceStatisticsGroup.SchemaVersionMinor,
-				sourceStatisticsGroup.Total,
-				null,
-				Guid.NewGuid(),
+				sourceStatisticsGroup.Name,
+				sourceStatisticsGroup.StatisticsGroupType,
+				sourceStatisticsGroup.DisplayOrder,
+				sourceStatisticsGroup.GraphType,
+				sourceStatisticsGroup.GroupBy,
 				statisticsItems);
 
 			statisticsGroups.Add(statisticsGroup);
@@ -171,7 +167,7 @@ internal static partial class StatisticsMigrator
 		string name;
 		string friendlyName;
 		KeyValuePair<string, object>[] additionalProperties;
-		GroupValuesExtractor.GetGroupParams(timelineIdentifier, group, out identifier, out name, out friendlyName, out additionalProperties);
+		EntityValueFactory.CreateGroupValues(timelineIdentifier, group, out identifier, out name, out friendlyName, out additionalProperties);
 
 		return identifier;
 	}
@@ -181,7 +177,7 @@ internal static partial class StatisticsMigrator
 		string timelineIdentifierToUse;
 		string groupName;
 		string friendlyName;
-		FolderValuesExtractor.GetFolderParams(timelineIdentifier, folder, out timelineIdentifierToUse, out groupName, out friendlyName);
+		EntityValueFactory.CreateFolderValues(timelineIdentifier, folder, out timelineIdentifierToUse, out groupName, out friendlyName);
 
 		return timelineIdentifierToUse;
 	}
@@ -190,19 +186,19 @@ internal static partial class StatisticsMigrator
 	{
 		// Throws when the identifier is not one of the four registered item types; the cast relies
 		// on TargetKind values 0 to 3.
-		return (int) ItemTypeTable.GetByValue(timelineId);
+		return (int) ItemTypeTable[timelineId];
 	}
 
 	private static string GetTimelineIdentifier(SourceTimeline timeline)
 	{
-		// Matches on the enum's name text, so the source string must equal it exactly, case
+		// Matches on the schema type name, so the source string must equal it exactly, case
 		// included.
-		ChangeLogSchema schema = ChangeLogSchemas.All.FirstOrDefault(s => s.TimelineType.ToString() == timeline.TimelineType);
+		ChangeLogSchema schema = ChangeLogSchemas.All.FirstOrDefault(s => s.Type.Name == timeline.TypeName);
 		if (schema == null)
 		{
-			throw new ArithmeticException("Cannot find timeline schema for '" + timeline.TimelineType + "'");
+			throw new ArithmeticException("Cannot find timeline schema for '" + timeline.TypeName + "'");
 		}
-		return schema.TimelineType.ToString();
+		return schema.Type.Name;
 	}
 
 }

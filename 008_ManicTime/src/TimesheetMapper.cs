@@ -14,38 +14,37 @@ internal static class TimesheetMapper
 {
   public static Timesheet[] ReadTimesheets(SourceDatabaseReader reader, MigrationInfo migrationInfo, CancellationToken cancellationToken)
   {
-    return reader.GetTimeSheets(cancellationToken).Select(x => LoadTimesheet(x,migrationInfo)).ToArray();
+    return reader.GetTimesheets(cancellationToken).Select(x => LoadTimesheet(x,migrationInfo)).ToArray();
   }
 
   private static Timesheet LoadTimesheet(SourceTimeSheet source, MigrationInfo migrationInfo)
   {
     Timesheet timesheet = new Timesheet();
-    SourceDateRangeViewSave dateRange = source.SavedView;
+    SourceDateRangeViewSave dateRange = source.DateRangeViewSave;
     // A missing saved view gives no range type, stored as -1, and null start and end dates.
-    SourceDateRangeType? dateRangeType = (dateRange == null) ? (SourceDateRangeType?)null : (SourceDateRangeType?)dateRange.RangeType;
+    SourceDateRangeType? dateRangeType = (dateRange == null) ? (SourceDateRangeType?)null : (SourceDateRangeType?)dateRange.DateRangeType;
 
     int? rangeType = (int?)dateRangeType;
-    timesheet.SetDateRangeType(rangeType ?? -1);
+    timesheet.DateRangeType = rangeType ?? -1;
 
-    timesheet.SetStartDate(dateRange != null ? dateRange.StartDate.ToString() : null);
-    timesheet.SetEndDate(dateRange != null ? dateRange.EndDate.ToString() : null);
+    timesheet.From = dateRange != null ? dateRange.From.ToString() : null;
+    timesheet.To = dateRange != null ? dateRange.To.ToString() : null;
 
-    timesheet.SetGroupByFilter((int)source.GroupFilter);
-    timesheet.SetDayDisplayType(source.MonitoredItems.DayDisplayType);
-    timesheet.SetMonitoredItemsMode(source.MonitoredItems.Mode);
-    timesheet.SetMonitoredItems(string.Join<int>(",", source.MonitoredItems.Ids));
+    timesheet.TotalBy = (int)source.TotalByViewSave;
+    timesheet.IncludeNotes = source.ColumnsViewSave.IncludeComments;
+    timesheet.HideZeroResultColumns = source.ColumnsViewSave.HideZeroResultColumns;
+    timesheet.GroupBy = string.Join<int>(",", source.ColumnsViewSave.ColumnTypes);
     // Only resolved filters are joined, so an empty or fully unresolved list yields an empty
     // string.
-    timesheet.SetGroupFilters(string.Join(",", GetTimelineGroupFilters(source.Filter.TimelineGroupFilters, migrationInfo).ToArray()));
-    timesheet.SetTimeSpanMatchType(source.TimeSpanFilter.MatchType);
-    timesheet.SetTimeSpan(source.TimeSpanFilter.TimeSpan);
-    timesheet.SetTimeSpanType((int)source.TimeSpanFilter.TimeSpanType);
-    timesheet.SetTimeSpanMatchPart(source.TimeSpanFilter.MatchPart);
-    timesheet.SetUseTimeRange(source.UseTimeRange);
-    timesheet.SetEnabled(!source.Enabled);
-    timesheet.SetName(source.Name);
-    timesheet.SetOrder(source.Order);
-    timesheet.SetIsDeleted(false);
+    timesheet.DataFromIds = string.Join(",", GetTimelineGroupFilters(source.TimelineSelectViewSave.SelectedTimelines, migrationInfo).ToArray());
+    timesheet.EnableRounding = source.RoundViewSave.EnableRounding;
+    timesheet.RoundAccuracy = source.RoundViewSave.RoundingPrecision;
+    timesheet.RoundType = (int)source.RoundViewSave.RoundingOption;
+    timesheet.NeverRoundToZero = source.RoundViewSave.NeverRoundToZero;
+    timesheet.Filter = source.Filter;
+    timesheet.UseDecimalFormat = !source.UseTimeFormat;
+    timesheet.Name = source.Name;
+    timesheet.NameTranslationKey = source.NameTranslationKey;
 
     return timesheet;
   }
@@ -78,15 +77,17 @@ internal static class TimesheetMapper
       return false;
     if (!int.TryParse(parts[0], out id))
       return false;
-    if (!migrationInfo.Classification.TryGetLabelPath(id, out labelPath))
+    ViewTimeline labelTimeline;
+    if (!migrationInfo.SourceTimelineIdToTargetTimelineMap.TryGetValue(id, out labelTimeline))
       return false;
+    labelPath = labelTimeline.SchemaName;
     string timelineName = parts[1];
     result = timelineName;
     // When a migrated timeline already has this name, report no match so the filter falls through
     // to the id lookup, which resets result.
-    if (migrationInfo.Timelines.Values.Any(x => x.Name == timelineName))
+    if (migrationInfo.SourceTimelineIdToTargetTimelineMap.Values.Any(x => x.DisplayName == timelineName))
       return false;
-    // For example, id 5 with label path "Projects" and name "Work" gives "Timeline:Projects/Work".
+    // For example, id 5 of schema "ManicTime/Tags" and name "Work" gives "Timeline:ManicTime/Tags/Work".
     result = string.Concat("Timeline:", labelPath, "/", result);
     return true;
   }
@@ -95,18 +96,18 @@ internal static class TimesheetMapper
   {
     int id;
     result = null;
-    if (!int.TryParse(filter, out id) || !migrationInfo.Timelines.ContainsKey(id))
+    if (!int.TryParse(filter, out id) || !migrationInfo.SourceTimelineIdToTargetTimelineMap.ContainsKey(id))
       return false;
 
-    ViewTimeline viewTimeline = migrationInfo.Timelines[id];
+    ViewTimeline viewTimeline = migrationInfo.SourceTimelineIdToTargetTimelineMap[id];
     // The prefix depends on the timeline type: overview timelines are referenced by definition,
     // planner timelines by name, and all others by key.
-    if (viewTimeline.TimelineType == "Overview")
-      result = "TimelineDefinition:" + viewTimeline.Definition;
-    else if (viewTimeline.TimelineType == "Planner")
-      result = "TimelineName:" + viewTimeline.Name;
+    if (viewTimeline.SchemaName == "Overview")
+      result = "TimelineDefinition:" + viewTimeline.SourceAddress;
+    else if (viewTimeline.SchemaName == "Planner")
+      result = "TimelineName:" + viewTimeline.DisplayName;
     else
-      result = "Timeline:" + viewTimeline.Key;
+      result = "Timeline:" + viewTimeline.TimelineKey;
     return true;
   }
 }

@@ -5,7 +5,7 @@ using System.Text;
 
 internal static class TripleDesCipher
 {
-    internal static string EncryptTripleDes(string value)
+    internal static string DecryptTripleDes(string value)
     {
         var provider = new TripleDESCryptoServiceProvider();
         var key = "<triple-des-key>";
@@ -17,7 +17,7 @@ internal static class TripleDesCipher
         return Encoding.UTF8.GetString(result);
     }
 
-    internal static string DecryptTripleDes(string value)
+    internal static string EncryptTripleDes(string value)
     {
         var provider = new TripleDESCryptoServiceProvider();
         var key = "<triple-des-key>";

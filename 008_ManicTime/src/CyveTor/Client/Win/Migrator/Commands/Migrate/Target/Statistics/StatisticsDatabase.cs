@@ -1,8 +1,9 @@
 using System.Threading;
 using System.Threading.Tasks;
+using Shared.Storage;
 using Shared.Storage.DocumentDb;
 
-namespace CyveTor.Client.Win.Migrator.Commands.Migrate.Target.Statistics
+namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Target.Statistics
 {
 	public class StatisticsDatabase
 	{
@@ -13,25 +14,23 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate.Target.Statistics
 			_documentDatabase = documentDatabase;
 
 			// Registers the group document layout once per instance; the metadata callback turns
-			// the store's string key back into an int id, so keys must parse as integers.
+			// the store's string id back into an int id, so ids must parse as integers.
 			_documentDatabase
 				.Configure(
 					DocumentConfiguration.Create<StatisticsGroupDto>()
-						.WithName("StatisticsGroups")
-						.WithEntityKey(x => x.StatisticsGroupId, false)
-						.WithIndex(
-							x => x.Name,
-							text => text.Trim().Normalize().ToLowerInvariant())
-						.WithIndex(x => x.UpdatedUtcTime, false)
-						.WithIndex(x => x.Timestamp)
-						.WithMetadata(
+						.SetDocumentType("StatisticsGroups")
+						.SetId(x => x.StatisticsGroupId, false)
+						.SetComputedIndex(x => x.Name?.Trim().Normalize().ToLowerInvariant())
+						.SetUpdatedUtcTime(x => x.UpdatedUtcTime, false)
+						.SetComputedTimestamp(x => x.Timestamp, t => RandomSequence.Parse(t).Next().Format())
+						.SetUpdateDocumentMetadata(
 							(x, metadata) => x.SetMetadata(
-								int.Parse(metadata.Key),
+								int.Parse(metadata.Id),
 								metadata.Timestamp,
 								metadata.UpdatedUtcTime)));
 		}
 
-		public async Task<StatisticsGroupDto> SaveAsync(StatisticsGroupDto statisticsGroup, CancellationToken cancellationToken)
+		public async Task<StatisticsGroupDto> MigrateAsync(StatisticsGroupDto statisticsGroup, CancellationToken cancellationToken)
 		{
 			// Id 0 means the store has not yet assigned a key, so the group is created; any other
 			// id is treated as existing and updated.

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using Newtonsoft.Json;
 
-namespace CyveTor.Client.Win.Migrator.Commands.Migrate.Target.Statistics
+namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Target.Statistics
 {
 	/// <summary>
 	/// Immutable statistic definition; which optional members are set depends on the factory used.

@@ -17,32 +17,32 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Target.ActiveTag
         {
             this.documentDatabase = documentDatabase;
 
-            // Each document type is registered here, before any write, so the Update methods below
-            // can store these four types without further setup.
+            // Each document type is registered here, before any write, so the InsertOrUpdate methods
+            // below can store these four types without further setup.
             this.documentDatabase.Configure(DocumentConfiguration.Create<LastActiveTagController>());
             this.documentDatabase.Configure(DocumentConfiguration.Create<LastStopwatchTag>());
             this.documentDatabase.Configure(DocumentConfiguration.Create<LastPomodoroTag>());
             this.documentDatabase.Configure(DocumentConfiguration.Create<LastTimerDurations>());
         }
 
-        public async Task UpdateLastActiveTagControllerAsync(LastActiveTagController lastActiveTagController, CancellationToken cancellationToken)
+        public async Task InsertOrUpdate(LastActiveTagController lastActiveTagController, CancellationToken cancellationToken)
         {
-            // Despite the Update name, this creates a document. The migration writes each piece of
-            // last-used state once into the new store.
+            // This creates the document: the migration writes each piece of last-used state once
+            // into the new, empty store.
             await this.documentDatabase.CreateAsync(lastActiveTagController, cancellationToken).ConfigureAwait(false);
         }
 
-        public async Task UpdateLastStopwatchTagAsync(LastStopwatchTag lastStopwatchTag, CancellationToken cancellationToken)
+        public async Task InsertOrUpdate(LastStopwatchTag lastStopwatchTag, CancellationToken cancellationToken)
         {
             await this.documentDatabase.CreateAsync(lastStopwatchTag, cancellationToken).ConfigureAwait(false);
         }
 
-        public async Task UpdateLastPomodoroTagAsync(LastPomodoroTag lastPomodoroTag, CancellationToken cancellationToken)
+        public async Task InsertOrUpdate(LastPomodoroTag lastPomodoroTag, CancellationToken cancellationToken)
         {
             await this.documentDatabase.CreateAsync(lastPomodoroTag, cancellationToken).ConfigureAwait(false);
         }
 
-        public async Task UpdateLastTimerDurationsAsync(LastTimerDurations lastTimerDurations, CancellationToken cancellationToken)
+        public async Task InsertOrUpdate(LastTimerDurations lastTimerDurations, CancellationToken cancellationToken)
         {
             await this.documentDatabase.CreateAsync(lastTimerDurations, cancellationToken).ConfigureAwait(false);
         }

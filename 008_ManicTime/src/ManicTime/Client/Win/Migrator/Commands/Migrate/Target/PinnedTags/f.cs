@@ -61,7 +61,7 @@ internal class PinnedTagMapper
 {
   public static PinnedTag[] MapPinnedTags(SourceDatabaseReader sourceDatabaseReader, CancellationToken cancellationToken)
   {
-    SourcePinnedTag[] sourcePinnedTags = aut.gil(sourceDatabaseReader, cancellationToken);
+    SourcePinnedTag[] sourcePinnedTags = sourceDatabaseReader.GetPinnedTags(cancellationToken);
     if (sourcePinnedTags == null)
       return (PinnedTag[]) null;
     return ((IEnumerable<SourcePinnedTag>) sourcePinnedTags).Select<SourcePinnedTag, PinnedTag>(new Func<SourcePinnedTag, PinnedTag>(ConvertPinnedTag)).ToArray<PinnedTag>();
@@ -70,17 +70,17 @@ internal class PinnedTagMapper
   private static PinnedTag ConvertPinnedTag(SourcePinnedTag x)
   {
     // The tag list is copied so that adding the billable label leaves the source array untouched.
-    List<string> source = ((IEnumerable<string>) auu.gin(x)).ToList<string>();
+    List<string> source = ((IEnumerable<string>) x.Tags).ToList<string>();
     // Billable pins get the billable label added to their tags.
-    if (auv.gip(x))
-      auw.gir(source, TagLabels.Billable);
+    if (x.IsBillable)
+      source.Add(TagLabels.Billable);
     // Notes that fail the check are stored as null; PinIndex is carried over unchanged to keep pin
     // order.
     return new PinnedTag { Tags = source.ToArray()
     , 
-    Notes = (SingletonHolder177.dtk(ava.giz(x)) ? null : ava.giz(x))
+    Notes = (string.IsNullOrEmpty(x.Notes) ? null : x.Notes)
     , 
-    PinIndex = avc.gjd(x) };
+    PinIndex = x.PinIndex };
   }
 }
 

@@ -17,10 +17,10 @@ static partial class ServerMigration
     {
         // Reads are materialized up front so each server lookup below scans in-memory arrays
         // rather than re-reading the source.
-        var servers = sourceDatabaseReader.ReadServers(token).ToArray();
-        var serversDocuments = sourceDatabaseReader.ReadServerDocuments(token).ToArray();
-        var timelineShares = sourceDatabaseReader.ReadTimelineShares(token).ToArray();
-        var timelines = sourceDatabaseReader.ReadTimelines(token);
+        var servers = sourceDatabaseReader.GetServers(token).ToArray();
+        var serversDocuments = sourceDatabaseReader.GetServerDocuments(token).ToArray();
+        var timelineShares = sourceDatabaseReader.GetTimelineShares(token).ToArray();
+        var timelines = sourceDatabaseReader.GetTimelines(token).ToArray();
 
         // With no servers there is no active server, so the id is null and the settings list is
         // empty.
@@ -29,29 +29,45 @@ static partial class ServerMigration
             return Tuple.Create((int?)null, new SettingsServerDto[0]);
         }
 
-        // Preference order: the first Online server, else the first enabled one, else the first
-        // server read. First() cannot throw here because the list is known to be non-empty.
-        var activeServer = servers.FirstOrDefault(xs => xs.ServerType == SourceServerType.Online) ??
-                           servers.FirstOrDefault(xs => xs.Enabled) ??
+        // Preference order: the first server tags are synced from, else the first server read.
+        // First() cannot throw here because the list is known to be non-empty.
+        var activeServer = servers.FirstOrDefault(xs => xs.SyncTagsFromServer) ??
                            servers.First();
 
-        return Tuple.Create((int?)activeServer.Id, servers.Select(item =>
+        return Tuple.Create((int?)activeServer.ServerId, servers.Select(item =>
         {
             // A server may have no documents row; FirstOrDefault then passes null to ToDto.
-            var documents = serversDocuments.FirstOrDefault(x => x.Id == item.Id);
-            var shares = timelineShares.Where(x => x.ServerId == item.Id);
+            var documents = serversDocuments.FirstOrDefault(x => x.ServerId == item.ServerId);
+            var shares = timelineShares.Where(x => x.ServerId == item.ServerId);
 
-            // Single throws if a shared timeline key matches no timeline or more than one, which
-            // aborts the whole migration. Only the active server is flagged as active.
-            var settings = ToDto(item, documents, shares.Select(timeline => timelines.Single(x => x.Key == timeline.TimelineKey)).ToArray(), item == activeServer, converter);
+            // Single throws if a shared timeline id matches no timeline or more than one, which
+            // aborts the whole migration.
+            var settings = ToDto(item, documents, shares.Select(timeline => timelines.Single(x => x.TimelineId == timeline.TimelineId)).ToArray(), converter);
 
             // Records old-to-new id mapping; Add throws on a duplicate source server id. The
             // mapping is filled while the array below is built, so it is complete only after
             // ToArray runs.
-            migrationInfo.ServerIds.Add(item.Id, settings.Id);
+            migrationInfo.SourceServerIdToTargetServerIdMap.Add(item.ServerId, settings.Id);
 
             return settings;
         }).ToArray());
+    }
+
+    /// <summary>
+    /// Each migrated server gets a new id; its password is stored protected for the current user.
+    /// </summary>
+    private static SettingsServerDto ToDto(SourceServer server, SourceServerDocument document, SourceTimeline[] timelines, IStringConverter converter)
+    {
+        return new SettingsServerDto
+        {
+            Id = Guid.NewGuid().ToString(),
+            Url = server.Url,
+            Username = server.Username,
+            Password = server.Password == null ? null : converter.Convert(server.Password),
+            IsSyncPaused = document != null && document.IsPaused,
+            ApproveTagsType = SettingsServerDto.ApproveServerTagsTypeMap[server.ApproveServerTagsType],
+            Timelines = timelines.Select(x => new SettingsServerTimelineDto { SchemaName = x.TypeName }).ToArray()
+        };
     }
 }
 
@@ -70,9 +86,9 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Target.Server
             ApproveServerTagsTypeMap = new BiDictionary<string, Source.Server.ApproveServerTagsType>();
 
             //server tags
-            ApproveServerTagsTypeMap.Set(nameof(Source.Server.ApproveServerTagsType.Unknown), Source.Server.ApproveServerTagsType.Unknown);
-            ApproveServerTagsTypeMap.Set(nameof(Source.Server.ApproveServerTagsType.DoNotUpdate), Source.Server.ApproveServerTagsType.DoNotUpdate);
-            ApproveServerTagsTypeMap.Set(nameof(Source.Server.ApproveServerTagsType.UpdateAutomatically), Source.Server.ApproveServerTagsType.UpdateAutomatically);
+            ApproveServerTagsTypeMap.Add(nameof(Source.Server.ApproveServerTagsType.Unknown), Source.Server.ApproveServerTagsType.Unknown);
+            ApproveServerTagsTypeMap.Add(nameof(Source.Server.ApproveServerTagsType.DoNotUpdate), Source.Server.ApproveServerTagsType.DoNotUpdate);
+            ApproveServerTagsTypeMap.Add(nameof(Source.Server.ApproveServerTagsType.UpdateAutomatically), Source.Server.ApproveServerTagsType.UpdateAutomatically);
         }
 
         public string Id { get; set; }

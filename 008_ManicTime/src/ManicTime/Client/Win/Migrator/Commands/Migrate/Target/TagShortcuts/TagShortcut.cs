@@ -30,7 +30,7 @@ internal class TagShortcutMapper
     // ToArray reads the whole sequence before the token can be checked again.
     return sources.Select(source => new TagShortcut()
     {
-      Tags = source.Tags,
+      Tags = source.TagGroups,
       Notes = source.Notes,
       Key = source.Key
     }).ToArray();

@@ -1,6 +1,7 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
+using Shared.Storage;
 using Shared.Storage.DocumentDb;
 
 namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Target.TagSource
@@ -14,21 +15,23 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Target.TagSource
       _documentDatabase = documentDatabase;
 
       // Configuration runs in the constructor, so each instance registers the document shape
-      // before any save.
+      // before any save. The id comes from the list itself and is never generated; the timestamp
+      // is kept in metadata only, each write advances it, and it is restored onto the dto when
+      // read.
       _documentDatabase.Configure(
         DocumentConfiguration
         .Create<TagCombinationListDto>()
-        .WithName("")
-        .WithKey(x => x.TagCombinationListId, false)
-        .IndexPrimaryKey()
-        .IndexBy(x => x.CacheTimestamp, value => value.Trim().ToLowerInvariant().Normalize())
-        .WithTimestamp(x => x.Timestamp)
-        .WithMetadata(
+        .SetDocumentType("TagSourceTagCombinationList")
+        .SetId(x => x.TagCombinationListId, false)
+        .DisableSequence()
+        .SetComputedTimestamp(x => x.Timestamp, t => RandomSequence.Parse(t).Next().Format())
+        .DoNotSerialize(x => x.Timestamp)
+        .SetUpdateDocumentMetadata(
           (dto, metadata) =>
           {
-            // Keys are parsed as integers; a non-numeric key throws here. Example: key "42" sets
+            // Ids are parsed as integers; a non-numeric id throws here. Example: id "42" sets
             // the id to 42.
-            var id = Convert.ToInt32(metadata.Key);
+            var id = Convert.ToInt32(metadata.Id);
             dto.TagCombinationListId = id;
             // The timestamp comes from storage metadata, overwriting whatever the document held.
             dto.Timestamp = metadata.Timestamp;

@@ -1,5 +1,7 @@
 using ManicTime.Client.Win.Migrator.Commands.Migrate.Source;
 using ManicTime.Client.Win.Migrator.Commands.Migrate.Source.TagSource;
+using ManicTime.Client.Win.Migrator.Commands.Migrate.Target.TagSource.FreshBooks;
+using ManicTime.Client.Win.Migrator.Commands.Migrate.Target.TagSource.ServerTags;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
@@ -14,16 +16,16 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Target.TagSource
         public static Tuple<int, TagSourceInstanceDocument>[] CreateTagSourceInstanceDocuments(SourceDatabaseReader sourceDatabaseReader, MigrationInfo migrationInfo, CancellationToken cancellationToken)
         {
             return sourceDatabaseReader
-                .ReadTagSourceInstanceDocuments(cancellationToken)
+                .GetTagSourceInstanceDocuments(cancellationToken)
                 .SkipDuplicates(sourceDatabaseReader, migrationInfo, cancellationToken)
-                .Select(x => new Tuple<int, TagSourceInstanceDocument>(x.Id, CreateTagSourceInstanceDocument(x)))
+                .Select(x => new Tuple<int, TagSourceInstanceDocument>(x.DocumentId, CreateTagSourceInstanceDocument(x)))
                 .ToArray();
         }
 
         public static TagCombinationListDto[] CreateTagSourceInstanceCacheDocuments(SourceDatabaseReader sourceDatabaseReader, Dictionary<int, int> migratedTagSourceInstanceIdMap, CancellationToken cancellationToken)
         {
             var sourceTagSourceInstanceCacheDocuments = sourceDatabaseReader
-                .ReadTagSourceInstanceCacheDocuments(cancellationToken)
+                .GetTagSourceInstanceCacheDocuments(cancellationToken)
                 .ToArray();
 
             return migratedTagSourceInstanceIdMap
@@ -34,17 +36,24 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Target.TagSource
 
         private static IEnumerable<SourceTagSourceInstanceDocument> SkipDuplicates(this IEnumerable<SourceTagSourceInstanceDocument> sourceTagSourceInstanceDocuments, SourceDatabaseReader sourceDatabaseReader, MigrationInfo migrationInfo, CancellationToken cancellationToken)
         {
+            // The active-tag and pinned-tag sources exist once; a later instance of either is a
+            // duplicate and is dropped.
+            var migratedSingleTagSourceIds = new HashSet<string>();
             foreach (var sourceTagSourceInstanceDocument in sourceTagSourceInstanceDocuments)
             {
-                var tagSourceId = sourceTagSourceInstanceDocument.TagSourceId;
+                var tagSourceId = sourceTagSourceInstanceDocument.ServiceProviderId;
                 SourceTagSourceInstanceDocument sourceTagSourceInstanceDocumentOrNull;
-                if (tagSourceId == "ActiveTag")
+                if (tagSourceId == "ActiveTag" || tagSourceId == "PinnedTag")
                 {
-                    sourceTagSourceInstanceDocumentOrNull = sourceTagSourceInstanceDocument.ReplaceDuplicateWithSourceMigratedOrNull(migrationInfo);
+                    sourceTagSourceInstanceDocumentOrNull = migratedSingleTagSourceIds.Add(tagSourceId) ? sourceTagSourceInstanceDocument : null;
                 }
-                else if (tagSourceId == "PinnedTag")
+                else if (tagSourceId == "FreshBooks")
                 {
-                    sourceTagSourceInstanceDocumentOrNull = sourceTagSourceInstanceDocument.ReplaceDuplicateWithMigrationOrNull(sourceDatabaseReader, cancellationToken);
+                    sourceTagSourceInstanceDocumentOrNull = FreshBooksHelper.MigrateDocument(sourceTagSourceInstanceDocument, sourceDatabaseReader, cancellationToken);
+                }
+                else if (tagSourceId == "ServerTags")
+                {
+                    sourceTagSourceInstanceDocumentOrNull = ServerTagsHelper.MigrateDocument(sourceTagSourceInstanceDocument, migrationInfo);
                 }
                 else
                 {
@@ -62,11 +71,11 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Target.TagSource
         {
             return new TagSourceInstanceDocument
             {
-                TagSourceId = sourceTagSourceInstanceDocument.TagSourceId,
-                DepthIndex = sourceTagSourceInstanceDocument.DepthIndex,
-                Color = sourceTagSourceInstanceDocument.Color,
-                Position = sourceTagSourceInstanceDocument.Position,
-                Settings = JsonConvert.DeserializeObject<ExpandoObject>(sourceTagSourceInstanceDocument.Settings ?? string.Empty)
+                ServiceProviderId = sourceTagSourceInstanceDocument.ServiceProviderId,
+                Name = sourceTagSourceInstanceDocument.Name,
+                StartingTags = sourceTagSourceInstanceDocument.StartingTags,
+                IsApprovedTagSource = sourceTagSourceInstanceDocument.IsApprovedTagSource,
+                Settings = JsonConvert.DeserializeObject<ExpandoObject>(sourceTagSourceInstanceDocument.SerializedSettings ?? string.Empty)
             };
         }
 
@@ -78,15 +87,11 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Target.TagSource
             }
             return new TagCombinationListDto
             {
-                TagSourceInstanceId = tagSourceInstanceDocumentId,
-                Combinations = sourceTagSourceInstanceCacheDocument.Combination
-                    .Select(x => new TagCombinationDto
-                    {
-                        Concatenated = x.Concatenated,
-                        Ids = x.Ids
-                    })
-                    .ToArray(),
-                NumberOfTaggedDays = sourceTagSourceInstanceCacheDocument.NumberOfTaggedDays
+                TagCombinationListId = tagSourceInstanceDocumentId,
+                CacheTimestamp = sourceTagSourceInstanceCacheDocument.Timestamp,
+                TagCombinations = sourceTagSourceInstanceCacheDocument.Tags
+                    .Select(x => new TagCombinationDto(x.Tags, x.Notes))
+                    .ToArray()
             };
         }
     }

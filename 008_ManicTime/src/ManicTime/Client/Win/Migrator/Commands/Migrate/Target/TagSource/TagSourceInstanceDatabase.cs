@@ -1,6 +1,7 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
+using Shared.Storage;
 using Shared.Storage.DocumentDb;
 
 namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Target.TagSource
@@ -16,27 +17,27 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Target.TagSource
         public TagSourceInstanceDatabase(DocumentDatabase documentDatabase)
         {
             _documentDatabase = documentDatabase;
-            // The unique constraint compares names after trimming and lower-casing, so " Work" and
-            // "work" count as the same name and cannot both be stored.
+            // The key compares names after trimming and lower-casing, so " Work" and "work" give
+            // the same key.
             _documentDatabase.Configure<TagSourceInstanceDocument>(
                 DocumentConfiguration.Create<TagSourceInstanceDocument>()
-                .Name("TagSourceInstances")
-                .Id(
+                .SetDocumentType("TagSourceInstances")
+                .SetId(
                     doc => doc.TagSourceInstanceId,
                     false
                 )
-                .UniqueConstraint(
-                    doc => doc.Name,
-                    key => key.Trim().ToLowerInvariant()
+                .SetComputedKey(
+                    doc => doc.Name?.Trim().ToLowerInvariant()
                 )
-                .Timestamp(
-                    doc => doc.Timestamp
+                .SetComputedTimestamp(
+                    doc => doc.Timestamp,
+                    t => RandomSequence.Parse(t).Next().Format()
                 )
-                .UpdatedUtcTime(
+                .SetUpdatedUtcTime(
                     doc => doc.UpdatedUtcTime,
                     false
                 )
-                .ConfigureMetadata(
+                .SetUpdateDocumentMetadata(
                     (document, metadata) => new TagSourceInstanceDocument(
                         Convert.ToInt32(metadata.Id),
                         document.ServiceProviderId,
@@ -44,7 +45,7 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Target.TagSource
                         document.StartingTags,
                         document.IsApprovedTagSource,
                         document.Settings,
-                        metadata.CreatedUtcTime,
+                        metadata.UpdatedUtcTime,
                         metadata.Timestamp
                     )
                 )
@@ -52,8 +53,7 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Target.TagSource
         }
 
         /// <summary>
-        /// Always creates a new record; saving a name that already exists under the unique
-        /// constraint is left to the database to reject.
+        /// Always creates a new record.
         /// </summary>
         public async Task<TagSourceInstanceDocument> SaveAsync(
             TagSourceInstanceDocument tagSourceInstance,

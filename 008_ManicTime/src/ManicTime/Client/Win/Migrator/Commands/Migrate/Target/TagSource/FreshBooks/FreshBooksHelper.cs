@@ -1,3 +1,5 @@
+using System;
+using System.Globalization;
 using System.Linq;
 using System.Threading;
 using ManicTime.Client.Win.Migrator.Commands.Migrate.Source;
@@ -19,10 +21,10 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Target.TagSource.FreshB
             CancellationToken cancellationToken
         )
         {
-            var settings = JsonConvert.DeserializeObject<SourceFreshBooksTagSourceSettings>(document.Settings);
+            var settings = JsonConvert.DeserializeObject<SourceFreshBooksTagSourceSettings>(document.SerializedSettings);
             // Every daily entry document is attached to this one setup; no filtering by setup is
             // done here.
-            var documents = sourceDatabaseReader.ReadFreshBooksDailyTimeEntryPerProjectDocuments(cancellationToken);
+            var documents = sourceDatabaseReader.GetFreshBooksDailyTimeEntryPerProjectDocuments(cancellationToken);
             
             var targetDocument = new FreshBooksTagSourceSettings()
             {
@@ -38,14 +40,14 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Target.TagSource.FreshB
                 Documents = documents.Select(x => new FreshBooksDailyTimeEntryPerProjectDocument
                 {
                     PluginOwnedTimeEntryIds = x.PluginOwnedTimeEntryIds,
-                    Index = $"{x.Date}_{x.ProjectId}"
+                    Index = FreshBooksDailyTimeEntryPerProjectDocument.CreateIndex(x.Index2, DateTime.Parse(x.Index1, CultureInfo.InvariantCulture))
                 })
                 .ToArray()
             };
             
             // Default serializer settings, so the property names of FreshBooksTagSourceSettings
             // define the stored JSON shape.
-            document.Settings = JsonConvert.SerializeObject(targetDocument, new JsonSerializerSettings());
+            document.SerializedSettings = JsonConvert.SerializeObject(targetDocument, new JsonSerializerSettings());
 
             return document;
         }
