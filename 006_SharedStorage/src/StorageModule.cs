@@ -2,6 +2,7 @@ using System;
 using Autofac;
 using Shared.Storage.DatabaseInitialization;
 using Shared.Storage.DatabaseInitialization.Locking;
+using Shared.Storage.AppSettings;
 using Shared.Storage.Diagnostics;
 using Shared.Storage.Reporting;
 using Shared.Storage.Reporting.ActivityReport.ActivityReader;
@@ -124,20 +125,7 @@ namespace Shared.Storage
             // TagService alone in this group is not a single instance; a new one is made on each
             // resolution.
             builder.RegisterType<TagService>();
-            builder.RegisterType<FolderService>().SingleInstance();
-            builder.RegisterType<GroupService>().SingleInstance();
             builder.RegisterType<LocationService>().SingleInstance();
-            builder.RegisterType<FolderReader>().SingleInstance();
-            builder.RegisterType<GroupReader>().SingleInstance();
-            builder.RegisterType<GroupListReader>().SingleInstance();
-            builder.RegisterType<TimelineEntityService>().SingleInstance();
-            builder.RegisterType<FolderServiceChangeGenerator>().SingleInstance();
-            builder.RegisterType<GroupServiceChangeGenerator>().SingleInstance();
-            builder.RegisterType<GroupListServiceChangeGenerator>().SingleInstance();
-            builder.RegisterType<ActivityService>().SingleInstance();
-            builder.RegisterType<ActivityServiceChangeGenerator>().SingleInstance();
-            builder.RegisterType<TagServiceChangeGenerator>().SingleInstance();
-            builder.RegisterType<LocationServiceChangeGenerator>().SingleInstance();
 
             // Each document cache is keyed by a string id and ages entries by the document's
             // timestamp; ServerUser and SqlReport turn numeric ids into strings for the key.

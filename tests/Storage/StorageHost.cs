@@ -9,17 +9,7 @@ using Finkit.ManicTime.Shared.Ioc.Autofac;
 using Finkit.ManicTime.Shared.StartupServices;
 using Shared.Storage;
 using Shared.Storage.DatabaseInitialization;
-using Shared.Storage.DatabaseInitialization.Locking;
-using Shared.Storage.DocumentCaching;
 using Shared.Storage.Sqlite;
-using Shared.Storage.Timelines;
-using Shared.Storage.Timelines.ChangeLogs.Indexes;
-using Shared.Storage.Timelines.ChangeLogs.Indexes.EntityChangeByEntityId;
-using Shared.Storage.Timelines.ChangeLogs.Indexes.EntityChangeByEntityTypeAndId;
-using Shared.Storage.Timelines.ChangeLogs.Indexes.EntityKey;
-using Shared.Storage.Timelines.ChangeLogs.Indexes.EntityReferenceCount;
-using Shared.Storage.Timelines.Diagnostics;
-using Shared.Storage.Timelines.Locking;
 
 namespace Tests.Storage
 {
@@ -61,31 +51,8 @@ namespace Tests.Storage
             builder.RegisterInstance(new GlobalAppSettings(new MemorySettingsSource(settings))).AsSelf().As<IGlobalAppSettingsSnapshot>();
             builder.Register(c => container).As<IContainer>().ExternallyOwned();
             builder.RegisterAssemblyModules(typeof(SharedModule).Assembly, typeof(StorageConfigurationService).Assembly, typeof(SqliteDatabaseProvider).Assembly);
-            RegisterTimelineStorage(builder);
             container = builder.Build();
             Container = container;
-        }
-
-        // What StorageModule registers for the timeline store, until StorageModule is in the build.
-        private static void RegisterTimelineStorage(ContainerBuilder builder)
-        {
-            builder.RegisterType<DatabaseInitializer>().SingleInstance();
-            builder.RegisterType<Shared.Storage.AppSettings.SettingsDatabase>().SingleInstance();
-            builder.RegisterType<ProcessDatabaseLockProvider>().SingleInstance();
-            builder.RegisterType<ChangeLogEntityChangeByEntityIdIndex>().As<IChangeLogIndexName>().As<IChangeLogEntityChangeByEntityIdIndexReader>().As<IChangeLogIndexUpdater>();
-            builder.RegisterType<ChangeLogEntityChangeByEntityTypeAndIdIndex>().As<IChangeLogIndexName>().As<IChangeLogEntityChangeByEntityTypeAndIdIndexReader>().As<IChangeLogIndexUpdater>();
-            builder.RegisterType<ChangeLogEntityKeyIndex>().As<IChangeLogIndexName>().As<IChangeLogEntityKeyIndexReader>().As<IChangeLogIndexUpdater>();
-            builder.RegisterType<ChangeLogEntityReferenceCountIndex>().As<IChangeLogIndexName>().As<IChangeLogEntityReferenceCountIndexReader>().As<IChangeLogIndexUpdater>();
-            builder.RegisterType<ChangeLogIndexUpdateScheduler>().SingleInstance();
-            builder.RegisterType<ChangeLogIndexUpdater>().SingleInstance();
-            builder.RegisterType<TimelineService>().As<ITimelineService>().SingleInstance();
-            builder.RegisterType<TimelineConstraintService>().SingleInstance();
-            builder.RegisterType<TimelineLockService>().SingleInstance();
-            builder.RegisterType<TimelineIndexService>().As<ITimelineIndexService>().SingleInstance();
-            builder.RegisterType<PrivateChangeWinsMergeStrategy>().As<IEntityValuesMergeStrategy>();
-            builder.RegisterType<TimelineEnvironmentDatabase>().SingleInstance();
-            builder.Register(c => new TimestampedDocumentWithAgeCache<Timeline>(u => u.TimelineKey, t => t.Timestamp)).AsSelf().SingleInstance();
-            builder.Register(c => new TimestampedDocumentWithAgeCache<TimelineEnvironment>(te => te.Environment.EnvironmentId, te => te.Timestamp)).AsSelf().SingleInstance();
         }
 
         public void Dispose()

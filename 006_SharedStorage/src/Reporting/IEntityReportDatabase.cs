@@ -13,6 +13,8 @@ namespace Shared.Storage.Reporting
 
         Task<ReportFolder[]> GetFoldersAsync(string timelinePublishKey, int[] folderIds, CancellationToken cancellationToken);
 
+        Task<ReportGroup[]> GetGroupsAsync(string timelinePublishKey, CancellationToken cancellationToken);
+
         Task<ReportGroup[]> GetGroupsAsync(string timelinePublishKey, int[] groupIds, CancellationToken cancellationToken);
 
         Task<ReportGroup[]> GetGroupsAsync(string timelinePublishKey, string[] groupKeys, CancellationToken cancellationToken);

@@ -169,7 +169,7 @@ namespace Shared.Storage.TimelineAlerts
                     break;
                 }
                 default:
-                    throw new ArgumentOutOfRangeException(timeline.Schema.Type.BaseType.BaseType.Name);
+                    throw new ArgumentOutOfRangeException(timeline.Schema.Type.BaseType.Name);
             }
 
             return displaysByAlertId;

@@ -89,7 +89,7 @@ namespace Shared.Storage.TimelineEntities
             Dictionary<int, Change> existingActivityChangesById = existingActivityChangesToUpdateArray.ToDictionary(c => c.EntityId, c => c);
 
             //create new activities
-            IEnumerable<Change> newActivityChanges = changeOperations[ChangeType.New]
+            IEnumerable<Change> newActivityChanges = changeOperations[ChangeType.Create]
                 .Select(c =>
                     {
                         RandomSequence nextChangeId = getNextChangeId();
@@ -194,7 +194,7 @@ namespace Shared.Storage.TimelineEntities
                     // A delete is undone by recreating the entity under a fresh id above
                     // timeline.EntityId, for example 101 when EntityId is 100. The values come
                     // from the change's NewValues with their relations remapped.
-                    undoChanges.Add(new Change(nextChangeId = nextChangeId.Next(), ChangeType.New, timelineChange.EntityType, nextEntityId = nextEntityId + 1, EntityValues.Empty, mapRelationNewValues, true, createdUtcTime: timelineChange.CreatedUtcTime));
+                    undoChanges.Add(new Change(nextChangeId = nextChangeId.Next(), ChangeType.Create, timelineChange.EntityType, nextEntityId = nextEntityId + 1, EntityValues.Empty, mapRelationNewValues, true, createdUtcTime: timelineChange.CreatedUtcTime));
                     entityIdMap.Add(timelineChange.EntityId, nextEntityId);
                 }
                 else
@@ -281,7 +281,7 @@ namespace Shared.Storage.TimelineEntities
             // one directly.
             return new Dictionary<ChangeType, Tuple<int, DateTimeOffset, DateTimeOffset>[]>()
             {
-                { ChangeType.New, newActivities.ToArray() },
+                { ChangeType.Create, newActivities.ToArray() },
                 { ChangeType.Update, updated.ToArray() }, 
                 { ChangeType.Delete, deleted.ToArray() }
             };

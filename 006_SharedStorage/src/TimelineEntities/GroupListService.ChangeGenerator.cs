@@ -4,6 +4,7 @@ using Shared.Storage.Reporting;
 using Shared.Storage.Reporting.ActivityReport;
 using Shared.Storage.Timelines;
 using Shared.Storage.Timelines.ChangeLogs;
+using Shared.Storage.Timelines.ChangeLogs.Schema;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -33,7 +34,7 @@ namespace Shared.Storage.TimelineEntities
             CancellationToken cancellationToken)
         {
             var changes = await _timelineEntityService.GetExistingChangesAsync(
-                        timeline, Schema.EntityTypes.GroupList, groupListIds, cancellationToken)
+                        timeline, EntityTypes.GroupList, groupListIds, cancellationToken)
                 .ConfigureAwait(false);
 
             // Every requested id must have an existing change, and the message lists the missing
@@ -173,7 +174,7 @@ namespace Shared.Storage.TimelineEntities
             Func<RandomSequence> getNextChangeId, CancellationToken cancellationToken)
         {
             var existingChanges = await _timelineEntityService.GetExistingChangesAsync(
-                    timeline, Schema.EntityTypes.GroupList, updatedValues.Keys.ToArray(), cancellationToken)
+                    timeline, EntityTypes.GroupList, updatedValues.Keys.ToArray(), cancellationToken)
                 .ConfigureAwait(false);
 
             // Requested values are layered over the current values, and keys left null are then
@@ -269,7 +270,7 @@ namespace Shared.Storage.TimelineEntities
             // Only group-list delete changes count here. Activity changes produced while merging
             // also land in this list and must not exclude anything.
             var deletedGroupListIds = changes
-                .Where(c => c.EntityType == Schema.EntityTypes.GroupList &&
+                .Where(c => c.EntityType == EntityTypes.GroupList &&
                             c.ChangeType == ChangeType.Delete)
                 .Select(c => c.EntityId)
                 .ToHashSet();

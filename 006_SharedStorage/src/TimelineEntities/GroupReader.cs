@@ -1,11 +1,9 @@
 using Finkit.ManicTime.Shared;
 using Finkit.ManicTime.Shared.Helpers;
 using Autofac;
-using Shared.Storage.Periodization;
 using Shared.Storage.Reporting;
 using Shared.Storage.Timelines;
 using Shared.Storage.Timelines.ChangeLogs.Schema.Operations;
-using Shared.Storage.VersionControl;
 using System;
 using System.Threading;
 using System.Threading.Tasks;

@@ -1,12 +1,10 @@
 using Finkit.ManicTime.Shared;
 using Finkit.ManicTime.Shared.Helpers;
-using Shared.Storage.Periodization;
 using Shared.Storage.Reporting.ActivityReport;
 using Shared.Storage.Timelines;
 using Shared.Storage.Timelines.ChangeLogs;
 using Shared.Storage.Timelines.ChangeLogs.Schema;
 using Shared.Storage.Timelines.ChangeLogs.Schema.Operations;
-using Shared.Storage.VersionControl;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -54,7 +52,7 @@ namespace Shared.Storage.TimelineEntities
             Func<RandomSequence> getNextChangeId,
             CancellationToken cancellationToken)
         {
-            string keyFieldName = timeline.Schema.EntityTypes[Schema.EntityTypes.Group].KeyFieldName;
+            string keyFieldName = timeline.Schema.EntityTypes[EntityTypes.Group].KeyFieldName;
 
             ReadOnlyDictionary<int, string> updatedKeysById = updatedValues
                 .Where(ev => ev.Value.ContainsKey(keyFieldName))
@@ -67,7 +65,7 @@ namespace Shared.Storage.TimelineEntities
             }
 
             Change[] existingGroupChanges = await _timelineEntityService
-                .GetExistingChangesAsync(timeline, Schema.EntityTypes.Group,
+                .GetExistingChangesAsync(timeline, EntityTypes.Group,
                     updatedValues.Keys.ToArray(), cancellationToken)
                 .ConfigureAwait(false);
             Change[] sameKeyGroupChanges;
@@ -77,7 +75,7 @@ namespace Shared.Storage.TimelineEntities
             if (updatedKeysById.Any())
             {
                 sameKeyGroupChanges = await _timelineEntityService
-                    .GetExistingChangesAsync(timeline, Schema.EntityTypes.Group,
+                    .GetExistingChangesAsync(timeline, EntityTypes.Group,
                         updatedKeysById.Values.Distinct().ToArray(), cancellationToken)
                     .ConfigureAwait(false);
             }
@@ -153,7 +151,7 @@ namespace Shared.Storage.TimelineEntities
             CancellationToken cancellationToken)
         {
             Change[] groupChanges = await _timelineEntityService
-                .GetExistingChangesAsync(timeline, Schema.EntityTypes.Group, groupIds, cancellationToken)
+                .GetExistingChangesAsync(timeline, EntityTypes.Group, groupIds, cancellationToken)
                 .ConfigureAwait(false);
 
             // All ids must exist. A duplicate id in groupIds also makes the lengths differ and
@@ -208,7 +206,7 @@ namespace Shared.Storage.TimelineEntities
             CancellationToken cancellationToken)
         {
             var updatedValues = (await _timelineEntityService
-                .GetExistingChangesAsync(timeline, Schema.EntityTypes.Group, groupIds, cancellationToken)
+                .GetExistingChangesAsync(timeline, EntityTypes.Group, groupIds, cancellationToken)
                 .ConfigureAwait(false))
                 .ToDictionary(g => g.EntityId, g => new EntityValues(ChangeLogSchemaOperations.Group(timeline.Schema.Type.Name)
                     .Rename(g.NewValues.GetValueOrDefault<string>("name", null), newName)));
@@ -229,7 +227,7 @@ namespace Shared.Storage.TimelineEntities
             {
                 var folderExists =
                     (await _timelineEntityService
-                        .GetExistingChangesAsync(timeline, Schema.EntityTypes.Folder, new []{folderId.Value}, cancellationToken)
+                        .GetExistingChangesAsync(timeline, EntityTypes.Folder, new []{folderId.Value}, cancellationToken)
                         .ConfigureAwait(false))
                     .Any();
 

@@ -4,64 +4,27 @@ using System.Threading;
 using System.Threading.Tasks;
 using Autofac;
 using Finkit.ManicTime.Shared;
-using Finkit.ManicTime.Shared.Ioc.Autofac;
-using Finkit.ManicTime.Shared.StartupServices;
 using Finkit.ManicTime.Shared.SystemInformation;
-using Microsoft.Extensions.Logging;
-using Microsoft.Extensions.Logging.Abstractions;
 using Shared.Storage;
-using Shared.Storage.DatabaseInitialization;
-using Shared.Storage.DocumentCaching;
 using Shared.Storage.Reporting;
-using Shared.Storage.Reporting.ActivityReport.Sql;
 using Shared.Storage.Reporting.CommonQueries;
-using Shared.Storage.Reporting.ReportQueries.GroupTotal;
-using Shared.Storage.Reporting.ReportQueries.Tags;
-using Shared.Storage.Teams;
 using Shared.Storage.Timelines;
-using Shared.Storage.Timelines.Caching;
 using Shared.Storage.Timelines.ChangeLogs;
 using Shared.Storage.Timelines.ChangeLogs.Schema;
-using Shared.Storage.Users;
 using Xunit;
 
 namespace Tests.Storage.Reporting
 {
     /// <summary>
-    /// The storage with the activity report on and the report services started, registered as
-    /// StorageModule registers them (until StorageModule is in the build).
+    /// The storage with the activity report on and the report services started.
     /// </summary>
     internal static class ReportingHost
     {
         public static readonly SystemEnvironment Environment = new SystemEnvironment { EnvironmentId = "env-1", DeviceName = "pc" };
 
-        public static async Task<StorageHost> StartAsync(bool updateReports = true)
+        public static Task<StorageHost> StartAsync()
         {
-            var host = new StorageHost();
-            host.Build("{\"activityReport\": {\"enabled\": true}}");
-            var builder = new ContainerBuilder();
-            builder.RegisterType<TimelineCache>().As<ITimelineCache>().SingleInstance();
-            builder.Register(c => ((TimelineService)c.Resolve<ITimelineService>()).ObserveTimelineSaves()).SingleInstance();
-            builder.Register(c => ((TimelineCache)c.Resolve<ITimelineCache>()).Observe()).SingleInstance();
-            builder.RegisterType<ReportUpdateController>().SingleInstance();
-            builder.RegisterType<ReportGeneratorRegistry>().SingleInstance();
-            builder.RegisterType<ReportGarbageCollector>().SingleInstance();
-            builder.RegisterType<ReportService>().SingleInstance();
-            builder.RegisterType<CommonReportingQueries>().SingleInstance();
-            builder.RegisterType<UserDatabase>().As<IUserDatabase>().SingleInstance();
-            builder.RegisterType<TeamDatabase>().SingleInstance();
-            builder.Register(c => new TimestampedDocumentWithAgeCache<ServerUser>(u => u.UserId.ToString(), u => u.Timestamp)).AsSelf().SingleInstance();
-            builder.RegisterType<SqlActivityReportCache>().AsSelf().As<ICacheThings>().SingleInstance();
-            builder.RegisterType<TagReports>().SingleInstance();
-            builder.RegisterType<GroupTotalReports>().SingleInstance();
-            builder.RegisterGeneric(typeof(NullLogger<>)).As(typeof(ILogger<>)).SingleInstance();
-            builder.UpdateContainer(host.Container);
-
-            var registry = host.Container.Resolve<IStartupServiceRegistry>().Add<StorageConfigurationService>().Add<DatabaseInitializationService>();
-            if (updateReports)
-                registry.Add<ReportUpdateService>();
-            Assert.Equal(StartupServiceStartResult.Success, await host.Controller.ExecuteAsync(CancellationToken.None));
-            return host;
+            return StorageHost.StartAsync("{\"activityReport\": {\"enabled\": true}}", addServices: r => r.Add<ReportUpdateService>());
         }
 
         public static async Task<Timeline> CreateTimelineAsync(StorageHost host, string key, ChangeLogSchema schema, params (string Type, EntityValues Values)[] entities)

@@ -46,6 +46,11 @@ namespace Shared.Storage.Reporting.Sql
             return QueryAsync(timelinePublishKey, folderIds, "FolderId", p => _provider.GetFoldersSql(p), CreateFolder, cancellationToken);
         }
 
+        public Task<ReportGroup[]> GetGroupsAsync(string timelinePublishKey, CancellationToken cancellationToken)
+        {
+            return GetGroupsAsync(timelinePublishKey, (int[])null, cancellationToken);
+        }
+
         public Task<ReportGroup[]> GetGroupsAsync(string timelinePublishKey, int[] groupIds, CancellationToken cancellationToken)
         {
             return QueryAsync(timelinePublishKey, groupIds, "GroupId", p => _provider.GetGroupsSql(p, null, null), CreateGroup, cancellationToken);

@@ -55,5 +55,26 @@ namespace Finkit.ManicTime.Shared.Intervals
                     yield return new Interval<T>(start, interval.End);
             }
         }
+
+        /// <summary>
+        /// The parts of the interval that none of the given intervals covers, ordered by start.
+        /// </summary>
+        public static IEnumerable<Interval<T>> Subtract<T>(this Interval<T> interval, IEnumerable<Interval<T>> subtract) where T : IComparable<T>
+        {
+            return new[] { interval }.SubtractIntervals(subtract);
+        }
+
+        /// <summary>
+        /// Every item with the others that overlap it (touching is no overlap), in the items'
+        /// order; an item that overlaps none comes with an empty array.
+        /// </summary>
+        public static IEnumerable<Tuple<TItem, TOther[]>> GetOverlaps<TItem, TOther, T>(this IEnumerable<TItem> items, IEnumerable<TOther> others,
+            Func<TItem, T> getStart, Func<TItem, T> getEnd, Func<TOther, T> getOtherStart, Func<TOther, T> getOtherEnd) where T : IComparable<T>
+        {
+            var otherArray = others.ToArray();
+            return items.Select(item => Tuple.Create(item, otherArray
+                .Where(o => getOtherStart(o).CompareTo(getEnd(item)) < 0 && getStart(item).CompareTo(getOtherEnd(o)) < 0)
+                .ToArray()));
+        }
     }
 }

@@ -25,6 +25,33 @@ namespace Finkit.ManicTime.Shared.Tags
                 .ToArray();
         }
 
+        /// <summary>
+        /// The single tags of all the combinations, each once whatever its casing (the first
+        /// casing wins).
+        /// </summary>
+        public static string[] GetAllSingleTagsInSingleCasing(IEnumerable<string> tagCombinations)
+        {
+            return tagCombinations.SelectMany(GetAllSingleTagsInSingleCasingFromTagCombination).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
+        }
+
+        /// <summary>
+        /// The combination of the single tags, as it is written in keys.
+        /// </summary>
+        public static string GetDisplayKey(this string[] tags)
+        {
+            return string.Join(", ", tags);
+        }
+
+        /// <summary>
+        /// A single tag: it reads back as itself from a combination (not empty, no comma, no
+        /// spaces around it).
+        /// </summary>
+        public static bool IsValidTag(string tag)
+        {
+            var tags = GetAllSingleTagsInSingleCasingFromTagCombination(tag);
+            return tags.Length == 1 && tags[0] == tag;
+        }
+
         public static IEnumerable<string> GetLabels(this IEnumerable<string> tags)
         {
             return tags.Where(IsLabel);
