@@ -1,5 +1,7 @@
 using Autofac;
 using Finkit.ManicTime.Shared;
+using Finkit.ManicTime.Shared.Helpers;
+using Finkit.ManicTime.Shared.Profiling;
 using ManicTime.Client.Win.Migrator.Commands.Migrate;
 using ManicTime.Client.Win.Migrator.Commands.Migrate.Source;
 using ManicTime.Client.Win.Migrator.Commands.Migrate.Source.ActiveTag;
@@ -18,9 +20,9 @@ internal partial class MigrationStartupService
 {
 	private void ApplyDatabaseVersionSetting(ref DynamicSettings dynamicSettings, CancellationToken cancellationToken)
 	{
-		using (Log.Function())
+		using (Profiler.Task(nameof(ApplyDatabaseVersionSetting)))
 		{
-			int? num = DatabaseHelpers.ReadSourceSetting(sourceDatabaseReader, Names.Migration_SourceAssignedTagsVersion, cancellationToken);
+			int? num = sourceDatabaseReader.GetSequenceValue("SourceAssignedTagsVersion", cancellationToken);
 			// A missing or zero version leaves dynamicSettings unchanged, so no
 			// SourceAssignedTagsVersion key is written.
 			if (!num.HasValue || num == 0)
@@ -33,20 +35,18 @@ internal partial class MigrationStartupService
 
 	private void MigrateSettings(MigrationInfo migrationInfo, ref DynamicSettings dynamicSettings, CancellationToken cancellationToken)
 	{
-		using (Log.Function())
+		using (Profiler.Task(nameof(MigrateSettings)))
 		{
-			Tuple<int?, SettingsServerDto[]> tuple = DatabaseHelpers.ReadSourceStatistics(sourceDatabaseReader, pinnedTagSupport, migrationInfo, cancellationToken);
+			Tuple<int?, SettingsServerDto[]> tuple = ServerMigration.MigrateServers(sourceDatabaseReader, pinnedTagSupport, migrationInfo, cancellationToken);
 			int? item = tuple.Item1;
 			SettingsServerDto[] item2 = tuple.Item2;
 			if (item2.Any())
 			{
-				// Version information is marked available only when the source returned at least
-				// one server setting.
-				migrationInfo.SetIsVersionsInformationAvailableInSourceDatabase(item);
-				// First throws if no entry satisfies HasNoServerSettings, so a non-empty source
-				// must contain one such entry. It becomes the user-assigned version and is removed
-				// from the rest.
-				SettingsServerDto settingsServerDto = item2.First(ChangeComparers.Instance.HasNoServerSettings);
+				// The primary server is recorded only when the source returned at least one server.
+				migrationInfo.SetPrimaryServer(item);
+				// The active server becomes the user-assigned version and is removed from the
+				// rest.
+				SettingsServerDto settingsServerDto = item2.First(x => x.Id == migrationInfo.SourceServerIdToTargetServerIdMap[item.Value]);
 				dynamicSettings = DynamicSettingsExtensions.Set(dynamicSettings, DynamicSettingKeys.TagSource_Migration_AssignedByUserVersion, (object)settingsServerDto);
 				// Every remaining entry is stored as the automation-assigned version; this can be
 				// an empty array when the source had only the one entry.
@@ -63,17 +63,17 @@ internal partial class MigrationStartupService
 	{
 		DocumentChangeContext changeContext = new DocumentChangeContext();
 		changeContext.Ids = changeLogInfoLastVersions;
-		using (Log.Function())
+		using (Profiler.Task(nameof(ReadChangeLogsBySchema)))
 		{
-			if (timelineKey == ChangeLogSchemas.Document.Id.ToString())
+			if (timelineKey == ChangeLogSchemas.Document.Type.Name)
 			{
 				DocumentFolderContext folderContext = new DocumentFolderContext();
 				string[] array = new string[2]
 				{
-					DocumentFolderKeys.WebSites.GetKeyHash(),
-					DocumentFolderKeys.Files.GetKeyHash()
+					DocumentFolderKeys.GetKeyHashFromKey(DocumentFolderKeys.WebSites),
+					DocumentFolderKeys.GetKeyHashFromKey(DocumentFolderKeys.Files)
 				};
-				folderContext.Folders = DatabaseHelpers.ReadDocumentFolders(sourceDatabaseReader, array, cancellationToken).ToDictionary(ChangeComparers.Instance.GetFolderKey);
+				folderContext.Folders = sourceDatabaseReader.GetFolders(array, cancellationToken).ToDictionary(folder => folder.FolderId);
 				string[] array2 = array.Where(folderContext.AllFoldersNamed).Select(DocumentFolderKeys.GetDisplayKeyFromKeyHash).ToArray();
 				if (array2.Any())
 				{
@@ -89,21 +89,21 @@ internal partial class MigrationStartupService
 				int num = 0;
 				foreach (SourceFolder current in array.Select(folderContext.FindFolderNamed))
 				{
-					TryAddFolderChanges(timelineKey, current.Id, changeContext.Ids, folderContext.Folders, list, ref randomSequence, ref num);
+					TryAddFolderChanges(timelineKey, current.FolderId, changeContext.Ids, folderContext.Folders, list, ref randomSequence, ref num);
 				}
 				return list.ToArray();
 			}
-			if (timelineKey == ChangeLogSchemas.ComputerUsage.Id.ToString())
+			if (timelineKey == ChangeLogSchemas.ComputerUsage.Type.Name)
 			{
 				SourceGroupLookup groupLookup = new SourceGroupLookup();
 				string[] array3 = new string[4]
 				{
-					ComputerUsageKeys.Active.GetKeyHash(),
-					ComputerUsageKeys.Away.GetKeyHash(),
-					ComputerUsageKeys.SessionLocked.GetKeyHash(),
-					ComputerUsageKeys.PowerOff.GetKeyHash()
+					ComputerUsageKeys.GetKeyHashFromKey(ComputerUsageKeys.Active),
+					ComputerUsageKeys.GetKeyHashFromKey(ComputerUsageKeys.Away),
+					ComputerUsageKeys.GetKeyHashFromKey(ComputerUsageKeys.SessionLocked),
+					ComputerUsageKeys.GetKeyHashFromKey(ComputerUsageKeys.PowerOff)
 				};
-				groupLookup.Groups = DatabaseHelpers.ReadStateGroups(sourceDatabaseReader, array3, cancellationToken).ToDictionary(ChangeComparers.Instance.GetGroupKey);
+				groupLookup.Groups = sourceDatabaseReader.GetGroups(array3, cancellationToken).ToDictionary(group => group.GroupId);
 				string[] array4 = array3.Where(groupLookup.AllGroupsNamed).Select(ComputerUsageKeys.GetDisplayKeyFromKeyHash).ToArray();
 				if (array4.Any())
 				{
@@ -117,7 +117,7 @@ internal partial class MigrationStartupService
 				// Only distinct group values that have an entry in changeContext.Ids are kept, so
 				// ReadFoldersById is queried once per referenced folder and never for folders
 				// without a known version.
-				int[] array5 = groupLookup.Groups.Values.Where(ChangeComparers.Instance.HasGroupValue).Select(ChangeComparers.Instance.GetGroupValue).Distinct()
+				int[] array5 = groupLookup.Groups.Values.Where(ChangeComparers.Instance.IsGroupIdValid).Select(ChangeComparers.Instance.GetGroupId).Distinct()
 					.Where(changeContext.ContainsId)
 					.ToArray();
 				Dictionary<int, SourceFolder> dictionary = new Dictionary<int, SourceFolder>();
@@ -125,11 +125,11 @@ internal partial class MigrationStartupService
 				// otherwise the dictionary stays empty.
 				if (array5.Any())
 				{
-					dictionary.AddRange(DatabaseHelpers.ReadFoldersById(sourceDatabaseReader, array5, cancellationToken).ToDictionary(ChangeComparers.Instance.GetFolderSortKey));
+					dictionary.AddRange(sourceDatabaseReader.GetFolders(array5, cancellationToken).ToDictionary(folder => folder.FolderId));
 				}
 				foreach (SourceGroup current2 in array3.Select(groupLookup.FirstGroupNamed))
 				{
-					TryAddGroupChanges(timelineKey, schema, current2.Id, changeContext.Ids, changeLogInfoVersions, hashMappings, groupLookup.Groups, dictionary, list2, userHashMappings, ref randomSequence2, ref num2);
+					TryAddSingleGroupChanges(timelineKey, schema, current2.GroupId, changeContext.Ids, changeLogInfoVersions, hashMappings, groupLookup.Groups, dictionary, list2, userHashMappings, ref randomSequence2, ref num2);
 				}
 				return list2.ToArray();
 			}
@@ -142,11 +142,11 @@ internal partial class MigrationStartupService
 	{
 		FolderChangeContext changeContext = new FolderChangeContext();
 		changeContext.Lookup = changeLogInfoLastVersions;
-		using (Log.Function())
+		using (Profiler.Task(nameof(ReadFolderChanges)))
 		{
 			FolderIdFilter folderFilter = new FolderIdFilter();
-			SourceFolder[] folders = DatabaseHelpers.ReadFoldersById(sourceDatabaseReader, folderId, cancellationToken).ToArray();
-			folderFilter.FolderIds = folders.Select(ChangeComparers.Instance.GetFolderRankKey).Distinct()
+			SourceFolder[] folders = sourceDatabaseReader.GetFolders(new[] { folderId }, cancellationToken).ToArray();
+			folderFilter.FolderIds = folders.Select(folder => folder.FolderId).Distinct()
 				.Where(changeContext.HasEntry)
 				.ToArray();
 			// Returns no changes when none of the folders read for folderId has a version entry in
@@ -160,7 +160,7 @@ internal partial class MigrationStartupService
 			{
 				// randomSequence and counter are local copies here, so their advances are not
 				// visible to the caller.
-				TryAddFolderChanges(timelineKey, folder.Id, changeContext.Lookup, folders.Where(folderFilter.IsListed).ToDictionary(ChangeComparers.Instance.GetFolderIndexKey), changes, ref randomSequence, ref counter);
+				TryAddFolderChanges(timelineKey, folder.FolderId, changeContext.Lookup, folders.Where(folderFilter.IsListed).ToDictionary(f => f.FolderId), changes, ref randomSequence, ref counter);
 			}
 			return changes.ToArray();
 		}

@@ -2,12 +2,15 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
-using Finkit.ManicTime.Shared.Diagnostics;
+using Finkit.ManicTime.Shared;
+using Finkit.ManicTime.Shared.Logging;
 using Finkit.ManicTime.Shared.Helpers;
 using Finkit.ManicTime.Shared.StartupServices;
 using ManicTime.Client.Win.Migrator.Commands.Migrate.Source;
+using ManicTime.Client.Win.Migrator.Commands.Migrate.Target.Core;
 using Shared.Storage;
 using Shared.Storage.Timelines.ChangeLogs;
+using Shared.Storage.Timelines.ChangeLogs.Indexes;
 using Shared.Storage.Timelines.ChangeLogs.Indexes.EntityKey;
 using Shared.Storage.Timelines.ChangeLogs.Schema;
 
@@ -56,13 +59,13 @@ internal partial class MigrationStartupService : IStartupService
             // Fills GroupListMap, which the group id query below reads. This load must therefore
             // come before that query.
             EnumerableHelper.Each(
-                sourceDatabaseReader.ReadGroupLists(groupListIds, cancellationToken),
+                sourceDatabaseReader.GetGroupLists(groupListIds, cancellationToken),
                 context.SetGroupList);
 
             int[] missingGroupListIds = groupListIds.Where(context.HasGroupList).ToArray();
 
             if (missingGroupListIds.Any())
-                ApplicationLog.Error(new InvalidOperationException(
+                ApplicationLog.WriteError(new InvalidOperationException(
                     "Group lists not found: " + string.Join(", ", missingGroupListIds) + "."));
         }
 
@@ -83,13 +86,13 @@ internal partial class MigrationStartupService : IStartupService
         if (groupIds.Any())
         {
             EnumerableHelper.Each(
-                sourceDatabaseReader.ReadGroups(groupIds, cancellationToken),
+                sourceDatabaseReader.GetGroups(groupIds, cancellationToken),
                 context.SetGroup);
 
             int[] missingGroupIds = groupIds.Where(context.HasGroup).ToArray();
 
             if (missingGroupIds.Any())
-                ApplicationLog.Error(new InvalidOperationException(
+                ApplicationLog.WriteError(new InvalidOperationException(
                     "Groups not found: " + string.Join(", ", missingGroupIds) + "."));
         }
 
@@ -109,13 +112,13 @@ internal partial class MigrationStartupService : IStartupService
         if (folderIds.Any())
         {
             EnumerableHelper.Each(
-                sourceDatabaseReader.ReadFolders(folderIds, cancellationToken),
+                sourceDatabaseReader.GetFolders(folderIds, cancellationToken),
                 context.SetFolder);
 
             int[] missingFolderIds = folderIds.Where(context.HasFolder).ToArray();
 
             if (missingFolderIds.Any())
-                ApplicationLog.Error(new InvalidOperationException(
+                ApplicationLog.WriteError(new InvalidOperationException(
                     "Folders not found: " + string.Join(", ", missingFolderIds) + "."));
         }
 
@@ -164,7 +167,7 @@ internal partial class MigrationStartupService : IStartupService
                     , ref addedChangesId))
                 continue;
 
-            EntityValues valuesItem = CreateActivityValues(
+            EntityValues valuesItem = EntityValueFactory.CreateActivity(
                  databasePath
                 , sourceActivity
                 , names
@@ -179,7 +182,7 @@ internal partial class MigrationStartupService : IStartupService
             random = random.Next();
 
             // Pre-increment means new ids start at the incoming addedChangesId + 1.
-            var change = new Change(
+            var change = Change.CreateNew(
                  random
                 , EntityTypes.Activity
                 , ++addedChangesId
@@ -189,8 +192,8 @@ internal partial class MigrationStartupService : IStartupService
 
             // Activity change ids are recorded only when migrating into the application change
             // log.
-            if (changeLogSchema.Info.Name == ChangeLogSchemas.Application.Info.Name)
-                activityChangeIds[sourceActivity.Id] = change.Id;
+            if (changeLogSchema.Type.Name == ChangeLogSchemas.Application.Type.Name)
+                activityChangeIds[sourceActivity.ActivityId] = change.EntityId;
         }
 
         return addedChanges.ToArray();
@@ -241,13 +244,13 @@ internal partial class MigrationStartupService : IStartupService
                 return false;
         }
 
-        EntityValues valuesItem = CreateGroupListValues(sourceGroupList, groupIdMap);
+        EntityValues valuesItem = EntityValueFactory.CreateGroupList(sourceGroupList, groupIdMap);
 
         // The key is the list's key ids joined with "|". For example, ids 3 and 7 give "3|7".
         // Lists with the same key are merged.
         string groupListKey = string.Join(
             "|",
-            valuesItem.GetValue<int[]>(changeLogSchema.Entities[EntityTypes.GroupList].KeyPropertyName));
+            valuesItem.GetValue<int[]>(changeLogSchema.EntityTypes[EntityTypes.GroupList].KeyFieldName));
 
         // A duplicate list emits no change. It is mapped to the id of the first matching list
         // instead.
@@ -255,26 +258,82 @@ internal partial class MigrationStartupService : IStartupService
         {
             int existingGroupListId = groupListKeyIds[groupListKey];
 
-            groupListIdMap[sourceGroupList.Id] = existingGroupListId;
+            groupListIdMap[sourceGroupList.GroupListId] = existingGroupListId;
             // Removing the entry makes later references take the groupListIdMap path above.
-            groupListMap.Remove(sourceGroupList.Id);
+            groupListMap.Remove(sourceGroupList.GroupListId);
 
             return true;
         }
 
         random = random.Next();
 
-        var change = new Change(
+        var change = Change.CreateNew(
             random,
             EntityTypes.GroupList,
             ++addedChangesId,
             valuesItem);
 
         // Add throws on a duplicate key, but the ContainsKey check above rules that out.
-        groupListKeyIds.Add(groupListKey, change.Id);
+        groupListKeyIds.Add(groupListKey, change.EntityId);
         addedChanges.Add(change);
-        groupListIdMap[sourceGroupList.Id] = change.Id;
-        groupListMap.Remove(sourceGroupList.Id);
+        groupListIdMap[sourceGroupList.GroupListId] = change.EntityId;
+        groupListMap.Remove(sourceGroupList.GroupListId);
+
+        return true;
+    }
+
+    /// <summary>
+    /// Returns false when the group cannot be resolved. A group whose folder cannot be resolved
+    /// moves without its folder. Groups with the same key are merged into the first.
+    /// </summary>
+    private static bool TryAddSingleGroupChanges(
+         string databasePath
+        , ChangeLogSchema changeLogSchema
+        , int groupId
+        , Dictionary<int, int> folderIdMap
+        , Dictionary<int, int> groupIdMap
+        , Dictionary<int, string> names
+        , Dictionary<int, SourceGroup> groupMap
+        , Dictionary<int, SourceFolder> folderMap
+        , List<Change> addedChanges
+        , Dictionary<string, int> groupKeyIds
+        , ref RandomSequence random
+        , ref int addedChangesId)
+    {
+        // A group already added was removed from groupMap, so a repeat is resolved through
+        // groupIdMap alone.
+        if (!groupMap.TryGetValue(groupId, out SourceGroup sourceGroup))
+            return groupIdMap.ContainsKey(groupId);
+
+        if (sourceGroup.FolderId.HasValue
+            && !TryAddFolderChanges(databasePath, sourceGroup.FolderId.Value, folderIdMap, folderMap, addedChanges, ref random, ref addedChangesId))
+            sourceGroup = sourceGroup.WithoutFolder();
+
+        EntityValues valuesItem = EntityValueFactory.CreateGroup(databasePath, sourceGroup, folderIdMap);
+        string groupKey = valuesItem.GetValue<string>(changeLogSchema.EntityTypes[EntityTypes.Group].KeyFieldName);
+
+        // The old key hash is kept for the activities, which tell computer usage states apart by
+        // it.
+        names[sourceGroup.GroupId] = sourceGroup.Key;
+        groupMap.Remove(sourceGroup.GroupId);
+
+        if (groupKeyIds.TryGetValue(groupKey, out int existingGroupId))
+        {
+            groupIdMap[sourceGroup.GroupId] = existingGroupId;
+            return true;
+        }
+
+        random = random.Next();
+
+        var change = Change.CreateNew(
+            random,
+            EntityTypes.Group,
+            ++addedChangesId,
+            valuesItem);
+
+        groupKeyIds.Add(groupKey, change.EntityId);
+        addedChanges.Add(change);
+        groupIdMap[sourceGroup.GroupId] = change.EntityId;
 
         return true;
     }
@@ -295,16 +354,16 @@ internal partial class MigrationStartupService : IStartupService
 
         random = random.Next();
 
-        var change = new Change(
+        var change = Change.CreateNew(
             random,
             EntityTypes.Folder,
             ++addedChangesId,
-            CreateFolderValues(databasePath, sourceFolder));
+            EntityValueFactory.CreateFolder(databasePath, sourceFolder));
 
-        folderIdMap[sourceFolder.Id] = change.Id;
+        folderIdMap[sourceFolder.FolderId] = change.EntityId;
         addedChanges.Add(change);
         // Removing the entry keeps a folder shared by several groups from being added twice.
-        folderMap.Remove(sourceFolder.Id);
+        folderMap.Remove(sourceFolder.FolderId);
 
         return true;
     }
@@ -314,22 +373,22 @@ internal partial class MigrationStartupService : IStartupService
     /// </summary>
     public static EntityKeyItem CreateEntityKey(Change change, ChangeLogSchema changeLogSchema)
     {
-        string keyPropertyName = changeLogSchema.Entities[change.EntityType].KeyPropertyName;
+        string keyPropertyName = changeLogSchema.EntityTypes[change.EntityType].KeyFieldName;
 
         if (keyPropertyName == null)
             return null;
 
         return new EntityKeyItem(
             change.EntityType,
-            FormatValue(change.Values[keyPropertyName]),
-            change.Time.Ticks,
-            change.Id);
+            FormatValue(change.NewValues[keyPropertyName]),
+            change.ChangeId.Sequence,
+            change.EntityId);
     }
 
     private static string FormatValue(object value)
     {
-        // Values are lowercased with the invariant culture, so keys differing only in case index
-        // the same way.
-        return Convert.ToString(value).ToLowerInvariant();
+        // Hashed as the entity-key index hashes keys, which ignores letter case, so the index
+        // finds the migrated entities.
+        return HashHelper.GetHashAsBase32String(ChangeLogEntityKeyStringFactory.CreateKeyString(value));
     }
 }

@@ -1,35 +1,24 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
-using ManicTime.Client.Application.ImportDataService;
 using ManicTime.Client.Win.Migrator.Commands.Migrate;
 using ManicTime.Client.Win.Migrator.Commands.Migrate.Source;
 using ManicTime.Client.Win.Migrator.Commands.Migrate.Source.PinnedTags;
 using ManicTime.Client.Win.Migrator.Commands.Migrate.Source.Statistics;
-using ManicTime.Client.Win.Migrator.Commands.Migrate.Source.TimelineProvider;
 using ManicTime.Client.Win.Migrator.Commands.Migrate.Target;
 using ManicTime.Client.Win.Migrator.Commands.Migrate.Target.Core;
-using ManicTime.Client.Win.Migrator.Commands.Migrate.Target.Import;
-using ManicTime.Client.Win.Migrator.Commands.Migrate.Target.Import.Providers;
 using ManicTime.Client.Win.Migrator.Commands.Migrate.Target.Server;
 using ManicTime.Client.Win.Migrator.Commands.Migrate.Target.Statistics;
 using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.Logging;
+using Finkit.ManicTime.Shared.Profiling;
 using Finkit.ManicTime.Shared.StartupServices;
 using Shared.Storage.Databases;
-using Shared.Storage.Databases.Sqlite.Connections;
 using Shared.Storage.Timelines;
 using Shared.Storage.Timelines.ChangeLogs;
 using Shared.Storage.Timelines.ChangeLogs.Schema;
-using Shared.Storage.Timelines.ChangeLogs.Status;
-using Shared.Storage.Timelines.Colors.ColorsV2;
-using Shared.Storage.Timelines.Folders;
-using Shared.Storage.Timelines.Folders.Conflicts;
-using Shared.Storage.Timelines.Metadata;
-using Shared.Storage.Timelines.TimelineCreating;
-using Shared.Utilities.CommandLineArguments;
 
 internal partial class MigrationStartupService : IStartupService
 {
@@ -46,7 +35,7 @@ internal partial class MigrationStartupService : IStartupService
 		await MigrateAsync(migrationInfo, cancellationToken).ConfigureAwait(false);
 		// This runs only after every step above has finished without throwing, so a failed or
 		// cancelled run is not marked finished.
-		SetMigrationFinished(true);
+		MigrationResult.Completed = true;
 		return default(StartupServiceStartResult);
 	}
 
@@ -60,9 +49,9 @@ internal partial class MigrationStartupService : IStartupService
 
 	private async Task InitializeAsync(CancellationToken cancellationToken)
 	{
-		using (PerformanceLog.Measure(StringTable.GetString(15422), null))
+		using (Profiler.Task(StringTable.GetString(15422), null))
 		{
-			SourceDatabaseSettings sourceSettings = sourceDatabaseReader.ReadSettings(cancellationToken);
+			SourceDatabaseSettings sourceSettings = sourceDatabaseReader.GetDatabaseSettings(cancellationToken);
 			if (sourceSettings == null)
 			{
 				ApplicationLog.WriteWarning(StringTable.GetString(15407));
@@ -76,7 +65,7 @@ internal partial class MigrationStartupService : IStartupService
 				if (sourceSettings.ServerEnabled == false
 					|| (!sourceSettings.ServerEnabled.HasValue && sourceSettings.ServerUrl == ServerSettings.Default.Url))
 				{
-					using (IGlobalAppSettingsUpdater updater = await appSettings.BeginUpdateAsync(cancellationToken).ConfigureAwait(false))
+					using (IGlobalAppSettingsUpdater updater = await appSettings.GetUpdaterAsync(cancellationToken).ConfigureAwait(false))
 					{
 						updater.Set(StringTable.GetString(15428), sourceSettings.ServerUrl);
 						await updater.SaveAsync(cancellationToken).ConfigureAwait(false);
@@ -86,12 +75,38 @@ internal partial class MigrationStartupService : IStartupService
 
 			// The source setting values are written inside one transaction, so either all of them
 			// are committed or none are.
-			using (IDatabaseTransaction transaction = await sqlDb.BeginTransactionAsync(cancellationToken).ConfigureAwait(false))
+			using (IDatabaseTransaction transaction = await sqlDb.StartTransactionAsync(cancellationToken).ConfigureAwait(false))
 			{
-				await coreTargetDb.SaveSettingsAsync(transaction, sourceSettings.Values, cancellationToken).ConfigureAwait(false);
+				await coreTargetDb.SaveSettingsAsync(transaction, sourceSettings, cancellationToken).ConfigureAwait(false);
 				transaction.Commit();
 			}
 		}
+	}
+
+	/// <summary>
+	/// Reads the old servers' addresses before the timelines move, so that server timelines can be
+	/// pointed at their server.
+	/// </summary>
+	private Task ValidateServer(MigrationInfo migrationInfo, CancellationToken cancellationToken)
+	{
+		foreach (var server in sourceDatabaseReader.GetServers(cancellationToken))
+		{
+			migrationInfo.TimelineKeyMapping[server.ServerId] = server.Url;
+		}
+		return Task.CompletedTask;
+	}
+
+	/// <summary>
+	/// Every old timeline should have its view in the new store; a server timeline whose server
+	/// could not be mapped has none, which is logged.
+	/// </summary>
+	private Task ValidateViews(MigrationInfo migrationInfo, CancellationToken cancellationToken)
+	{
+		foreach (var sourceTimeline in sourceDatabaseReader.GetTimelines(cancellationToken).Where(t => !migrationInfo.SourceTimelineIdToTargetTimelineMap.ContainsKey(t.TimelineId)))
+		{
+			ApplicationLog.WriteWarning($"Timeline '{sourceTimeline.DisplayName}' ({sourceTimeline.TimelineId}) has no view in the new store.");
+		}
+		return Task.CompletedTask;
 	}
 
 	/// <summary>
@@ -100,7 +115,7 @@ internal partial class MigrationStartupService : IStartupService
 	private static IEnumerable<SourceTimeline> OrderTimelines(IEnumerable<SourceTimeline> timelines)
 	{
 		return from x in timelines
-		orderby x.Id, x.Id
+		orderby x.TimelineId
 		select x;
 	}
 }

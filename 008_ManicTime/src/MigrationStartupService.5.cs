@@ -1,20 +1,16 @@
 using Finkit.ManicTime.Common;
-using Finkit.ManicTime.Common.Extensions;
-using Finkit.ManicTime.Shared.DeviceInformation;
-using Finkit.ManicTime.Shared.Migrations;
+using Finkit.ManicTime.Shared.Profiling;
 using Finkit.ManicTime.Shared.StartupServices;
-using Finkit.ManicTime.Shared.SystemInformation;
 using ManicTime.Client.Win.Migrator.Commands.Migrate;
 using ManicTime.Client.Win.Migrator.Commands.Migrate.Source;
 using ManicTime.Client.Win.Migrator.Commands.Migrate.Target.Core;
-using ManicTime.Client.Win.Migrator.Core.Extensions;
 using Shared.Storage;
 using Shared.Storage.Databases;
 using Shared.Storage.Databases.Sql.Timelines;
+using Shared.Storage.Databases.Timelines;
 using Shared.Storage.Serialization.Dtos;
 using Shared.Storage.Timelines;
 using Shared.Storage.Timelines.ChangeLogs;
-using Shared.Storage.Timelines.ChangeLogs.Extensions;
 using Shared.Storage.Timelines.ChangeLogs.Indexes;
 using Shared.Storage.Timelines.ChangeLogs.Indexes.EntityKey;
 using Shared.Storage.Timelines.ChangeLogs.Schema;
@@ -22,8 +18,6 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
-using System.Runtime.CompilerServices;
-using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -31,6 +25,20 @@ internal partial class MigrationStartupService : IStartupService
 {
     internal sealed partial class ChangeComparers
     {
+        internal static readonly ChangeComparers Instance = new ChangeComparers();
+
+        internal Pair<int, Change[]> ChunkChanges(Change[] changes, int index)
+        {
+            return new Pair<int, Change[]>(index, changes);
+        }
+
+        /// <summary>
+        /// The highest entity id among changes; the next entity gets the one after it.
+        /// </summary>
+        internal int GetChangeRankKey(Change x)
+        {
+            return x.EntityId;
+        }
         /// <summary>
         /// Keeps the count and the original changes beside their serialized bytes, so later steps
         /// can use either without deserializing. The changes are turned into DTOs in their original
@@ -38,7 +46,7 @@ internal partial class MigrationStartupService : IStartupService
         /// </summary>
         internal Triple<int, Change[], byte[]> SerializeChanges(Pair<int, Change[]> change)
         {
-            return new Triple<int, Change[], byte[]>(change.First, change.Second, ChangesSerializer.Serialize(change.Second.Select(ChangeDto.CreateFrom).ToArray()));
+            return new Triple<int, Change[], byte[]>(change.First, change.Second, change.Second.Select(ChangeDto.CreateFrom).ToArray().SerializeChanges());
         }
 
         internal int ReadChangeCount(Triple<int, Change[], byte[]> x)
@@ -51,38 +59,38 @@ internal partial class MigrationStartupService : IStartupService
         /// </summary>
         internal bool IsActivityChange(Change x)
         {
-            return ChangeExtensions.GetEntityType(x) == EntityTypes.Activity;
+            return x.EntityType == EntityTypes.Activity;
         }
 
         /// <summary>
-        /// The getter below reads Value directly and throws when ActivityGroupId is null, so it
+        /// The getter below reads Value directly and throws when GroupId is null, so it
         /// should only be called on activities that pass this check.
         /// </summary>
         internal bool IsActivityIdValid(SourceActivity x)
         {
-            int? num = x.ActivityGroupId;
+            int? num = x.GroupId;
             return num.HasValue;
         }
 
         internal int GetActivityId(SourceActivity x)
         {
-            int? num = x.ActivityGroupId;
+            int? num = x.GroupId;
             return num.Value;
         }
 
         /// <summary>
         /// This check guards GetActivityTagId in the same way: that getter throws when
-        /// ApplicationId is null.
+        /// GroupListId is null.
         /// </summary>
         internal bool IsActivityTagValid(SourceActivity x)
         {
-            int? num = x.ApplicationId;
+            int? num = x.GroupListId;
             return num.HasValue;
         }
 
         internal int GetActivityTagId(SourceActivity x)
         {
-            int? num = x.ApplicationId;
+            int? num = x.GroupListId;
             return num.Value;
         }
 
@@ -91,22 +99,22 @@ internal partial class MigrationStartupService : IStartupService
         /// </summary>
         internal IEnumerable<int> GetGroupIds(SourceGroupList x)
         {
-            return x.Items.Select((SourceGroup c) => c.Id);
+            return x.GroupIds.Select(c => c);
         }
 
         /// <summary>
-        /// GetGroupId reads ParentId.Value, so groups without a parent must be filtered out with
-        /// this check first. The id it returns is the parent's id, not the group's own.
+        /// GetGroupId reads FolderId.Value, so groups without a folder must be filtered out with
+        /// this check first. The id it returns is the folder's id, not the group's own.
         /// </summary>
         internal bool IsGroupIdValid(SourceGroup x)
         {
-            int? num = x.ParentId;
+            int? num = x.FolderId;
             return num.HasValue;
         }
 
         internal int GetGroupId(SourceGroup x)
         {
-            int? num = x.ParentId;
+            int? num = x.FolderId;
             return num.Value;
         }
 
@@ -116,7 +124,7 @@ internal partial class MigrationStartupService : IStartupService
         /// </summary>
         internal int GetTimelineStatus(SourceTimeline x)
         {
-            if (!x.Path.EndsWith(".dbx"))
+            if (!x.SourceAddress.EndsWith(".dbx"))
             {
                 return 4;
             }
@@ -129,76 +137,11 @@ internal partial class MigrationStartupService : IStartupService
         /// </summary>
         internal int GetApplicationTimelineStatus(SourceTimeline x)
         {
-            if (!x.SchemaName.EndsWith(ChangeLogSchemas.Application.Name.ToString()))
+            if (!x.TypeName.EndsWith(ChangeLogSchemas.Application.Type.Name))
             {
                 return 4;
             }
             return 0;
-        }
-    }
-
-    [StructLayout(LayoutKind.Auto)]
-    private partial struct LoadTimelinesStateMachine : IAsyncStateMachine
-    {
-        public int State;
-
-        public AsyncTaskMethodBuilder<Tuple<SourceTimeline, Timeline, ViewTimeline>[]> Builder;
-
-        public MigrationStartupService Owner;
-
-        public CancellationToken CancellationToken;
-
-        private TimelineSortContext migrationState;
-
-        private TimelineSchemaFilter targetState;
-
-        public MigrationInfo MigrationInfo;
-
-        private IDisposable disposableScope;
-
-        private SystemEnvironment systemEnvironment;
-
-        private List<Tuple<SourceTimeline, Timeline, ViewTimeline>> results;
-
-        private SourceTimeline[] sourceTimelines;
-
-        private Dictionary<SourceTimeline, int> timelineIndexes;
-
-        private int timelineIndex;
-
-        private int timelineCount;
-
-        private Dictionary<int, int> idMap;
-
-        private ConfiguredTaskAwaitable<DeviceInfo>.ConfiguredTaskAwaiter deviceInfoAwaiter;
-
-        private IEnumerator<SourceTimeline> timelineEnumerator;
-
-        private Timeline currentTimeline;
-
-        private Tuple<ChangeLog, EntityKeyItem[]> changeLogResult;
-
-        private ViewTimeline viewTimeline;
-
-        private ConfiguredTaskAwaitable<Timeline>.ConfiguredTaskAwaiter timelineAwaiter;
-
-        private IDatabaseTransaction transaction;
-
-        private ConfiguredTaskAwaitable<IDatabaseTransaction>.ConfiguredTaskAwaiter transactionAwaiter;
-
-        private ConfiguredTaskAwaitable<ViewTimeline>.ConfiguredTaskAwaiter viewTimelineAwaiter;
-
-        private TaskAwaiter<Tuple<ChangeLog, EntityKeyItem[]>> changeLogAwaiter;
-
-        private IDisposable changeLogScope;
-
-        private ConfiguredTaskAwaitable<ChangeLogIndex>.ConfiguredTaskAwaiter indexAwaiter;
-
-        private ConfiguredTaskAwaitable.ConfiguredTaskAwaiter box;
-
-        void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine stateMachine)
-        {
-            this.Builder.SetStateMachine(stateMachine);
         }
     }
 
@@ -239,16 +182,17 @@ internal partial class MigrationStartupService : IStartupService
         }
 
         /// <summary>
-        /// Every change is queued for the next flush, but only activity changes add an entity key.
-        /// The key carries the current timeline's id, so CurrentTimeline must be set before the
-        /// first change arrives.
+        /// Every change is queued for the next flush, but only changes of entities with a key
+        /// field add an entity key. The key field comes from the current timeline's schema, so
+        /// CurrentTimeline must be set before the first change arrives.
         /// </summary>
         internal void ApplyChange(Change x)
         {
             this.PendingChanges.Enqueue(x);
-            if (x.GetEntityType() == EntityTypes.Activity)
+            var entityKey = CreateEntityKey(x, this.CurrentTimeline.Schema);
+            if (entityKey != null)
             {
-                this.EntityKeys.Add(x.ToEntityKeyItem(this.CurrentTimeline.Id));
+                this.EntityKeys.Add(entityKey);
             }
         }
 
@@ -259,11 +203,11 @@ internal partial class MigrationStartupService : IStartupService
         /// </summary>
         internal async Task ApplyChangeAsync()
         {
-            using (MonitorExtensions.StartTimer(MigrationMonitorKeys.LoadSourceTotalTime, null))
+            using (Profiler.Task("LoadSourceTotalTime", null))
             {
                 // The returned change count is passed in again on the next flush, so flushes for
                 // one change log must run one after another, never side by side.
-                Tuple<int, int> tuple = await this.Owner.SaveChangesAsync(this.Transaction, this.PendingChanges, this.ChangeCount, this.SqlLog.Type, this.SqlLog.TimelineFilter.ToArray(), false, this.Cancellation).ConfigureAwait(continueOnCapturedContext: false);
+                Tuple<int, int> tuple = await this.Owner.SaveTimelineItemChangesAsync(this.Transaction, this.SqlLog.ChangeLog.ChangeLogKey, this.PendingChanges, this.SqlLog.ContentSize, false, this.ChangeCount, this.Cancellation).ConfigureAwait(continueOnCapturedContext: false);
                 this.ChangeCount = tuple.Item1;
                 this.ProcessedCount += tuple.Item2;
                 // The callback gets the running total processed so far, not the number handled by
@@ -271,65 +215,5 @@ internal partial class MigrationStartupService : IStartupService
                 this.ProgressCallback(this.ProcessedCount);
             }
         }
-    }
-
-    [StructLayout(LayoutKind.Auto)]
-    private partial struct ChangeLogIndexStateMachine : IAsyncStateMachine
-    {
-        public int State;
-
-        public AsyncTaskMethodBuilder<Tuple<ChangeLog, EntityKeyItem[]>> Builder;
-
-        public Timeline TargetTimeline;
-
-        public MigrationStartupService Owner;
-
-        public IDatabaseTransaction Transaction;
-
-        public CancellationToken Cancel;
-
-        public int ActivityCount;
-
-        public int BatchSize;
-
-        private ChangeLogMigrationContext Hoisted;
-
-        public SourceTimeline Source;
-
-        public Dictionary<int, int> IdMap;
-
-        private IDisposable OuterScope;
-
-        private Dictionary<int, int> ParentIdMap;
-
-        private Dictionary<int, int> LinkIdMap;
-
-        private Dictionary<int, int> EntryIdMap;
-
-        private Dictionary<int, string> NameMap;
-
-        private Dictionary<string, int> KeyIdMap;
-
-        private Dictionary<string, int> KeyMap;
-
-        private Action<Change> ChangeHandler;
-
-        private RandomSequence FirstRange;
-
-        private RandomSequence LastRange;
-
-        private int MaxSequence;
-
-        private IDisposable ReadScope;
-
-        private ConfiguredTaskAwaitable<SqlChangeLog>.ConfiguredTaskAwaiter ChangeLogAwaiter;
-
-        private IEnumerator<SourceActivity[]> ActivityEnumerator;
-
-        private IDisposable WriteScope;
-
-        private ConfiguredTaskAwaitable.ConfiguredTaskAwaiter ConfigAwaiter;
-
-        private ConfiguredTaskAwaitable<Tuple<int, int>>.ConfiguredTaskAwaiter TupleAwaiter;
     }
 }

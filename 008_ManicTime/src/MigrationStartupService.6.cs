@@ -1,10 +1,12 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Finkit.ManicTime.Shared.Helpers;
 using Finkit.ManicTime.Shared.Logging;
+using Finkit.ManicTime.Shared.Profiling;
 using Finkit.ManicTime.Shared.StartupServices;
 using ManicTime.Client.Win.Migrator.Commands.Migrate.Source;
 using Shared.Storage;
@@ -25,24 +27,24 @@ partial class MigrationStartupService : IStartupService
         context.Cancellation = cancel;
         context.Owner = this;
 
-        using (Measure.Time("Migrate"))
+        using (Profiler.Task("Migrate"))
         {
-            Logger.Info("Migrate {0}", mtTimeline.Key.TimelineType.TypeName);
+            ApplicationLog.WriteInfo("Migrate {0}", mtTimeline.Schema.Type.Name);
 
             // When there are no files, nothing is read or written and the caller gets null instead
             // of a tuple.
             if (filesCount == 0)
                 return null;
 
-            // The child reporter gets this timeline's share of 100 percent; for example, 5 of 20
-            // files gives 25.
-            context.ProgressCallback = progressReport.CreateChild(filesCount, 100.0 * filesCount / totalFilesCount);
+            // The child reporter gets this timeline's share of the 99 percent left after copying the
+            // old database; for example, 5 of 20 activities gives 24.75.
+            context.ProgressCallback = progressReport.GetReporter(filesCount, 99.0 * filesCount / totalFilesCount);
 
-            context.SqlLog = await coreTargetDb.GetChangeLogAsync(context.Transaction, context.CurrentTimeline.Id, context.Cancellation)
+            context.SqlLog = await coreTargetDb.GetChangeLogAsync(context.Transaction, context.CurrentTimeline.PublicChangeLogKey, context.Cancellation)
                 .ConfigureAwait(false);
             context.ChangeCount = 0;
             context.ProcessedCount = 0;
-            context.PendingChanges = new List<Change>();
+            context.PendingChanges = new ConcurrentQueue<Change>();
             context.EntityKeys = new List<EntityKeyItem>();
 
             var parentIdMap = new Dictionary<int, int>();
@@ -54,37 +56,25 @@ partial class MigrationStartupService : IStartupService
 
             Action<Change> onChange = context.ApplyChange;
 
-            var migratedEntities = MigrateChangeLogs(mitTimeline.DataDir, context.CurrentTimeline.Key,
+            var timelineType = context.CurrentTimeline.Schema.Type.Name;
+
+            // The entities a schema always has (the document folders, the computer usage groups)
+            // come first.
+            var migratedEntities = ReadChangeLogsBySchema(timelineType, context.CurrentTimeline.Schema,
                 parentIdMap, linkIdMap, entityNames, entityKeyIds,
                 context.Cancellation);
 
-            var firstCl = migratedEntities.FirstOrDefault()?.ToRandomSequence();
-            var lastCl = migratedEntities.LastOrDefault()?.ToRandomSequence();
-            var mtLastChangeLogId = migratedEntities.Any() ? migratedEntities.Max(ChangeComparers.Instance.GetChangeOrderKey) : 0;
+            var firstCl = migratedEntities.FirstOrDefault()?.ChangeId;
+            var lastCl = migratedEntities.LastOrDefault()?.ChangeId;
+            var mtLastChangeLogId = migratedEntities.Any() ? migratedEntities.Max(ChangeComparers.Instance.GetChangeRankKey) : 0;
 
             migratedEntities.Each(onChange);
 
-            var existingActivities = MigrateExistingActivities(mitTimeline.DataDir, mitTimeline.Id,
-                parentIdMap,
-                lastCl, mtLastChangeLogId,
-                context.Cancellation);
-
-            if (firstCl == null)
-                firstCl = existingActivities.FirstOrDefault()?.ToRandomSequence();
-
-            // Existing activities come after the changelog entries, so their last sequence wins,
-            // but only when there are any.
-            lastCl = existingActivities.LastOrDefault()?.ToRandomSequence() ?? lastCl;
-
-            mtLastChangeLogId = existingActivities.Any() ? existingActivities.Max(ChangeComparers.Instance.GetChangeTimeKey) : mtLastChangeLogId;
-
-            existingActivities.Each(onChange);
-
             Task saveTask = null;
-            var readScope = Measure.Time("ReadActivities");
+            var readScope = Profiler.Task("ReadActivities");
             try
             {
-                foreach (var activities in sourceDatabaseReader.ReadActivities(mitTimeline.Id, context.Cancellation)
+                foreach (var activities in sourceDatabaseReader.GetActivities(mitTimeline.TimelineId, context.Cancellation)
                     .Batch(ArrayAccessor.GetInt(17)))
                 {
                     // The read timer covers only the wait for the next batch, so it stops as soon
@@ -92,17 +82,17 @@ partial class MigrationStartupService : IStartupService
                     readScope.Dispose();
                     readScope = null;
 
-                    using (Measure.Time("CreateEntityMigratedEvents"))
+                    using (Profiler.Task("CreateEntityMigratedEvents"))
                     {
-                        var migratedActivities = MigrateActivities(mitTimeline.DataDir, context.CurrentTimeline.Key, activities,
+                        var migratedActivities = BuildChanges(timelineType, context.CurrentTimeline.Schema, activities,
                             parentIdMap, linkIdMap, entryIdMap, entityNames, entityKeyIds, entityKeys, entityIdMap,
                             lastCl, mtLastChangeLogId,
                             context.Cancellation);
 
                         // The first sequence is taken from the earliest source that has one:
-                        // changelog entries, then existing activities, then the first batch.
-                        firstCl = firstCl ?? migratedActivities.First().GetRandomSequence();
-                        lastCl = migratedActivities.Last().GetRandomSequence();
+                        // the schema's own entities, then the first batch.
+                        firstCl = firstCl ?? migratedActivities.First().ChangeId;
+                        lastCl = migratedActivities.Last().ChangeId;
                         // Every batch replaces the last change id, so the value written to the
                         // changelog comes from the final batch.
                         mtLastChangeLogId = migratedActivities.Max(ChangeComparers.Instance.GetChangeRankKey);
@@ -110,7 +100,7 @@ partial class MigrationStartupService : IStartupService
                         migratedActivities.Each(onChange);
                     }
 
-                    using (Measure.Time("ForceUpdateProgress"))
+                    using (Profiler.Task("ForceUpdateProgress"))
                     {
                         // Awaiting the previous save here keeps saves in order and stops two of
                         // them touching the context's pending changes at once.
@@ -122,7 +112,7 @@ partial class MigrationStartupService : IStartupService
                     // converted; only one save is ever in flight, because the previous one is
                     // awaited first.
                     saveTask = Task.Run(() => context.ApplyChangeAsync(), context.Cancellation);
-                    readScope = Measure.Time("ReadActivities");
+                    readScope = Profiler.Task("ReadActivities");
                 }
             }
             finally
@@ -134,41 +124,41 @@ partial class MigrationStartupService : IStartupService
 
             // The last batch's save is still running after the loop and must finish before the
             // final save and the changelog update.
-            using (Measure.Time("ForceUpdateProgress"))
+            using (Profiler.Task("ForceUpdateProgress"))
             {
                 if (saveTask != null)
                     await saveTask.ConfigureAwait(false);
             }
 
-            using (Measure.Time("SaveChanges"))
+            using (Profiler.Task("SaveChanges"))
             {
                 // This final save writes whatever is still pending after the last batch, and its
                 // count becomes the new sequence value.
-                var saveResult = await SaveChangesAsync(context.Transaction, context.PendingChanges, context.ChangeCount,
-                    context.SqlLog.Id, context.SqlLog.ChangeLog.Name, true, context.Cancellation).ConfigureAwait(false);
+                var saveResult = await SaveTimelineItemChangesAsync(context.Transaction, context.SqlLog.ChangeLog.ChangeLogKey,
+                    context.PendingChanges, context.SqlLog.ContentSize, true, context.ChangeCount, context.Cancellation).ConfigureAwait(false);
                 context.ChangeCount = saveResult.Item1;
             }
 
-            context.ProgressCallback.Report(filesCount);
+            context.ProgressCallback(filesCount);
 
             // The range is written only when at least one change was migrated; otherwise the
             // stored changelog is left as it was.
             if (firstCl != null)
             {
                 var targetChangeLog = new SqlChangeLog(
-                    context.SqlLog.ChangeLog.WithRange(firstCl, lastCl, null).WithLastChangeId(mtLastChangeLogId),
-                    context.SqlLog.Id);
+                    context.SqlLog.ChangeLog.SetCommitedRange(firstCl, lastCl, null).SetEntityId(mtLastChangeLogId),
+                    context.SqlLog.ContentSize);
 
                 context.SqlLog = await coreTargetDb.UpdateChangeLogAsync(context.Transaction, targetChangeLog, context.Cancellation)
                     .ConfigureAwait(false);
             }
 
-            // The sequence is moved up only when something was saved, so a later change cannot
-            // reuse a migrated id.
+            // The content id sequence the timeline store uses is moved up only when something was
+            // saved, so a later change cannot reuse a migrated content id.
             if (context.ChangeCount > 0)
             {
                 await coreTargetDb.UpdateSequenceAsync(context.Transaction,
-                        "ChangeLog_" + context.SqlLog.ChangeLog.Name + "_Sequence",
+                        "Timeline/Content/" + context.SqlLog.ChangeLog.ChangeLogKey + "/Id",
                         context.ChangeCount, context.Cancellation)
                     .ConfigureAwait(false);
             }

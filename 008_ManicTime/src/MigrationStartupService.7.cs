@@ -1,4 +1,5 @@
-using System.Diagnostics;
+using Finkit.ManicTime.Shared.Logging;
+using Finkit.ManicTime.Shared.Profiling;
 using System.Threading;
 using System.Threading.Tasks;
 using Finkit.ManicTime.Shared.StartupServices;
@@ -17,8 +18,6 @@ internal partial class MigrationStartupService : IStartupService
 	{
 		// ConfigureAwait(false) on every await lets the continuations run off the captured startup
 		// context.
-		await MigrateFilesAsync(migrationInfo, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
-		await MigratePinnedTagsAsync(cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
 		await MigrateStatisticGroupsAsync(cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
 		await MigrateTimesheetsAsync(migrationInfo, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
 		await UpdateLastActiveTagAsync(cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
@@ -26,12 +25,12 @@ internal partial class MigrationStartupService : IStartupService
 
 	private async Task MigrateStatisticGroupsAsync(CancellationToken cancellationToken)
 	{
-		using (Trace.WriteLineElapsedTime("Migrate statistics"))
+		using (Profiler.Task("Migrate statistics"))
 		{
-			Trace.WriteLine("Migrating statistics groups");
+			ApplicationLog.WriteInfo("Migrating statistics groups");
 			// Every group is read into memory before any is written. An empty array writes nothing
 			// but still logs and times the step.
-			StatisticsGroupDto[] array = sourceDatabaseReader.GetStatisticsGroups(cancellationToken);
+			StatisticsGroupDto[] array = StatisticsMigrator.ReadStatisticsGroups(sourceDatabaseReader, cancellationToken);
 			for (int j = 0; j < array.Length; j++)
 			{
 				StatisticsGroupDto source = array[j];
@@ -43,44 +42,44 @@ internal partial class MigrationStartupService : IStartupService
 
 	private async Task MigrateTimesheetsAsync(MigrationInfo migrationInfo, CancellationToken cancellationToken)
 	{
-		using (Trace.WriteLineElapsedTime("Migrate tsh"))
+		using (Profiler.Task("Migrate tsh"))
 		{
-			Trace.WriteLine("Migrating timesheets");
+			ApplicationLog.WriteInfo("Migrating timesheets");
 			// Unlike the other reads, the timesheet read takes migrationInfo.
-			Timesheet[] array = sourceDatabaseReader.GetTimesheets(migrationInfo, cancellationToken);
+			Timesheet[] array = TimesheetMapper.ReadTimesheets(sourceDatabaseReader, migrationInfo, cancellationToken);
 			for (int j = 0; j < array.Length; j++)
 			{
 				Timesheet source = array[j];
-				await timesheetDb.Migrate(source, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+				await timesheetDb.SaveAsync(source, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
 			}
 		}
 	}
 
 	private async Task UpdateLastActiveTagAsync(CancellationToken cancellationToken)
 	{
-		using (Trace.WriteLineElapsedTime("Update last active tag"))
+		using (Profiler.Task("Update last active tag"))
 		{
-			Trace.WriteLine("Updating last active tag");
+			ApplicationLog.WriteInfo("Updating last active tag");
 			// Each of the four values is optional. A null result skips only that insert, so the
 			// remaining kinds are still migrated.
-			LastActiveTagController lastActiveTagController = sourceDatabaseReader.GetLastActiveTag(cancellationToken);
+			LastActiveTagController lastActiveTagController = LastTagMapper.MapLastActiveTag(sourceDatabaseReader, cancellationToken);
 			if (lastActiveTagController != null)
 			{
 				// InsertOrUpdate lets a value already in the target be overwritten rather than
 				// duplicated.
 				await lastActiveTagDb.InsertOrUpdate(lastActiveTagController, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
 			}
-			LastStopwatchTag lastStopwatchTag = sourceDatabaseReader.GetLastStopwatchTag(cancellationToken);
+			LastStopwatchTag lastStopwatchTag = LastTagMapper.MapLastStopwatchTag(sourceDatabaseReader, cancellationToken);
 			if (lastStopwatchTag != null)
 			{
 				await lastActiveTagDb.InsertOrUpdate(lastStopwatchTag, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
 			}
-			LastTimerDurations lastTimerDurations = sourceDatabaseReader.GetLastTimerDurations(cancellationToken);
+			LastTimerDurations lastTimerDurations = LastTagMapper.MapLastTimerDurations(sourceDatabaseReader, cancellationToken);
 			if (lastTimerDurations != null)
 			{
 				await lastActiveTagDb.InsertOrUpdate(lastTimerDurations, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
 			}
-			LastPomodoroTag lastPomodoroTag = sourceDatabaseReader.GetLastPomodoroTag(cancellationToken);
+			LastPomodoroTag lastPomodoroTag = LastTagMapper.MapLastPomodoroTag(sourceDatabaseReader, cancellationToken);
 			if (lastPomodoroTag != null)
 			{
 				await lastActiveTagDb.InsertOrUpdate(lastPomodoroTag, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);

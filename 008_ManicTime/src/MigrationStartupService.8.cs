@@ -5,6 +5,9 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Finkit.ManicTime.Shared;
+using Finkit.ManicTime.Shared.Helpers;
+using Finkit.ManicTime.Shared.Logging;
+using Finkit.ManicTime.Shared.Profiling;
 using Finkit.ManicTime.Shared.StartupServices;
 using ManicTime.Client.Win.Migrator.Commands.Migrate;
 using ManicTime.Client.Win.Migrator.Commands.Migrate.Source;
@@ -18,72 +21,72 @@ internal partial class MigrationStartupService : IStartupService
 	private async Task MigrateRecentSearchesAsync(MigrationInfo migration, CancellationToken cancellationToken)
 	{
 		// The scope opened here stays open for the whole step, including the awaited write.
-		using (SingletonHolder189.dui(StringTable.dao(15895), null))
+		using (Profiler.Task(StringTable.dao(15895), null))
 		{
-			SingletonHolder009.dgm(SingletonHolder174.dte(StringTable.dao(15874)));
-			RecentSearches recentSearches = SingletonHolder453.eor(sourceDatabaseReader, migration, cancellationToken);
+			ApplicationLog.WriteInfo(StringTable.dao(15874));
+			RecentSearches recentSearches = RecentSearchLoader.GetRecentSearches(sourceDatabaseReader, migration, cancellationToken);
 			// A null result means there is nothing to migrate, so no write is made.
 			if (recentSearches != null)
 			{
-				await SingletonHolder454.eot(recentSearchesDb, recentSearches, cancellationToken).ConfigureAwait(false);
+				await recentSearchesDb.SaveAsync(recentSearches, cancellationToken).ConfigureAwait(false);
 			}
 		}
 	}
 
 	private async Task MigrateQuickBooksSettingsAsync(CancellationToken cancellationToken)
 	{
-		using (SingletonHolder189.dui(StringTable.dao(15911), null))
+		using (Profiler.Task(StringTable.dao(15911), null))
 		{
-			SingletonHolder009.dgm(SingletonHolder174.dte(StringTable.dao(15950)));
-			QuickBooksSettings quickBooksSettings = SingletonHolder455.eov(sourceDatabaseReader, cancellationToken);
+			ApplicationLog.WriteInfo(StringTable.dao(15950));
+			QuickBooksSettings quickBooksSettings = QuickBooksSettingsBuilder.BuildSettings(sourceDatabaseReader, cancellationToken);
 			// Without settings in the old data, the new store is left untouched.
 			if (quickBooksSettings != null)
 			{
-				await SingletonHolder456.eox(quickBooksDb, quickBooksSettings, cancellationToken).ConfigureAwait(false);
+				await quickBooksDb.SaveAsync(quickBooksSettings, cancellationToken).ConfigureAwait(false);
 			}
 		}
 	}
 
 	private async Task MigrateDynamicSettingsAsync(MigrationInfo migration, CancellationToken cancellationToken)
 	{
-		using (SingletonHolder189.dui(StringTable.dao(15983), null))
+		using (Profiler.Task(StringTable.dao(15983), null))
 		{
-			SingletonHolder009.dgm(SingletonHolder174.dte(StringTable.dao(16028)));
-			DynamicSettings dynamicSettings = SingletonHolder031.die();
+			ApplicationLog.WriteInfo(StringTable.dao(16028));
+			DynamicSettings dynamicSettings = new DynamicSettings();
 			// The four steps share one settings object passed by ref, and any of them may replace
 			// it; it is written to storage once, after all have run.
-			SingletonHolder461.eph(this, migration, ref dynamicSettings, cancellationToken);
-			SingletonHolder462.epj(this, ref dynamicSettings, cancellationToken);
-			SingletonHolder463.epl(this, ref dynamicSettings, cancellationToken);
-			SingletonHolder464.epn(this, ref dynamicSettings, cancellationToken);
-			await SingletonHolder465.epp(settingsDb, dynamicSettings, cancellationToken).ConfigureAwait(false);
+			MigrateSettings(migration, ref dynamicSettings, cancellationToken);
+			ApplyDatabaseVersionSetting(ref dynamicSettings, cancellationToken);
+			ApplyPinnedTags(ref dynamicSettings, cancellationToken);
+			ApplyTagShortcuts(ref dynamicSettings, cancellationToken);
+			await settingsDb.UpdateAsync(dynamicSettings, cancellationToken).ConfigureAwait(false);
 		}
 	}
 
 	private async Task MigrateTagSourcesAsync(MigrationInfo migration, CancellationToken cancellationToken)
 	{
-		using (SingletonHolder189.dui(StringTable.dao(16010), null))
+		using (Profiler.Task(StringTable.dao(16010), null))
 		{
-			SingletonHolder009.dgm(SingletonHolder174.dte(StringTable.dao(16057)));
+			ApplicationLog.WriteInfo(StringTable.dao(16057));
 			// Maps each tag source's id in the old database to the id of the saved document,
 			// filled below and used to rewrite references in the combinations.
-			Dictionary<int, int> tagIds = SingletonHolder348.ego();
-			Tuple<int, TagSourceInstanceDocument>[] tagSourceTuples = SingletonHolder470.epz(sourceDatabaseReader, migration, cancellationToken);
+			Dictionary<int, int> tagIds = new Dictionary<int, int>();
+			Tuple<int, TagSourceInstanceDocument>[] tagSourceTuples = TagSourceHelper.CreateTagSourceInstanceDocuments(sourceDatabaseReader, migration, cancellationToken);
 			foreach (Tuple<int, TagSourceInstanceDocument> tuple in tagSourceTuples)
 			{
-				int sourceId = SingletonHolder471.eqb(tuple);
-				TagSourceInstanceDocument document = SingletonHolder472.eqd(tuple);
+				int sourceId = tuple.Item1;
+				TagSourceInstanceDocument document = tuple.Item2;
 				// Each save is awaited before the next, so ids are recorded in source order and a
 				// cancellation stops with the earlier sources already stored.
-				TagSourceInstanceDocument savedDocument = await SingletonHolder473.eqf(tagInstanceDb, document, cancellationToken).ConfigureAwait(false);
-				SingletonHolder261.dzw(tagIds, sourceId, SingletonHolder478.eqp(savedDocument));
+				TagSourceInstanceDocument savedDocument = await tagInstanceDb.SaveAsync(document, cancellationToken).ConfigureAwait(false);
+				tagIds[sourceId] = savedDocument.TagSourceInstanceId;
 			}
 			// Combinations are read only after every tag source is saved, because they are
 			// translated through tagIds; reading earlier would leave the map empty.
-			TagCombinationListDto[] combinationList = SingletonHolder479.eqr(sourceDatabaseReader, tagIds, cancellationToken);
+			TagCombinationListDto[] combinationList = TagSourceHelper.CreateTagSourceInstanceCacheDocuments(sourceDatabaseReader, tagIds, cancellationToken);
 			foreach (TagCombinationListDto combination in combinationList)
 			{
-				await SingletonHolder480.eqt(tagCombinationDb, combination, cancellationToken).ConfigureAwait(false);
+				await tagCombinationDb.SaveTagCombinationListAsync(combination, cancellationToken).ConfigureAwait(false);
 			}
 		}
 	}
@@ -101,7 +104,7 @@ internal partial class MigrationStartupService : IStartupService
 		/// </summary>
 		internal bool ContainsId(int id)
 		{
-			return !SingletonHolder263.eaa(Ids, id);
+			return !Ids.ContainsKey(id);
 		}
 	}
 	#endregion
@@ -120,7 +123,7 @@ internal partial class MigrationStartupService : IStartupService
 		{
 			FolderNameFilter filter = new FolderNameFilter();
 			filter.Name = name;
-			return SingletonHolder486.erf(Folders).All(filter.Matches);
+			return Folders.Values.All(filter.Matches);
 		}
 
 		/// <summary>
@@ -130,7 +133,7 @@ internal partial class MigrationStartupService : IStartupService
 		{
 			FolderNameMatcher matcher = new FolderNameMatcher();
 			matcher.Name = name;
-			return SingletonHolder486.erf(Folders).First(matcher.Matches);
+			return Folders.Values.First(matcher.Matches);
 		}
 	}
 	#endregion
@@ -142,7 +145,7 @@ internal partial class MigrationStartupService : IStartupService
 
 		internal bool Matches(SourceFolder folder)
 		{
-			return SingletonHolder314.edy(SingletonHolder488.erj(folder), Name);
+			return Crypt.GetHashFromString(folder.Key) != Name;
 		}
 	}
 	#endregion
@@ -154,7 +157,7 @@ internal partial class MigrationStartupService : IStartupService
 
 		internal bool Matches(SourceFolder folder)
 		{
-			return SingletonHolder221.dwu(SingletonHolder488.erj(folder), Name);
+			return Crypt.GetHashFromString(folder.Key) == Name;
 		}
 	}
 	#endregion

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 
+using Finkit.ManicTime.Shared.Helpers;
 using Finkit.ManicTime.Shared.StartupServices;
 
 using ManicTime.Client.Win.Migrator.Commands.Migrate.Source;
@@ -52,7 +53,7 @@ internal partial class MigrationStartupService : IStartupService
 
             // Records the log position of the batch's last change, so it assumes every batch is
             // non-empty.
-            await this.coreTargetDb.SaveLastChangeLogNumAsync(reportingDatabaseTransaction, timelineKey, targetChange.Item2.Last().GetLogId().Num, affectedCount, cancellationToken).ConfigureAwait(false);
+            await this.coreTargetDb.SaveLastChangeLogNumAsync(reportingDatabaseTransaction, timelineKey, targetChange.Item2.Last().ChangeId.Sequence, affectedCount, cancellationToken).ConfigureAwait(false);
 
             insertedRows += targetChange.Item2.Count(a => ChangeComparers.Instance.IsActivityChange(a));
         }
@@ -64,14 +65,14 @@ internal partial class MigrationStartupService : IStartupService
     {
         internal bool AllGroupsNamed(string name)
         {
-            // True when no group has this name, including when there are no groups.
-            return Groups.Values.All(a => a.Name != name);
+            // True when no group's key has this hash, including when there are no groups.
+            return Groups.Values.All(a => Crypt.GetHashFromString(a.Key) != name);
         }
 
         internal SourceGroup FirstGroupNamed(string name)
         {
-            // Throws when no group has this name.
-            return Groups.Values.First(a => a.Name == name);
+            // Throws when no group's key has this hash.
+            return Groups.Values.First(a => Crypt.GetHashFromString(a.Key) == name);
         }
     }
 
@@ -94,7 +95,7 @@ internal partial class MigrationStartupService : IStartupService
 
         internal bool IsListed(SourceFolder folder)
         {
-            return FolderIds.Contains(folder.Id);
+            return FolderIds.Contains(folder.FolderId);
         }
     }
 
@@ -123,7 +124,7 @@ internal partial class MigrationStartupService : IStartupService
         {
             // Dictionary.Add throws on a duplicate id, so each list, group or folder can be set
             // only once.
-            GroupListMap.Add(groupList.Id, groupList);
+            GroupListMap.Add(groupList.GroupListId, groupList);
         }
 
         internal bool HasGroupList(int id)
@@ -138,7 +139,7 @@ internal partial class MigrationStartupService : IStartupService
 
         internal void SetGroup(SourceGroup group)
         {
-            GroupMap.Add(group.Id, group);
+            GroupMap.Add(group.GroupId, group);
         }
 
         internal bool HasGroup(int id)
@@ -153,7 +154,7 @@ internal partial class MigrationStartupService : IStartupService
 
         internal void SetFolder(SourceFolder folder)
         {
-            FolderMap.Add(folder.Id, folder);
+            FolderMap.Add(folder.FolderId, folder);
         }
 
         internal bool HasFolder(int id)

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 using Finkit.ManicTime.Shared;
@@ -11,12 +10,17 @@ using ManicTime.Client.Win.Migrator.Commands.Migrate.Source;
 using Shared.Storage.AppSettings;
 using Shared.Storage.Sqlite;
 using Finkit.ManicTime.Shared.DeviceInformation;
+using Finkit.ManicTime.Shared.Profiling;
+using Finkit.ManicTime.Shared.SystemInformation;
 using Finkit.ManicTime.Shared.StartupServices;
 using Shared.Storage.Databases.Sql;
 using Shared.Storage.QuickBooksSettings;
 using Shared.Storage.Timelines;
 using Shared.Storage.Timelines.ChangeLogs;
+using Shared.Storage.Timelines.ChangeLogs.Indexes;
 using Shared.Storage.Timelines.ChangeLogs.Indexes.EntityKey;
+using Shared.Storage.Timelines.ChangeLogs.Schema;
+using Shared.Storage.DocumentDb.Sql;
 using Shared.Storage.Timesheets;
 using ManicTime.Client.Win.Migrator.Commands.Migrate.Target.Core;
 using ManicTime.Client.Win.Migrator.Commands.Migrate.Target.ActiveTag;
@@ -75,8 +79,8 @@ internal partial class MigrationStartupService : IStartupService
         // settings snapshot, and it is paired with the same password that opens the source
         // database. Whoever sets up the new database must reuse the old password, or this
         // connection will not open.
-        sqlDb = sqlDatabaseProvider.GetDatabase(
-            new ConnectionString(targetGlobalAppSettings.Snapshot.Get<string>("DatabaseConnectionString"), parameters.DatabasePassword, null));
+        sqlDb = ((ISqlDatabaseProvider)sqlDatabaseProvider).GetDatabase(
+            new SqlConnectionInfo(targetGlobalAppSettings.Snapshot.Get<string>("DatabaseConnectionString"), parameters.DatabasePassword, null));
 
         // The source reader reads the old database from SourceDatabasePath, using the same
         // password as the target connection.
@@ -111,64 +115,73 @@ internal partial class MigrationStartupService : IStartupService
 
     #endregion
 
-    #region Public methods
-
-    public Task<StartupServiceStartResult> StartAsync(CancellationToken cancellationToken)
-    {
-        // This is a hand-built async method. Every field must be set before Start, because Start
-        // runs MoveNext on this thread up to the first await. State -1 marks the machine as not
-        // yet started.
-        var stateMachine = default(MigrationRunStateMachine);
-        stateMachine.Owner = this;
-        stateMachine.CancelToken = cancellationToken;
-        stateMachine.Builder = AsyncTaskMethodBuilder<StartupServiceStartResult>.Create();
-        stateMachine.State = -1;
-
-        var builder = stateMachine.Builder;
-        builder.Start(ref stateMachine);
-
-        // The Task is taken from the builder stored inside the state machine, which is the one
-        // that completes it. The local copy above is used only to call Start.
-        return stateMachine.Builder.Task;
-    }
-
-    #endregion
-
     #region Migrate
-
-    private Task InitializeAsync(CancellationToken cancellationToken)
-    {
-        var stateMachine = default(InitializeStateMachine);
-        stateMachine.Owner = this;
-        stateMachine.CancelToken = cancellationToken;
-        stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-        stateMachine.State = -1;
-
-        var builder = stateMachine.Builder;
-        builder.Start(ref stateMachine);
-
-        return stateMachine.Builder.Task;
-    }
 
     /// <summary>
     /// Each tuple pairs a source timeline with its target Timeline and ViewTimeline. The three
     /// items stay together so later steps can copy data across without looking them up again.
+    /// Every timeline is created in the new store with its view, and its change log is rebuilt
+    /// in one transaction; then the entity-key index entries of its keyed entities are written.
     /// </summary>
-    private Task<Tuple<SourceTimeline, Timeline, ViewTimeline>[]> LoadTimelinesAsync(
+    private async Task<Tuple<SourceTimeline, Timeline, ViewTimeline>[]> LoadTimelinesAsync(
         MigrationInfo migrationInfo,
         CancellationToken cancellationToken)
     {
-        var stateMachine = default(LoadTimelinesStateMachine);
-        stateMachine.Owner = this;
-        stateMachine.MigrationInfo = migrationInfo;
-        stateMachine.CancellationToken = cancellationToken;
-        stateMachine.Builder = AsyncTaskMethodBuilder<Tuple<SourceTimeline, Timeline, ViewTimeline>[]>.Create();
-        stateMachine.State = -1;
+        using (Profiler.Task("Migrating timelines"))
+        {
+            var systemEnvironment = SystemEnvironment.CreateCurrent(SystemInfo.Current, await deviceInfo.GetDeviceInfoAsync(cancellationToken).ConfigureAwait(false));
+            var results = new List<Tuple<SourceTimeline, Timeline, ViewTimeline>>();
+            var sourceTimelines = OrderTimelines(sourceDatabaseReader.GetTimelines(cancellationToken)).ToArray();
+            var activityCounts = sourceTimelines.ToDictionary(t => t, t => sourceDatabaseReader.CountActivities(t.TimelineId, cancellationToken));
+            var totalActivityCount = Math.Max(1, activityCounts.Values.Sum());
+            // Maps old activity ids to new entity ids across timelines, for activities that refer
+            // to others.
+            var idMap = new Dictionary<int, int>();
 
-        var builder = stateMachine.Builder;
-        builder.Start(ref stateMachine);
+            foreach (var sourceTimeline in sourceTimelines)
+            {
+                var schema = GetTimelineSchema(sourceTimeline);
+                var timeline = await timelines.CreateTimelineAsync(
+                    CreateTimeline.ClientMaster(Guid.NewGuid().ToString("N"), 0, sourceTimeline.DisplayName, schema, null, systemEnvironment),
+                    cancellationToken).ConfigureAwait(false);
 
-        return stateMachine.Builder.Task;
+                ViewTimeline viewTimeline;
+                Tuple<ChangeLog, EntityKeyItem[]> changeLogResult;
+                using (var transaction = await sqlDb.StartTransactionAsync(cancellationToken).ConfigureAwait(false))
+                {
+                    viewTimeline = await coreTargetDb.CreateViewTimelineAsync(transaction, sourceTimeline, timeline.TimelineKey, migrationInfo, cancellationToken).ConfigureAwait(false);
+                    changeLogResult = await LoadChangeLogAsync(transaction, sourceTimeline, timeline, activityCounts[sourceTimeline], totalActivityCount, idMap, cancellationToken).ConfigureAwait(false);
+                    transaction.Commit();
+                }
+
+                if (changeLogResult != null && changeLogResult.Item2.Any())
+                {
+                    var changeLog = changeLogResult.Item1;
+                    await changeLogIndex.UpdateAsync(
+                        ChangeLogIndex.CreateNew(changeLog.ChangeLogKey, ChangeLogEntityKeyIndex.Name, changeLog.CommitedRange.From, changeLog.CommitedRange.To),
+                        new EntityKeyItem[0], changeLogResult.Item2, cancellationToken).ConfigureAwait(false);
+                }
+
+                if (viewTimeline != null)
+                    migrationInfo.SourceTimelineIdToTargetTimelineMap[sourceTimeline.TimelineId] = viewTimeline;
+                results.Add(Tuple.Create(sourceTimeline, timeline, viewTimeline));
+            }
+
+            return results.ToArray();
+        }
+    }
+
+    /// <summary>
+    /// Moves everything besides the timelines, one step after another: the data steps, then the
+    /// recent searches, QuickBooks settings, dynamic settings and tag sources.
+    /// </summary>
+    private async Task MigrateAsync(MigrationInfo migrationInfo, CancellationToken cancellationToken)
+    {
+        await MigrateDataAsync(migrationInfo, cancellationToken).ConfigureAwait(false);
+        await MigrateRecentSearchesAsync(migrationInfo, cancellationToken).ConfigureAwait(false);
+        await MigrateQuickBooksSettingsAsync(cancellationToken).ConfigureAwait(false);
+        await MigrateDynamicSettingsAsync(migrationInfo, cancellationToken).ConfigureAwait(false);
+        await MigrateTagSourcesAsync(migrationInfo, cancellationToken).ConfigureAwait(false);
     }
 
     /// <summary>
@@ -185,128 +198,18 @@ internal partial class MigrationStartupService : IStartupService
         Dictionary<int, int> categoriesCache,
         CancellationToken cancellationToken)
     {
-        var stateMachine = default(ChangeLogIndexStateMachine);
-        stateMachine.Owner = this;
-        stateMachine.Transaction = databaseTransaction;
-        stateMachine.Source = sourceTimeline;
-        stateMachine.TargetTimeline = timeline;
-        stateMachine.ActivityCount = complete;
-        stateMachine.BatchSize = count;
-        stateMachine.IdMap = categoriesCache;
-        stateMachine.Cancel = cancellationToken;
-        stateMachine.Builder = AsyncTaskMethodBuilder<Tuple<ChangeLog, EntityKeyItem[]>>.Create();
-        stateMachine.State = -1;
-
-        var builder = stateMachine.Builder;
-        builder.Start(ref stateMachine);
-
-        return stateMachine.Builder.Task;
+        return Work(timeline, sourceTimeline, categoriesCache, databaseTransaction, cancellationToken, complete, count);
     }
 
     /// <summary>
-    /// This completes the migration described by migrationInfo. Like the other wrappers here, it
-    /// starts a state machine and returns its Task.
+    /// The four tracked kinds have their own schema; any other timeline, a plug-in one, gets a
+    /// schema of its own type name on the generic group or group-list layout it names.
     /// </summary>
-    private Task CompleteMigrationAsync(MigrationInfo migrationInfo, CancellationToken cancellationToken)
+    private static ChangeLogSchema GetTimelineSchema(SourceTimeline sourceTimeline)
     {
-        var stateMachine = default(CompleteMigrationStateMachine);
-        stateMachine.Owner = this;
-        stateMachine.Info = migrationInfo;
-        stateMachine.Cancel = cancellationToken;
-        stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-        stateMachine.State = -1;
-
-        var builder = stateMachine.Builder;
-        builder.Start(ref stateMachine);
-
-        return stateMachine.Builder.Task;
-    }
-
-    private Task CheckPinnedTagsAsync(CancellationToken cancellationToken)
-    {
-        var stateMachine = default(CheckPinnedTagsStateMachine);
-        stateMachine.owner = this;
-        stateMachine.cancellationToken = cancellationToken;
-        stateMachine.builder = AsyncTaskMethodBuilder.Create();
-        stateMachine.state = -1;
-
-        var builder = stateMachine.builder;
-        builder.Start(ref stateMachine);
-
-        return stateMachine.builder.Task;
-    }
-
-    private Task ApplyPinnedTagsAsync(MigrationInfo migrationInfo, CancellationToken cancellationToken)
-    {
-        var stateMachine = default(ApplyPinnedTagsStateMachine);
-        stateMachine.owner = this;
-        stateMachine.migrationInfo = migrationInfo;
-        stateMachine.cancellationToken = cancellationToken;
-        stateMachine.builder = AsyncTaskMethodBuilder.Create();
-        stateMachine.state = -1;
-
-        var builder = stateMachine.builder;
-        builder.Start(ref stateMachine);
-
-        return stateMachine.builder.Task;
-    }
-
-    private Task PrepareAsync(CancellationToken cancellationToken)
-    {
-        var stateMachine = default(LastActiveTagStateMachine);
-        stateMachine.owner = this;
-        stateMachine.cancellationToken = cancellationToken;
-        stateMachine.builder = AsyncTaskMethodBuilder.Create();
-        stateMachine.state = -1;
-
-        var builder = stateMachine.builder;
-        builder.Start(ref stateMachine);
-
-        return stateMachine.builder.Task;
-    }
-
-    private Task MigrateAsync(MigrationInfo migrationInfo, CancellationToken cancellationToken)
-    {
-        var stateMachine = default(MigrateStateMachine);
-        stateMachine.Owner = this;
-        stateMachine.Migration = migrationInfo;
-        stateMachine.Cancellation = cancellationToken;
-        stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-        stateMachine.State = -1;
-
-        var builder = stateMachine.Builder;
-        builder.Start(ref stateMachine);
-
-        return stateMachine.Builder.Task;
-    }
-
-    private Task ReadTagShortcutsAsync(CancellationToken cancellationToken)
-    {
-        var stateMachine = default(QuickBooksSettingsStateMachine);
-        stateMachine.Owner = this;
-        stateMachine.Cancellation = cancellationToken;
-        stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-        stateMachine.State = -1;
-
-        var builder = stateMachine.Builder;
-        builder.Start(ref stateMachine);
-
-        return stateMachine.Builder.Task;
-    }
-
-    private Task SaveSettingsAsync(MigrationInfo migrationInfo, CancellationToken cancellationToken)
-    {
-        var stateMachine = default(DynamicSettingsStateMachine);
-        stateMachine.Owner = this;
-        stateMachine.Migration = migrationInfo;
-        stateMachine.Cancellation = cancellationToken;
-        stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-        stateMachine.State = -1;
-
-        var builder = stateMachine.Builder;
-        builder.Start(ref stateMachine);
-
-        return stateMachine.Builder.Task;
+        return ChangeLogSchemas.All.FirstOrDefault(s => s.Type.Name == sourceTimeline.TypeName)
+               ?? (sourceTimeline.GenericTypeName == ChangeLogSchemas.GroupList.Type.Name ? ChangeLogSchemas.GroupList : ChangeLogSchemas.Group)
+                   .CreateInherited(sourceTimeline.TypeName, new Version(1, 0, 0, 0));
     }
 
     #endregion
@@ -321,9 +224,9 @@ internal partial class MigrationStartupService : IStartupService
     {
         // The log scope wraps the whole step and closes when the block ends, even if reading the
         // source throws.
-        using (Log(@"Migrating pinned tags"))
+        using (Profiler.Task(@"Migrating pinned tags"))
         {
-            var pinnedTags = sourceDatabaseReader.GetPinnedTags(cancellationToken);
+            var pinnedTags = PinnedTagMapper.MapPinnedTags(sourceDatabaseReader, cancellationToken);
 
             // A null from the reader means there is nothing to migrate, and the existing value
             // stays as it is. An empty collection is not null, so it is still written and replaces
@@ -341,9 +244,9 @@ internal partial class MigrationStartupService : IStartupService
     /// </summary>
     private void ApplyTagShortcuts(ref DynamicSettings settings, CancellationToken cancellationToken)
     {        
-        using (Log(@"Migrating tag shortcuts"))
+        using (Profiler.Task(@"Migrating tag shortcuts"))
         {
-            var shortcuts = sourceDatabaseReader.GetTagShortcuts(cancellationToken);
+            var shortcuts = TagShortcutMapper.MapTagShortcuts(sourceDatabaseReader, cancellationToken);
 
             // Shortcuts are written only when at least one exists, so an empty result never
             // overwrites "TagShortcuts". Unlike the pinned tags there is no null check here, so

@@ -88,6 +88,8 @@ namespace ManicTime.Client.Win.Migrator.Infrastructure
 
 			builder.RegisterType<SqliteDatabaseProvider>().AsSelf().As<ISqliteDatabaseProvider>()
 				.SingleInstance();
+			builder.RegisterType<SqliteConnectionStringFactory>().As<ISqliteConnectionStringFactory>()
+				.SingleInstance();
 
 			RegisterAssemblies(builder);
 

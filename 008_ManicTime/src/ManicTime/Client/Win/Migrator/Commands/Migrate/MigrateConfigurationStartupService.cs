@@ -1,7 +1,10 @@
 using Autofac;
 using Finkit.ManicTime.Shared;
 using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.Profiling;
 using Finkit.ManicTime.Shared.StartupServices;
+using ManicTime.Client.Win.Migrator.Commands.Migrate.Source;
+using ManicTime.Client.Win.Migrator.Infrastructure;
 using ManicTime.Client.Win.Migrator.Infrastructure.ConsoleWriting;
 using Shared.Storage.Sqlite;
 using System;
@@ -57,12 +60,12 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate
 
             if (!File.Exists(_sourceDatabasePath))
             {
-                ConsoleWriter.Write(new ConsoleEntry.Error("File does not exist: " + _sourceDatabasePath + ". Exiting."));
+                MigratorConsoleWriter.Write(new ConsoleEntry.Error("File does not exist: " + _sourceDatabasePath + ". Exiting."));
                 return StartupServiceStartResult.Stop;
             }
 
             var configuration = new MigrateConfiguration(_sourceDatabasePath, _sourceDatabasePassword);
-            ConsoleWriter.Write(new ConsoleEntry.Info("Checking source database."));
+            MigratorConsoleWriter.Write(new ConsoleEntry.Info("Checking source database."));
             {
                 var containerBuilder = new ContainerBuilder();
                 containerBuilder.RegisterInstance(configuration);
@@ -70,16 +73,16 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate
             }
             VerifySourceDatabase(configuration, cancellationToken);
 
-            using (ConsoleWriter.BeginPhase("MigratorConfiguration.StartAsync", null))
+            using (Profiler.Task("MigratorConfiguration.StartAsync", null))
             {
-                var onProgress = _progressReport.CreateProgress(new FileInfo(_sourceDatabasePath).Length, 1.0);
+                var onProgress = _progressReport.GetReporter(new FileInfo(_sourceDatabasePath).Length, 1.0);
 
                 if (!Directory.Exists(settingsSnapshot.TempDirectory))
                 {
                     Directory.CreateDirectory(settingsSnapshot.TempDirectory);
                 }
 
-                await FileCopyHelper.CopyAsync(_sourceDatabasePath, _tempSourceDatabasePath, true, onProgress, cancellationToken).ConfigureAwait(false);
+                await FileHelper.CopyAsync(_sourceDatabasePath, _tempSourceDatabasePath, true, onProgress, cancellationToken).ConfigureAwait(false);
             }
 
             cancellationToken.ThrowIfCancellationRequested();
@@ -89,12 +92,17 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate
                 File.Delete(_tempTargetDatabasePath);
             }
 
-            var connectionString = _sqliteConnectionStringFactory.Create(_tempTargetDatabasePath, "", true);
+            var connectionString = _sqliteConnectionStringFactory.CreateConnectionString(_tempTargetDatabasePath, "", true);
 
             using (var settingsUpdater = await _appSettings.GetUpdaterAsync(CancellationToken.None).ConfigureAwait(false))
             {
                 settingsUpdater.Set("<storage-setting-key>", "<storage-setting-value>");
                 settingsUpdater.Set("<connection-string-setting-key>", connectionString);
+                // The names the storage and the migration step read: the new store is opened with
+                // the old database's password.
+                settingsUpdater.Set("database.connectionString", connectionString);
+                settingsUpdater.Set("database.password", _sourceDatabasePassword);
+                settingsUpdater.Set("DatabaseConnectionString", connectionString);
                 await settingsUpdater.SaveAsync(cancellationToken).ConfigureAwait(false);
             }
 
@@ -103,28 +111,28 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate
 
         private void VerifySourceDatabase(MigrateConfiguration configuration, CancellationToken cancellationToken)
         {
-            SourceDatabase.VerifyAsync(configuration.SourceDatabasePath, configuration.DatabasePassword).Wait(cancellationToken);
+            new SourceDatabaseReader(configuration.SourceDatabasePath, configuration.DatabasePassword).AssertPassword(cancellationToken);
         }
 
         public Task StopAsync(CancellationToken cancellationToken)
         {
-            if (MigrationStartupService.Completed)
+            if (MigrationResult.Completed)
             {
                 var settings = _appSettings.GetSnapshot();
 
-                ConsoleWriter.Write(new ConsoleEntry.Info("Cleaning up secured copy."));
+                MigratorConsoleWriter.Write(new ConsoleEntry.Info("Cleaning up secured copy."));
                 File.Move(_tempTargetDatabasePath, _targetDatabasePath);
 
                 if (string.IsNullOrEmpty((string)settings["MigratorSdfDatabasePath"]))
                 {
-                    ConsoleWriter.Write(new ConsoleEntry.Info("Deleting source database."));
+                    MigratorConsoleWriter.Write(new ConsoleEntry.Info("Deleting source database."));
                     File.Delete(_sourceDatabasePath);
                 }
 
-                ConsoleWriter.Write(new ConsoleEntry.Info("Done"));
+                MigratorConsoleWriter.Write(new ConsoleEntry.Info("Done"));
             }
 
-            _progressReport.Complete();
+            _progressReport.ReportCompleted();
 
             return Task.FromResult(true);
         }

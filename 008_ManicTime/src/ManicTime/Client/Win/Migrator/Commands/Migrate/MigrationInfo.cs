@@ -8,6 +8,7 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate
         private readonly Dictionary<int, string> sourceServerIdToTargetServerIdMap;
         private int? primarySourceServerId;
         private readonly Dictionary<int, ViewTimeline> sourceTimelineIdToTargetTimelineMap;
+        private readonly Dictionary<int, string> timelineKeyMapping = new Dictionary<int, string>();
         public Dictionary<int, string> SourceServerIdToTargetServerIdMap
         {
             get { return this.sourceServerIdToTargetServerIdMap; }
@@ -22,6 +23,14 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate
         public Dictionary<int, ViewTimeline> SourceTimelineIdToTargetTimelineMap  
         {
             get { return this.sourceTimelineIdToTargetTimelineMap; }
+        }
+
+        /// <summary>
+        /// The address of each old server by its id; server timelines are pointed at it.
+        /// </summary>
+        public Dictionary<int, string> TimelineKeyMapping
+        {
+            get { return this.timelineKeyMapping; }
         }
 
         public MigrationInfo()

@@ -1,9 +1,10 @@
+using ManicTime.Client.Win.Migrator.Commands.Migrate.Target.Plugins;
+using Shared.Storage;
 using Shared.Storage.Databases;
-using Shared.Storage.Databases.Sql;
-using Shared.Storage.Databases.Sql.Connections;
 using Shared.Storage.Databases.Sql.Timelines;
 using Shared.Storage.Databases.Sql.Timelines.Dto;
 using Shared.Storage.DocumentDb;
+using Shared.Storage.Sqlite.Sequences;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -16,13 +17,65 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Target.Core
     {
         private readonly SqlDocumentDatabase documentDatabase;
         private readonly ISqlTimelineDatabaseProvider databaseProvider;
+        private readonly SqliteSequence sequence;
+
+        /// <summary>
+        /// Writes the migrated change logs, timeline views and the environment document straight
+        /// into the new store, in the caller's transactions.
+        /// </summary>
+        public TargetCoreDatabase(SqlDocumentDatabase documentDatabase, ISqlTimelineDatabaseProvider databaseProvider, SqliteSequence sequence)
+        {
+            this.documentDatabase = documentDatabase;
+            this.databaseProvider = databaseProvider;
+            this.sequence = sequence;
+
+            // The change log document is the one the timeline store reads: its id is the change
+            // log key.
+            documentDatabase.Configure(DocumentConfiguration.Create<ChangeLogDto>()
+                .SetDocumentType("ChangeLog")
+                .SetId(t => t.ChangeLogKey, false)
+                .DisableSequence()
+                .DoNotSerialize(t => t.Timestamp)
+                .SetComputedTimestamp(t => t.Timestamp,
+                    t => (t == null ? RandomSequence.CreateNew() : RandomSequence.Parse(t).Next()).Format())
+                .SetUpdatedUtcTime(t => t.UpdatedUtcTime, false)
+                .SetUpdateDocumentMetadata((t, dm) =>
+                {
+                    t.ChangeLogKey = dm.Id;
+                    t.Timestamp = dm.Timestamp;
+                    t.UpdatedUtcTime = dm.UpdatedUtcTime;
+                    return t;
+                }));
+            documentDatabase.Configure(DocumentConfiguration.Create<ViewTimeline>()
+                .SetDocumentType("ViewTimeline")
+                .SetId(t => t.TimelineKey, false)
+                .DisableSequence()
+                .DoNotSerialize(t => t.Timestamp)
+                .SetComputedTimestamp(t => t.Timestamp,
+                    t => (t == null ? RandomSequence.CreateNew() : RandomSequence.Parse(t).Next()).Format())
+                .SetUpdatedUtcTime(t => t.UpdatedUtcTime, false)
+                .SetUpdateDocumentMetadata((t, dm) =>
+                {
+                    t.TimelineKey = dm.Id;
+                    t.Timestamp = dm.Timestamp;
+                    t.UpdatedUtcTime = dm.UpdatedUtcTime;
+                    return t;
+                }));
+            // The device's environment document, which the device information reader takes its
+            // environment id from.
+            documentDatabase.Configure(DocumentConfiguration.Create<TextPair>()
+                .SetDocumentType("Environment")
+                .SetId(t => t.PrimaryText, false)
+                .SetComputedKey(t => "Environment")
+                .DisableSequence()
+                .SetComputedTimestamp(t => null, t => RandomSequence.CreateNew().Format()));
+        }
 
         public async Task<SqlChangeLog> GetChangeLogAsync(IDatabaseTransaction transaction, string changeLogKey, CancellationToken cancellationToken)
         {
-            // Looks up by a single key; SingleOrDefault gives null when the log is absent and
-            // throws if the key matches more than one document.
-            var dbChangeLog = (await documentDatabase.GetAsync<ChangeLogDto>(transaction, DocumentQuery.All.WithKeys(new[] { changeLogKey }), cancellationToken).ConfigureAwait(false)).SingleOrDefault();
-            return dbChangeLog.ToSqlChangeLog();
+            // Looks up by a single id; SingleOrDefault gives null when the log is absent.
+            var dbChangeLog = (await documentDatabase.GetAsync<ChangeLogDto>(transaction, DocumentQuery.All.WithIds(new[] { changeLogKey }), cancellationToken).ConfigureAwait(false)).SingleOrDefault();
+            return dbChangeLog.CreateChangeLog();
         }
 
         /// <summary>
@@ -30,13 +83,24 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Target.Core
         /// </summary>
         public async Task<SqlChangeLog> UpdateChangeLogAsync(IDatabaseTransaction transaction, SqlChangeLog changeLog, CancellationToken cancellationToken)
         {
-            var updatedChangeLog = await documentDatabase.UpdateAsync(transaction, changeLog.ToDto(), cancellationToken).ConfigureAwait(false);
-            return updatedChangeLog.ToSqlChangeLog();
+            var updatedChangeLog = await documentDatabase.UpdateAsync(transaction, ChangeLogDto.CreateFrom(changeLog), cancellationToken).ConfigureAwait(false);
+            return updatedChangeLog.CreateChangeLog();
         }
 
         public Task CreateEnvironmentDocumentAsync(IDatabaseTransaction transaction, string environmentId, CancellationToken cancellationToken)
         {
-            return documentDatabase.CreateAsync(transaction, new TextPair { EnvironmentId = environmentId }, cancellationToken);
+            return documentDatabase.CreateAsync(transaction, new TextPair { PrimaryText = environmentId }, cancellationToken);
+        }
+
+        /// <summary>
+        /// The old database's id becomes the id of this device's environment, so the migrated
+        /// timelines keep the environment they had.
+        /// </summary>
+        public Task SaveSettingsAsync(IDatabaseTransaction transaction, Source.SourceDatabaseSettings settings, CancellationToken cancellationToken)
+        {
+            return string.IsNullOrEmpty(settings.DatabaseId)
+                ? Task.CompletedTask
+                : CreateEnvironmentDocumentAsync(transaction, settings.DatabaseId, cancellationToken);
         }
 
         /// <summary>
@@ -45,76 +109,71 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Target.Core
         /// </summary>
         public Task<ViewTimeline> CreateViewTimelineAsync(IDatabaseTransaction transaction, Source.SourceTimeline sourceTimeline, string timelineKey, MigrationInfo migrationInfo, CancellationToken cancellationToken)
         {
-            string changeLogKey, presentationName, timelineTypeKey;
-            Dictionary<string, object> todoRows;
-            if (!TryGetViewTimelineValues(sourceTimeline, timelineKey, migrationInfo, out changeLogKey, out presentationName, out timelineTypeKey, out todoRows))
+            string viewTimelineKey, sourceAddress, schemaName;
+            Dictionary<string, object> properties;
+            if (!TryGetViewTimelineValues(sourceTimeline, timelineKey, migrationInfo, out viewTimelineKey, out sourceAddress, out schemaName, out properties))
             {
                 return Task.FromResult<ViewTimeline>(null);
             }
 
             var viewTimeline = new ViewTimeline
             {
-                TimelineKey = sourceTimeline.TimelineKey,
-                ChangeLogKey = changeLogKey,
-                TimelineTypeKey = timelineTypeKey,
-                RemoteGuid = sourceTimeline.TimelineGuid,
-                RemovedGuid = string.IsNullOrEmpty(sourceTimeline.RemovedGuid) ? null : sourceTimeline.RemovedGuid,
-                LastFilterId = sourceTimeline.LastFilterId,
-                IsToday = sourceTimeline.IsToday,
-                PresentationName = presentationName,
-                LastUpdateType = sourceTimeline.LastUpdateType,
-                TodoRows = todoRows
+                TimelineId = sourceTimeline.TimelineId,
+                TimelineKey = viewTimelineKey,
+                SchemaName = schemaName,
+                BaseSchemaName = sourceTimeline.GenericTypeName,
+                DisplayName = sourceTimeline.DisplayName,
+                DisplayOrder = sourceTimeline.DisplayOrder,
+                SourceType = sourceTimeline.SourceTypeName,
+                SourceAddress = sourceAddress,
+                UpdateInterval = sourceTimeline.UpdateInterval,
+                Properties = properties
             };
             
             return documentDatabase.CreateAsync(transaction, viewTimeline, cancellationToken);
         }
-        
-        public Task CreateContentRowAsync(IDatabaseTransaction transaction, string changeLogKey, int contentId, byte[] content, CancellationToken cancellationToken)
+
+        /// <summary>
+        /// A plug-in timeline gets its values from its plug-in; any other timeline keeps its own.
+        /// Only a server timeline that cannot be mapped gives no values.
+        /// </summary>
+        private static bool TryGetViewTimelineValues(Source.SourceTimeline sourceTimeline, string timelineKey, MigrationInfo migrationInfo,
+            out string viewTimelineKey, out string sourceAddress, out string schemaName, out Dictionary<string, object> properties)
+        {
+            TimelinePluginsHelper.MigrateTargetValues(sourceTimeline, timelineKey, migrationInfo, out viewTimelineKey, out sourceAddress, out schemaName, out properties);
+            return viewTimelineKey != null;
+        }
+
+        /// <summary>
+        /// Stores one block of serialized changes as a content row of the change log.
+        /// </summary>
+        public Task SaveChangeBatchAsync(IDatabaseTransaction transaction, string changeLogKey, int contentId, byte[] content, CancellationToken cancellationToken)
         {
             // Content rows go into the content table specific to this change log, not a shared
             // table.
-            var changeLogTable = databaseProvider.GetChangeLogContentTable(changeLogKey);
+            var changeLogTable = databaseProvider.ContentTable(changeLogKey);
             return transaction.InsertRowsAsync(changeLogTable, new[] 
             {
-                new DbRow(new object[] { contentId, content })
+                DbRow.Create(contentId, content)
             }, cancellationToken);
         }
 
-        public Task CreateChangeRowAsync(IDatabaseTransaction transaction, string changeLogkey, int lastSequence, int contentId, CancellationToken cancellationToken)
+        /// <summary>
+        /// Records the sequence of the last change a content row holds.
+        /// </summary>
+        public Task SaveLastChangeLogNumAsync(IDatabaseTransaction transaction, string changeLogKey, int lastSequence, int contentId, CancellationToken cancellationToken)
         {
-            // The per-log statement name is built from the change log key made table-safe, so each
-            // change log uses its own sequence-change statement.
-            var sequenceTableName = $"SequenceChange_{changeLogkey.ToSafeTableName()}";
-            return transaction.Sql_ExecuteAsync(sequenceTableName, new[]
+            return transaction.ExecuteNonQueryAsync(databaseProvider.CreateChangeSql(changeLogKey), new[]
                 {
-                    DbQueryParameter.Create("lastSequence", lastSequence),
-                    DbQueryParameter.Create("contentMarker", contentId),
+                    DbQueryParameter.Create("LastSequence", lastSequence),
+                    DbQueryParameter.Create("ContentId", contentId),
                 },
                 cancellationToken);
         }
 
-        public async Task SetSequenceAsync(IDatabaseTransaction transaction, string name, int value, CancellationToken cancellationToken)
+        public Task UpdateSequenceAsync(IDatabaseTransaction transaction, string name, int value, CancellationToken cancellationToken)
         {
-            // Tries an update first; the returned count is how many rows the statement changed, so
-            // zero means no row exists yet for this name.
-            var updatedRows = await transaction.Sql_ExecuteAsync("SequenceValue_SetValue", new[] 
-                {
-                    DbQueryParameter.Create("name", name),
-                    DbQueryParameter.Create("value", value),
-                }, 
-                cancellationToken).ConfigureAwait(false);
-            // Any nonzero count means the value was set, so the insert is skipped; inserting as
-            // well would add a second row for the same name.
-            if (updatedRows != 0)
-                return;
-
-            //nothing updated, we need to insert instead
-            await transaction.Sql_ExecuteAsync("SequenceValue_AddValue", new[]
-                {
-                    DbQueryParameter.Create("name", name),
-                    DbQueryParameter.Create("value", value),
-                },
-                cancellationToken).ConfigureAwait(false);
+            return sequence.SetCurrentValueAsync(transaction, name, value, false, cancellationToken);
         }
     }
 }

@@ -24,12 +24,12 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Target.Plugins
         public static Boolean MigrateTargetValues(SourceTimeline sourceTimeline, string timelineKey, MigrationInfo migrationInfo, out string viewTimelineKey, out string sourceAddress, out string schemaName, out Dictionary<string, object> properties)
         {
             viewTimelineKey = timelineKey;
-            schemaName = sourceTimeline.SchemaName;
+            schemaName = sourceTimeline.TypeName;
             sourceAddress = sourceTimeline.SourceAddress;
             properties = null;
             // Plugin names are matched case-sensitively, and "SkypeCallsPlugin" is the only
             // mixed-case one; a null or unknown name falls through to false.
-            string pluginName = sourceTimeline.GetPluginName();
+            string pluginName = sourceTimeline.SourceTypeName;
             if (pluginName != null)
             {
                 switch (pluginName)
@@ -44,7 +44,7 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Target.Plugins
                             migrationInfo);
                     case "microsoftoutlookcalendar":
                         return OutlookCalendarHelper.MigrateTargetValues(
-                            sourceTimeline.GetTextData(),
+                            sourceTimeline.TextData,
                             out properties);
                     case "SkypeCallsPlugin":
                         // Only the schema name changes here; key, address and properties keep
@@ -52,25 +52,25 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Target.Plugins
                         return SkypeCallsHelper.MigrateTargetValues(out schemaName);
                     case "microsoftexchangeconversationhistorycalls":
                         return ExchangeConversationHistoryCallsHelper.MigrateTargetValues(
-                            sourceTimeline.GetTextData(),
+                            sourceTimeline.TextData,
                             out properties);
                     case "googlecalendar":
                         // Replaces the timeline key with the calendar id from the stored text.
                         return GoogleCalendarHelper.MigrateTargetValues(
-                            sourceTimeline.GetTextData(), 
+                            sourceTimeline.TextData, 
                             out viewTimelineKey, 
                             out properties);
                     case "moves":
                         return MovesHelper.MigrateTargetValues(
-                            sourceTimeline.GetTextData(),
+                            sourceTimeline.TextData,
                             out properties);
                     case "microsoftexchangecalendar":
                         return ExchangeCalendarHelper.MigrateTargetValues(
-                            sourceTimeline.GetTextData(),
+                            sourceTimeline.TextData,
                             out properties);
                     case "autotagtimeline":
                         return AutoTagTimelineHelper.MigrateTargetValues(
-                            sourceTimeline.GetTextData(),
+                            sourceTimeline.TextData,
                             out properties);
                 }
             }

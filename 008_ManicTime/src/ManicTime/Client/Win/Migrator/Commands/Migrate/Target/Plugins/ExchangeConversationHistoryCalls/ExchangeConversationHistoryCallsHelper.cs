@@ -8,17 +8,17 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Target.Plugins.Exchange
     public static class ExchangeConversationHistoryCallsHelper
     {
         /// <summary>
-        /// Copies only the server and version; other basic options are not carried over.
+        /// Copies only the server address and user name; the password is not carried over.
         /// </summary>
         public static Boolean MigrateTargetValues(string textData, out Dictionary<string, object> properties)
         {
-             // BasicOptions must be present in the stored text, since both values are read from
+             // The account must be present in the stored text, since both values are read from
              // it.
              ExchangeConversationHistoryCallsTextData data = ExchangeConversationHistoryCallsTextData.DeserializeObject(textData);
             properties = new Dictionary<string, object>
             {
-                { "ExchangeServer", data.BasicOptions.ExchangeServer },
-                { "ExchangeVersion", data.BasicOptions.ExchangeVersion }
+                { "ExchangeServer", data.ExchangeConversationHistoryCalls.Url },
+                { "Username", data.ExchangeConversationHistoryCalls.Username }
             };
             return true;
         }

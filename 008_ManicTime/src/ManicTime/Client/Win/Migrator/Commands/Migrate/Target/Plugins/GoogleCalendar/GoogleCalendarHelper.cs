@@ -8,19 +8,19 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Target.Plugins.GoogleCa
     public static class GoogleCalendarHelper
     {
         /// <summary>
-        /// The calendar id becomes the new timeline key, so two timelines with the same calendar id
+        /// The stored timeline key becomes the new timeline key, so two timelines with the same key
         /// end up with the same key.
         /// </summary>
         public static Boolean MigrateTargetValues(string textData, out string viewTimelineKey, out Dictionary<string, object> properties)
         {
             var data = GoogleCalendarTextData.DeserializeObject(textData);
 
-            viewTimelineKey = data.CalendarId;
+            viewTimelineKey = data.TimelineKey;
 
             properties = new Dictionary<string, object>
             {
-                { "UserName", data.UserName },
-                { "AllTags", data.AllTags }
+                { "CalendarsToShow", data.CalendarsToShow },
+                { "GroupColor", data.GroupColor }
             };
             return true;
         }

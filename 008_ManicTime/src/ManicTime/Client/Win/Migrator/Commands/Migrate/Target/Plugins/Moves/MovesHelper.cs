@@ -5,7 +5,7 @@ using System.Collections.Generic;
 namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Target.Plugins.Moves
 {
     /// <summary>
-    /// Copies the user id and address tags out of the stored text data into properties.
+    /// Copies the credential and the Moves data out of the stored text data into properties.
     /// </summary>
     public static class MovesHelper
     {
@@ -17,8 +17,8 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Target.Plugins.Moves
             MovesTextData data = MovesTextData.DeserializeObject(textData);
             properties = new Dictionary<string, object>
             {
-                { "UserId", data.UserId },
-                { "AddressTags", data.AddressTags }
+                { "Credential", data.Credential },
+                { "MovesData", data.MovesData }
             };
             return true;
         }

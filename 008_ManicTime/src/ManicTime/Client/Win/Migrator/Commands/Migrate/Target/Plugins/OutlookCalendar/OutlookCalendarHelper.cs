@@ -6,7 +6,7 @@ using System.Collections.Generic;
 namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Target.Plugins.OutlookCalendar
 {
     /// <summary>
-    /// Copies the account and subject tag settings out of the stored Outlook text data.
+    /// Copies the calendars and the categories setting out of the stored Outlook text data.
     /// </summary>
     public static class OutlookCalendarHelper
     {
@@ -19,8 +19,8 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Target.Plugins.OutlookC
             OutlookCalendarTextData data = OutlookCalendarTextData.DeserializeObject(textData);
             properties = new Dictionary<string, object>
             {
-                { "AccountId", data.AccountId },
-                { "SubjectTags", data.SubjectTags }
+                { "OutlookCalendars", data.OutlookCalendars },
+                { "UseCategories", data.UseCategories }
             };
             return true;
         }

@@ -37,7 +37,7 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Target.Plugins.ServerTi
             
 
             // Rejects a key that an existing view timeline already uses.
-            if (migrationInfo.ViewTimelines.Any(
+            if (migrationInfo.SourceTimelineIdToTargetTimelineMap.Values.Any(
                 x => x.TimelineKey == targetKey))
             {
                 return false;
