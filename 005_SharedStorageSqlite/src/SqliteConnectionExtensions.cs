@@ -21,8 +21,15 @@ namespace Shared.Storage.Sqlite
 
             if (!string.IsNullOrEmpty(password))
             {
-                string quotedPassword = await connection.QuoteAsync(password, cancellationToken)
-                                                        .ConfigureAwait(false);
+                // Nothing may run on an encrypted file before its key is set (it fails with "file
+                // is not a database"), so the password is quoted on a connection of its own.
+                string quotedPassword;
+                using (var quotingConnection = new SqliteConnection("Data Source=:memory:"))
+                {
+                    await quotingConnection.OpenAsync(cancellationToken).ConfigureAwait(false);
+                    quotedPassword = await quotingConnection.QuoteAsync(password, cancellationToken)
+                                                            .ConfigureAwait(false);
+                }
 
                 await connection.ExecuteNonQueryAsync("PRAGMA key = " + quotedPassword, cancellationToken: cancellationToken)
                                 .ConfigureAwait(false);
