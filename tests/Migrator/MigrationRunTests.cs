@@ -4,12 +4,24 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Autofac;
+using Finkit.ManicTime.Shared;
+using Finkit.ManicTime.Shared.DeviceInformation;
+using ManicTime.Client.Win.Migrator.Commands.Migrate;
+using ManicTime.Client.Win.Migrator.Commands.Migrate.Target.ActiveTag;
+using ManicTime.Client.Win.Migrator.Commands.Migrate.Target.RecentSearch;
+using ManicTime.Client.Win.Migrator.Commands.Migrate.Target.Server;
+using ManicTime.Client.Win.Migrator.Commands.Migrate.Target.Statistics;
+using ManicTime.Client.Win.Migrator.Commands.Migrate.Target.TagSource;
 using Microsoft.Data.Sqlite;
 using Newtonsoft.Json.Linq;
+using Shared.Storage.AppSettings;
+using Shared.Storage.DocumentDb;
+using Shared.Storage.QuickBooksSettings;
 using Shared.Storage.Sqlite;
 using Shared.Storage.Timelines;
 using Shared.Storage.Timelines.ChangeLogs;
 using Shared.Storage.Timelines.ChangeLogs.Schema;
+using Shared.Storage.Timesheets;
 using Xunit;
 
 namespace Tests.Migrator
@@ -103,6 +115,38 @@ namespace Tests.Migrator
             Assert.Equal("servertimeline", (string)server["sourceType"]);
             Assert.Equal("https://sync.example.com/api/timelines/2f1b6c0e", (string)server["sourceAddress"]);
             Assert.Equal(6, views.Length);
+        }
+
+        [Fact]
+        public async Task Settings_servers_statistics_timesheets_tags_searches_and_tag_sources_are_in_the_new_store()
+        {
+            var container = _sample.Store.Container;
+            var documents = container.Resolve<DocumentDatabase>();
+            async Task<T[]> ReadAsync<T>() => await documents.GetAsync<T>(DocumentQuery.All, CancellationToken.None);
+
+            var settings = await container.Resolve<SettingsDatabase>().GetAsync(CancellationToken.None);
+            var server = settings.Get<SettingsServerDto>(DynamicSettingKeys.TagSource_Migration_AssignedByUserVersion);
+            Assert.Equal("https://sync.example.com", server.Url);
+            Assert.Equal("secret", new ProtectedSettingsStore().Decrypt(server.Password));
+            Assert.Equal(new[] { "https://backup.example.com" }, settings.Get<SettingsServerDto[]>(DynamicSettingKeys.TagSource_Migration_AssignedByAutomationVersion).Select(s => s.Url));
+            Assert.Equal(2, settings.Get<JArray>("PinnedTags").Count);
+            Assert.Equal("r", (string)settings.Get<JArray>("TagShortcuts")[0]["Key"]);
+            Assert.Equal("5b1f0d9e-3c44-4c55-9a61-0a4f1c2d7e88", (await container.Resolve<IDeviceInfoReader>().GetDeviceInfoAsync(CancellationToken.None)).EnvironmentId);
+
+            new StatisticsDatabase(documents);
+            Assert.Equal("Today", Assert.Single(await ReadAsync<StatisticsGroupDto>()).Name);
+            var timesheets = await new TimesheetDatabase(documents).GetAllByOwnerIdAsync(0, CancellationToken.None);
+            Assert.Equal(new[] { "Billable hours", "Main" }, timesheets.Select(t => t.Name).OrderBy(n => n));
+            new LastActiveTagDatabase(documents);
+            Assert.Equal("Stopwatch", Assert.Single(await ReadAsync<LastActiveTagController>()).Name);
+            Assert.Equal("Walk", Assert.Single(await ReadAsync<LastPomodoroTag>()).BreakTag.Notes);
+            new RecentSearchesDatabase(documents);
+            Assert.Equal(new[] { "report", "Project A" }, Assert.Single(await ReadAsync<RecentSearches>()).Searches.Select(x => x.SearchText));
+            Assert.Equal("Consulting", (await new QuickBooksSettingsDatabase(documents).GetSingleAsync(CancellationToken.None)).ServiceItemText);
+            new TagSourceInstanceDatabase(documents);
+            new TagCombinationListDatabase(documents);
+            Assert.Equal(4, (await ReadAsync<TagSourceInstanceDocument>()).Length);
+            Assert.Single(await ReadAsync<TagCombinationListDto>());
         }
 
         internal static JObject[] ViewTimelines(string folder)
