@@ -103,5 +103,19 @@ namespace Tests.Migrator
             var activities = await ActivitiesAsync(Path.GetDirectoryName(oldDatabase), "Applications");
             Assert.Equal(new[] { "report.txt - Notepad", "Example Domain - Chrome" }, activities.Select(a => a.NewValues.GetValue<string>("name")));
         }
+
+        [Fact]
+        public void A_computer_usage_state_missing_from_the_old_database_fails_the_run_and_keeps_the_old_database()
+        {
+            var oldDatabase = OldDatabase.Create();
+            Execute(oldDatabase, "DELETE FROM [Groups] WHERE [GroupId] = 4");
+
+            var run = MigratorProcess.Run(Path.GetDirectoryName(oldDatabase));
+
+            Assert.Equal(1, run.ExitCode);
+            Assert.StartsWith("System.Exception: <text 2175352297>", run.Messages.Last());
+            Assert.True(File.Exists(oldDatabase));
+            Assert.False(File.Exists(Path.Combine(Path.GetDirectoryName(oldDatabase), "ManicTimeCore.db")));
+        }
     }
 }
