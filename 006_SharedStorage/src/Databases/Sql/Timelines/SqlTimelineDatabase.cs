@@ -60,7 +60,7 @@ namespace Shared.Storage.Databases.Sql.Timelines
 			_timelineLock = new AsyncLockWithKey();
 
 			ConfigureTimelineDatabase();
-			ConfigureChangeLogDatabase();
+			ConfigureChangeLogDatabase(_documentDatabase);
 			ConfigureTimelineSubscriptionDatabase();
 			ConfigureDeviceUpdateStateDatabase();
 			ConfigureTimelineLastUpdateDatabase();
@@ -1810,9 +1810,12 @@ namespace Shared.Storage.Databases.Sql.Timelines
 					}));
 		}
 
-		private void ConfigureChangeLogDatabase()
+		/// <summary>
+		/// The change log document as the timeline store reads it; the migrator writes it the same way.
+		/// </summary>
+		public static void ConfigureChangeLogDatabase(SqlDocumentDatabase documentDatabase)
 		{
-			_documentDatabase.Configure(DocumentConfiguration.Create<ChangeLogDto>()
+			documentDatabase.Configure(DocumentConfiguration.Create<ChangeLogDto>()
 				.SetDocumentType("ChangeLog")
 				.SetId(t => t.ChangeLogKey, false)
 				.DisableSequence()

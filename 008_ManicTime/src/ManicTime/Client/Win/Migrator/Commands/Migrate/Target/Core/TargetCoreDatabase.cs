@@ -29,23 +29,7 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Target.Core
             this.databaseProvider = databaseProvider;
             this.sequence = sequence;
 
-            // The change log document is the one the timeline store reads: its id is the change
-            // log key.
-            documentDatabase.Configure(DocumentConfiguration.Create<ChangeLogDto>()
-                .SetDocumentType("ChangeLog")
-                .SetId(t => t.ChangeLogKey, false)
-                .DisableSequence()
-                .DoNotSerialize(t => t.Timestamp)
-                .SetComputedTimestamp(t => t.Timestamp,
-                    t => (t == null ? RandomSequence.CreateNew() : RandomSequence.Parse(t).Next()).Format())
-                .SetUpdatedUtcTime(t => t.UpdatedUtcTime, false)
-                .SetUpdateDocumentMetadata((t, dm) =>
-                {
-                    t.ChangeLogKey = dm.Id;
-                    t.Timestamp = dm.Timestamp;
-                    t.UpdatedUtcTime = dm.UpdatedUtcTime;
-                    return t;
-                }));
+            SqlTimelineDatabase.ConfigureChangeLogDatabase(documentDatabase);
             documentDatabase.Configure(DocumentConfiguration.Create<ViewTimeline>()
                 .SetDocumentType("ViewTimeline")
                 .SetId(t => t.TimelineKey, false)
