@@ -1,4 +1,5 @@
 using Autofac;
+using ManicTime.Client.HttpRequestSending;
 
 namespace ManicTime.Client.ServerCommunication;
 
@@ -12,5 +13,10 @@ public class ClientStorageServerCommunicationModule : Module
         builder.RegisterType<ServerHttpClientFactory>().SingleInstance();
         builder.RegisterType<ServerHttpHeaders>().SingleInstance();
         builder.RegisterType<TestServerConnection>().SingleInstance();
+        builder.RegisterType<ServerHttpRetryPolicy>().As<IServerHttpRetryPolicy>().SingleInstance();
+        builder.RegisterType<HttpRequestSenderCache>().SingleInstance();
+        builder.RegisterType<UrlCache>().SingleInstance();
+        builder.RegisterType<ApiVersionCache>().SingleInstance();
+        builder.RegisterType<ServerVersionCache>().SingleInstance();
     }
 }

@@ -118,6 +118,8 @@ namespace ManicTime.Client.ServerCommunication
                 }
 
                 var responseV2 = await _apiV2.GetTagCombinationListAsync(etag, cancellationToken).ConfigureAwait(false);
+                if (responseV2 == null)
+                    return null;
                 // Recorded only after V2 succeeds, so later calls skip the V3 attempt.
                 _apiVersionCache.ApiVersion = ApiVersion30;
                 // The V2 result is converted to the V3 shape and keeps the V2 status, error code
@@ -147,6 +149,8 @@ namespace ManicTime.Client.ServerCommunication
                 }
 
                 var responseV2 = await _apiV2.PublishTagCombinationListAsync(tagCombinations, cancellationToken).ConfigureAwait(false);
+                if (responseV2 == null)
+                    return null;
                 _apiVersionCache.ApiVersion = ApiVersion30;
                 return CreateServerHttpResponse(V3TagCombinationListResource.CreateFromV2TagCombinationResource(responseV2.Resource), responseV2);
             }

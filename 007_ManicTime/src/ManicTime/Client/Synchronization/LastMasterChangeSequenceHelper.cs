@@ -28,20 +28,20 @@ namespace ManicTime.Client.Synchronization
 
       // A null sequence removes the property instead of storing an empty value.
       return sequence != null
-               ? timeline.SetProperty(LastMasterChangeSequencePropertyName, sequence.ToString(), indexed: false)
+               ? timeline.SetProperty(LastMasterChangeSequencePropertyName, sequence.ToString(), isPublic: false)
                : timeline.DeleteProperty(LastMasterChangeSequencePropertyName);
     }
 
     public static TimelinePropertyUpdates UpdateLastMasterChangeSequence(this TimelinePropertyUpdates propertyUpdates, int? sequence)
     {
       return sequence != null
-               ? propertyUpdates.Set(LastMasterChangeSequencePropertyName, sequence.ToString(), indexed: false)
+               ? propertyUpdates.Set(LastMasterChangeSequencePropertyName, sequence.ToString(), isPublic: false)
                : propertyUpdates.Delete(LastMasterChangeSequencePropertyName);
     }
 
     public static TimelineProperty CreateProperty(int sequence)
     {
-      return TimelineProperty.Create(LastMasterChangeSequencePropertyName, sequence.ToString(), indexed: false);
+      return TimelineProperty.Create(LastMasterChangeSequencePropertyName, sequence.ToString(), isPublic: false);
     }
   }
 }

@@ -1,3 +1,4 @@
+using Finkit.ManicTime.Shared.AppSettings.Settings;
 using Shared.Storage.Timelines;
 namespace ManicTime.Client.Synchronization
 {

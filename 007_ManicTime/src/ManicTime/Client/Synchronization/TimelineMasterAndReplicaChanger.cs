@@ -2,6 +2,7 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.AppSettings.Settings;
 using Finkit.ManicTime.Shared.AsyncHelpers;
 using Finkit.ManicTime.Shared.DeviceInformation;
 using Shared.Storage.Timelines;
@@ -53,7 +54,7 @@ namespace ManicTime.Client.Synchronization
           if (timelineToChangeToMaster == null && timelineToChangeToReplica == null)
             break;
 
-          using (var timelineLock = await _timelineLockService.LockAndGetTimelineForUpdateAsync((timelineToChangeToMaster ?? timelineToChangeToReplica).TimelineKey, timeout: TimeSpan.FromSeconds(5), cancellationToken).ConfigureAwait(false))
+          using (var timelineLock = await _timelineLockService.LockAndGetTimelineForUpdateAsync((timelineToChangeToMaster ?? timelineToChangeToReplica).TimelineKey, lockTimeout: TimeSpan.FromSeconds(5), cancellationToken).ConfigureAwait(false))
           {
             // Checks again under the timeline lock because the timeline may have changed since the
             // cache was read. If neither check holds, the loop looks again.

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using Finkit.ManicTime.Shared.Http;
 using Finkit.ManicTime.Shared.Profiling;
 using Finkit.ManicTime.Shared.SystemInformation;
 using ManicTime.Client.ServerCommunication;

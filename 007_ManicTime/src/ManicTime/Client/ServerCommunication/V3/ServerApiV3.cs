@@ -219,8 +219,8 @@ namespace ManicTime.Client.ServerCommunication.V3
         {
             var timelineResponse = await GetTimelineAsync(timelineKey, cancellationToken).ConfigureAwait(false);
             // GetTimelineAsync returns a response rather than null when the key is missing, so a
-            // missing timeline surfaces here as a null Resource on the next line.
-            if (timelineResponse == null)
+            // missing timeline is a response without a resource.
+            if (timelineResponse.Resource == null)
                 throw new InvalidOperationException("Timeline " + timelineKey + " not found on server '" + _serverUrl + "'.");
 
             var deleteRequest = CreateApiRequest(HttpMethod.Delete, timelineResponse.Resource.Links.Url("self"));

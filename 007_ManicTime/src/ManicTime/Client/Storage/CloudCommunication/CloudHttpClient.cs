@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Finkit.ManicTime.Shared.Http;
 using ManicTime.Client.HttpRequestSending;
 using ManicTime.Client.ServerCommunication;
 using ManicTime.Client.Storage.CloudCommunication.CloudApi.V1;

@@ -7,7 +7,7 @@ namespace ManicTime.Client.Storage.ServerCommunication
     {
         public string AccessToken { get; }
 
-        public OAuthHttpAuthenticationResult(HttpAuthenticationStatus status, string supportedAuthenticationMethod, string accessToken)
+        public OAuthHttpAuthenticationResult(HttpAuthenticationStatus status, string supportedAuthenticationMethod, string accessToken = null)
             : base(status, supportedAuthenticationMethod)
         {
             AccessToken = accessToken;

@@ -17,5 +17,18 @@ namespace Finkit.ManicTime.Shared.Helpers
         {
             return DateTimeOffset.Parse(value, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
         }
+
+        /// <summary>
+        /// A time in ISO 8601, with its offset or Z when its kind says one.
+        /// </summary>
+        public static string FormatIso8601(DateTime value)
+        {
+            return value.ToString("o", CultureInfo.InvariantCulture);
+        }
+
+        public static string FormatIso8601(DateTimeOffset value)
+        {
+            return value.ToString("o", CultureInfo.InvariantCulture);
+        }
     }
 }

@@ -45,6 +45,27 @@ namespace Finkit.ManicTime.Shared.SystemInformation
             set { SetValue(nameof(OperatingSystemName), value); }
         }
 
+        public string DeviceAddress
+        {
+            get { return GetValue(nameof(DeviceAddress)); }
+            set { SetValue(nameof(DeviceAddress), value); }
+        }
+
+        public string DotNet
+        {
+            get { return GetValue(nameof(DotNet)); }
+            set { SetValue(nameof(DotNet), value); }
+        }
+
+        /// <summary>
+        /// The same value as OperatingSystemName.
+        /// </summary>
+        public string OperatingSystem
+        {
+            get { return OperatingSystemName; }
+            set { OperatingSystemName = value; }
+        }
+
         public static SystemEnvironment CreateCurrent(SystemInfo systemInfo, DeviceInfo deviceInfo)
         {
             return new SystemEnvironment

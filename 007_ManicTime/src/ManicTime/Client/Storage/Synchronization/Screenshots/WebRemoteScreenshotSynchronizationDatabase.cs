@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Finkit.ManicTime.Shared.DeviceInformation;
+using Finkit.ManicTime.Shared.Http;
 using Finkit.ManicTime.Shared.Profiling;
 using ManicTime.Client.ServerCommunication;
 using ManicTime.Client.Storage.ServerCommunication.V3.Resources;
@@ -45,7 +46,7 @@ namespace ManicTime.Client.Storage.Synchronization.Screenshots
         /// </summary>
         public async Task<ScreenshotSynchronizationState> GetScreenshotStateAsync(bool isFirstSync, CancellationToken cancellationToken)
         {
-            using (Profiler.Task("WebRemoteScreenshotSynchronizationDatabase.GetTimelineState"))
+            using (Profiler.Task("WebRemoteScreenshotSynchronizationDatabase.GetScreenshotState"))
             {
                 cancellationToken.ThrowIfCancellationRequested();
 
@@ -80,7 +81,7 @@ namespace ManicTime.Client.Storage.Synchronization.Screenshots
         /// </summary>
         public async Task SendScreenshotAsync(ScreenshotResource screenshot, CancellationToken cancellationToken)
         {
-            using (Profiler.Task("WebRemoteScreenshotSynchronizationDatabase.GetTimelineState"))
+            using (Profiler.Task("WebRemoteScreenshotSynchronizationDatabase.SendScreenshot"))
             {
                 cancellationToken.ThrowIfCancellationRequested();
 
