@@ -135,7 +135,7 @@ namespace ManicTime.Client
                     if (states.Remote == null)
                         throw new RemoteTimelineNotFoundException();
 
-                    if (states.Remote.UpdateProtocol == TimelineUpdateProtocol.Protocol1)
+                    if (states.Remote.UpdateProtocol == TimelineUpdateProtocol.Activities)
                         throw new InvalidOperationException("Remote timeline protocol must be Changes.");
 
                     if (states.Remote.HomeEnvironment.EnvironmentId != states.Local.HomeEnvironment.EnvironmentId)

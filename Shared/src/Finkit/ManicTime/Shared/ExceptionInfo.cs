@@ -3,17 +3,14 @@ using System;
 namespace Finkit.ManicTime.Shared
 {
     /// <summary>
-    /// An exception in a form that can be serialized: its type, message and stack trace, with the
-    /// inner exception likewise.
+    /// An exception as data that can be serialized: its type, message, stack trace and inner
+    /// exception.
     /// </summary>
     public class ExceptionInfo
     {
         public string Type { get; set; }
-
         public string Message { get; set; }
-
         public string StackTrace { get; set; }
-
         public ExceptionInfo InnerException { get; set; }
 
         /// <summary>
@@ -21,7 +18,9 @@ namespace Finkit.ManicTime.Shared
         /// </summary>
         public static ExceptionInfo Create(Exception exception)
         {
-            return exception == null ? null : new ExceptionInfo
+            if (exception == null)
+                return null;
+            return new ExceptionInfo
             {
                 Type = exception.GetType().FullName,
                 Message = exception.Message,
