@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -60,12 +61,13 @@ namespace Tests.Client
         }
 
         /// <summary>
-        /// From now on the settings name this server as the one the client syncs with.
+        /// From now on the settings name this server, sharing timelines of these types, as the one
+        /// the client syncs with.
         /// </summary>
-        public void UseServer(Server server)
+        public void UseServer(Server server, params string[] sharedTimelineTypes)
         {
             Resolve<GlobalAppSettings>().AddSource(new MemorySettingsSource(new DynamicSettings()
-                .Set(DynamicSettingKeys.TagSource_Migration_AssignedByUserVersion, new { Id = "stand-in", Url = server.Url })));
+                .Set(DynamicSettingKeys.TagSource_Migration_AssignedByUserVersion, new { Id = "stand-in", Url = server.Url, Timelines = sharedTimelineTypes.Select(t => new { SchemaName = t }) })));
         }
 
         public void Dispose()

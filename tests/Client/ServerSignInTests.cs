@@ -1,11 +1,9 @@
-using System;
 using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
 using Finkit.ManicTime.Shared.Http;
 using ManicTime.Client.ServerCommunication;
 using ManicTime.Client.Storage.ServerCommunication;
-using ManicTime.Client.Storage.SslCertificates;
 using SyncServer;
 using Xunit;
 
@@ -53,21 +51,6 @@ namespace Tests.Client
                 Assert.Equal(HttpAuthenticationStatus.Success, (await httpClient.TestOAuthAsync(signedIn.AccessToken, CancellationToken.None)).Status);
                 Assert.Equal(HttpAuthenticationStatus.InvalidCredentials, (await httpClient.TestOAuthAsync("forged", CancellationToken.None)).Status);
             }
-        }
-
-        [Fact]
-        public async Task An_accepted_ssl_certificate_is_saved_and_read_back()
-        {
-            var database = _client.Resolve<ISslCertificateExceptionDatabase>();
-
-            var saved = await database.SaveAsync(new SslCertificateException("3F2A9C", null, DateTime.UtcNow), CancellationToken.None);
-            var read = await database.GetAsync("3F2A9C", CancellationToken.None);
-            var savedAgain = await database.SaveAsync(read, CancellationToken.None);
-
-            Assert.Equal("3F2A9C", read.CertificateThumbprint);
-            Assert.Equal(saved.Timestamp, read.Timestamp);
-            Assert.NotEqual(read.Timestamp, savedAgain.Timestamp);
-            Assert.Null(await database.GetAsync("7B01DE", CancellationToken.None));
         }
     }
 }

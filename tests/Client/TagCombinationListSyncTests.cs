@@ -35,7 +35,13 @@ namespace Tests.Client
             {
                 await synchronization.SynchronizeAsync();
                 var saved = await database.GetTagCombinationListAsync(ServerTagSource.TagCombinationListId, CancellationToken.None);
-                await synchronization.SynchronizeAsync();
+                // A run that has just ended is handed out until its end is noted, so it is asked
+                // again until a second run has started.
+                for (var i = 0; statuses.Count < 4 && i < 100; i++)
+                {
+                    await Task.Delay(10);
+                    await synchronization.SynchronizeAsync();
+                }
                 var kept = await database.GetTagCombinationListAsync(ServerTagSource.TagCombinationListId, CancellationToken.None);
 
                 Assert.Equal(new[] { "Project A|Meeting", "Project B" }, saved.TagCombinations.Select(c => string.Join("|", c.Tags)));
