@@ -3,6 +3,7 @@
 // the settings they hold), starts the storage and client startup services, runs until Ctrl+C or
 // the end of standard input, and stops them.
 using System;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
@@ -74,6 +75,9 @@ namespace ClientHost
                 }
                 settings = settings.Set(name, arg.Substring(name.Length + 1));
             }
+
+            // The database folder is made when it does not exist yet, as the client makes its own.
+            Directory.CreateDirectory(new GlobalAppSettingsSnapshot(settings).DatabaseDirectory);
 
             var stop = new CancellationTokenSource();
             Console.CancelKeyPress += (sender, e) =>

@@ -150,16 +150,16 @@ namespace SyncServer
                 case "PUT clientstate":
                     return PublishClientState(Read<ClientStateBody>(body));
                 case "GET environments":
-                    return (200, new { environments = _environments.Values.Select(e => new { deviceDisplayName = e.DeviceName ?? e.EnvironmentId, updatedUtcTime = e.UpdatedUtcTime, timeStamp = e.Timestamp.ToString(), environment = new { environmentId = e.EnvironmentId, deviceName = e.DeviceName } }) });
+                    return (200, new { environments = _environments.Values.Select(e => new { deviceDisplayName = e.DeviceName ?? e.EnvironmentId, updatedUtcTime = e.UpdatedUtcTime, timeStamp = e.Timestamp.ToString(), environment = new { environmentId = e.EnvironmentId, deviceName = e.DeviceName } }).ToArray() });
                 case "POST environments":
                     var replaceEnvironmentId = Read<EnvironmentPostBody>(body).ReplaceEnvironmentId;
                     return replaceEnvironmentId != null && _environments.Remove(replaceEnvironmentId) ? (200, new { replaceEnvironmentId }) : (404, new { error = "Environment not found." });
                 case "GET screenshots":
-                    return (200, new { enabled = true, blur = false, links = new[] { Link("self", "/screenshots") }, environments = _environments.Values.Select(e => new { environmentId = e.EnvironmentId, sequence = e.LastScreenshotSequence }) });
+                    return (200, new { enabled = true, blur = false, links = new[] { Link("self", "/screenshots") }, environments = _environments.Values.Select(e => new { environmentId = e.EnvironmentId, sequence = e.LastScreenshotSequence }).ToArray() });
                 case "POST screenshots/*":
                     return UploadScreenshot(segments[1], query, request.ContentType, body);
                 case "GET timelines":
-                    return (200, new { timelines = _timelines.Values.Where(t => Matches(t, query)).Select(TimelineResource) });
+                    return (200, new { timelines = _timelines.Values.Where(t => Matches(t, query)).Select(TimelineResource).ToArray() });
                 case "GET timelines/*":
                     return _timelines.TryGetValue(segments[1], out var timeline) ? (200, TimelineResource(timeline)) : (404, null);
                 case "GET timelines/*/activities":
