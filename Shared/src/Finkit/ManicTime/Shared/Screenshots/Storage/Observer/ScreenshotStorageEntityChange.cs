@@ -1,0 +1,10 @@
+namespace Finkit.ManicTime.Shared.Screenshots.Storage.Observer
+{
+    public enum ScreenshotStorageEntityChange
+    {
+        Create,
+        Modify,
+        Delete,
+        Rename
+    }
+}
