@@ -10,6 +10,17 @@ namespace Finkit.ManicTime.Shared.Logging
     /// </summary>
     public class ApplicationLogLogger<T> : ILogger<T>
     {
+        private readonly string _categoryName;
+
+        public ApplicationLogLogger() : this(typeof(T).Name)
+        {
+        }
+
+        public ApplicationLogLogger(string categoryName)
+        {
+            _categoryName = categoryName;
+        }
+
         public IDisposable BeginScope<TState>(TState state) where TState : notnull
         {
             return null;
@@ -25,7 +36,7 @@ namespace Finkit.ManicTime.Shared.Logging
             if (!IsEnabled(logLevel))
                 return;
 
-            var message = typeof(T).Name + ": " + formatter(state, exception) + (exception == null ? "" : Environment.NewLine + exception);
+            var message = _categoryName + ": " + formatter(state, exception) + (exception == null ? "" : Environment.NewLine + exception);
             if (logLevel >= LogLevel.Error)
                 ApplicationLog.WriteError(message);
             else if (logLevel == LogLevel.Warning)

@@ -12,7 +12,7 @@ namespace Finkit.ManicTime.Shared.Ioc.Autofac
     /// The framework's services: the startup service chain (a startup service is made from its
     /// type when nothing else registers it), temp files, and one event stream per event type,
     /// which components publish to as IObserver&lt;T&gt; and read as IObservable&lt;T&gt;. ILogger&lt;T&gt;
-    /// writes to the application log.
+    /// and ILoggerFactory's loggers write to the application log.
     /// </summary>
     public class SharedModule : Module
     {
@@ -24,6 +24,7 @@ namespace Finkit.ManicTime.Shared.Ioc.Autofac
             builder.RegisterSource(new AnyConcreteTypeNotAlreadyRegisteredSource(t => typeof(IStartupService).IsAssignableFrom(t)));
             builder.RegisterType<TempFileHandler>().SingleInstance();
             builder.RegisterGeneric(typeof(ApplicationLogLogger<>)).As(typeof(ILogger<>)).SingleInstance();
+            builder.RegisterType<ApplicationLogLoggerFactory>().As<ILoggerFactory>().SingleInstance();
         }
     }
 }
