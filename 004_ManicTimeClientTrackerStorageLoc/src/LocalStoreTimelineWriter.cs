@@ -27,6 +27,7 @@ using Shared.Storage;
 using Shared.Storage.Timelines;
 using Shared.Storage.Timelines.ChangeLogs;
 using Shared.Storage.Timelines.Locking;
+using Schema = Shared.Storage.Timelines.ChangeLogs.Schema;
 
 namespace ManicTime.Client.Tracker.Storage.LocalStoreWriting
 {
@@ -78,7 +79,7 @@ namespace ManicTime.Client.Tracker.Storage.LocalStoreWriting
                 _localStoreLog = new LocalStoreLog(
                     Path.Combine(_appSettingsSnapshot.LogsDir(), "ManicTimeLocalStore.log"),
                     _appSettingsSnapshot.TempDir(),
-                    maxLogSize);
+                    maxLogSize, 1);
                 _localStoreLog.AddStartAsync();
             }
 
@@ -347,7 +348,7 @@ namespace ManicTime.Client.Tracker.Storage.LocalStoreWriting
 
             var endedActivityKeys = timelineState.Changes
                 .Where(c => c.EntityType == Schema.EntityTypes.Activity
-                    && c.ChangeType == ChangeType.DeleteObject)
+                    && c.ChangeType == ChangeType.Delete)
                 .Select(c => new LocalStoreActivityKey(timelineType, c.EntityId))
                 .ToArray();
 
@@ -357,7 +358,7 @@ namespace ManicTime.Client.Tracker.Storage.LocalStoreWriting
                 .Where(c => c.EntityType == Schema.EntityTypes.Activity)
                 .GroupBy(c => c.EntityId)
                 .Select(g => g.Last())
-                .Where(c => c.ChangeType != ChangeType.DeleteObject)
+                .Where(c => c.ChangeType != ChangeType.Delete)
                 .Select(c => new
                 {
                     ActivityId = c.EntityId,
@@ -410,7 +411,7 @@ namespace ManicTime.Client.Tracker.Storage.LocalStoreWriting
                     changes,
                     propertyUpdates,
                     environment,
-                    tryConnectToPublic: true,
+                    isSystemEnvironmentHome: true,
                     cancellationToken: ct).ConfigureAwait(false);
             }, cancellationToken);
 
@@ -476,7 +477,7 @@ namespace ManicTime.Client.Tracker.Storage.LocalStoreWriting
 
             foreach (var change in changeGeneratorState.Changes)
             {
-                if (change.ChangeType == ChangeType.CreateObject)
+                if (change.ChangeType == ChangeType.Create)
                 {
                     if (change.EntityId <= entityId)
                         return false;

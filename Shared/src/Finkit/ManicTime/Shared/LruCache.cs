@@ -83,6 +83,16 @@ namespace Finkit.ManicTime.Shared
             return value;
         }
 
+        /// <summary>
+        /// A copy of the entries, most recently used first; it doesn't count as a use.
+        /// </summary>
+        public KeyValuePair<TKey, TValue>[] GetAll()
+        {
+            lock (_sync)
+                return _order.Where(e => _maxAge == null || DateTime.UtcNow - e.Created <= _maxAge.Value)
+                    .Select(e => new KeyValuePair<TKey, TValue>(e.Key, e.Value)).ToArray();
+        }
+
         public void Remove(TKey key)
         {
             lock (_sync)

@@ -1,0 +1,8 @@
+namespace Finkit.ManicTime.Shared.Logging
+{
+    public enum LogEntryType
+    {
+        Info,
+        Error
+    }
+}
