@@ -1,7 +1,6 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using ManicTime.Client.Tracker.EventTracking.TrackerEvents;
 
 namespace ManicTime.Client.Tracker.LocalStoreWriting
 {
@@ -10,8 +9,6 @@ namespace ManicTime.Client.Tracker.LocalStoreWriting
     /// </summary>
     public interface ILocalStoreWriter : IDisposable
     {
-        IObservable<TrackerEvent> ObserveReceivedEvents();
-
         IObservable<LocalStoreCommit> ObserveCommits();
 
         Task FlushAsync(CancellationToken cancellationToken);

@@ -1,8 +1,8 @@
 namespace ManicTime.Client.Tracker.LocalStoreWriting
 {
     /// <summary>
-    /// What one commit wrote to a timeline: the activities it ended and the ones it created or
-    /// changed.
+    /// What one commit wrote to a timeline: the activities it deleted and the ones it created or
+    /// changed, as they now stand.
     /// </summary>
     public class LocalStoreCommit
     {
