@@ -13,6 +13,8 @@ namespace Finkit.ManicTime.Shared.Logging
     /// </summary>
     public class AsyncRollingFile
     {
+        private static readonly Encoding NoByteOrderMark = new UTF8Encoding(false);
+
         private readonly object _sync = new object();
         private readonly string _filePath;
         private readonly int _maxOldFileAgeInDays;
@@ -48,9 +50,9 @@ namespace Finkit.ManicTime.Shared.Logging
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(_filePath)));
                 var file = new FileInfo(_filePath);
-                if (file.Exists && file.Length > 0 && file.Length + Encoding.UTF8.GetByteCount(text) > _maxFileSize)
+                if (file.Exists && file.Length > 0 && file.Length + NoByteOrderMark.GetByteCount(text) > _maxFileSize)
                     Roll();
-                File.AppendAllText(_filePath, text, Encoding.UTF8);
+                File.AppendAllText(_filePath, text, NoByteOrderMark);
             }
             catch (Exception ex)
             {
