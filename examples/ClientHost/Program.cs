@@ -1,7 +1,8 @@
 // The client application's part, played here because its program is not in the repository: it
 // builds the container from the parts' Autofac modules, takes Name=Value settings (the stores add
-// the settings they hold), starts the storage and client startup services, runs until Ctrl+C or
-// the end of standard input, and stops them.
+// the settings they hold), starts the storage, client and tracking startup services (the tracker
+// publishing the events of the file it is given), runs until Ctrl+C or the end of standard input,
+// and stops them.
 using System;
 using System.IO;
 using System.Linq;
@@ -14,6 +15,9 @@ using Finkit.ManicTime.Shared.AppSettings;
 using Finkit.ManicTime.Shared.Ioc.Autofac;
 using Finkit.ManicTime.Shared.StartupServices;
 using ManicTime.Client.Storage;
+using ManicTime.Client.Tracker.EventTracking;
+using ManicTime.Client.Tracker.Storage.LocalStoreWriting;
+using ManicTime.Client.Tracker.TimelineCommandGenerators;
 using Shared.Storage;
 using Shared.Storage.Sqlite;
 
@@ -30,20 +34,23 @@ namespace ClientHost
             typeof(StorageConfigurationService).Assembly,
             typeof(SqliteDatabaseProvider).Assembly,
             typeof(ClientStorageModule).Assembly,
+            typeof(LocalStoreWritingModule).Assembly,
         };
 
         /// <summary>
         /// The settings the command line may give; database.password opens a store that the migrator
-        /// keyed with the old database's password.
+        /// keyed with the old database's password; TrackerEventFile holds the tracker's events, and
+        /// tracking.localStore.maxLogSize (MB) turns on the local-store log.
         /// </summary>
-        private static readonly string[] SettingNames = { "DatabaseDirectory", "TempDirectory", "database.password" };
+        private static readonly string[] SettingNames = { "DatabaseDirectory", "TempDirectory", "database.password",
+            "TrackerEventFile", "tracking.localStore.maxLogSize" };
 
         /// <summary>
         /// The startup services the client starts, in this order.
         /// </summary>
         public static void AddStartupServices(IStartupServiceRegistry registry)
         {
-            registry.AddStorageServices().AddClientServices();
+            registry.AddStorageServices().AddClientServices().Add<SystemEventTrackingService>();
         }
 
         /// <summary>
@@ -58,6 +65,8 @@ namespace ClientHost
             builder.RegisterInstance(new GlobalAppSettings(new MemorySettingsSource(settings))).AsSelf().As<IGlobalAppSettingsSnapshot>();
             builder.Register(c => container).As<IContainer>().ExternallyOwned();
             builder.RegisterAssemblyModules(ModuleAssemblies);
+            builder.RegisterInstance(new JsonLinesEventTracker(settings.Get<string>("TrackerEventFile"))).As<IEventTracker>();
+            builder.RegisterType<AggregateTimelineCommandGenerator>().SingleInstance();
             container = builder.Build();
             return container;
         }

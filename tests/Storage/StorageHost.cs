@@ -15,8 +15,7 @@ namespace Tests.Storage
 {
     /// <summary>
     /// The storage as a program builds it: modules from the framework, storage and SQLite
-    /// assemblies (and what a test's program registers beside them), the settings, then the
-    /// storage startup services, on a new database folder.
+    /// assemblies, the settings, then the storage startup services, on a new database folder.
     /// </summary>
     public sealed class StorageHost : IDisposable
     {
@@ -27,11 +26,11 @@ namespace Tests.Storage
         /// <summary>
         /// A folder is given to open the databases that an earlier host left there.
         /// </summary>
-        public static async Task<StorageHost> StartAsync(string settingsJson = "{}", string folder = null, Action<IStartupServiceRegistry> addServices = null, Action<ContainerBuilder> register = null)
+        public static async Task<StorageHost> StartAsync(string settingsJson = "{}", string folder = null, Action<IStartupServiceRegistry> addServices = null)
         {
             var host = new StorageHost();
             host.Folder = folder ?? host.Folder;
-            host.Build(settingsJson, register);
+            host.Build(settingsJson);
             var registry = host.Container.Resolve<IStartupServiceRegistry>().Add<StorageConfigurationService>().Add<DatabaseInitializationService>();
             addServices?.Invoke(registry);
             var result = await host.Controller.ExecuteAsync(CancellationToken.None);
@@ -40,7 +39,7 @@ namespace Tests.Storage
             return host;
         }
 
-        public void Build(string settingsJson, Action<ContainerBuilder> register = null)
+        public void Build(string settingsJson)
         {
             Directory.CreateDirectory(Folder);
             StorageConfigurationService.DefaultProviderName = "SQLite";
@@ -52,7 +51,6 @@ namespace Tests.Storage
             builder.RegisterInstance(new GlobalAppSettings(new MemorySettingsSource(settings))).AsSelf().As<IGlobalAppSettingsSnapshot>();
             builder.Register(c => container).As<IContainer>().ExternallyOwned();
             builder.RegisterAssemblyModules(typeof(SharedModule).Assembly, typeof(StorageConfigurationService).Assembly, typeof(SqliteDatabaseProvider).Assembly);
-            register?.Invoke(builder);
             container = builder.Build();
             Container = container;
         }

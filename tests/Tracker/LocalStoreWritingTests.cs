@@ -5,17 +5,12 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Autofac;
-using ManicTime.Client.Tracker.EventTracking;
+using Finkit.ManicTime.Shared;
 using ManicTime.Client.Tracker.LocalStoreWriting;
-using ManicTime.Client.Tracker.Storage.LocalStoreWriting;
-using ManicTime.Client.Tracker.TimelineCommandGenerators;
 using Newtonsoft.Json;
 using Shared.Storage.Timelines;
 using Shared.Storage.Timelines.ChangeLogs;
-using Shared.Storage.Timelines.ChangeLogs.Indexes;
-using Shared.Storage.Timelines.ChangeLogs.Indexes.EntityKey;
 using Shared.Storage.Timelines.ChangeLogs.Schema;
-using Tests.Storage;
 using Xunit;
 
 namespace Tests.Tracker
@@ -42,7 +37,7 @@ namespace Tests.Tracker
         [Fact]
         public async Task The_trackers_events_are_written_at_a_flush_as_activities_in_their_groups_and_each_commit_is_published()
         {
-            using (var host = await StartAsync(WorkingMorning))
+            using (var host = await TrackerClientHost.StartAsync(WorkingMorning))
             {
                 var commits = new List<LocalStoreCommit>();
                 var writer = host.Container.Resolve<ILocalStoreWriter>();
@@ -69,7 +64,7 @@ namespace Tests.Tracker
         [Fact]
         public async Task A_batch_whose_commit_failed_is_written_at_the_next_flush_and_only_once()
         {
-            using (var host = await StartAsync(WorkingMorning))
+            using (var host = await TrackerClientHost.StartAsync(WorkingMorning))
             {
                 var commits = new List<LocalStoreCommit>();
                 var writer = host.Container.Resolve<ILocalStoreWriter>();
@@ -93,7 +88,7 @@ namespace Tests.Tracker
         [Fact]
         public async Task The_local_store_log_gets_a_line_for_each_step_of_the_flush_at_stop()
         {
-            var host = await StartAsync(WorkingMorning, "{\"tracking\":{\"localStore\":{\"maxLogSize\":1}}}");
+            var host = await TrackerClientHost.StartAsync(WorkingMorning, new DynamicSettings().Set("tracking.localStore.maxLogSize", 1));
             var log = Path.Combine(host.Folder, "Logs", "ManicTimeLocalStore.log");
             host.Stop();
 
@@ -119,7 +114,7 @@ namespace Tests.Tracker
         {
             var events = Enumerable.Range(0, 5001).Select(i => Event(i / 60.0, "usage", new { state = "Active" }))
                 .Concat(new[] { Event(5001 / 60.0, "usage", new { state = "Away" }), Event(5002 / 60.0, "usage", new { state = "Active" }) });
-            using (var host = await StartAsync(events.ToArray()))
+            using (var host = await TrackerClientHost.StartAsync(events.ToArray()))
             {
                 var commits = new List<LocalStoreCommit>();
                 var writer = host.Container.Resolve<ILocalStoreWriter>();
@@ -138,35 +133,12 @@ namespace Tests.Tracker
             }
         }
 
-        /// <summary>
-        /// The client host's part: 004's module, the tracker reading the event file, and the
-        /// tracking service among the startup services, after the index service. The client's
-        /// index updater (007) keeps the entity-key index current: here each save schedules it.
-        /// </summary>
-        private static async Task<StorageHost> StartAsync(string[] events, string settingsJson = "{}")
-        {
-            var folder = Path.Combine(Path.GetTempPath(), "tracker-tests", Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
-            var eventFile = Path.Combine(folder, "events.jsonl");
-            File.WriteAllLines(eventFile, events);
-            var host = await StorageHost.StartAsync(settingsJson, folder, r => r.Add<TimelineIndexStartupService>().Add<SystemEventTrackingService>(), builder =>
-            {
-                builder.RegisterAssemblyModules(typeof(LocalStoreWritingModule).Assembly);
-                builder.RegisterInstance(new JsonLinesEventTracker(eventFile)).As<IEventTracker>();
-                builder.RegisterType<AggregateTimelineCommandGenerator>().SingleInstance();
-            });
-            var scheduler = host.Container.Resolve<ChangeLogIndexUpdateScheduler>();
-            host.Container.Resolve<IObservable<TimelineSavedEvent>>().Subscribe(e => scheduler.Schedule(
-                ChangeLogEntityKeyIndex.Name, e.TimelineAfterSave.PublicChangeLogKey, ChangeLogType.Public, e.TimelineKey, e.TimelineAfterSave.Schema, false));
-            return host;
-        }
-
         private static string Event(double minutes, string kind, object values)
         {
             return JsonConvert.SerializeObject(new { time = Nine.AddSeconds(Math.Round(minutes * 60)), kind, values });
         }
 
-        private static async Task<Dictionary<string, Change[]>> ChangesByTimelineTypeAsync(StorageHost host)
+        private static async Task<Dictionary<string, Change[]>> ChangesByTimelineTypeAsync(TrackerClientHost host)
         {
             var service = host.Container.Resolve<ITimelineService>();
             var result = new Dictionary<string, Change[]>();

@@ -37,11 +37,11 @@ namespace ManicTime.Client.Tracker.EventTracking
         }
 
         /// <summary>
-        /// Publishes the file's events in their order, once.
+        /// Publishes the file's events in their order, once; without a file, none.
         /// </summary>
         public void Start()
         {
-            if (_published)
+            if (_published || _filePath == null)
                 return;
             _published = true;
             foreach (var line in File.ReadLines(_filePath))
