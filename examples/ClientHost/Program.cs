@@ -1,8 +1,8 @@
 // The client application's part, played here because its program is not in the repository: it
 // builds the container from the parts' Autofac modules, takes Name=Value settings (the stores add
 // the settings they hold), starts the storage, client and tracking startup services (the tracker
-// publishing the events of the file it is given), runs until Ctrl+C or the end of standard input,
-// and stops them.
+// publishing the events of the file it is given), shows the screenshot storage and its changes,
+// runs until Ctrl+C or the end of standard input, and stops them.
 using System;
 using System.IO;
 using System.Linq;
@@ -13,11 +13,14 @@ using Autofac;
 using Finkit.ManicTime.Shared;
 using Finkit.ManicTime.Shared.AppSettings;
 using Finkit.ManicTime.Shared.Ioc.Autofac;
+using Finkit.ManicTime.Shared.Screenshots.Storage;
+using Finkit.ManicTime.Shared.Screenshots.Storage.Store;
 using Finkit.ManicTime.Shared.StartupServices;
 using ManicTime.Client.Storage;
 using ManicTime.Client.Tracker.EventTracking;
 using ManicTime.Client.Tracker.Storage.LocalStoreWriting;
 using ManicTime.Client.Tracker.TimelineCommandGenerators;
+using Shared.ScreenshotStorage.LocalDisk;
 using Shared.Storage;
 using Shared.Storage.Sqlite;
 
@@ -35,15 +38,18 @@ namespace ClientHost
             typeof(SqliteDatabaseProvider).Assembly,
             typeof(ClientStorageModule).Assembly,
             typeof(LocalStoreWritingModule).Assembly,
+            typeof(LocalDiskScreenshotStorageServiceProvider).Assembly,
         };
 
         /// <summary>
         /// The settings the command line may give; database.password opens a store that the migrator
         /// keyed with the old database's password; TrackerEventFile holds the tracker's events, and
-        /// tracking.localStore.maxLogSize (MB) turns on the local-store log.
+        /// tracking.localStore.maxLogSize (MB) turns on the local-store log; ScreenshotDirectory (default
+        /// Screenshots in the database folder) and ScreenshotStorageProvider (default LocalDisk) place
+        /// the screenshot storage.
         /// </summary>
         private static readonly string[] SettingNames = { "DatabaseDirectory", "TempDirectory", "database.password",
-            "TrackerEventFile", "tracking.localStore.maxLogSize" };
+            "TrackerEventFile", "tracking.localStore.maxLogSize", "ScreenshotDirectory", "ScreenshotStorageProvider" };
 
         /// <summary>
         /// The startup services the client starts, in this order.
@@ -67,6 +73,9 @@ namespace ClientHost
             builder.RegisterAssemblyModules(ModuleAssemblies);
             builder.RegisterInstance(new JsonLinesEventTracker(settings.Get<string>("TrackerEventFile"))).As<IEventTracker>();
             builder.RegisterType<AggregateTimelineCommandGenerator>().SingleInstance();
+            builder.RegisterInstance(new ScreenshotStore(settings.Get<string>("ScreenshotDirectory")
+                ?? Path.Combine(new GlobalAppSettingsSnapshot(settings).DatabaseDirectory, "Screenshots"), true));
+            ScreenshotStorageServiceProviderHelper.RegisterServices(builder, ModuleAssemblies, settings.Get<string>("ScreenshotStorageProvider") ?? "LocalDisk");
             container = builder.Build();
             return container;
         }
@@ -108,6 +117,8 @@ namespace ClientHost
                         return 1;
                     }
                     Console.WriteLine("Client started; Ctrl+C or the end of input stops it.");
+                    var screenshots = container.Resolve<IScreenshotStorageProvider>();
+                    await ShowScreenshotStorageAsync(screenshots, container.Resolve<ScreenshotDirectoryBuilder>().BuildRootDirectory()).ConfigureAwait(false);
                     var endOfInput = Task.Run(() =>
                     {
                         while (Console.ReadLine() != null)
@@ -124,10 +135,40 @@ namespace ClientHost
                 }
                 finally
                 {
+                    container.Resolve<IScreenshotStorageProvider>().StopObservingScreenshotStorageEntityChanges();
                     await controller.StopAsync(TimeSpan.FromSeconds(10), CancellationToken.None).ConfigureAwait(false);
                     Console.WriteLine("Client stopped.");
                 }
             }
+        }
+
+        /// <summary>
+        /// Establishes the screenshot storage, prints what it holds (user, device, day, file and
+        /// size) and then each change its watcher reports.
+        /// </summary>
+        private static async Task ShowScreenshotStorageAsync(IScreenshotStorageProvider storage, string root)
+        {
+            await storage.EstablishStorageEnvironmentAsync(null, CancellationToken.None).ConfigureAwait(false);
+            Console.WriteLine("Screenshots in " + root + ":");
+            foreach (var user in await storage.GetUserLevelDirectoriesAsync(CancellationToken.None).ConfigureAwait(false))
+            {
+                if (!int.TryParse(Path.GetFileName(user), out var userId))
+                    continue;
+                foreach (var device in await storage.GetDeviceLevelDirectoriesAsync(userId, CancellationToken.None).ConfigureAwait(false))
+                {
+                    var storageId = Path.GetFileName(device);
+                    foreach (var day in await storage.GetCaptureLevelDirectoriesAsync(userId, storageId, CancellationToken.None).ConfigureAwait(false))
+                    {
+                        if (!DateTime.TryParse(Path.GetFileName(day), out var date))
+                            continue;
+                        foreach (var file in await storage.GetScreenshotLevelFilesAsync(userId, storageId, date, CancellationToken.None).ConfigureAwait(false))
+                            Console.WriteLine($"  user {userId}, device {storageId}, {date:yyyy-MM-dd}: {Path.GetFileName(file.Path)} ({file.Size} bytes)");
+                    }
+                }
+            }
+            storage.ObserveScreenshotStorageEntityChanges().Subscribe(c =>
+                Console.WriteLine($"Screenshot {c.Change}: " + string.Join(" -> ", new[] { c.OldEntity?.Path, c.NewEntity?.Path }.Where(p => p != null))));
+            storage.StartObservingScreenshotStorageEntityChanges(root);
         }
     }
 }
