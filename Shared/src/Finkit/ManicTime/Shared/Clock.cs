@@ -13,5 +13,10 @@ namespace Finkit.ManicTime.Shared
         {
             return DateTimeOffset.UtcNow;
         }
+
+        public static DateTime Now()
+        {
+            return DateTime.Now;
+        }
     }
 }

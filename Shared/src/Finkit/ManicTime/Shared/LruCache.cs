@@ -23,6 +23,10 @@ namespace Finkit.ManicTime.Shared
         {
         }
 
+        public LruCache(int capacity, TimeSpan maxAge) : this(maxAge, null, capacity, null)
+        {
+        }
+
         public LruCache(TimeSpan? maxAge, IEqualityComparer<TKey> comparer, int capacity, Func<TValue, int> getWeight)
         {
             _maxAge = maxAge;

@@ -37,7 +37,7 @@ internal partial class Program
                 .WithInstance(new GlobalAppSettings(new MigratorSettingsSourceSource(commandLine.Settings)))
                 .Configure();
 
-            return await serviceLocator.Resolve<ApplicationController>().RunAsync(cancellationToken).ConfigureAwait(false);
+            return await serviceLocator.GetInstance<ApplicationController>().RunAsync(cancellationToken).ConfigureAwait(false);
         }
         catch (Exception e) when (e is OperationCanceledException || e.InnerException is OperationCanceledException)
         {

@@ -11,7 +11,7 @@ namespace Finkit.ManicTime.Shared.Ioc
             _container = container;
         }
 
-        public T Resolve<T>()
+        public T GetInstance<T>()
         {
             return _container.Resolve<T>();
         }

@@ -5,6 +5,6 @@ namespace Finkit.ManicTime.Shared.Ioc
     /// </summary>
     public interface IServiceLocator
     {
-        T Resolve<T>();
+        T GetInstance<T>();
     }
 }
