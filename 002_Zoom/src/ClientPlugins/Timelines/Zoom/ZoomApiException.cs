@@ -14,10 +14,7 @@ namespace ClientPlugins.Timelines.Zoom
     }
 
     public ZoomApiException() : base() { }
-    /// <summary>
-    /// The passed exception is neither kept as inner exception nor used for the message.
-    /// </summary>
-    public ZoomApiException(Exception ex) : base() { }
+    public ZoomApiException(Exception ex) : base(ex.Message, ex) { }
     /// <summary>
     /// Message has the form "HTTP: NotFound, response: ..." with the raw response body.
     /// </summary>

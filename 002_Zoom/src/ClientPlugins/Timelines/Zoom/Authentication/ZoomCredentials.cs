@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using ClientPlugins.Timelines.Zoom.Models;
 
 namespace ClientPlugins.Timelines.Zoom.Authentication
@@ -27,9 +28,9 @@ namespace ClientPlugins.Timelines.Zoom.Authentication
         {
             AccessToken = timeline.AccessToken;
             RefreshToken = timeline.RefreshToken;
-            // DateTime.Parse uses the current culture and throws on an unparsable string; the
-            // result is normalised to UTC.
-            ValidUntilUtc = DateTime.Parse(timeline.ValidUntilUtc).ToUniversalTime();
+            // The expiry is written as UTC without a zone in invariant culture (ZoomHttpClient and
+            // the wizard); it throws on an unparsable string.
+            ValidUntilUtc = DateTime.Parse(timeline.ValidUntilUtc, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal);
         }
     }
 }

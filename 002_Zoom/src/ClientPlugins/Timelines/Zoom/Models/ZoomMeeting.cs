@@ -79,7 +79,7 @@ namespace ClientPlugins.Timelines.Zoom.Models
                 Uuid = dto.uuid,
                 Id = dto.id,
                 Topic = dto.topic,
-                StartTime = dto.start_time,
+                StartTime = dto.start_time.ToLocalTime(),
                 DurationInMinutes = dto.duration,
                 Type = dto.type,
                 Agenda = dto.agenda,

@@ -299,7 +299,7 @@ namespace ClientPlugins.Timelines.Zoom.Wizard
             Name = Translation.Current.XmlConnector_NewConnector;
             Title = Translation.Current.XmlConnector_NewConnector;
             UpdateInterval = Resources.DefaultUpdateInterval;
-            HelpTopic = WebTopics.HelpAddExchangeTimeline;
+            HelpTopic = WebTopics.HelpAddZoomTimeline;
 
             IsAuthSuccess = false;
             TestConnectionCommand = new DelegateCommand(TestConnection)
