@@ -18,6 +18,7 @@ using Finkit.ManicTime.Shared.Ioc;
 using Finkit.ManicTime.Shared.ObjectBuilding;
 using Finkit.ManicTime.Shared.Plugins;
 using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
+using ManicTime.Client.ServerCommunication;
 
 namespace PluginHost
 {
@@ -46,6 +47,7 @@ namespace PluginHost
             builder.RegisterType<Translator>().As<ITranslator>().SingleInstance();
             builder.RegisterInstance(new GlobalAppSettings(new MemorySettingsSource(null)));
             builder.RegisterType<TimelinesMessageClient>().SingleInstance();
+            builder.RegisterModule<ClientStorageServerCommunicationModule>();
             Container = container = builder.Build();
         }
 
