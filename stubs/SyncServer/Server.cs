@@ -2,10 +2,12 @@
 // http://127.0.0.1:<port> it serves only what the client calls: the home document with its links
 // (v3, or v2 when the Accept header asks for it), token sign-in with the password grant, the
 // tag-combination list with its entity tag, client state, environments, the screenshot settings
-// and uploads, and the timelines it holds with their activities (server tag timelines, made by
-// the day view's create request; the timeline change endpoints are not served yet). State is kept
-// in memory; every answer is computed from the requests received. Every answer carries the
-// server's version and environment id in the headers the client reads them from.
+// and uploads, and the timelines it holds: server tag timelines (made by the day view's create
+// request) and the timelines clients publish (listed with their filters, created, read, deleted,
+// their changes read after a change id and added after the expected last change id), with their
+// activities. State is kept in memory; every answer is computed from the requests received. Every
+// answer carries the server's version and environment id in the headers the client reads them
+// from; a timeline a client creates is homed in the environment its request names.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -21,6 +23,11 @@ namespace SyncServer
     public sealed class Server : IDisposable
     {
         private static readonly JsonSerializerOptions JsonOptions = new JsonSerializerOptions(JsonSerializerDefaults.Web);
+
+        /// <summary>
+        /// The request header that names the client's environment.
+        /// </summary>
+        public const string ClientEnvironmentIdHeader = "X-Client-EnvironmentId";
 
         private readonly HttpListener _listener = new HttpListener();
         private readonly ServerOptions _options;
@@ -160,12 +167,20 @@ namespace SyncServer
                     return UploadScreenshot(segments[1], query, request.ContentType, body);
                 case "GET timelines":
                     return (200, new { timelines = _timelines.Values.Where(t => Matches(t, query)).Select(TimelineResource).ToArray() });
+                case "POST timelines":
+                    return CreateTimeline(Read<TimelineBody>(body), request.Headers[ClientEnvironmentIdHeader]);
                 case "GET timelines/*":
                     return _timelines.TryGetValue(segments[1], out var timeline) ? (200, TimelineResource(timeline)) : (404, null);
+                case "DELETE timelines/*":
+                    return _timelines.Remove(segments[1]) ? (204, null) : (404, null);
+                case "GET timelines/*/changes":
+                    return GetChanges(segments[1], query);
+                case "POST timelines/*/changes":
+                    return AddChanges(segments[1], Read<ChangesBody>(body));
                 case "GET timelines/*/activities":
                     return Activities(segments[1], query);
                 case "POST personal/dayview/createservertagtimeline":
-                    var created = new ServerTimeline { TimelineKey = Guid.NewGuid().ToString("N"), Name = "Server tags", SchemaName = "ManicTime/Tags", SchemaVersion = "1.0.0.0" };
+                    var created = new ServerTimeline { TimelineKey = Guid.NewGuid().ToString("N"), Name = "Server tags", Schema = new SchemaBody { Name = "ManicTime/Tags", Version = "1.0.0.0" }, HomeEnvironmentId = EnvironmentId };
                     _timelines.Add(created.TimelineKey, created);
                     return (200, new { timelineKey = created.TimelineKey });
                 default:
@@ -247,8 +262,8 @@ namespace SyncServer
         }
 
         /// <summary>
-        /// The activities of a timeline are the entities its changes made in the time range; the
-        /// timelines held here have no changes yet, so they have none.
+        /// The activities of a timeline are the activities its changes left, as they are now, whose
+        /// time interval (start and duration in seconds) meets the time range.
         /// </summary>
         private (int, object) Activities(string timelineKey, System.Collections.Specialized.NameValueCollection query)
         {
@@ -256,33 +271,110 @@ namespace SyncServer
                 return (404, null);
             if (!DateTimeOffset.TryParse(query["fromTime"], out var fromTime) || !DateTimeOffset.TryParse(query["toTime"], out var toTime) || toTime < fromTime)
                 return (400, new { error = "fromTime and toTime are needed." });
+            var entities = new Dictionary<(string, int), ChangeBody>();
+            foreach (var change in timeline.Changes)
+            {
+                if (change.ChangeType == "Delete")
+                    entities.Remove((change.EntityType, change.EntityId));
+                else
+                    entities[(change.EntityType, change.EntityId)] = change;
+            }
             var resource = TimelineResource(timeline);
-            resource["entities"] = new object[0];
+            resource["entities"] = entities.Values
+                .Where(c => c.EntityType == "activity" && c.NewValues.TryGetProperty("timeInterval", out var interval)
+                            && interval.GetProperty("start").GetDateTimeOffset() < toTime
+                            && interval.GetProperty("start").GetDateTimeOffset().AddSeconds(interval.GetProperty("duration").GetInt32()) > fromTime)
+                .Select(c => new { entityType = c.EntityType, entityId = c.EntityId, values = c.NewValues })
+                .ToArray();
             return (200, resource);
         }
 
         /// <summary>
-        /// The timelines held here live on the server, so only the server owns them.
+        /// Server tag timelines are the server's own; the timelines clients publish are the user's.
         /// </summary>
         private bool Matches(ServerTimeline timeline, System.Collections.Specialized.NameValueCollection query)
         {
             return (query["timelineKey"] == null || query["timelineKey"] == timeline.TimelineKey)
-                   && (query["schemaName"] == null || query["schemaName"] == timeline.SchemaName)
-                   && (query["environmentId"] == null || query["environmentId"] == EnvironmentId)
-                   && query["ownedOnly"] != "True";
+                   && (query["schemaName"] == null || query["schemaName"] == timeline.Schema.Name)
+                   && (query["environmentId"] == null || query["environmentId"] == timeline.HomeEnvironmentId)
+                   && (query["ownedOnly"] != "True" || timeline.HomeEnvironmentId != EnvironmentId);
+        }
+
+        /// <summary>
+        /// A new timeline is homed in the environment the request names (the server's own when it
+        /// names none), which becomes an environment of the server. A key that is taken is refused
+        /// unless the client republishes, which starts the timeline over.
+        /// </summary>
+        private (int, object) CreateTimeline(TimelineBody body, string environmentId)
+        {
+            if (body.TimelineKey == null || body.Schema?.Name == null)
+                return (400, new { error = "A timeline key and schema are needed." });
+            if (_timelines.ContainsKey(body.TimelineKey) && body.Republish != true)
+                return (409, new { error = "Timeline exists." });
+            var timeline = new ServerTimeline { TimelineKey = body.TimelineKey, Name = body.Name, Schema = body.Schema, HomeEnvironmentId = environmentId ?? EnvironmentId, Properties = body.Properties };
+            if (environmentId != null)
+                GetEnvironment(environmentId);
+            _timelines[timeline.TimelineKey] = timeline;
+            return (201, TimelineResource(timeline));
+        }
+
+        /// <summary>
+        /// The changes after the given one (from the first without one), at most maxChangeCount; a
+        /// change id the timeline does not hold is a conflict.
+        /// </summary>
+        private (int, object) GetChanges(string timelineKey, System.Collections.Specialized.NameValueCollection query)
+        {
+            if (!_timelines.TryGetValue(timelineKey, out var timeline))
+                return (404, null);
+            var after = query["afterChangeId"] == null ? 0 : timeline.Changes.FindIndex(c => c.ChangeId == query["afterChangeId"]) + 1;
+            if (after == 0 && query["afterChangeId"] != null)
+                return (409, new { error = "Change " + query["afterChangeId"] + " not found." });
+            var resource = TimelineResource(timeline);
+            resource["changes"] = timeline.Changes.Skip(after).Take(int.TryParse(query["maxChangeCount"], out var max) ? max : int.MaxValue).Select(ChangeResource).ToArray();
+            return (200, resource);
+        }
+
+        /// <summary>
+        /// Changes are added only by a client that knows the timeline's home and last change (both
+        /// parts of the id), and only in sequence after it; otherwise it is a conflict.
+        /// </summary>
+        private (int, object) AddChanges(string timelineKey, ChangesBody body)
+        {
+            if (!_timelines.TryGetValue(timelineKey, out var timeline))
+                return (404, null);
+            if (body.ExpectedEnvironmentId != timeline.HomeEnvironmentId || body.ExpectedLastChangeId != timeline.LastChangeId)
+                return (409, new { error = "The timeline has moved on." });
+            var sequence = timeline.LastChangeId == null ? 0 : Sequence(timeline.LastChangeId);
+            if (body.Changes == null || body.Changes.Select(c => Sequence(c.ChangeId)).Where((s, i) => s != sequence + i + 1).Any())
+                return (400, new { error = "Changes must follow the last change in sequence." });
+            timeline.Changes.AddRange(body.Changes);
+            return (200, TimelineResource(timeline));
+        }
+
+        private static int Sequence(string changeId)
+        {
+            return int.Parse(changeId.Split(',')[0]);
         }
 
         private Dictionary<string, object> TimelineResource(ServerTimeline timeline)
         {
+            var path = "/timelines/" + timeline.TimelineKey;
             return new Dictionary<string, object>
             {
                 ["timelineKey"] = timeline.TimelineKey,
                 ["name"] = timeline.Name,
-                ["schema"] = new { name = timeline.SchemaName, version = timeline.SchemaVersion },
-                ["homeEnvironment"] = new { environmentId = EnvironmentId, deviceName = "Server" },
+                ["schema"] = timeline.Schema,
+                ["homeEnvironment"] = new { environmentId = timeline.HomeEnvironmentId, deviceName = timeline.HomeEnvironmentId == EnvironmentId ? "Server" : _environments.GetValueOrDefault(timeline.HomeEnvironmentId)?.DeviceName },
+                ["lastChangeId"] = timeline.LastChangeId,
                 ["updateProtocol"] = "Changes",
-                ["links"] = new[] { Link("self", "/timelines/" + timeline.TimelineKey), Link("manictime/activities", "/timelines/" + timeline.TimelineKey + "/activities") }
+                ["properties"] = timeline.Properties,
+                ["links"] = new[] { Link("self", path), Link("manictime/getchanges", path + "/changes"), Link("manictime/addchanges", path + "/changes"), Link("manictime/activities", path + "/activities") }
             };
+        }
+
+        private static object ChangeResource(ChangeBody change)
+        {
+            return new { changeId = change.ChangeId, changeType = change.ChangeType, entityId = change.EntityId, entityType = change.EntityType, oldValues = change.OldValues, newValues = change.NewValues };
         }
 
         private DeviceEnvironment GetEnvironment(string environmentId)
@@ -349,12 +441,69 @@ namespace SyncServer
             public long? LastScreenshotSequence;
         }
 
+        private sealed class TimelineBody
+        {
+            public string TimelineKey { get; set; }
+
+            public string Name { get; set; }
+
+            public SchemaBody Schema { get; set; }
+
+            public PropertyBody[] Properties { get; set; }
+
+            public bool? Republish { get; set; }
+        }
+
+        public sealed class SchemaBody
+        {
+            public string Name { get; set; }
+
+            public string Version { get; set; }
+
+            public SchemaBody BaseSchema { get; set; }
+        }
+
+        public sealed class PropertyBody
+        {
+            public string Name { get; set; }
+
+            public string Value { get; set; }
+        }
+
+        private sealed class ChangesBody
+        {
+            public string ExpectedEnvironmentId { get; set; }
+
+            public string ExpectedLastChangeId { get; set; }
+
+            public ChangeBody[] Changes { get; set; }
+        }
+
+        private sealed class ChangeBody
+        {
+            public string ChangeId { get; set; }
+
+            public string ChangeType { get; set; }
+
+            public int EntityId { get; set; }
+
+            public string EntityType { get; set; }
+
+            public JsonElement OldValues { get; set; }
+
+            public JsonElement NewValues { get; set; }
+        }
+
         private sealed class ServerTimeline
         {
             public string TimelineKey;
             public string Name;
-            public string SchemaName;
-            public string SchemaVersion;
+            public SchemaBody Schema;
+            public string HomeEnvironmentId;
+            public PropertyBody[] Properties;
+            public readonly List<ChangeBody> Changes = new List<ChangeBody>();
+
+            public string LastChangeId => Changes.LastOrDefault()?.ChangeId;
         }
     }
 }

@@ -45,7 +45,7 @@ namespace ManicTime.Client.Storage
             // at startup.
             if (enableServerSynchronization)
             {
-                // Sync core, not in the build yet: startupServiceRegistry.Add<ServerSynchronizationStartupService>();
+                startupServiceRegistry.Add<ServerSynchronizationStartupService>();
             }
 
             return startupServiceRegistry;

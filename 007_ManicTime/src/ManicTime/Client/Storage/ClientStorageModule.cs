@@ -21,7 +21,7 @@ namespace ManicTime.Client.Storage
             builder.RegisterType<SslCertificateExceptionDatabase>().As<ISslCertificateExceptionDatabase>().SingleInstance();
             builder.RegisterType<ServerTagCombinationListSynchronizationService>().SingleInstance();
             builder.RegisterType<ServerTagCombinationListSynchronizationScheduler>().SingleInstance();
-            // Sync core, not in the build yet: builder.RegisterType<ReplicationServerSynchronizationScheduler>().SingleInstance();
+            builder.RegisterType<ReplicationServerSynchronizationScheduler>().SingleInstance();
             builder.RegisterType<TagCombinationListCache>().SingleInstance();
             // Registered as a single instance so only one index update loop runs and StopAsync
             // reaches the same task that Start created.

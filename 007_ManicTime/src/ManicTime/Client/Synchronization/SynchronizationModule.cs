@@ -1,5 +1,6 @@
 using Autofac;
 using ManicTime.Client.Storage.Synchronization;
+using ManicTime.Client.Storage.Synchronization.Screenshots;
 namespace ManicTime.Client.Synchronization
 {
   public class SynchronizationModule : Module
@@ -8,13 +9,14 @@ namespace ManicTime.Client.Synchronization
     {
       // Singletons share state between callers. The other types get a new instance on every
       // resolve.
-      // Sync core, not in the build yet: builder.RegisterType<TimelineSynchronizationFactory>().SingleInstance();
-      // Sync core, not in the build yet: builder.RegisterType<LocalTimelineSynchronizationDatabase>();
-      // Sync core, not in the build yet: builder.RegisterType<TimelineSynchronizationService>();
-      // Sync core, not in the build yet: builder.RegisterType<ServerSynchronizationService>().SingleInstance();
-      // Sync core, not in the build yet: builder.RegisterType<ServerSynchronizationScheduler>().SingleInstance();
-      // Sync core, not in the build yet: builder.RegisterType<LocalTimelineSynchronizationDatabase>().As<ILocalTimelineSynchronizationDatabase>();
-      // Sync core, not in the build yet: builder.RegisterType<WebRemoteTimelineSynchronizationDatabase>().As<IRemoteTimelineSynchronizationDatabase>();
+      builder.RegisterType<TimelineSynchronizationFactory>().SingleInstance();
+      builder.RegisterType<LocalTimelineSynchronizationDatabase>();
+      builder.RegisterType<TimelineSynchronizationService>();
+      builder.RegisterType<ServerSynchronizationService>().SingleInstance();
+      builder.RegisterType<ServerSynchronizationScheduler>().SingleInstance();
+      builder.RegisterType<LocalTimelineSynchronizationDatabase>().As<ILocalTimelineSynchronizationDatabase>();
+      builder.RegisterType<WebRemoteTimelineSynchronizationDatabase>().As<IRemoteTimelineSynchronizationDatabase>();
+      builder.RegisterType<LocalScreenshotSynchronizationDatabase>().SingleInstance();
       builder.RegisterType<TimelineMasterAndReplicaChanger>().SingleInstance();
     }
   }

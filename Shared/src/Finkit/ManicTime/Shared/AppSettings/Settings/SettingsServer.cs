@@ -24,6 +24,11 @@ namespace Finkit.ManicTime.Shared.AppSettings.Settings
 
         public bool IsSyncPaused { get; set; }
 
+        /// <summary>
+        /// Minutes between synchronizations; null for the default.
+        /// </summary>
+        public int? SyncInterval { get; set; }
+
         public bool PublishScreenshots { get; set; }
 
         public KeyValuePair<string, string>[] DefaultRequestHeaders { get; set; }
