@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -7,10 +8,12 @@ using System.Web;
 using Finkit.ManicTime.Shared;
 using Finkit.ManicTime.Shared.AppSettings;
 using Finkit.ManicTime.Shared.DeviceInformation;
+using Finkit.ManicTime.Shared.Http;
 using Finkit.ManicTime.Shared.Screenshots.Storage.Store;
 using Finkit.ManicTime.Shared.SystemInformation;
 using ManicTime.Client;
 using ManicTime.Client.Screenshots.Storage;
+using ManicTime.Client.ServerCommunication;
 using ManicTime.Client.ServerCommunication.V3.Resources;
 using ManicTime.Client.Storage.ServerStatus;
 using ManicTime.Client.Storage.Synchronization;
@@ -74,6 +77,29 @@ namespace Tests.Client
             var timeline = await _client.Resolve<ITimelineService>().GetTimelineAsync("sync-server-change", CancellationToken.None);
             Assert.Equal(change.ChangeId, timeline.PublicChangeLog.CommitedRange.To);
             Assert.Null(timeline.PrivateChangeLog.CommitedRange);
+        }
+
+        [Fact]
+        public async Task A_timeline_deleted_on_one_side_is_deleted_on_the_other()
+        {
+            var server = _client.StartServer();
+            await CreateSharedDeviceTimelineAsync(_client, server, "sync-deleted-here");
+            var otherDevice = new[] { new KeyValuePair<string, string>(ServerHttpHeaders.ClientEnvironmentIdHeader, "other-device") };
+            using (var httpClient = _client.Resolve<ServerHttpClientFactory>().CreateHttpClient(server.Url, NoCredentials.Value, otherDevice))
+                await httpClient.PublishTimelineAsync("sync-deleted-there", "Applications", V3TimelineSchemaResource.Create(ChangeLogSchemas.Application.Type), null, false, CancellationToken.None);
+            await SynchronizeAsync(_client);
+            var timelines = _client.Resolve<ITimelineService>();
+            var replica = await timelines.GetTimelineAsync("sync-deleted-there", CancellationToken.None);
+
+            await timelines.DeleteTimelineAsync("sync-deleted-here", "Test", new SystemEnvironment { EnvironmentId = (await GetDeviceAsync(_client)).EnvironmentId }, CancellationToken.None);
+            using (var httpClient = _client.CreateHttpClient(server))
+                await httpClient.DeleteTimelineAsync("sync-deleted-there", CancellationToken.None);
+            await SynchronizeAsync(_client);
+
+            Assert.Equal("other-device", replica.EnvironmentId);
+            Assert.Null(await timelines.GetTimelineAsync("sync-deleted-there", CancellationToken.None));
+            using (var httpClient = _client.CreateHttpClient(server))
+                Assert.Null((await httpClient.GetTimelineAsync("sync-deleted-here", CancellationToken.None)).Resource);
         }
 
         [Fact]
