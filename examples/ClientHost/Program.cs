@@ -74,7 +74,7 @@ namespace ClientHost
             builder.RegisterInstance(new JsonLinesEventTracker(settings.Get<string>("TrackerEventFile"))).As<IEventTracker>();
             builder.RegisterType<AggregateTimelineCommandGenerator>().SingleInstance();
             builder.RegisterInstance(new ScreenshotStore(settings.Get<string>("ScreenshotDirectory")
-                ?? Path.Combine(new GlobalAppSettingsSnapshot(settings).DatabaseDirectory, "Screenshots"), true));
+                ?? Path.Combine(new GlobalAppSettingsSnapshot(settings).DatabaseDirectory, "Screenshots"), false));
             ScreenshotStorageServiceProviderHelper.RegisterServices(builder, ModuleAssemblies, settings.Get<string>("ScreenshotStorageProvider") ?? "LocalDisk");
             container = builder.Build();
             return container;
@@ -143,27 +143,23 @@ namespace ClientHost
         }
 
         /// <summary>
-        /// Establishes the screenshot storage, prints what it holds (user, device, day, file and
+        /// Establishes the screenshot storage, prints what it holds (device, day, file and
         /// size) and then each change its watcher reports.
         /// </summary>
         private static async Task ShowScreenshotStorageAsync(IScreenshotStorageProvider storage, string root)
         {
             await storage.EstablishStorageEnvironmentAsync(null, CancellationToken.None).ConfigureAwait(false);
             Console.WriteLine("Screenshots in " + root + ":");
-            foreach (var user in await storage.GetUserLevelDirectoriesAsync(CancellationToken.None).ConfigureAwait(false))
+            // The client's store holds one user's screenshots: no user id is part of its paths.
+            foreach (var device in await storage.GetDeviceLevelDirectoriesAsync(0, CancellationToken.None).ConfigureAwait(false))
             {
-                if (!int.TryParse(Path.GetFileName(user), out var userId))
-                    continue;
-                foreach (var device in await storage.GetDeviceLevelDirectoriesAsync(userId, CancellationToken.None).ConfigureAwait(false))
+                var storageId = Path.GetFileName(device);
+                foreach (var day in await storage.GetCaptureLevelDirectoriesAsync(null, storageId, CancellationToken.None).ConfigureAwait(false))
                 {
-                    var storageId = Path.GetFileName(device);
-                    foreach (var day in await storage.GetCaptureLevelDirectoriesAsync(userId, storageId, CancellationToken.None).ConfigureAwait(false))
-                    {
-                        if (!DateTime.TryParse(Path.GetFileName(day), out var date))
-                            continue;
-                        foreach (var file in await storage.GetScreenshotLevelFilesAsync(userId, storageId, date, CancellationToken.None).ConfigureAwait(false))
-                            Console.WriteLine($"  user {userId}, device {storageId}, {date:yyyy-MM-dd}: {Path.GetFileName(file.Path)} ({file.Size} bytes)");
-                    }
+                    if (!DateTime.TryParse(Path.GetFileName(day), out var date))
+                        continue;
+                    foreach (var file in await storage.GetScreenshotLevelFilesAsync(null, storageId, date, CancellationToken.None).ConfigureAwait(false))
+                        Console.WriteLine($"  device {storageId}, {date:yyyy-MM-dd}: {Path.GetFileName(file.Path)} ({file.Size} bytes)");
                 }
             }
             storage.ObserveScreenshotStorageEntityChanges().Subscribe(c =>
