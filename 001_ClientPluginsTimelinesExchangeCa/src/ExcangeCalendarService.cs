@@ -30,7 +30,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.LegacyApi
             calendarViewType.MaxEntriesReturned = 12;
             // MaxEntriesReturned is only sent when this flag is true; without it the cap of twelve
             // is dropped and the whole range comes back.
-            calendarViewType.MaxEntriesReturnedSpecified = true;
+            calendarViewType.MaxEntriesReturnedSpecified = false;
             
             // The call blocks until the service replies and may throw on failure.
             return svc.FindCalendarItems(calendarViewType);
