@@ -64,7 +64,16 @@ internal sealed partial class Inflater
 
 		internal void ReadRaw(byte[] buffer, int offset, int count)
 		{
-			int read = stream.Read(buffer, offset, count);
+			int read = 0;
+			while (read < count)
+			{
+				int n = stream.Read(buffer, offset + read, count - read);
+				if (n == 0)
+				{
+					throw new EndOfStreamException();
+				}
+				read += n;
+			}
 			// Position counts bits, so a raw read of n bytes advances it by 8n.
 			position += read << 3;
 		}
