@@ -38,7 +38,7 @@ namespace ClientPlugins.Timelines.Zoom
             foreach (var meeting in meetings)
             {
                 var meetingEndTime = meeting.StartTime.AddMinutes(meeting.DurationInMinutes);
-                if (from.GetShiftedTime(dayStartShift) != meeting.StartTime.Date)
+                if (meeting.StartTime.ToLocalTime() >= to || meetingEndTime.ToLocalTime() <= from)
                 {
                     continue;
                 }
