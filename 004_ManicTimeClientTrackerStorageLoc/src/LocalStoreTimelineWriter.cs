@@ -318,7 +318,7 @@ namespace ManicTime.Client.Tracker.Storage.LocalStoreWriting
 
             if (_localStoreLog != null)
             {
-                t = t.ContinueWith(_ => { _localStoreLog.AddStopAsync(); }, cancellationToken);
+                t = t.ContinueWith(prev => { _localStoreLog.AddStopAsync(); return prev; }, cancellationToken).Unwrap();
             }
 
             return t;
