@@ -1,6 +1,7 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
+using Finkit.ManicTime.Shared.Logging;
 using Finkit.ManicTime.Shared.StartupServices;
 
 namespace Shared.Storage.Categories.Caching
@@ -35,15 +36,22 @@ namespace Shared.Storage.Categories.Caching
         }
 
         /// <summary>
-        /// Cancellation ends the loop by an exception from the awaited calls. Any error,
-        /// cancellation included, ends the task, and the loop does not restart.
+        /// Cancellation ends the loop by an exception from the awaited calls. Any other error is
+        /// logged and retried on the next pass.
         /// </summary>
         private async Task StartRefreshingAsync(CancellationToken cancellationToken)
         {
             while (!cancellationToken.IsCancellationRequested)
             {
-                await _categoryCache.RefreshCacheIfStaleAsync(TimeSpan.FromSeconds(30), cancellationToken).ConfigureAwait(false);
-                await _categoryGroupCache.RefreshCacheIfStaleAsync(TimeSpan.FromSeconds(30), cancellationToken).ConfigureAwait(false);
+                try
+                {
+                    await _categoryCache.RefreshCacheIfStaleAsync(TimeSpan.FromSeconds(30), cancellationToken).ConfigureAwait(false);
+                    await _categoryGroupCache.RefreshCacheIfStaleAsync(TimeSpan.FromSeconds(30), cancellationToken).ConfigureAwait(false);
+                }
+                catch (Exception e) when (!cancellationToken.IsCancellationRequested)
+                {
+                    ApplicationLog.WriteError(e);
+                }
                 await Task.Delay(TimeSpan.FromSeconds(30), cancellationToken).ConfigureAwait(false);
             }
         }
