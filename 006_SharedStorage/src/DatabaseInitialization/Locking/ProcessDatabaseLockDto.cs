@@ -58,7 +58,7 @@ namespace Shared.Storage.DatabaseInitialization.Locking
 			{
 				using (p)
 				{
-					return LockBelongsToProcess(databaseLock, p);
+					return LockBelongsToProcess(databaseLock, p, () => _currentProcessNameProvider?.GetCurrentProcessName());
 				}
 			}));
 		}
