@@ -21,11 +21,11 @@ namespace Shared.Storage.DatabaseVersioning
         public DatabaseVersionRow GetLatest(IDatabaseQueryable queryable, DatabaseRegistryTable registry, string databaseName)
         {
             // The prefix has no trailing slash, so it also matches names that merely start with
-            // databaseName. This relies on GetByKeyStart doing prefix matching.
+            // databaseName; those rows are dropped by their parsed name.
             return registry
                 .GetByKeyStart(queryable, FormatDatabaseVersionKey(databaseName, null))
                 .Select(CreateVersionRow)
-                .Where(r => r != null)
+                .Where(r => r != null && r.Name == databaseName)
                 .OrderByDescending(r => r.Version)
                 .FirstOrDefault();
         }
