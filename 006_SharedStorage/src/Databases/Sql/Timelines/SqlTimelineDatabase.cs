@@ -1606,12 +1606,12 @@ namespace Shared.Storage.Databases.Sql.Timelines
 							// treated as a concurrent delete.
 							AssertChangeLogsValid(changeLogsByTimeline, changeLogs);
 
-							// Timelines without a last-update row are skipped. They are then
-							// absent from the result, as if not found.
-							timelines.Where(t => timelineLastUpdateByTimelineKey.ContainsKey(t.TimelineKey))
+							// Timelines without a last-update row are built with a null last
+							// update.
+							timelines
 								.Select(t => t.CreatTimeline(
 									deviceUpdateStateByTimelineKey.GetValueOrDefault(t.TimelineKey),
-									timelineLastUpdateByTimelineKey[t.TimelineKey], 
+									timelineLastUpdateByTimelineKey.GetValueOrDefault(t.TimelineKey), 
 									changeLogs, timelinePropertiesByTimelineKey.GetValueOrDefault(t.TimelineKey)))
 								.Each(t =>
 								{
