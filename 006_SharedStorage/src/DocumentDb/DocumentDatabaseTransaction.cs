@@ -108,9 +108,9 @@ namespace Shared.Storage.DocumentDb
             
             var metadata = _mapper.CreateMetaData(document);
 
-            // Only the id property is checked here, not the id getter, so a type configured with
-            // just a getter still goes through the key lookup.
-            if (configuration.Id == null)
+            // With no id property or id getter configured, the stored id is looked up first by key,
+            // or for a single instance document as the only row of its type.
+            if (configuration.Id == null && configuration.GetId == null)
             {
                 var singleInstanceQuery = configuration.IsSingleInstanceDocument ? DocumentQuery.All : DocumentQuery.All.WithKeys(metadata.Key);
                 var singleInstanceMetadata = (await GetMetadataAsync<T>(singleInstanceQuery, cancellationToken).ConfigureAwait(false)).SingleOrDefault();
