@@ -163,16 +163,9 @@ namespace Shared.Storage.Reporting.ActivityReport.ActivityReader
 							// If timeine/folder/time stays the same we dont have to worry about it
 							if (ActivityIsWithinTime(oldStateByEntityId[change.EntityId], fromTime, toTime))
 							{
-								if (change.ChangeType == ChangeType.Delete)
-								{
-									result.CreatedOrUpdatedActivities.Remove(change.EntityId);
-									result.DeletedActivityIds.Add(change.EntityId);
-								}
-								else
-								{
-									// Overwrites existing, if there is one
-									result.CreatedOrUpdatedActivities[change.EntityId] = ActivityReportEntityTranslator.CreateActivity(change.ChangeId, change.EntityId, change.NewValues);
-								}
+								// Deleted, or in range before and no longer among current activities
+								result.CreatedOrUpdatedActivities.Remove(change.EntityId);
+								result.DeletedActivityIds.Add(change.EntityId);
 							}
 						}
 					}
