@@ -40,9 +40,9 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
                     }
                     else
                     {
-                        // Dictionary.Add throws on a duplicate hash, so two input keys that hash
-                        // alike and are both cached will fail here.
-                        groups.Add(keyHash, group);
+                        // Two input keys that hash alike and are both cached map to the same
+                        // entry.
+                        groups[keyHash] = group;
                     }
                 }
 
