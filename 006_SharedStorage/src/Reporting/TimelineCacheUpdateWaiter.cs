@@ -40,9 +40,12 @@ namespace Shared.Storage.Reporting
 		{
 			lock (_syncRoot)
 			{
-				// Callers already waiting on the old task keep it; only calls made after this get
-				// the new task.
-				_taskCompletionSource = new TaskCompletionSource<bool>();
+				// A pending task is kept, so callers already waiting on it complete on the next
+				// update; a completed task is replaced for calls made after this.
+				if (_taskCompletionSource is null || _taskCompletionSource.Task.IsCompleted)
+				{
+					_taskCompletionSource = new TaskCompletionSource<bool>();
+				}
 			}
 		}
 
