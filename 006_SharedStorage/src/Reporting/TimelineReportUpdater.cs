@@ -141,7 +141,9 @@ namespace Shared.Storage.Reporting
 
                         // Real-time reads come from the local change cache. Otherwise changes are
                         // fetched from the service, up to maxChanges from the report position.
-                        if (onlyIfRealTime || state.IsRealTime)
+                        if (onlyIfRealTime && !state.IsRealTime)
+                            return false;
+                        if (state.IsRealTime)
                         {
                             changes = _timelineCache.GetChanges(_timelineKey, state.Report?.SubscriptionPosition, maxChanges);
                         }
