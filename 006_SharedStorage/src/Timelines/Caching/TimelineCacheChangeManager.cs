@@ -52,7 +52,7 @@ namespace Shared.Storage.Timelines.Caching
             // return a list of changes if change cache and request starting position are equal
             if (Equals(changes.ChangesContinueFrom, afterChange))
             {
-                return changes.Changes.ToArray();
+                return changes.Changes.Take(maxChangeCount).ToArray();
             }
 
             if (afterChange != null)
