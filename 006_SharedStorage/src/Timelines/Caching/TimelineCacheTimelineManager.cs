@@ -126,12 +126,12 @@ namespace Shared.Storage.Timelines.Caching
                 throw new LatestVersionNotKnownException($"Latest version not known for timeline '{timelineKey}'.");
             }
 
-            // Only a strictly newer sequence replaces the cached timeline; a null on either side
-            // always counts as a change.
+            // A different publish key or a strictly newer sequence replaces the cached timeline; a
+            // null on either side always counts as a change.
             if (!Equals(timeline?.Timestamp, cachedTimelineAfter?.Timestamp))
             {
-                // only update cache if this timeline is newer than cache.
-                if (timeline == null || cachedTimelineAfter == null || timeline.Timestamp.Sequence > cachedTimelineAfter.Timestamp.Sequence)
+                // only update cache if this timeline is newer than cache or from another publisher.
+                if (timeline == null || cachedTimelineAfter == null || timeline.PublishKey != cachedTimelineAfter.PublishKey || timeline.Timestamp.Sequence > cachedTimelineAfter.Timestamp.Sequence)
                 {
                     Update(timelineKey, timeline);
 
