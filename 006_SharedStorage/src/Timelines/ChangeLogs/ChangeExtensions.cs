@@ -38,6 +38,7 @@ namespace Shared.Storage.Timelines.ChangeLogs
 
 					if (first == last)
 					{
+						currentChangeId = first.ChangeId;
 						return first;
 					}
 
