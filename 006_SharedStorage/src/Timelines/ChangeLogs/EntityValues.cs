@@ -244,10 +244,10 @@ namespace Shared.Storage.Timelines.ChangeLogs
 				if(requestedType == typeof(byte[]))
 					return Convert.FromBase64String(stringValue);
 
-				if(requestedType == typeof(DateTime))
+				if(requestedType == typeof(DateTime) || requestedType == typeof(DateTime?))
 					return SharedDateTimeHelper.ParseJsonDateTime(stringValue);
 
-				if(requestedType == typeof(DateTimeOffset))
+				if(requestedType == typeof(DateTimeOffset) || requestedType == typeof(DateTimeOffset?))
 					return SharedDateTimeHelper.ParseJsonDateTimeOffset(stringValue);
 			}
 
