@@ -17,6 +17,7 @@ namespace Shared.Storage.Timelines.ChangeLogs.Indexes {
     private readonly ITimelineDatabase _timelineDatabase;
     private readonly CancellationTokenSource _cancellationTokenSource = new CancellationTokenSource();
     private Task _task;
+    private static readonly TimeSpan FailedUpdateRetryDelay = TimeSpan.FromSeconds(5);
 
     public ChangeLogIndexUpdater(ChangeLogIndexUpdateScheduler changelogIndexUpdateScheduler,
       ITimelineService timelineService, ITimelineIndexService timelineIndexService, ITimelineDatabase timelineDatabase) {
@@ -100,6 +101,7 @@ namespace Shared.Storage.Timelines.ChangeLogs.Indexes {
           } catch (Exception ex) {
             ApplicationLog.WriteError(ex);
             _changelogIndexUpdateScheduler.Schedule(scheduledUpdate);
+            await Task.Delay(FailedUpdateRetryDelay, cancellationToken).ConfigureAwait(false);
           }
         }
       }
