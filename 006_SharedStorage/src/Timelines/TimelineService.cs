@@ -1240,7 +1240,7 @@ namespace Shared.Storage.Timelines
             while (changeCount < maxChangeCount)
             {
                 var batchChanges = await _timelineDatabase.GetChangesAsync(changeLogKey, batchFromSequence, batchToSequence, maxChangeCount - changeCount, cancellationToken).ConfigureAwait(false);
-                changes = changes.Concat(batchChanges);
+                changes = batchChanges.Concat(changes);
                 changeCount += batchChanges.Length;
 
                 if (batchFromSequence == fromSequence)
@@ -1254,8 +1254,8 @@ namespace Shared.Storage.Timelines
                 batchFromSequence = Math.Max(fromSequence, batchFromSequence - maxChangeCount + changeCount);
             }
 
-            // Batches are gathered newest window first, so reversing gives newest-first order
-            // overall for the undo conversion.
+            // Each older window is placed before the newer ones, so reversing gives newest-first
+            // order overall for the undo conversion.
             return changes.Reverse().ToArray();
         }
 
@@ -1790,9 +1790,9 @@ namespace Shared.Storage.Timelines
                 changeId = GetActualChangeIdFromUndoChangeLog(changeLog, changeId);
             }
 
-            // CommitedRange is dereferenced, so an empty log here throws unless changeId is null.
+            // A missing or empty log contains no change.
             // The ends of the range are matched without a database read.
-            if (changeId == null || !changeLog.CommitedRange.IsChangeInRange(changeId))
+            if (changeId == null || changeLog?.CommitedRange == null || !changeLog.CommitedRange.IsChangeInRange(changeId))
             {
                 return false;
             }
