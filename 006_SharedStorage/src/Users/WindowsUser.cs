@@ -65,13 +65,13 @@ namespace Shared.Storage.Users
                 // whichever comes first.
                 using var joinedTokenSource = CancellationTokenSource.CreateLinkedTokenSource(timeoutTokenSource.Token, cancellationToken);
 
-                // Only a cancellation that carries the timeout token itself is caught here. Any
+                // Only a cancellation caused by the timeout elapsing is caught here. Any
                 // other cancellation or failure propagates.
                 try
                 {
                     displayName = await _getDisplayNameBySidAsync(UserKey, joinedTokenSource.Token);
                 }
-                catch (OperationCanceledException exception) when (exception.CancellationToken == timeoutTokenSource.Token)
+                catch (OperationCanceledException) when (timeoutTokenSource.IsCancellationRequested && !cancellationToken.IsCancellationRequested)
                 {
                 }
             }
