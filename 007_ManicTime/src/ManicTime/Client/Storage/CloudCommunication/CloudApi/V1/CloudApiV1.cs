@@ -39,6 +39,15 @@ namespace ManicTime.Client.Storage.CloudCommunication.CloudApi.V1
         {
             var homeResponse = await GetHomeAsync(cancellationToken)
                 .ConfigureAwait(false);
+            if (homeResponse.Resource is null)
+            {
+                return new ServerHttpResponse<ProfileResource>(
+                    statusCode: homeResponse.StatusCode,
+                    errorCode: homeResponse.ErrorCode,
+                    headers: homeResponse.Headers,
+                    resource: null,
+                    exception: homeResponse.ResourceDeserializationException);
+            }
 
             // With no links, or no "profile" link, the result is null. Two links with that rel
             // throw InvalidOperationException.
