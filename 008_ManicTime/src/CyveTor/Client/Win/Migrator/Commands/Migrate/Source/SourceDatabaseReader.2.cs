@@ -69,10 +69,10 @@ public partial class SourceDatabaseReader
                 cancellationToken.ThrowIfCancellationRequested();
                 yield return new SourceDbGroupStatisticsGroup
                 {
-                    RowCount = ValueConverter2.Convert(row[0]),
+                    RowCount = ValueConverter2.Convert(row[2]),
                     LastActiveTagTags = ValueConverter2.Convert(row[1]),
-                    StartDate = DateConverter.Convert(row[2]),
-                    EndDate = DateConverter.Convert(row[3])
+                    StartDate = DateConverter.Convert(row[0]),
+                    EndDate = DateConverter.Convert(row[1])
                 };
             }
         }
@@ -108,7 +108,7 @@ public partial class SourceDatabaseReader
                 yield return new SourceDbGroupStatistics
                 {
                     Time = ValueConverter2.Convert(row[0]),
-                    Key = NullableValueConverter.Convert(row[1], null)
+                    Key = NullableValueConverter.Convert(row[2], null)
                 };
             }
         }
