@@ -121,6 +121,10 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate
                 var settings = _appSettings.GetSnapshot();
 
                 MigratorConsoleWriter.Write(new ConsoleEntry.Info("Cleaning up secured copy."));
+                if (File.Exists(_targetDatabasePath))
+                {
+                    File.Delete(_targetDatabasePath);
+                }
                 File.Move(_tempTargetDatabasePath, _targetDatabasePath);
 
                 if (string.IsNullOrEmpty((string)settings["MigratorSdfDatabasePath"]))
