@@ -19,7 +19,7 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate
                 {
                     // Clamps done to 0..totalValue and scales it to this row's share; done 50 of
                     // 200 with totalPct 40 gives 10.
-                    row.Fraction = Math.Max(Math.Min(done, totalValue), 0) * totalPct / totalValue;
+                    row.Fraction = totalValue == 0 ? totalPct : Math.Max(Math.Min(done, totalValue), 0) * totalPct / totalValue;
                     // The overall figure is the rounded sum of every row's share, so the shares
                     // are expected to total 100.
                     ReportCompleted(Convert.ToInt32(rows.Sum(a => a.Fraction)));
