@@ -50,16 +50,16 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source
                     token.ThrowIfCancellationRequested();
                     // The ids are joined as integers straight into the text, so only the int
                     // values can reach the query.
-                    var query = "select a.*, Name from Activity a left join Tag t on a.LocalTagId = t.Id WHERE a.GroupId IN (" + string.Join(",", ids) + ")";
+                    var query = "select a.GroupId, a.*, Name from Activity a left join Tag t on a.LocalTagId = t.Id WHERE a.GroupId IN (" + string.Join(",", ids) + ")";
                     foreach (var o in connection.Select(query))
                     {
                         token.ThrowIfCancellationRequested();
-                        // Columns are read by position from a.*, so this depends on the Activity
-                        // column order: id, Guid, DateTime.
+                        // After the leading GroupId, columns are read by position from a.*, so this
+                        // depends on the Activity column order: id, Guid, DateTime.
                         yield return new SourceGroupList(
-                            (int)o[0],
-                            (Guid)o[1],
-                            (DateTime)o[2],
+                            (int)o[1],
+                            (Guid)o[2],
+                            (DateTime)o[3],
                             noteTagIdsByGroupId.GetOrNull((int)o[0])
                         );
                     }
