@@ -22,7 +22,7 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source
                 // Cancellation is checked once, before the query. Rows already streaming are not
                 // interrupted.
                 cancellationToken.ThrowIfCancellationRequested();
-                foreach (var row in connection.RunQuery("SELECT Value FROM [TagSourceInstanceCaches]"))
+                foreach (var row in connection.RunQuery("SELECT Value, Key FROM [TagSourceInstanceCaches]"))
                 {
                     // A fresh ObjectConverter is passed for every row, so no converter state
                     // carries over between documents.
@@ -39,7 +39,7 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source
             using (var connection = OpenConnection(cancellationToken))
             {
                 cancellationToken.ThrowIfCancellationRequested();
-                foreach (var row in connection.RunQuery("SELECT Value FROM [TagSourceInstances]"))
+                foreach (var row in connection.RunQuery("SELECT Value, Key FROM [TagSourceInstances]"))
                 {
                     var document = Newtonsoft.Json.JsonConvert.DeserializeObject<TagSource.SourceTagSourceInstanceDocument>((string) row[0], new ObjectConverter());
                     document.Key = (Guid) row[1];
@@ -67,7 +67,7 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source
                     server.DeviceManufacturer = (string) row[2];
                     server.DeviceModel = (string) row[3];
                     server.ApiKeyEncrypted = (string) row[4];
-                    server.ApproveServerTags = (Server.ApproveServerTagsType) row[5];
+                    server.ApproveServerTags = (Server.ApproveServerTagsType) row[7];
                     yield return server;
                 }
             }
