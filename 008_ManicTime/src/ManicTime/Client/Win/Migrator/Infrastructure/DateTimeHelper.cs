@@ -43,7 +43,7 @@ namespace ManicTime.Client.Win.Migrator.Infrastructure
 
             // Null throws above; the value uses invariant formatting and is wrapped in single
             // quotes.
-            return FormattableString.Invariant($"'{time}'");
+            return FormattableString.Invariant($"'{time.Value.ToString(Iso8601Format, CultureInfo.InvariantCulture)}'");
         }
 
         public static string ToSqlString(this DateTimeOffset time)
@@ -56,7 +56,7 @@ namespace ManicTime.Client.Win.Migrator.Infrastructure
             if (time == null)
                 throw new ArgumentException("time");
 
-            return FormattableString.Invariant($"'{time}'");
+            return FormattableString.Invariant($"'{time.Value.ToString(Iso8601Format, CultureInfo.InvariantCulture)}'");
         }
 
         public static DateTime ParseJsonDateTime(this string time)
