@@ -12,7 +12,7 @@ namespace ManicTime.Client.Win.Migrator.Infrastructure
             // Each open can block or fail, so cancellation is checked before opening the source,
             // before creating the destination and before copying.
             cancellationToken.ThrowIfCancellationRequested();
-            using (var source = new FileStream(sourceFileName, FileMode.Open))
+            using (var source = new FileStream(sourceFileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 // With overwrite false, CreateNew throws IOException if the destination exists, so
