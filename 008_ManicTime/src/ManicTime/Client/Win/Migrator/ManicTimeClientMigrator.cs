@@ -165,9 +165,9 @@ internal partial class Program
 
     private static Assembly LoadResolvedAssembly()
     {
-        // The path is relative to the current working directory, not the executable's folder, so
-        // launching from elsewhere leads to FileNotFoundException.
-        string text = Path.Combine(".", "ManicTimeClientMigrator.dll.config");
+        // The path is relative to the executable's folder, so launching from another working
+        // directory still finds the file.
+        string text = AppDomain.CurrentDomain.BaseDirectory;
         string fileName = "log4net.dll";
         FileInfo fileInfo = new FileInfo(Path.Combine(text, string.Format("{0}", fileName)));
         if (!fileInfo.Exists)
