@@ -324,9 +324,15 @@ internal sealed class DeflateDecoder {
     }
 
     internal void ReadBytes(byte[] buffer, int offset, int count) {
-      var read = this.stream.Read(buffer, offset, count);
-      // Position counts bits, so the byte count is shifted left by three.
-      this.position += read << 3;
+      while (count > 0) {
+        var read = this.stream.Read(buffer, offset, count);
+        if (read <= 0)
+          throw new EndOfStreamException();
+        // Position counts bits, so the byte count is shifted left by three.
+        this.position += read << 3;
+        offset += read;
+        count -= read;
+      }
     }
   }
 
