@@ -417,7 +417,16 @@ internal sealed class Inflater
 
 		internal void ReadBytes(byte[] target, int offset, int count)
 		{
-			int read = stream.Read(target, offset, count);
+			int read = 0;
+			while (read < count)
+			{
+				int n = stream.Read(target, offset + read, count - read);
+				if (n == 0)
+				{
+					throw new EndOfStreamException();
+				}
+				read += n;
+			}
 			position += (long)(read << 3);
 		}
 	}
