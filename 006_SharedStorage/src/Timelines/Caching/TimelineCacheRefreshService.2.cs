@@ -1,6 +1,7 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
+using Finkit.ManicTime.Shared.Logging;
 
 namespace Shared.Storage.Timelines.Caching
 {
@@ -10,7 +11,14 @@ namespace Shared.Storage.Timelines.Caching
         {
             while (!cancellationToken.IsCancellationRequested)
             {
-                await _timelineCache.RefreshTimelineListIfStaleAsync(TimeSpan.FromSeconds(30), cancellationToken).ConfigureAwait(false);
+                try
+                {
+                    await _timelineCache.RefreshTimelineListIfStaleAsync(TimeSpan.FromSeconds(30), cancellationToken).ConfigureAwait(false);
+                }
+                catch (Exception e) when (!cancellationToken.IsCancellationRequested)
+                {
+                    ApplicationLog.WriteError(e);
+                }
                 await Task.Delay(TimeSpan.FromSeconds(30), cancellationToken).ConfigureAwait(false);
             }
         }
