@@ -75,6 +75,23 @@ namespace Tests.Migrator
         }
 
         [Fact]
+        public void A_second_run_on_a_kept_old_database_replaces_the_new_store()
+        {
+            var oldDatabase = OldDatabase.Create();
+            var folder = Path.GetDirectoryName(oldDatabase);
+            File.Move(oldDatabase, Path.Combine(folder, "Old.sdf"));
+            var store = Path.Combine(folder, "ManicTimeCore.db");
+            Assert.Equal(0, MigratorProcess.Run(folder, "MigratorSdfDatabasePath=Old.sdf").ExitCode);
+            File.WriteAllText(store, "stale");
+
+            var run = MigratorProcess.Run(folder, "MigratorSdfDatabasePath=Old.sdf");
+
+            Assert.Equal(0, run.ExitCode);
+            Assert.Equal("Done", run.Messages.Last());
+            Assert.NotEqual("stale", File.ReadAllText(store));
+        }
+
+        [Fact]
         public async Task More_activities_than_a_batch_and_a_change_log_content_hold_are_all_moved_in_order()
         {
             var oldDatabase = OldDatabase.Create();
