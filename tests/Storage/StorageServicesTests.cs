@@ -8,6 +8,7 @@ using Finkit.ManicTime.Shared.Intervals;
 using Shared.Storage;
 using Shared.Storage.Diagnostics;
 using Shared.Storage.TimelineAlerts;
+using Shared.Storage.TimelineEntities;
 using Shared.Storage.Timelines.ChangeLogs;
 using Shared.Storage.Timelines.ChangeLogs.Schema;
 using Xunit;
@@ -58,6 +59,28 @@ namespace Tests.Storage
 
                 Assert.Equal(TimeSpan.FromMinutes(60), progress.alertDurations[alert.Key.TimelineAlertId]);
                 Assert.Equal(("Notepad", "ff0000"), (progress.alertDisplays[alert.Key.TimelineAlertId].DisplayName, progress.alertDisplays[alert.Key.TimelineAlertId].Color));
+            }
+        }
+
+        [Fact]
+        public async Task An_activity_cut_out_of_a_timeline_state_s_range_leaves_the_state_when_it_is_updated()
+        {
+            using (var host = await StartAsync())
+            {
+                var apps = await CreateTimelineAsync(host, "apps", ChangeLogSchemas.Application,
+                    Entity(EntityTypes.Group, "key", "notepad", "name", "Notepad", "color", "ff0000"),
+                    Activity("groupId", 1, "2024-03-04T09:00:00", 120));
+                await WaitForReportAsync(host, apps);
+                var reader = host.Container.Resolve<TimestampedTimelineStateReader>();
+                var range = Interval.Create(new DateTime(2024, 3, 4, 10, 0, 0), new DateTime(2024, 3, 4, 12, 0, 0));
+                var state = await reader.GetTimelineStateAsync(apps, range, null, false, None);
+
+                apps = (await host.Container.Resolve<ActivityService>().DeleteActivitiesAsync(apps,
+                    new[] { Interval.Create(new DateTime(2024, 3, 4, 9, 30, 0), new DateTime(2024, 3, 4, 10, 0, 0)) }, None)).Item1;
+                await WaitForReportAsync(host, apps);
+                state = await reader.GetTimelineStateAsync(apps, range, state, false, None);
+
+                Assert.Equal(new[] { "10:00-11:00" }, state.Activities.Values.Select(a => $"{a.StartTime:HH:mm}-{a.EndTime:HH:mm}"));
             }
         }
 
