@@ -160,9 +160,9 @@ namespace Shared.ScreenshotStorage.LocalDisk
                 // Only the new name is checked, so a rename away from the test extension is still
                 // reported.
                 if (IsTestFile(fileName)) return;
-                if (!ScreenshotStorageEntityParser.TryParseAsScreenshotStorageEntity(_observedDirectory, oldPath, () => _getFileSizeOrZero(newPath), _isMultipleUserStorage, out ScreenshotStorageEntity oldSSEnitty)) return;
+                if (!ScreenshotStorageEntityParser.TryParseAsScreenshotStorageEntity(_observedDirectory, oldPath, () => _getFileSizeOrZero(newPath), _isMultipleUserStorage, out ScreenshotStorageEntity oldSSEntity)) return;
                 if (!ScreenshotStorageEntityParser.TryParseAsScreenshotStorageEntity(_observedDirectory, newPath, () => _getFileSizeOrZero(newPath), _isMultipleUserStorage, out ScreenshotStorageEntity newSSEntity)) return;
-                _changeSubject.OnNext(new ScreenshotStorageEntityChanged(ScreenshotStorageEntityChange.Rename, oldSSEnitty, newSSEntity));
+                _changeSubject.OnNext(new ScreenshotStorageEntityChanged(ScreenshotStorageEntityChange.Rename, oldSSEntity, newSSEntity));
             }
             catch (Exception e)
             {

@@ -160,9 +160,9 @@ namespace Shared.ScreenshotStorage.LocalDisk
         {
             try
             {
-                DirectoryInfo daDirectory = new DirectoryInfo(directory);
-                if (daDirectory.Exists == false) return Enumerable.Empty<FileInfo>();
-                return daDirectory.EnumerateFiles(CaptureFile.FileFilterFormat, SearchOption.TopDirectoryOnly).EnumerateCatchException<FileInfo, IOException>();
+                DirectoryInfo directoryInfo = new DirectoryInfo(directory);
+                if (directoryInfo.Exists == false) return Enumerable.Empty<FileInfo>();
+                return directoryInfo.EnumerateFiles(CaptureFile.FileFilterFormat, SearchOption.TopDirectoryOnly).EnumerateCatchException<FileInfo, IOException>();
             }
             catch (IOException e)
             {
@@ -175,9 +175,9 @@ namespace Shared.ScreenshotStorage.LocalDisk
         {
             try
             {
-                DirectoryInfo daDirectory = new DirectoryInfo(directory);
-                if (daDirectory.Exists == false) return Enumerable.Empty<string>();
-                return daDirectory.EnumerateDirectories(filter, SearchOption.TopDirectoryOnly).EnumerateCatchException<DirectoryInfo, IOException>().Select(d => d.FullName);
+                DirectoryInfo directoryInfo = new DirectoryInfo(directory);
+                if (directoryInfo.Exists == false) return Enumerable.Empty<string>();
+                return directoryInfo.EnumerateDirectories(filter, SearchOption.TopDirectoryOnly).EnumerateCatchException<DirectoryInfo, IOException>().Select(d => d.FullName);
             }
             catch (IOException e)
             {

@@ -314,14 +314,14 @@ namespace ManicTime.Client.Tracker.Storage.LocalStoreWriting
             _eventTrackerSubscription.Dispose();
             _eventTrackerSubscription = null;
 
-            var t = FlushAsync(cancellationToken);
+            var flushTask = FlushAsync(cancellationToken);
 
             if (_localStoreLog != null)
             {
-                t = t.ContinueWith(prev => { _localStoreLog.AddStopAsync(); return prev; }, cancellationToken).Unwrap();
+                flushTask = flushTask.ContinueWith(prev => { _localStoreLog.AddStopAsync(); return prev; }, cancellationToken).Unwrap();
             }
 
-            return t;
+            return flushTask;
         }
 
         public void Dispose()
@@ -493,7 +493,7 @@ namespace ManicTime.Client.Tracker.Storage.LocalStoreWriting
             LocalStoreBatch batch,
             Dictionary<string, LocalStoreChangeGeneratorTimelineState> changeGeneratorTimelineStatesByTimelineKey)
         {
-            var x = new
+            var state = new
             {
                 Events = batch.Events
                     .Select(e => new { TypeName = e.GetType().Name, @event = e })
@@ -518,7 +518,7 @@ namespace ManicTime.Client.Tracker.Storage.LocalStoreWriting
                     .ToArray()
             };
 
-            return JsonConvert.SerializeObject(x, JsonSettings.Default);
+            return JsonConvert.SerializeObject(state, JsonSettings.Default);
         }
     }
 }

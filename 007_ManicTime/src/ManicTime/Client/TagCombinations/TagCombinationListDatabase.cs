@@ -78,10 +78,10 @@ namespace ManicTime.Client.TagCombinations
                 saved = await _documentDatabase.UpdateAsync(dto, cancellationToken).ConfigureAwait(false);
             }
 
-            var tcl = saved?.CreateTagCombinationList();
+            var savedTagCombinationList = saved?.CreateTagCombinationList();
             // Subscribers receive both the old and the new value; the old one is null on creation.
-            _tagCombinationListSavedObserver.OnNext(new TagCombinationListSaved(existing, tcl));
-            return tcl;
+            _tagCombinationListSavedObserver.OnNext(new TagCombinationListSaved(existing, savedTagCombinationList));
+            return savedTagCombinationList;
         }
 
         public async Task DeleteTagCombinationListAsync(
