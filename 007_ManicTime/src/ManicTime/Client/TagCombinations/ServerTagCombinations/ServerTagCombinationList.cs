@@ -6,7 +6,7 @@ namespace ManicTime.Client.TagCombinations.ServerTagCombinations
     /// Sentinel compared by reference. It means the server reported no change, which differs from a
     /// null result meaning no usable server.
     /// </summary>
-    public static readonly ServerTagCombinationList NoChanges = new ServerTagCombinationList(null, (string[])null);
+    public static readonly ServerTagCombinationList NoChanges = new ServerTagCombinationList(null, null);
 
     public ServerTagCombinationList(string eTag, string[] tagCombinations)
     {

@@ -12,7 +12,7 @@ namespace ManicTime.Client.ServerCommunication.V3.Resources
     /// </summary>
     public static Link CreateFromV2Link(V2Link link)
     {
-      return link == null ? (Link)null : new Link
+      return link == null ? null : new Link
       {
         Rel = link.Rel,
         Href = link.Href
