@@ -143,8 +143,7 @@ namespace Shared.ScreenshotStorage.LocalDisk
         private long GetScreenshotSizeOrZero(string filePath)
         {
             var screenshotWithSize = GetScreenshotAsync(filePath, CancellationToken.None).Result;
-            var size = screenshotWithSize?.Size ?? 0;
-            return size;
+            return screenshotWithSize?.Size ?? 0;
         }
     }
 }
