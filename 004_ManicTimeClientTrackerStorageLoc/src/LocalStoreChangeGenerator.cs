@@ -226,8 +226,8 @@ namespace ManicTime.Client.Tracker.Storage.LocalStoreWriting
                     return;
                 }
 
-                var documentCache = _activityCache[timeline.TimelineKey];
-                var cachedActivitiesById = documentCache.GetAll().ToDictionary(
+                var timelineActivityCache = _activityCache[timeline.TimelineKey];
+                var cachedActivitiesById = timelineActivityCache.GetAll().ToDictionary(
                     kv => kv.Value.Change.EntityId,
                     kv => Tuple.Create(kv.Value, kv.Value.Change.NewValues.GetActivityTimeInterval()));
 
@@ -324,22 +324,22 @@ namespace ManicTime.Client.Tracker.Storage.LocalStoreWriting
         public void CommitTimelineState(Timeline timeline, LocalStoreChangeGeneratorTimelineState timelineState)
         {
             _timelineCache[timeline.TimelineKey] = timeline;
-            var documentCache = _activityCache[timeline.TimelineKey];
+            var activityCache = _activityCache[timeline.TimelineKey];
 
             foreach (var change in timelineState.Changes.Where(c => c.EntityType == EntityTypes.Activity))
             {
-                var documentKey = (Guid)timelineState.EntityKeyByEntityId[change.EntityId];
+                var activityKey = (Guid)timelineState.EntityKeyByEntityId[change.EntityId];
                 switch (change.ChangeType)
                 {
                     case ChangeType.Create:
                     case ChangeType.Update:
                         {
-                            var documentGroupKey = (string)timelineState.EntityKeyByEntityId[change.NewValues.GetValue<int>("groupId")];
-                            documentCache[documentKey] = new CachedActivity(change, documentGroupKey);
+                            var groupKey = (string)timelineState.EntityKeyByEntityId[change.NewValues.GetValue<int>("groupId")];
+                            activityCache[activityKey] = new CachedActivity(change, groupKey);
                         }
                         break;
                     case ChangeType.Delete:
-                        documentCache.Remove(documentKey);
+                        activityCache.Remove(activityKey);
                         break;
                     // Only create, update and delete are expected, and any other change type
                     // throws.
@@ -533,10 +533,10 @@ namespace ManicTime.Client.Tracker.Storage.LocalStoreWriting
             foreach (var timelineType in timelineTypes)
             {
                 var timelineState = stateByTimelineType[timelineType];
-                var cachedDocument = _activityCache[timelineState.TimelineKey].GetValueOrDefault(deleteActivity.ActivityKey);
-                if (cachedDocument != null)
+                var cachedActivity = _activityCache[timelineState.TimelineKey].GetValueOrDefault(deleteActivity.ActivityKey);
+                if (cachedActivity != null)
                 {
-                    var change = timelineState.GetLastChangeByActivityId(cachedDocument.Change.EntityId) ?? cachedDocument.Change;
+                    var change = timelineState.GetLastChangeByActivityId(cachedActivity.Change.EntityId) ?? cachedActivity.Change;
 
                     // The change is re-read from the store, and if only a delete comes back, no
                     // second delete is added.
