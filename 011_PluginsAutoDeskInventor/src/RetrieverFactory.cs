@@ -2,7 +2,7 @@ namespace Plugins.AutoDeskInventor
 {
     internal static class RetrieverFactory
     {
-        internal static DocumentRetriever q()
+        internal static DocumentRetriever Create()
         {
             return new DocumentRetriever();
         }
