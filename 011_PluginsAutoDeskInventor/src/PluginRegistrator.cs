@@ -7,9 +7,7 @@ namespace Plugins.AutoDeskInventor {
     public class PluginRegistrator {
         
         public PluginRegistrator(Finkit.ManicTime.Shared.Plugins.IServiceRegistry serviceRegistry) {
-            // The cast to IDocumentRetreiver is checked at runtime and throws InvalidCastException
-            // if the factory returns any other type.
-            serviceRegistry.RegisterInstance<ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking.IDocumentRetreiver>((ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking.IDocumentRetreiver)RetrieverFactory.Create());
+            serviceRegistry.RegisterInstance<ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking.IDocumentRetreiver>(RetrieverFactory.Create());
         }
     }
 }
