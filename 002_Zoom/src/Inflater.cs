@@ -4,14 +4,14 @@ internal sealed partial class Inflater
 {
 	public static void Decompress(Stream inStream, Stream outStream)
 	{
-		byte[] array = new byte[4096];
+		byte[] buffer = new byte[4096];
 		BlockDecoder decoder = new BlockDecoder(inStream);
-		int num;
+		int read;
 		// Pulls decoded data in 4096-byte chunks until the decoder reports zero bytes, which
 		// happens only after the final block is drained.
-		while ((num = decoder.ReadBytes(array, 0, array.Length)) > 0)
+		while ((read = decoder.ReadBytes(buffer, 0, buffer.Length)) > 0)
 		{
-			outStream.Write(array, 0, num);
+			outStream.Write(buffer, 0, read);
 		}
 	}
 }

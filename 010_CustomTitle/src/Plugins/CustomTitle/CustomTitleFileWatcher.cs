@@ -28,27 +28,27 @@ namespace Plugins.CustomTitle
             {
                 // Lock-free add: retries until no other thread replaced the delegate between
                 // reading and swapping it.
-                EventHandler eventHandler = this.changed;
-                EventHandler eventHandler2;
+                EventHandler current = this.changed;
+                EventHandler expected;
                 do
                 {
-                    eventHandler2 = eventHandler;
-                    EventHandler value2 = (EventHandler)Delegate.Combine(eventHandler2, value);
-                    eventHandler = Interlocked.CompareExchange<EventHandler>(ref this.changed, value2, eventHandler2);
+                    expected = current;
+                    EventHandler updated = (EventHandler)Delegate.Combine(expected, value);
+                    current = Interlocked.CompareExchange<EventHandler>(ref this.changed, updated, expected);
                 }
-                while (eventHandler != eventHandler2);
+                while (current != expected);
             }
             remove
             {
-                EventHandler eventHandler = this.changed;
-                EventHandler eventHandler2;
+                EventHandler current = this.changed;
+                EventHandler expected;
                 do
                 {
-                    eventHandler2 = eventHandler;
-                    EventHandler value2 = (EventHandler)Delegate.Remove(eventHandler2, value);
-                    eventHandler = Interlocked.CompareExchange<EventHandler>(ref this.changed, value2, eventHandler2);
+                    expected = current;
+                    EventHandler updated = (EventHandler)Delegate.Remove(expected, value);
+                    current = Interlocked.CompareExchange<EventHandler>(ref this.changed, updated, expected);
                 }
-                while (eventHandler != eventHandler2);
+                while (current != expected);
             }
         }
 

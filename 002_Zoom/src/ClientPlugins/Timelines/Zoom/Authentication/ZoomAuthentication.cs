@@ -45,9 +45,9 @@ namespace ClientPlugins.Timelines.Zoom.Authentication
             ZoomUserDto user = await GetUserAsync(credentials.access_token).ConfigureAwait(false);
             // The expiry is fixed at one hour from now in UTC rather than taken from the token
             // response.
-            var dateTime = DateTime.UtcNow.AddHours(1.0);
+            var validUntilUtc = DateTime.UtcNow.AddHours(1.0);
             
-            globalCredentials.UpdateFromDto(credentials, dateTime, user);
+            globalCredentials.UpdateFromDto(credentials, validUntilUtc, user);
         }
 
         private string GenerateUrlEncodedCredentials()
@@ -87,9 +87,9 @@ namespace ClientPlugins.Timelines.Zoom.Authentication
 
             ZoomCredentialsDto credentials = JsonConvert.DeserializeObject<ZoomCredentialsDto>(codeResponse, JsonSettings.Default);
             ZoomUserDto user = await GetUserAsync(credentials.access_token).ConfigureAwait(false);
-            var dateTime = DateTime.UtcNow.AddHours(1.0);
+            var validUntilUtc = DateTime.UtcNow.AddHours(1.0);
             
-            globalCredentials.UpdateFromDto(credentials, dateTime, user);
+            globalCredentials.UpdateFromDto(credentials, validUntilUtc, user);
         }
 
         async Task<ZoomUserDto> GetUserAsync(string authorization)
