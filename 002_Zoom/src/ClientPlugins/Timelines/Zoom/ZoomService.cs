@@ -35,7 +35,7 @@ namespace ClientPlugins.Timelines.Zoom
             meetings.AddRange((await GetScheduledMeetings(timeline)
                 .ConfigureAwait(false)));
 
-            meetings.AddRange(await GetMeetingsInternal(timeline)
+            meetings.AddRange(await GetLiveMeetings(timeline)
                 .ConfigureAwait(false));
 
             return meetings
@@ -45,7 +45,7 @@ namespace ClientPlugins.Timelines.Zoom
                 .ToArray();
         }
 
-        private async Task<ZoomMeeting[]> GetMeetingsInternal(ZoomTimeline timeline)
+        private async Task<ZoomMeeting[]> GetLiveMeetings(ZoomTimeline timeline)
         {
             var list = new List<ZoomMeetingDto>();
 
@@ -58,14 +58,14 @@ namespace ClientPlugins.Timelines.Zoom
                 var data = await _httpClient.DoGetLiveMeetingsAsync(timeline, page)
                     .ConfigureAwait(false);
 
-                var meetings = JsonConvert.DeserializeObject<ZoomMeetingResponseDto>(data);
+                var response = JsonConvert.DeserializeObject<ZoomMeetingResponseDto>(data);
 
-                var count = meetings.page_count;
+                var count = response.page_count;
 
                 // Incrementing before the check means page 3 of 3 gives page 4 > 3 and stops.
                 page++;
 
-                list.AddRange(meetings.meetings);
+                list.AddRange(response.meetings);
 
                 // Stops once the next page number exceeds the page count the server reported on
                 // the latest response.
@@ -89,13 +89,13 @@ namespace ClientPlugins.Timelines.Zoom
                 var data = await _httpClient.DoGetUpcomingMeetingsAsync(timeline, page)
                     .ConfigureAwait(false);
 
-                var meetings = JsonConvert.DeserializeObject<ZoomMeetingResponseDto>(data);
+                var response = JsonConvert.DeserializeObject<ZoomMeetingResponseDto>(data);
 
-                var count = meetings.page_count;
+                var count = response.page_count;
 
                 page++;
 
-                list.AddRange(meetings.meetings);
+                list.AddRange(response.meetings);
 
                 if (page > count)
                     break;
@@ -117,13 +117,13 @@ namespace ClientPlugins.Timelines.Zoom
                 var data = await _httpClient.DoGetScheduledMeetingsAsync(timeline, page)
                     .ConfigureAwait(false);
 
-                var meetings = JsonConvert.DeserializeObject<ZoomMeetingResponseDto>(data);
+                var response = JsonConvert.DeserializeObject<ZoomMeetingResponseDto>(data);
 
-                var count = meetings.page_count;
+                var count = response.page_count;
 
                 page++;
 
-                list.AddRange(meetings.meetings);
+                list.AddRange(response.meetings);
 
                 if (page > count)
                     break;

@@ -36,12 +36,12 @@ namespace ClientPlugins.Timelines.Zoom.Authentication
            
             // Client id and secret joined as "id:secret" and Base64 encoded for a Basic
             // authorization header.
-            string urlEncodedCredentials = GenerateUrlEncodedCredentials();
-            string codeResponse = await ExecuteWebRequestAsync(HttpMethod.Post,
-                $"{ZoomConstants.ZoomGetTokenUrl}{code}&redirect_uri={ZoomConstants.ZoomRedirectUri}", urlEncodedCredentials)
+            string base64Credentials = GenerateBase64Credentials();
+            string tokenResponse = await ExecuteWebRequestAsync(HttpMethod.Post,
+                $"{ZoomConstants.ZoomGetTokenUrl}{code}&redirect_uri={ZoomConstants.ZoomRedirectUri}", base64Credentials)
                 .ConfigureAwait(false);
            
-            ZoomCredentialsDto credentials = JsonConvert.DeserializeObject<ZoomCredentialsDto>(codeResponse, JsonSettings.Default);
+            ZoomCredentialsDto credentials = JsonConvert.DeserializeObject<ZoomCredentialsDto>(tokenResponse, JsonSettings.Default);
             ZoomUserDto user = await GetUserAsync(credentials.access_token).ConfigureAwait(false);
             // The expiry is fixed at one hour from now in UTC rather than taken from the token
             // response.
@@ -50,7 +50,7 @@ namespace ClientPlugins.Timelines.Zoom.Authentication
             globalCredentials.UpdateFromDto(credentials, validUntilUtc, user);
         }
 
-        private string GenerateUrlEncodedCredentials()
+        private string GenerateBase64Credentials()
         {
             return Convert.ToBase64String(Encoding.UTF8.GetBytes($"{ZoomConstants.ZoomClientId}:{ZoomConstants.ZoomClientSecret}"));
         }
@@ -80,21 +80,21 @@ namespace ClientPlugins.Timelines.Zoom.Authentication
         /// </summary>
         public async Task GetTokenFromRefreshTokenAsync()
         {
-            string urlEncodedCredentials = GenerateUrlEncodedCredentials();
+            string base64Credentials = GenerateBase64Credentials();
 
-            string codeResponse = await ExecuteWebRequestAsync(HttpMethod.Post,
-                $"{ZoomConstants.ZoomRefreshTokenUrl}{globalCredentials.RefreshToken}", urlEncodedCredentials).ConfigureAwait(false);
+            string tokenResponse = await ExecuteWebRequestAsync(HttpMethod.Post,
+                $"{ZoomConstants.ZoomRefreshTokenUrl}{globalCredentials.RefreshToken}", base64Credentials).ConfigureAwait(false);
 
-            ZoomCredentialsDto credentials = JsonConvert.DeserializeObject<ZoomCredentialsDto>(codeResponse, JsonSettings.Default);
+            ZoomCredentialsDto credentials = JsonConvert.DeserializeObject<ZoomCredentialsDto>(tokenResponse, JsonSettings.Default);
             ZoomUserDto user = await GetUserAsync(credentials.access_token).ConfigureAwait(false);
             var validUntilUtc = DateTime.UtcNow.AddHours(1.0);
             
             globalCredentials.UpdateFromDto(credentials, validUntilUtc, user);
         }
 
-        async Task<ZoomUserDto> GetUserAsync(string authorization)
+        async Task<ZoomUserDto> GetUserAsync(string accessToken)
         {
-            string response = await ExecuteWebRequestAsync(HttpMethod.Get, ZoomConstants.ZoomGetUserDataUrl, authorizationBearer: authorization).ConfigureAwait(false);
+            string response = await ExecuteWebRequestAsync(HttpMethod.Get, ZoomConstants.ZoomGetUserDataUrl, authorizationBearer: accessToken).ConfigureAwait(false);
             ZoomUserDto user = JsonConvert.DeserializeObject<ZoomUserDto>(response, JsonSettings.Default);
             
             return user;

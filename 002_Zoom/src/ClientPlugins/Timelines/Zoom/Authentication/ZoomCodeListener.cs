@@ -44,9 +44,9 @@ namespace ClientPlugins.Timelines.Zoom.Authentication
             var response = context.Response;
             response.ContentType = "text/html; charset=utf-8";
 
-            var htmlError = context.Request.QueryString["error"];
+            var error = context.Request.QueryString["error"];
 
-            if (htmlError == null)
+            if (error == null)
             {
                 var html = AuthenticationHtmlResponseBuilder.BuildDefaultHtmlTemplate(
                     "Success! You can now safely close this window and return back to ManicTime.");
@@ -64,7 +64,7 @@ namespace ClientPlugins.Timelines.Zoom.Authentication
             {
                 // The error text comes from the query string, so it is HTML-encoded before being
                 // echoed back.
-                var buffer = Encoding.UTF8.GetBytes(WebUtility.HtmlEncode(htmlError));
+                var buffer = Encoding.UTF8.GetBytes(WebUtility.HtmlEncode(error));
                 response.ContentLength64 = buffer.Length;
                 response.StatusCode = 400;
                 await response.OutputStream.WriteAsync(buffer, 0, buffer.Length);

@@ -153,15 +153,15 @@ namespace ClientPlugins.Timelines.Zoom.Wizard
 
         public bool ConnectionStatusVisible
         {
-            get { return _testConnectionVisible; }
+            get { return _connectionStatusVisible; }
             set
             {
-                if (_testConnectionVisible == value)
+                if (_connectionStatusVisible == value)
                 {
                     return;
                 }
 
-                _testConnectionVisible = value;
+                _connectionStatusVisible = value;
                 OnPropertyChanged(nameof(ConnectionStatusVisible));
             }
         }
@@ -324,7 +324,7 @@ namespace ClientPlugins.Timelines.Zoom.Wizard
         private string _updateInterval;
         private string _title;
 
-        private bool _testConnectionVisible;
+        private bool _connectionStatusVisible;
         private bool _isAuthSuccess;
         private Exception _error;
     }
