@@ -119,7 +119,7 @@ namespace Plugins.CustomTitle
 
             var keys = _cachedAppInfos
                 .Select(x => x.Value)
-                .Where(Predicate)
+                .Where(IsExpired)
                 .Select(x => Path.GetFileNameWithoutExtension(x.AutomaticDestination.SourceFile))
                 .ToArray();
             
@@ -141,7 +141,7 @@ namespace Plugins.CustomTitle
                     .GetFiles(@"*.automaticDestinations-ms");
                 return automaticDestinationFileInfos
                     .Select(x => FileEntry.Create(x.FullName, x.LastWriteTime))
-                    .Where(Predicate)
+                    .Where(IsRecentNonChrome)
                     .ToArray();
             }
 
@@ -184,12 +184,12 @@ namespace Plugins.CustomTitle
             return rest == string.Empty;
         }
 
-        private bool Predicate(AutomaticDestinationWithTimestamp source)
+        private bool IsExpired(AutomaticDestinationWithTimestamp source)
         {
             return source.Timestamp < DateTime.Now.Subtract(_timeToKeep);
         }
 
-        private bool Predicate(FileEntry source)
+        private bool IsRecentNonChrome(FileEntry source)
         {
             if (source.LastWriteTime > DateTime.Now.Subtract(_timeToKeep))
                 return !_chromeExecutables.Contains(source.Name);
