@@ -59,7 +59,7 @@ namespace ClientPlugins.Timelines.Zoom
 
             await CheckReadyForRequestAsync(timeline).ConfigureAwait(false);
 
-            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", _globalCredentials.AccessToken);
+            request.Headers.Authorization = new AuthenticationHeaderValue(ZoomConstants.Bearer, _globalCredentials.AccessToken);
             if (httpContent != null)
             {
                 request.Content = httpContent;

@@ -10,7 +10,7 @@ namespace ClientPlugins.Timelines.Zoom.Authentication
     {
         public async Task<string> ListenForCode()
         {
-            var listenerPrefix = "https://localhost:9006/";
+            var listenerPrefix = ZoomConstants.ZoomRedirectUri;
             var listener = new HttpListener();
             listener.Prefixes.Add(listenerPrefix);
 
