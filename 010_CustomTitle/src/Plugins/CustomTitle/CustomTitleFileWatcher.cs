@@ -96,21 +96,19 @@ namespace Plugins.CustomTitle
         {
             lock (this.syncRoot)
             {
-                FileSystemWatcher fileSystemWatcher = this.fileWatcher;
-                if (fileSystemWatcher != null)
+                if (this.fileWatcher != null)
                 {
-                    fileSystemWatcher.EnableRaisingEvents = false;
-                    fileSystemWatcher.Deleted -= new FileSystemEventHandler(this.OnFileEvent);
-                    fileSystemWatcher.Created -= new FileSystemEventHandler(this.OnFileEvent);
-                    fileSystemWatcher.Changed -= new FileSystemEventHandler(this.OnFileEvent);
-                    fileSystemWatcher.Renamed -= new RenamedEventHandler(this.OnFileEvent);
-                    fileSystemWatcher.Dispose();
+                    this.fileWatcher.EnableRaisingEvents = false;
+                    this.fileWatcher.Deleted -= new FileSystemEventHandler(this.OnFileEvent);
+                    this.fileWatcher.Created -= new FileSystemEventHandler(this.OnFileEvent);
+                    this.fileWatcher.Changed -= new FileSystemEventHandler(this.OnFileEvent);
+                    this.fileWatcher.Renamed -= new RenamedEventHandler(this.OnFileEvent);
+                    this.fileWatcher.Dispose();
                     this.fileWatcher = null;
                 }
-                FileSystemWatcher fileSystemWatcher2 = this.directoryWatcher;
-                if (fileSystemWatcher2 != null)
+                if (this.directoryWatcher != null)
                 {
-                    fileSystemWatcher2.EnableRaisingEvents = false;
+                    this.directoryWatcher.EnableRaisingEvents = false;
                     this.directoryWatcher.Renamed -= new RenamedEventHandler(this.OnRenamed);
                     this.directoryWatcher.Dispose();
                     this.directoryWatcher = null;

@@ -26,8 +26,7 @@ namespace Plugins.CustomTitle
                 if (!HasDocument)
                     return false;
 
-                var hWnd = ai.MainWindowHwnd;
-                return _hWnd == hWnd && base.IsValid(ai);
+                return _hWnd == ai.MainWindowHwnd && base.IsValid(ai);
             }
         }
         

@@ -95,9 +95,8 @@ namespace ClientPlugins.Timelines.Zoom.Authentication
         async Task<ZoomUserDto> GetUserAsync(string accessToken)
         {
             string response = await ExecuteWebRequestAsync(HttpMethod.Get, ZoomConstants.ZoomGetUserDataUrl, authorizationBearer: accessToken).ConfigureAwait(false);
-            ZoomUserDto user = JsonConvert.DeserializeObject<ZoomUserDto>(response, JsonSettings.Default);
             
-            return user;
+            return JsonConvert.DeserializeObject<ZoomUserDto>(response, JsonSettings.Default);
         }
         
         async Task<string> ExecuteWebRequestAsync(HttpMethod method, string url, string authorizationBasic = null, string authorizationBearer = null)

@@ -10,9 +10,8 @@ namespace ClientPlugins.Timelines.Zoom.Authentication
     {
         public async Task<string> ListenForCode()
         {
-            var listenerPrefix = ZoomConstants.ZoomRedirectUri;
             var listener = new HttpListener();
-            listener.Prefixes.Add(listenerPrefix);
+            listener.Prefixes.Add(ZoomConstants.ZoomRedirectUri);
 
             listener.Start();
 
