@@ -10,7 +10,7 @@ using Shared.Storage.Sqlite.Sequences;
 
 namespace Shared.Storage.Sqlite.DocumentDb
 {
-    public static class SqliteDocumentDatabaseContainerBuilderExtensions2
+    public static class SqliteDocumentDatabaseContainerBuilderExtensions
     {
         /// <summary>
         /// Tracks builders already given the provider registration, so calling this more than once
