@@ -369,8 +369,8 @@ namespace Shared.Storage.Timelines
 
         private void CreateEntitySourceMapCreatesAndUpdates(Change[] changeArray, IDictionary<int, string> sourceIdMap, out EntitySourceMapEntry[] creates, out EntitySourceMapEntry[] updates)
         {
-            var creates1 = new Dictionary<int, EntitySourceMapEntry>();
-            var updates1 = new Dictionary<int, EntitySourceMapEntry>();
+            var createsByEntityId = new Dictionary<int, EntitySourceMapEntry>();
+            var updatesByEntityId = new Dictionary<int, EntitySourceMapEntry>();
 
             foreach (var change in changeArray)
             {
@@ -381,20 +381,20 @@ namespace Shared.Storage.Timelines
                 switch (change.ChangeType)
                 {
                     case ChangeType.Create:
-                        creates1.Add(change.EntityId, map);
+                        createsByEntityId.Add(change.EntityId, map);
                         break;
 
                     case ChangeType.Update:
                     case ChangeType.Delete:
                         // An entity created in this same batch keeps one create entry that holds
                         // its latest state, never a separate update.
-                        if (creates1.ContainsKey(change.EntityId))
+                        if (createsByEntityId.ContainsKey(change.EntityId))
                         {
-                            creates1[change.EntityId] = map;
+                            createsByEntityId[change.EntityId] = map;
                         }
                         else
                         {
-                            updates1[change.EntityId] = map;
+                            updatesByEntityId[change.EntityId] = map;
                         }
 
                         break;
@@ -405,8 +405,8 @@ namespace Shared.Storage.Timelines
             }
 
             // Ordered by type and source id, so writes are deterministic.
-            creates = creates1.Values.OrderBy(v => v.EntityTypeId).ThenBy(v => v.EntitySourceId).ToArray();
-            updates = updates1.Values.OrderBy(v => v.EntityTypeId).ThenBy(v => v.EntitySourceId).ToArray();
+            creates = createsByEntityId.Values.OrderBy(v => v.EntityTypeId).ThenBy(v => v.EntitySourceId).ToArray();
+            updates = updatesByEntityId.Values.OrderBy(v => v.EntityTypeId).ThenBy(v => v.EntitySourceId).ToArray();
         }
 
         public async Task<Timeline> ImportPublicChangesAsync(Timeline timeline, IEnumerable<Change> changes, TimelinePropertyUpdates propertyUpdates, string publicChangeLogLockKey, CancellationToken cancellationToken)
@@ -778,8 +778,8 @@ namespace Shared.Storage.Timelines
 
             foreach (var batch in currentChangesBySequence.Keys.Batch(1000))
             {
-                var changes1 = await _timelineDatabase.GetChangesAsync(changeLogKey, batch, cancellationToken).ConfigureAwait(false);
-                changesToReturn.AddRange(changes1);
+                var batchChanges = await _timelineDatabase.GetChangesAsync(changeLogKey, batch, cancellationToken).ConfigureAwait(false);
+                changesToReturn.AddRange(batchChanges);
             }
 
             return changesToReturn.Select(c => Tuple.Create(c, currentChangesBySequence[c.ChangeId.Sequence].BaseState)).ToArray();
