@@ -245,21 +245,21 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
                 long totalSeconds = 0;
                 using (var connection = await _database.OpenConnectionAsync(cancellationToken).ConfigureAwait(false))
                 {
-                    var groupIds = await GetReportIdsAsync(connection, timelinePublishKeys, cancellationToken)
+                    var reportIds = await GetReportIdsAsync(connection, timelinePublishKeys, cancellationToken)
                         .ConfigureAwait(false);
                     // Report ids are sent in batches of 50 so each statement has a bounded id
                     // list, and the scalar results are summed. A batch whose scalar is null adds
                     // zero.
-                    foreach (var groupIdBatch in groupIds.Batch(50))
+                    foreach (var reportIdBatch in reportIds.Batch(50))
                     {
                         // The hour-range parameters are rebuilt for every batch, so each statement
                         // gets its own parameter objects with the same names and values.
-                        var x = GetHourQueryByTableWithParameters(hourQueryByTable);
+                        var hourQueryParameters = GetHourQueryByTableWithParameters(hourQueryByTable);
                         using (Profiler.Task("GetTotalHoursSql"))
                         {
                             totalSeconds += (await connection.ExecuteScalarAsync(
-                                _activityDatabaseProvider.GetTotalHoursSql(groupIdBatch, (byte)reportGroupType,
-                                    x.Item1, daysOfWeek, hoursOfDay, shiftDayStart), x.Item2, cancellationToken))
+                                _activityDatabaseProvider.GetTotalHoursSql(reportIdBatch, (byte)reportGroupType,
+                                    hourQueryParameters.Item1, daysOfWeek, hoursOfDay, shiftDayStart), hourQueryParameters.Item2, cancellationToken))
                                 .AsNullableInt64() ?? 0;
                         }
                     }
@@ -277,19 +277,19 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
         {
             using (Profiler.Task("SqlActivityReportDatabase.GetTopGroupsTotalHoursByKey"))
             {
-                var totalSecondsByReportIds = new List<KeyValuePair<int, long>>();
+                var totalSecondsByCommonId = new List<KeyValuePair<int, long>>();
                 using (var connection = await _database.OpenConnectionAsync(cancellationToken).ConfigureAwait(false))
                 {
-                    var groupIds = await GetReportIdsAsync(connection, timelinePublishKeys, cancellationToken).ConfigureAwait(false);
-                    foreach (var groupIdBatch in groupIds.Batch(50))
+                    var reportIds = await GetReportIdsAsync(connection, timelinePublishKeys, cancellationToken).ConfigureAwait(false);
+                    foreach (var reportIdBatch in reportIds.Batch(50))
                     {
-                        var x = GetHourQueryByTableWithParameters(hourQueryByTable);
+                        var hourQueryParameters = GetHourQueryByTableWithParameters(hourQueryByTable);
                         using (Profiler.Task("GetTopGroupsSql"))
                         {
                             connection.EnumerateValues(
-                                _activityDatabaseProvider.GetTopGroupsSql(groupIdBatch, (byte)reportGroupType, maxResultCount, x.Item1, daysOfWeek, hoursOfDay, shiftDayStart), x.Item2).Each(r =>
+                                _activityDatabaseProvider.GetTopGroupsSql(reportIdBatch, (byte)reportGroupType, maxResultCount, hourQueryParameters.Item1, daysOfWeek, hoursOfDay, shiftDayStart), hourQueryParameters.Item2).Each(r =>
                                 {
-                                    totalSecondsByReportIds.Add(new KeyValuePair<int, long>(r[0].AsInt32(), r[1].AsInt64()));
+                                    totalSecondsByCommonId.Add(new KeyValuePair<int, long>(r[0].AsInt32(), r[1].AsInt64()));
                                 });
                         }
                     }
@@ -298,7 +298,7 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
                 // Sums each group's seconds across all batches before ranking, since one group can
                 // appear in several batches, and converts to hours. Example: 5400 s plus 1800 s
                 // gives 2.0 hours.
-                var groups = totalSecondsByReportIds.GroupBy(p => p.Key, p => p.Value / (60 * 60.0)).Select(@group =>
+                var groups = totalSecondsByCommonId.GroupBy(p => p.Key, p => p.Value / (60 * 60.0)).Select(@group =>
                     new
                     {
                         commonId = @group.Key,
