@@ -21,13 +21,13 @@ namespace Shared.Storage.Databases
             var providerName = appSettingsSnapshot.GetDatabaseSetting(databaseName, databaseType, "provider");
             providerName = providerName ?? defaultProviderName;
 
-            var databaseSrviceProviderType = FindDatabaseServiceProvider(assemblies, providerName, databaseName);
+            var databaseServiceProviderType = FindDatabaseServiceProvider(assemblies, providerName, databaseName);
             // With no matching provider, the container cannot be built, so the method fails fast
             // and includes both names in the message.
-            if (databaseSrviceProviderType == null)
+            if (databaseServiceProviderType == null)
                 throw new InvalidOperationException($"Service provider '{providerName}' not found for database '{databaseName}'.");
             
-            RegisterDatabaseServiceProvider(builder, databaseSrviceProviderType);
+            RegisterDatabaseServiceProvider(builder, databaseServiceProviderType);
         }
         
         public static Type FindDatabaseServiceProvider(IEnumerable<Assembly> assemblies, string providerName, string databaseName)

@@ -37,7 +37,7 @@ namespace Shared.Storage.Reporting
 		/// Per publish key: time since the last failure and how many failures in a row; read by
 		/// IsTimeForRetry to space retries out.
 		/// </summary>
-		private readonly Dictionary<string, Tuple<Stopwatch, int>> _errorByByTimelinePublishKey =
+		private readonly Dictionary<string, Tuple<Stopwatch, int>> _errorByTimelinePublishKey =
 			new Dictionary<string, Tuple<Stopwatch, int>>();
 
 		private string _environmentId;
@@ -81,7 +81,7 @@ namespace Shared.Storage.Reporting
 
 				// Drops error entries for keys whose updater no longer exists, so stale failures
 				// are cleared and observers get a cleared event.
-				_errorByByTimelinePublishKey.Keys.ToArray()
+				_errorByTimelinePublishKey.Keys.ToArray()
 				                            .Where(pk => !_timelineReportUpdaterByTimelinePublishKey.ContainsKey(pk))
 				                            .Each(ClearReportError);
 
@@ -89,7 +89,7 @@ namespace Shared.Storage.Reporting
 				                                                                         .Select(u => new
 				                                                                         {
 					                                                                         ReportUpdater = u,
-					                                                                         Error = _errorByByTimelinePublishKey.GetValueOrDefault(u.TimelinePublishKey)
+					                                                                         Error = _errorByTimelinePublishKey.GetValueOrDefault(u.TimelinePublishKey)
 				                                                                         })
 				                                                                         .Where(x => x.Error == null || IsTimeForRetry(x.Error.Item1.Elapsed, x.Error.Item2))
 				                                                                         .Select(x => x.ReportUpdater)
@@ -117,7 +117,7 @@ namespace Shared.Storage.Reporting
 						                                         .ConfigureAwait(false);
 
 						// Any completed update clears a prior error, even if nothing changed.
-						if (_errorByByTimelinePublishKey.ContainsKey(timelineReportUpdater.TimelinePublishKey))
+						if (_errorByTimelinePublishKey.ContainsKey(timelineReportUpdater.TimelinePublishKey))
 						{
 							ClearReportError(timelineReportUpdater.TimelinePublishKey);
 						}
@@ -227,14 +227,14 @@ namespace Shared.Storage.Reporting
 		{
 			// The failure count rises on every failure, and the stopwatch restarts so the delay is
 			// measured from the latest failure.
-			var count = _errorByByTimelinePublishKey.TryGetValue(timelinePublishKey, out var e) ? e.Item2 + 1 : 1;
-			_errorByByTimelinePublishKey[timelinePublishKey] = Tuple.Create(Stopwatch.StartNew(), count);
+			var count = _errorByTimelinePublishKey.TryGetValue(timelinePublishKey, out var e) ? e.Item2 + 1 : 1;
+			_errorByTimelinePublishKey[timelinePublishKey] = Tuple.Create(Stopwatch.StartNew(), count);
 			_statusChangedSubject.OnNext(new ReportUpdaterStatusChanged(timelinePublishKey, ex));
 		}
 
 		private void ClearReportError(string timelinePublishKey)
 		{
-			_errorByByTimelinePublishKey.Remove(timelinePublishKey);
+			_errorByTimelinePublishKey.Remove(timelinePublishKey);
 			_statusChangedSubject.OnNext(new ReportUpdaterStatusChanged(timelinePublishKey, null));
 		}
 

@@ -1459,7 +1459,7 @@ namespace Shared.Storage.Timelines
                     return new TimelineChanges(timeline, new Change[0]);
                 }
 
-                var _foundChanges = new Dictionary<RandomSequence, Change>();
+                var foundChanges = new Dictionary<RandomSequence, Change>();
 
                 if (timeline.PrivateChangeLog != null && timeline.PrivateChangeLog.CommitedRange != null)
                 {
@@ -1469,21 +1469,21 @@ namespace Shared.Storage.Timelines
 
                     if (privateChangeIds.Count > 0)
                     {
-                        (await _timelineDatabase.GetChangesAsync(timeline.PrivateChangeLogKey, privateChangeIds.Select(id => id.Sequence), cancellationToken).ConfigureAwait(false)).Where(c => privateChangeIds.Contains(c.ChangeId)).Each(c => _foundChanges.Add(c.ChangeId, c));
+                        (await _timelineDatabase.GetChangesAsync(timeline.PrivateChangeLogKey, privateChangeIds.Select(id => id.Sequence), cancellationToken).ConfigureAwait(false)).Where(c => privateChangeIds.Contains(c.ChangeId)).Each(c => foundChanges.Add(c.ChangeId, c));
                     }
                 }
 
-                if (_foundChanges.Count < changeIdArray.Length && timeline.PublicChangeLog.CommitedRange != null)
+                if (foundChanges.Count < changeIdArray.Length && timeline.PublicChangeLog.CommitedRange != null)
                 {
-                    var publicChangeIds = changeIdArray.Where(id => !_foundChanges.ContainsKey(id) && timeline.PublicChangeLog.CommitedRange.IsChangeInRange(id)).ToHashSet();
+                    var publicChangeIds = changeIdArray.Where(id => !foundChanges.ContainsKey(id) && timeline.PublicChangeLog.CommitedRange.IsChangeInRange(id)).ToHashSet();
 
                     if (publicChangeIds.Count > 0)
                     {
-                        (await _timelineDatabase.GetChangesAsync(timeline.PublicChangeLogKey, publicChangeIds.Select(id => id.Sequence), cancellationToken).ConfigureAwait(false)).Where(c => publicChangeIds.Contains(c.ChangeId)).Each(c => _foundChanges.Add(c.ChangeId, c));
+                        (await _timelineDatabase.GetChangesAsync(timeline.PublicChangeLogKey, publicChangeIds.Select(id => id.Sequence), cancellationToken).ConfigureAwait(false)).Where(c => publicChangeIds.Contains(c.ChangeId)).Each(c => foundChanges.Add(c.ChangeId, c));
                     }
                 }
 
-                return new TimelineChanges(timeline, _foundChanges.Values.ToArray());
+                return new TimelineChanges(timeline, foundChanges.Values.ToArray());
             }
         }
 

@@ -271,12 +271,12 @@ namespace Shared.Storage.Reporting.ReportQueries.Tags
 
 				// Publish keys are grouped by owner, so a user with several timelines gets the
 				// time from all of them.
-				var timelinePublishKeysByOwnerdIds = query.ReportQuery.Timelines
+				var timelinePublishKeysByOwnerIds = query.ReportQuery.Timelines
 					.GroupBy(t => t.Owner.UserId, t => t.TimelinePublishKey)
 					.ToDictionary(g => g.Key, g => g.ToHashSet());
 
 				var users = _commonReportingQueries.GetUsers(query.ReportQuery.Timelines)
-					.Select(u => new { User = u, TimelinePublishKeys = timelinePublishKeysByOwnerdIds.GetValueOrDefault(u.UserId) })
+					.Select(u => new { User = u, TimelinePublishKeys = timelinePublishKeysByOwnerIds.GetValueOrDefault(u.UserId) })
 					.Select(x => new { x.User, TotalTime = x.TimelinePublishKeys == null ? 0 : times.SelectMany(t => t.Value).Where(t => x.TimelinePublishKeys.Contains(t.TimelinePublishKey)).Sum(t => t.TotalSeconds) })
 					.OrderByDescending(x => x.TotalTime)
 					.Select(x => x.User)
@@ -294,7 +294,7 @@ namespace Shared.Storage.Reporting.ReportQueries.Tags
 				{
 					var index = i;
 					result.TotalSeconds[i] = users
-						.Select(u => new { User = u, TimelinePublishKeys = timelinePublishKeysByOwnerdIds.GetValueOrDefault(u.UserId) })
+						.Select(u => new { User = u, TimelinePublishKeys = timelinePublishKeysByOwnerIds.GetValueOrDefault(u.UserId) })
 						.Select(x => x.TimelinePublishKeys == null ? 0 : times[allTags[index]].Where(t => x.TimelinePublishKeys.Contains(t.TimelinePublishKey)).Sum(t => t.TotalSeconds))
 						.ToArray();
 				}
