@@ -26,7 +26,7 @@ namespace Shared.Storage.Reporting.ReportQueries.GroupReportByHours
 			// GroupType picks the key type passed to the database, so the grouping cannot be
 			// resolved without it.
 			if (query.ReportQuery.GroupType == null)
-				throw new ArgumentException(nameof(ReportGroupType), (query.ReportQuery.GroupType ?? (ReportGroupType?)null).ToString());
+				throw new ArgumentException(nameof(ReportGroupType), query.ReportQuery.GroupType.ToString());
 			var reportGroupKeys = query.GroupKeys.Select(k => new ActivityReportCommonKey(
 				(byte)query.ReportQuery.GroupType.Value,
 				ReportHelper.CreateKeyHash(k)));
@@ -142,7 +142,7 @@ namespace Shared.Storage.Reporting.ReportQueries.GroupReportByHours
 			var hourQueryByTable = this._commonReportingQueries.GetHourQueryByTable(query.FromDate, query.ToDate, !query.IsAllDaysOfWeek(), query.ReportQuery.ShiftDayStart);
 
 			var totalSecondsByTimelineHour =
-				(await this._groupReportDatabase.GetTotalSecondsByTimelineHourAsync(arrayCommonGroups, commonGroupIds, query.ReportQuery.GroupType ?? throw new ArgumentException(nameof(ReportGroupType), (query.ReportQuery.GroupType ?? (ReportGroupType?)null).ToString()), hourQueryByTable, cancellationToken).ConfigureAwait(false))
+				(await this._groupReportDatabase.GetTotalSecondsByTimelineHourAsync(arrayCommonGroups, commonGroupIds, query.ReportQuery.GroupType ?? throw new ArgumentException(nameof(ReportGroupType), query.ReportQuery.GroupType.ToString()), hourQueryByTable, cancellationToken).ConfigureAwait(false))
 				.Where(x => query.IsWithinHourOfDay(x.Hour) && query.IsWithinDayOfWeek(x.Hour, query.ReportQuery.ShiftDayStart))
 				.GroupBy(x => Tuple.Create(x.TimelinePublishKey, (int)x.Hour % 24), x => x.TotalSeconds)
 				.ToDictionary(g => g.Key, g => g.Sum());
