@@ -131,10 +131,10 @@ namespace Shared.Storage.Reporting.ReportQueries.GroupReportByHours
 		/// </summary>
 		private async Task<Dictionary<Tuple<string, int>, int>> GetTotalSecondsByTimelineHourAsync(GetGroupReportByHoursQuery query, int[] commonGroupIds, CancellationToken cancellationToken)
 		{
-			var arrayCommonGroups = query.ReportQuery.GetTimelinePublishKeys();
+			var timelinePublishKeys = query.ReportQuery.GetTimelinePublishKeys();
 			// A null commonGroupIds does not short-circuit here, because null?.Any() is null, not
 			// false.
-			if (arrayCommonGroups.Length == 0 || commonGroupIds?.Any() == false)
+			if (timelinePublishKeys.Length == 0 || commonGroupIds?.Any() == false)
 			{
 				return new Dictionary<Tuple<string, int>, int>();
 			}
@@ -142,7 +142,7 @@ namespace Shared.Storage.Reporting.ReportQueries.GroupReportByHours
 			var hourQueryByTable = this._commonReportingQueries.GetHourQueryByTable(query.FromDate, query.ToDate, !query.IsAllDaysOfWeek(), query.ReportQuery.ShiftDayStart);
 
 			var totalSecondsByTimelineHour =
-				(await this._groupReportDatabase.GetTotalSecondsByTimelineHourAsync(arrayCommonGroups, commonGroupIds, query.ReportQuery.GroupType ?? throw new ArgumentException(nameof(ReportGroupType), query.ReportQuery.GroupType.ToString()), hourQueryByTable, cancellationToken).ConfigureAwait(false))
+				(await this._groupReportDatabase.GetTotalSecondsByTimelineHourAsync(timelinePublishKeys, commonGroupIds, query.ReportQuery.GroupType ?? throw new ArgumentException(nameof(ReportGroupType), query.ReportQuery.GroupType.ToString()), hourQueryByTable, cancellationToken).ConfigureAwait(false))
 				.Where(x => query.IsWithinHourOfDay(x.Hour) && query.IsWithinDayOfWeek(x.Hour, query.ReportQuery.ShiftDayStart))
 				.GroupBy(x => Tuple.Create(x.TimelinePublishKey, (int)x.Hour % 24), x => x.TotalSeconds)
 				.ToDictionary(g => g.Key, g => g.Sum());
