@@ -37,7 +37,7 @@ namespace Shared.Storage.Timelines.Caching
 
         public void DeleteChangeSubscription(Guid subscription)
         {
-            if (_timelineKeyBySubscription.TryGetValue(subscription, out var timelineKey))
+            if (_timelineKeyBySubscription.TryGetValue(subscription, out _))
             {
                 _timelineKeyBySubscription.Remove(subscription);
                 _positionBySubscription.Remove(subscription);
