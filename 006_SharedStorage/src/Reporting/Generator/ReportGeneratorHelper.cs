@@ -300,7 +300,7 @@ namespace Shared.Storage.Reporting.Generator
         /// previous key. Every other schema returns an empty array.
         /// </summary>
         public static async Task<ReportGroupListCalculatedFieldsUpdate[]> CreateGroupListCalculatedFieldsUpdatesAsync(
-            IEntityReportDatabase _database,
+            IEntityReportDatabase entityReportDatabase,
             Timeline timeline,
             ReportChanges reportChanges,
             EntityCache entityCache,
@@ -332,12 +332,12 @@ namespace Shared.Storage.Reporting.Generator
                     return new ReportGroupListCalculatedFieldsUpdate[0];
                 }
 
-                ReportGroupList[] groupLists = await _database.GetGroupListsContainingGroupIdsAsync(timeline.PublishKey, updatedGroupIds, cancellationToken);
+                ReportGroupList[] groupLists = await entityReportDatabase.GetGroupListsContainingGroupIdsAsync(timeline.PublishKey, updatedGroupIds, cancellationToken);
 
                 // All members of the affected lists must be present in the cache, because
                 // CreateKey indexes GroupCache directly and throws on a missing id.
                 int[] unknownGroupIds = groupLists.SelectMany((ReportGroupList gl) => gl.GroupIds).Where(id => !entityCache.GroupCache.ContainsKey(id)).ToArray();
-                await FillGroupCacheWithGroupsAsync(_database, timeline.PublishKey, unknownGroupIds, entityCache.GroupCache, cancellationToken).ConfigureAwait(false);
+                await FillGroupCacheWithGroupsAsync(entityReportDatabase, timeline.PublishKey, unknownGroupIds, entityCache.GroupCache, cancellationToken).ConfigureAwait(false);
 
                 bool IsGroupListDeleted(int groupListId)
                 {
@@ -426,11 +426,11 @@ namespace Shared.Storage.Reporting.Generator
         /// Loads the given group ids into groupCache and throws if any are absent from the
         /// database. Ids must not already be cached, since Add throws on duplicates.
         /// </summary>
-        public static async Task FillGroupCacheWithGroupsAsync(IEntityReportDatabase _database, string timelinePublishKey, int[] unknownGroupIds, Dictionary<int, ReportGroup> groupCache, CancellationToken cancellationToken)
+        public static async Task FillGroupCacheWithGroupsAsync(IEntityReportDatabase entityReportDatabase, string timelinePublishKey, int[] unknownGroupIds, Dictionary<int, ReportGroup> groupCache, CancellationToken cancellationToken)
         {
             if (unknownGroupIds.Any())
             {
-                ReportGroup[] groups = await _database.GetGroupsAsync(timelinePublishKey, unknownGroupIds, cancellationToken).ConfigureAwait(false);
+                ReportGroup[] groups = await entityReportDatabase.GetGroupsAsync(timelinePublishKey, unknownGroupIds, cancellationToken).ConfigureAwait(false);
 
                 int[] missingGroupIds = unknownGroupIds.Except(groups.Select(g => g.GroupId)).ToArray();
 
