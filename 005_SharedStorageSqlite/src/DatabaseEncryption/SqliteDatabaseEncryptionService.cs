@@ -20,18 +20,18 @@ namespace Shared.Storage.Sqlite.DatabaseEncryption
 		private readonly IGlobalAppSettingsSnapshot _appSettingsSnapshot;
 		private readonly SqliteActivityReportDatabaseProvider _sqlActivityReportDatabaseProvider;
 		private readonly SqliteDocumentDatabaseConnectionInfoProvider _sqlDocumentDatabaseConnectionInfoProvider;
-		private readonly ISqliteConnectionStringFactory _isqLiteConnectionStringFactory;
+		private readonly ISqliteConnectionStringFactory _connectionStringFactory;
 
 		public SqliteDatabaseEncryptionService(
 			IGlobalAppSettingsSnapshot appSettingsSnapshot,
 			SqliteActivityReportDatabaseProvider sqlActivityReportDatabaseProvider,
 			SqliteDocumentDatabaseConnectionInfoProvider sqlDocumentDatabaseConnectionInfoProvider,
-			ISqliteConnectionStringFactory isqLiteConnectionStringFactory)
+			ISqliteConnectionStringFactory connectionStringFactory)
 		{
 			_appSettingsSnapshot = appSettingsSnapshot;
 			_sqlActivityReportDatabaseProvider = sqlActivityReportDatabaseProvider;
 			_sqlDocumentDatabaseConnectionInfoProvider = sqlDocumentDatabaseConnectionInfoProvider;
-			_isqLiteConnectionStringFactory = isqLiteConnectionStringFactory;
+			_connectionStringFactory = connectionStringFactory;
 		}
 
 		/// <summary>
@@ -194,7 +194,7 @@ namespace Shared.Storage.Sqlite.DatabaseEncryption
 				throw new System.InvalidOperationException($"File {path} already exists.");
 			}
 
-			using (var connection = new SqliteConnection(_isqLiteConnectionStringFactory.CreateConnectionString(path, password, true)))
+			using (var connection = new SqliteConnection(_connectionStringFactory.CreateConnectionString(path, password, true)))
 			{
 				await connection.OpenAsync(password, true, cancellationToken).ConfigureAwait(false);
 			}

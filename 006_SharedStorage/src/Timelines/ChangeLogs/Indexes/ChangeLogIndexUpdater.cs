@@ -11,7 +11,7 @@ namespace Shared.Storage.Timelines.ChangeLogs.Indexes {
   /// Runs scheduled index updates one at a time on a single background loop, until stopped.
   /// </summary>
   public class ChangeLogIndexUpdater {
-    private readonly ChangeLogIndexUpdateScheduler _changelogIndexUpdateScheduler;
+    private readonly ChangeLogIndexUpdateScheduler _changeLogIndexUpdateScheduler;
     private readonly ITimelineService _timelineService;
     private readonly ITimelineIndexService _timelineIndexService;
     private readonly ITimelineDatabase _timelineDatabase;
@@ -19,9 +19,9 @@ namespace Shared.Storage.Timelines.ChangeLogs.Indexes {
     private Task _task;
     private static readonly TimeSpan FailedUpdateRetryDelay = TimeSpan.FromSeconds(5);
 
-    public ChangeLogIndexUpdater(ChangeLogIndexUpdateScheduler changelogIndexUpdateScheduler,
+    public ChangeLogIndexUpdater(ChangeLogIndexUpdateScheduler changeLogIndexUpdateScheduler,
       ITimelineService timelineService, ITimelineIndexService timelineIndexService, ITimelineDatabase timelineDatabase) {
-      _changelogIndexUpdateScheduler = changelogIndexUpdateScheduler;
+      _changeLogIndexUpdateScheduler = changeLogIndexUpdateScheduler;
       _timelineService = timelineService;
       _timelineIndexService = timelineIndexService;
       _timelineDatabase = timelineDatabase;
@@ -63,7 +63,7 @@ namespace Shared.Storage.Timelines.ChangeLogs.Indexes {
           ScheduledChangeLogIndexUpdate scheduledUpdate;
           {
             cancellationToken.ThrowIfCancellationRequested();
-            scheduledUpdate = await _changelogIndexUpdateScheduler.GetNextScheduledUpdateAsync(cancellationToken)
+            scheduledUpdate = await _changeLogIndexUpdateScheduler.GetNextScheduledUpdateAsync(cancellationToken)
               .ConfigureAwait(false);
           }
 
@@ -93,14 +93,14 @@ namespace Shared.Storage.Timelines.ChangeLogs.Indexes {
             // queued again; an unchanged one ends the cycle.
             if (!Equals(updatedIndex?.Timestamp, index?.Timestamp)) {
               // Index still needs updating.
-              _changelogIndexUpdateScheduler.Schedule(scheduledUpdate);
+              _changeLogIndexUpdateScheduler.Schedule(scheduledUpdate);
             }
           } catch (OperationCanceledException ex) when (ex.CancellationToken == cancellationToken) {
-            _changelogIndexUpdateScheduler.Schedule(scheduledUpdate);
+            _changeLogIndexUpdateScheduler.Schedule(scheduledUpdate);
             throw;
           } catch (Exception ex) {
             ApplicationLog.WriteError(ex);
-            _changelogIndexUpdateScheduler.Schedule(scheduledUpdate);
+            _changeLogIndexUpdateScheduler.Schedule(scheduledUpdate);
             await Task.Delay(FailedUpdateRetryDelay, cancellationToken).ConfigureAwait(false);
           }
         }

@@ -28,14 +28,14 @@ namespace Shared.Storage.Databases.Sql.Timelines.Indexes
         /// </summary>
         private readonly Dictionary<string, Stopwatch> _garbageTablesWithAge = new Dictionary<string, Stopwatch>();
         private readonly ISqlDatabase _database;
-        private readonly ISqlChangeLogIndexDatabaseProvider _changeLogindexDatabaseProvider;
+        private readonly ISqlChangeLogIndexDatabaseProvider _changeLogIndexDatabaseProvider;
         private readonly SqlDocumentDatabase _documentDatabase;
 
-        public SqlChangeLogIndexDatabase(SqlDocumentDatabase documentDatabase, ISqlDatabaseProvider databaseProvider, ISqlChangeLogIndexDatabaseProvider changeLogindexDatabaseProvider)
+        public SqlChangeLogIndexDatabase(SqlDocumentDatabase documentDatabase, ISqlDatabaseProvider databaseProvider, ISqlChangeLogIndexDatabaseProvider changeLogIndexDatabaseProvider)
         {
             _documentDatabase = documentDatabase;
-            _changeLogindexDatabaseProvider = changeLogindexDatabaseProvider;
-            _database = databaseProvider.GetDatabase(changeLogindexDatabaseProvider.ConnectionInfo);
+            _changeLogIndexDatabaseProvider = changeLogIndexDatabaseProvider;
+            _database = databaseProvider.GetDatabase(changeLogIndexDatabaseProvider.ConnectionInfo);
 
             // The document id is computed from the change log key and index name, so those two
             // fields are not serialized and are rebuilt from the id on read.
@@ -124,7 +124,7 @@ namespace Shared.Storage.Databases.Sql.Timelines.Indexes
             // left behind is removed later by garbage collection.
             try
             {
-                await DeleteTablesAsync(new[] { _changeLogindexDatabaseProvider.GetChangeLogIndexTableName(changeLogKey, indexName) }, cancellationToken).ConfigureAwait(false);
+                await DeleteTablesAsync(new[] { _changeLogIndexDatabaseProvider.GetChangeLogIndexTableName(changeLogKey, indexName) }, cancellationToken).ConfigureAwait(false);
             }
             catch (Exception e)
             {
@@ -185,7 +185,7 @@ namespace Shared.Storage.Databases.Sql.Timelines.Indexes
                 // Lists the tables the provider counts as index tables, whether or not any index
                 // claims them.
                 return connection
-                    .EnumerateValues(_changeLogindexDatabaseProvider.GetChangeLogIndexTablesSql())
+                    .EnumerateValues(_changeLogIndexDatabaseProvider.GetChangeLogIndexTablesSql())
                     .Select(r => r[0] as string)
                     .ToArray();
             }
@@ -206,14 +206,14 @@ namespace Shared.Storage.Databases.Sql.Timelines.Indexes
                 {
                     cancellationToken.ThrowIfCancellationRequested();
 
-                    await connection.ExecuteNonQueryAsync(_changeLogindexDatabaseProvider.DeleteTableSql(name), cancellationToken).ConfigureAwait(false);
+                    await connection.ExecuteNonQueryAsync(_changeLogIndexDatabaseProvider.DeleteTableSql(name), cancellationToken).ConfigureAwait(false);
                 }
             }
         }
 
         public string GetChangeLogIndexTableName(string changeLogKey, string indexName)
         {
-            return _changeLogindexDatabaseProvider.GetChangeLogIndexTableName(changeLogKey, indexName);
+            return _changeLogIndexDatabaseProvider.GetChangeLogIndexTableName(changeLogKey, indexName);
         }
 
         public Task<IDatabaseTransaction> StartTransactionAsync(CancellationToken cancellationToken)
@@ -264,7 +264,7 @@ namespace Shared.Storage.Databases.Sql.Timelines.Indexes
 
             // A new index must not find leftover rows for its key and name; a null result counts
             // as no rows.
-            var indexExists = (await queryable.ExecuteScalarAsync(_changeLogindexDatabaseProvider.ChangeLogIndexRowsExistSql(changeLogKey, indexName), cancellationToken).ConfigureAwait(false)).AsNullableBoolean();
+            var indexExists = (await queryable.ExecuteScalarAsync(_changeLogIndexDatabaseProvider.ChangeLogIndexRowsExistSql(changeLogKey, indexName), cancellationToken).ConfigureAwait(false)).AsNullableBoolean();
 
             if (indexExists.GetValueOrDefault())
                 throw new InvalidOperationException("Rows exist for index '" + indexName + "' for change log '" + changeLogKey + "'.");
