@@ -227,7 +227,7 @@ namespace Shared.Storage.Reporting
 		{
 			// The failure count rises on every failure, and the stopwatch restarts so the delay is
 			// measured from the latest failure.
-			var count = _errorByTimelinePublishKey.TryGetValue(timelinePublishKey, out var e) ? e.Item2 + 1 : 1;
+			var count = _errorByTimelinePublishKey.TryGetValue(timelinePublishKey, out var previousError) ? previousError.Item2 + 1 : 1;
 			_errorByTimelinePublishKey[timelinePublishKey] = Tuple.Create(Stopwatch.StartNew(), count);
 			_statusChangedSubject.OnNext(new ReportUpdaterStatusChanged(timelinePublishKey, ex));
 		}

@@ -283,23 +283,23 @@ namespace Shared.Storage.TimelineEntities
 
             // Update group lists after deletes are resolved
             var updatedGroupLists = await _timelineEntityService.GetExistingChangesAsync(timeline, groupListToUpdateByGroupListId.Values.Select(t => t.Item1.CurrentChangeId).ToArray(), cancellationToken).ConfigureAwait(false);
-            foreach (var ugl in updatedGroupLists)
+            foreach (var updatedGroupList in updatedGroupLists)
             {
-                var oldGroupIds = ugl.NewValues.GetArray<int>("groupIds");
-                var newGroupIds = groupListToUpdateByGroupListId[ugl.EntityId].Item2;
+                var oldGroupIds = updatedGroupList.NewValues.GetArray<int>("groupIds");
+                var newGroupIds = groupListToUpdateByGroupListId[updatedGroupList.EntityId].Item2;
 
                 // The comparison is against the values on the current change, not the report row,
                 // so a list already holding the target ids gets no change.
                 if (!oldGroupIds.IsEqualTo(newGroupIds))
                 {
-                    var newValues = ugl.NewValues.AddOrReplaceWith("groupIds", newGroupIds);
+                    var newValues = updatedGroupList.NewValues.AddOrReplaceWith("groupIds", newGroupIds);
 
                     // The colour is applied only to lists whose group ids actually change. A null
                     // colour keeps the existing one.
                     if (colorIfNewGroupList != null)
                         newValues = newValues.AddOrReplaceWith("color", colorIfNewGroupList);
 
-                    changes.Add(ugl.CreateUpdate(getNextChangeId, newValues));
+                    changes.Add(updatedGroupList.CreateUpdate(getNextChangeId, newValues));
                 }
             }
 

@@ -58,9 +58,9 @@ namespace Shared.Storage.Reporting.CommonQueries
         public async Task<CommonReportTimeline[]> GetTimelinesAsync(ReportGroupType[] groupTypes, CommonReportTeamQuery teamQuery, CancellationToken cancellationToken)
         {
             IEnumerable<Timeline> timelines = await _timelineService.GetTimelinesAsync(cancellationToken).ConfigureAwait(false);
-            var e = await _timelineEnvironmentDatabase.GetAllAsync(cancellationToken).ConfigureAwait(false);
+            var environments = await _timelineEnvironmentDatabase.GetAllAsync(cancellationToken).ConfigureAwait(false);
             // ToDictionary throws if two environments share an EnvironmentId.
-            var timelineEnvironments = e.ToDictionary(x => x.Environment.EnvironmentId);
+            var timelineEnvironments = environments.ToDictionary(x => x.Environment.EnvironmentId);
             // A null or empty groupTypes array means no schema filter.
             var schemaNames = groupTypes == null || groupTypes.Length == 0 ? null : groupTypes.Select(ReportGroupTypeMap.GetSchemaName).ToArray();
             if (schemaNames != null)
