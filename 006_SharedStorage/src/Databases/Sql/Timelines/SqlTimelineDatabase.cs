@@ -794,9 +794,9 @@ namespace Shared.Storage.Databases.Sql.Timelines
 		/// </summary>
 		public async Task CollectGarbageAsync(TimeSpan maxAge, CancellationToken cancellationToken)
 		{
-			var changeLogs = await GetChangeLogKeysAsync(cancellationToken).ConfigureAwait(false);
+			var changeLogKeys = await GetChangeLogKeysAsync(cancellationToken).ConfigureAwait(false);
 
-			var expectedTables = changeLogs.SelectMany(EnumerateChangeLogTableNames).ToHashSet(
+			var expectedTables = changeLogKeys.SelectMany(EnumerateChangeLogTableNames).ToHashSet(
 				StringComparer.OrdinalIgnoreCase);
 
 			var allTables = await GetChangeLogTablesAsync(cancellationToken).ConfigureAwait(false);
