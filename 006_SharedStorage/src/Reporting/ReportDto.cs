@@ -28,7 +28,7 @@ namespace Shared.Storage.Reporting
             return GetValueFromComputedKey(computedKey, 0);
         }
 
-        public static string GetTtimelinePublishKeyFromComputedKey(string computedKey)
+        public static string GetTimelinePublishKeyFromComputedKey(string computedKey)
         {
             return GetValueFromComputedKey(computedKey, 1);
         }

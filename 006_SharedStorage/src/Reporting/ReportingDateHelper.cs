@@ -30,7 +30,7 @@ namespace Shared.Storage.Reporting
         {
             var startDate = GetStartDate(fromDate, groupByTime);
             var endDate = GetStartDate(toDate, groupByTime);
-            var incrementDate = IncrementByGroupyByTime[groupByTime];
+            var incrementDate = IncrementByGroupByTime[groupByTime];
 
             return GetStartDates(startDate, endDate, incrementDate);
         }
@@ -63,7 +63,7 @@ namespace Shared.Storage.Reporting
         /// <summary>
         /// Month and year steps run from period starts, so month lengths never shift the day.
         /// </summary>
-        private static readonly Dictionary<GroupByTime, Func<Date, Date>> IncrementByGroupyByTime =
+        private static readonly Dictionary<GroupByTime, Func<Date, Date>> IncrementByGroupByTime =
             new Dictionary<GroupByTime, Func<Date, Date>>
             {
                 [GroupByTime.Day] = d => d + 1,

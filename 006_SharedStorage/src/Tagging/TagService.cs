@@ -160,7 +160,7 @@ namespace Shared.Storage.Tagging
             // two sets can be compared. GroupListId.Value and the GroupLists lookup assume that
             // every existing activity has a group list that is included in existingActivities. An
             // invalid start/end pair becomes a null interval.
-            var activityUpdates = TagServiceHelper.GetActivitiyUpdates(
+            var activityUpdates = TagServiceHelper.GetActivityUpdates(
                 existingActivities.Activities.Values
                           .Select(a => new TagActivityToSave(a.ActivityId, existingActivities.GroupLists[a.GroupListId.Value].Key, a.Notes, ActivityTimeInterval.CreateValidOrNull(a.StartTime, a.EndTime)))
                           .ToArray(),

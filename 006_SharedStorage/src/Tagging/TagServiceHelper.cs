@@ -30,7 +30,7 @@ namespace Shared.Storage.Tagging
         ///   activities that nothing saved touches are left as they are.
         /// Activities equal to the existing activity of their id are not written.
         /// </summary>
-        public static TagServiceActivityUpdates GetActivitiyUpdates(TagActivityToSave[] existingActivities, TagActivityToSave[] activitiesToSave, TagMode newActivityTagMode)
+        public static TagServiceActivityUpdates GetActivityUpdates(TagActivityToSave[] existingActivities, TagActivityToSave[] activitiesToSave, TagMode newActivityTagMode)
         {
             var existingById = existingActivities.ToDictionary(a => a.ActivityId.Value);
             var saving = activitiesToSave

@@ -399,7 +399,7 @@ namespace Shared.Storage.Timelines
         /// <summary>
         /// Reset undo change log unused time.
         /// </summary>
-        public Timeline ClearUnduChangeLogUnusedTime(string changeLogKey)
+        public Timeline ClearUndoChangeLogUnusedTime(string changeLogKey)
         {
             // Returns this instance when nothing is recorded for the key, so no copy is made.
             if (!Clone().UndoChangeLogUnusedUtcTimes.ContainsKey(changeLogKey))

@@ -1410,7 +1410,7 @@ namespace Shared.Storage.Timelines
                     else if (updatedTimeline.UndoChangeLogUnusedUtcTimes.ContainsKey(cl.ChangeLogKey))
                     {
                         // A subscriber that moved back into the log clears the mark.
-                        updatedTimeline = updatedTimeline.ClearUnduChangeLogUnusedTime(cl.ChangeLogKey);
+                        updatedTimeline = updatedTimeline.ClearUndoChangeLogUnusedTime(cl.ChangeLogKey);
                     }
                 }
 

@@ -401,7 +401,7 @@ namespace Shared.Storage.Sqlite.Reporting.ActivityReport
         /// Removes CommonGroup rows that no Group row references, matching on ReportGroupType and
         /// KeyHash; the left join leaves a null ReportGroupType only for rows that have no match.
         /// </summary>
-        public string ColllectCommonGroupGarbageSql()
+        public string CollectCommonGroupGarbageSql()
         {
             return "delete from " + TablePrefix + "CommonGroup " +
                 "where CommonId in (select dg.CommonId from " + TablePrefix + "CommonGroup dg " +

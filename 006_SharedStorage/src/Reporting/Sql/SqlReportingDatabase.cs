@@ -65,7 +65,7 @@ namespace Shared.Storage.Reporting.Sql
             foreach (var batch in timelinePublishKeys.Distinct().Batch(100))
             {
                 (await _documentDatabase.GetMetadataAsync<ReportDto>(queryable, DocumentQuery.All.WithKeys(batch.Select(k => ReportDto.GetComputedKey(reportName, k)).ToArray()), cancellationToken).ConfigureAwait(false))
-                    .Each(m => result.Add(Convert.ToInt32(m.Id), ReportDto.GetTtimelinePublishKeyFromComputedKey(m.Key)));
+                    .Each(m => result.Add(Convert.ToInt32(m.Id), ReportDto.GetTimelinePublishKeyFromComputedKey(m.Key)));
             }
             return result;
         }

@@ -38,13 +38,13 @@ namespace Shared.Storage.Timelines.ChangeLogs
 				LastGarbageCollectedChangeId, Timestamp, UpdatedUtcTime, ChangeLogLockKey, ChangeLogLockedUtcTime);
 		}
 
-		public static ChangeLog CreateFromValues(string changeLogkey, RandomSequence continuesFrom, RandomSequenceRange commitedRange, int entityId,
+		public static ChangeLog CreateFromValues(string changeLogKey, RandomSequence continuesFrom, RandomSequenceRange commitedRange, int entityId,
 			RandomSequence lastGarbageCollectedChangeId,
 			RandomSequence timestamp, DateTime updatedUtcTime, string changeLogLockKey, DateTime? changeLogLockedUtcTime)
 		{
 			return new ChangeLog
 			{
-				ChangeLogKey = changeLogkey,
+				ChangeLogKey = changeLogKey,
 				ContinuesFrom = continuesFrom,
 				CommitedRange = commitedRange,
 				EntityId = entityId,

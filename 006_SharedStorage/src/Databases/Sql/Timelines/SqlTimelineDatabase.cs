@@ -1609,7 +1609,7 @@ namespace Shared.Storage.Databases.Sql.Timelines
 							// Timelines without a last-update row are built with a null last
 							// update.
 							timelines
-								.Select(t => t.CreatTimeline(
+								.Select(t => t.CreateTimeline(
 									deviceUpdateStateByTimelineKey.GetValueOrDefault(t.TimelineKey),
 									timelineLastUpdateByTimelineKey.GetValueOrDefault(t.TimelineKey), 
 									changeLogs, timelinePropertiesByTimelineKey.GetValueOrDefault(t.TimelineKey)))

@@ -43,7 +43,7 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
 
         string GetCommonGroupIdsSql(IEnumerable<string> keyHashParameters);
         string UpdateCommonGroupSql(int? queryIndex = null);
-        string ColllectCommonGroupGarbageSql();
+        string CollectCommonGroupGarbageSql();
         string GetCommonGroupListIdsSql(IEnumerable<string> keyHashParameters);
         string UpdateCommonGroupListSql();
         string CollectCommonGroupListGarbageSql();

@@ -231,7 +231,7 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
         {
             using (var transaction = await _database.StartTransactionAsync(cancellationToken).ConfigureAwait(false))
             {
-                var deleted = await transaction.ExecuteNonQueryAsync(_activityDatabaseProvider.ColllectCommonGroupGarbageSql(), cancellationToken).ConfigureAwait(false)
+                var deleted = await transaction.ExecuteNonQueryAsync(_activityDatabaseProvider.CollectCommonGroupGarbageSql(), cancellationToken).ConfigureAwait(false)
                               + await transaction.ExecuteNonQueryAsync(_activityDatabaseProvider.CollectCommonGroupListGarbageSql(), cancellationToken).ConfigureAwait(false);
                 transaction.Commit();
                 if (deleted > 0)

@@ -17,7 +17,7 @@ namespace Shared.Storage.Databases.Sql.Timelines.Dto
 		/// Every change log key in the record must be present in changeLogs, or the lookup throws
 		/// KeyNotFoundException. Properties may be null.
 		/// </summary>
-		public static Timeline CreatTimeline(this TimelineDto dto, DeviceUpdateStateDto deviceUpdateState, TimelineLastUpdateDto lastUpdateDto, IDictionary<string, Shared.Storage.Timelines.ChangeLogs.ChangeLog> changeLogs, TimelinePropertyDto[] properties)
+		public static Timeline CreateTimeline(this TimelineDto dto, DeviceUpdateStateDto deviceUpdateState, TimelineLastUpdateDto lastUpdateDto, IDictionary<string, Shared.Storage.Timelines.ChangeLogs.ChangeLog> changeLogs, TimelinePropertyDto[] properties)
 		{
 			if (dto == null)
 			{
@@ -37,7 +37,7 @@ namespace Shared.Storage.Databases.Sql.Timelines.Dto
 				dto.UndoChangeLogUnusedUtcTimes.Select(x => new KeyValuePair<string, DateTime>(x.Key, x.Value)).ToReadOnlyDictionary(),
 				deviceUpdateState.CreateDeviceUpdateState(),
 				TimelineUpdateProtocolParser.Parse(dto.UpdateProtocol),
-				lastUpdateDto.CreatTimelineLastUpdate(),
+				lastUpdateDto.CreateTimelineLastUpdate(),
 				Timeline.CreatePropertyDict(properties?.Select(p => p.CreateProperty())),
 				RandomSequence.Parse(dto.Timestamp)
 			);

@@ -11,7 +11,7 @@ namespace Shared.Storage.Databases.Sql.Timelines.Dto
 		/// <summary>
 		/// A null record means the timeline has never been updated.
 		/// </summary>
-		public static TimelineLastUpdate CreatTimelineLastUpdate(this TimelineLastUpdateDto dto)
+		public static TimelineLastUpdate CreateTimelineLastUpdate(this TimelineLastUpdateDto dto)
 		{
 			if (dto == null)
 			{
