@@ -17,8 +17,7 @@ namespace Shared.Storage.Databases.Sql.Timelines.Dto
 			{
 				return null;
 			}
-			var deviceUpdateState = new DeviceUpdateState(dto.UpdateKey, dto.UpdateData);
-			return deviceUpdateState;
+			return new DeviceUpdateState(dto.UpdateKey, dto.UpdateData);
 		}
 	}
 }

@@ -16,8 +16,7 @@ namespace Shared.Storage.Databases.Sql.Timelines.Dto
 			{
 				return null;
 			}
-			var changeLogEntityField = new Shared.Storage.Timelines.ChangeLogs.Schema.ChangeLogEntityField(dto.Name, dto.ReferencedEntityTypeName);
-			return changeLogEntityField;
+			return new Shared.Storage.Timelines.ChangeLogs.Schema.ChangeLogEntityField(dto.Name, dto.ReferencedEntityTypeName);
 		}
 	}
 }

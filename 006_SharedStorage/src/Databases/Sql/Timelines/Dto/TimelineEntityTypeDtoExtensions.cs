@@ -18,8 +18,7 @@ namespace Shared.Storage.Databases.Sql.Timelines.Dto
 			{
 				return null;
 			}
-			var changeLogEntityType = new Shared.Storage.Timelines.ChangeLogs.Schema.ChangeLogEntityType(dto.Name, dto.KeyFieldName, dto.Fields.Select(f => f.CreateTimelineEntityField()));
-			return changeLogEntityType;
+			return new Shared.Storage.Timelines.ChangeLogs.Schema.ChangeLogEntityType(dto.Name, dto.KeyFieldName, dto.Fields.Select(f => f.CreateTimelineEntityField()));
 		}
 	}
 }

@@ -17,8 +17,7 @@ namespace Shared.Storage.Databases.Sql.Timelines.Dto
 			{
 				return null;
 			}
-			var timelineHistoryEntry = new Shared.Storage.Timelines.Diagnostics.TimelineHistoryEntry(dto.TimelineHistoryEntryId, dto.TimelineKey, dto.TimelinePublishKey, dto.EventType, dto.EventDetails, dto.Environment, dto.CreatedUtcTime);
-			return timelineHistoryEntry;
+			return new Shared.Storage.Timelines.Diagnostics.TimelineHistoryEntry(dto.TimelineHistoryEntryId, dto.TimelineKey, dto.TimelinePublishKey, dto.EventType, dto.EventDetails, dto.Environment, dto.CreatedUtcTime);
 		}
 	}
 }

@@ -17,8 +17,7 @@ namespace Shared.Storage.Databases.Sql.Timelines.Dto
 			{
 				return null;
 			}
-			var timelineLastUpdate = new TimelineLastUpdate(dto.Environment, dto.UpdatedUtcTime);
-			return timelineLastUpdate;
+			return new TimelineLastUpdate(dto.Environment, dto.UpdatedUtcTime);
 		}
 	}
 }

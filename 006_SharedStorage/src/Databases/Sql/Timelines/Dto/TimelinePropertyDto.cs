@@ -40,14 +40,12 @@ namespace Shared.Storage.Databases.Sql.Timelines.Dto
 		/// </summary>
 		public TimelineProperty CreateProperty()
 		{
-			var property = new TimelineProperty(Name, Value, UpdatedUtcTime, IsPublic);
-			return property;
+			return new TimelineProperty(Name, Value, UpdatedUtcTime, IsPublic);
 		}
 
 		public string FormatId()
 		{
-			var id = FormatId(TimelineKey, Name);
-			return id;
+			return FormatId(TimelineKey, Name);
 		}
 
 		/// <summary>

@@ -19,8 +19,7 @@ namespace Shared.Storage.Databases.Sql.Timelines.Dto
 			{
 				return null;
 			}
-			var changeLogSchema = new Shared.Storage.Timelines.ChangeLogs.Schema.ChangeLogSchema(dto.Type.CreateSchemaType(), dto.EntityTypes.Select(et => et.CreateTimelineEntityType()));
-			return changeLogSchema;
+			return new Shared.Storage.Timelines.ChangeLogs.Schema.ChangeLogSchema(dto.Type.CreateSchemaType(), dto.EntityTypes.Select(et => et.CreateTimelineEntityType()));
 		}
 	}
 }

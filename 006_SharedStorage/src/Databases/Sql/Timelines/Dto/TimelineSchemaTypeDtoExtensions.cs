@@ -18,8 +18,7 @@ namespace Shared.Storage.Databases.Sql.Timelines.Dto
 			{
 				return null;
 			}
-			var changeLogSchemaType = new Shared.Storage.Timelines.ChangeLogs.Schema.ChangeLogSchemaType(dto.BaseType.CreateSchemaType(), dto.Name, new Version(dto.Version));
-			return changeLogSchemaType;
+			return new Shared.Storage.Timelines.ChangeLogs.Schema.ChangeLogSchemaType(dto.BaseType.CreateSchemaType(), dto.Name, new Version(dto.Version));
 		}
 	}
 }

@@ -17,8 +17,7 @@ namespace Shared.Storage.Databases.Sql.Timelines.Dto
 			{
 				return null;
 			}
-			var timelineSubscription = new TimelineSubscription(dto.SubscriptionKey, dto.SubscriptionName, dto.TimelineKey, dto.TimelinePublishKey, RandomSequence.Parse(dto.SubscriptionPosition), dto.UpdatedUtcTime, RandomSequence.Parse(dto.Timestamp));
-			return timelineSubscription;
+			return new TimelineSubscription(dto.SubscriptionKey, dto.SubscriptionName, dto.TimelineKey, dto.TimelinePublishKey, RandomSequence.Parse(dto.SubscriptionPosition), dto.UpdatedUtcTime, RandomSequence.Parse(dto.Timestamp));
 		}
 	}
 }
