@@ -64,9 +64,7 @@ namespace Shared.Storage.Tagging
                 )
                 .ToArray();
 
-            var result = SaveAsync(timeline, activityReport, existingActivities, tagActivityToSave, TagMode.DoubleTag, cancellationToken);
-
-            return result;
+            return SaveAsync(timeline, activityReport, existingActivities, tagActivityToSave, TagMode.DoubleTag, cancellationToken);
         }
 
         public Task<SaveTagActivityResult> SaveAsync(Timeline timeline, TagActivityToSave[] activitiesToSave, TagMode newActivityTagMode, CancellationToken cancellationToken)

@@ -151,8 +151,7 @@ namespace Shared.Storage.Reporting.Diagnostics
 						timelineReportPositionByTimelinePublishKey.GetValueOrDefault(x.t.TimelinePublishKey)))
 					.ToArray();
 
-			var reportProgress = new ReportProgress(reportName, _reportingDiagnosticsCache.ErrorByReport.GetValueOrDefault(reportName), timelines);
-			return reportProgress;
+			return new ReportProgress(reportName, _reportingDiagnosticsCache.ErrorByReport.GetValueOrDefault(reportName), timelines);
 		}
 	}
 }
