@@ -24,17 +24,17 @@ namespace Shared.Storage.Locations
         /// <summary>
         /// Runs the change generator inside one timeline update and wraps the outcome as feedback.
         /// activitySelector picks the activities that stay with the renamed location; with
-        /// assertAllActivitesInRange set, a partial selection throws instead of splitting the
+        /// assertAllActivitiesInRange set, a partial selection throws instead of splitting the
         /// group.
         /// </summary>
         public async Task<TimelineEntityUpdateFeedbackResult> UpdateLocationGroupAsync(Timeline timeline, int groupId, string newName,
-            Func<ActivityReportActivity, bool> activitySelector, bool assertAllActivitesInRange, KeyValuePair<string, object>[] fieldUpdates, CancellationToken cancellationToken)
+            Func<ActivityReportActivity, bool> activitySelector, bool assertAllActivitiesInRange, KeyValuePair<string, object>[] fieldUpdates, CancellationToken cancellationToken)
         {
             return await UpdateGroupsAsync(timeline,
                 async (getNextChangeId, getNextEntityId, ct) => await _locationServiceChangeGenerator.UpdateLocationGroupAsync(
                         timeline,
                         groupId, newName,
-                        activitySelector, assertAllActivitesInRange, fieldUpdates,
+                        activitySelector, assertAllActivitiesInRange, fieldUpdates,
                         getNextChangeId, getNextEntityId, ct)
                     .ConfigureAwait(false), cancellationToken)
                 .ConfigureAwait(false);

@@ -246,18 +246,18 @@ namespace Shared.Storage.TimelineEntities
             {
                 //loop pairs
                 ActivityReportActivity activity = activitySelectionOverlap.Item1;
-                Interval<DateTime>[] overlapingSelections = activitySelectionOverlap.Item2;
+                Interval<DateTime>[] overlappingSelections = activitySelectionOverlap.Item2;
 
                 // Offsets are dropped for the interval arithmetic and restored afterwards from the
                 // activity's own start and end offsets.
                 Interval<DateTime> timeInterval = Interval.Create(activity.StartTime.DateTime, activity.EndTime.DateTime);
 
-                if (overlapingSelections.Length == 0)
+                if (overlappingSelections.Length == 0)
                 {
                     continue;
                 }
 
-                Interval<DateTime>[] activityPartsWithoutSelections = timeInterval.Subtract(overlapingSelections).ToArray();
+                Interval<DateTime>[] activityPartsWithoutSelections = timeInterval.Subtract(overlappingSelections).ToArray();
 
                 if (activityPartsWithoutSelections.Length == 0)
                 {

@@ -390,11 +390,11 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
         /// </summary>
         private Tuple<int, Interval<DateTime>>[] EnumerateFirstLastActivities(
             IDatabaseConnection connection,
-            string getFirstLastActivitesSql,
+            string getFirstLastActivitiesSql,
             DbQueryParameter[] reportIdParameters)
         {
             // ToArray runs the query now, while the caller's connection is still open.
-            return connection.EnumerateValues(getFirstLastActivitesSql, reportIdParameters)
+            return connection.EnumerateValues(getFirstLastActivitiesSql, reportIdParameters)
                 .Select(r => Tuple.Create(r[0].AsInt32(), new Interval<DateTime>(r[1].AsDateTime(), r[2].AsDateTime()))).ToArray();
         }
     }
