@@ -48,7 +48,7 @@ namespace Shared.Storage.Sqlite.Timelines
 			return $@"select name from sqlite_master where type='table' AND name like '{SqlChangeLogTableNameGenerator.TableNamePrefix.Replace("_", "\\_")}%' escape '\'";
 		}
 
-		public string GetChangeRows(string changeLogKey)
+		public string GetChangeRowsSql(string changeLogKey)
 		{
 			return $@"select LastSequence, ContentId from {GetChangeLogChangeTableName(changeLogKey)} where LastSequence between @FromLastSequence and @ToLastSequence";
 		}

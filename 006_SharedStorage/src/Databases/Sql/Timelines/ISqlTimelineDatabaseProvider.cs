@@ -13,10 +13,7 @@ namespace Shared.Storage.Databases.Sql.Timelines
 
         string GetChangeLogTablesSql();
 
-        /// <summary>
-        /// Returns SQL text, even though the name lacks the Sql suffix.
-        /// </summary>
-        string GetChangeRows(string changeLogKey);
+        string GetChangeRowsSql(string changeLogKey);
 
         string GetContentSql(string changeLogKey);
 

@@ -1384,7 +1384,7 @@ namespace Shared.Storage.Databases.Sql.Timelines
 		private ChangeRow[] GetChangeRows(IDatabaseQueryable queryable, string changeLogKey,
 			int fromLastSequence, int toLastSequence)
 		{
-			var sql = _timelineDatabaseProvider.GetChangeRows(changeLogKey);
+			var sql = _timelineDatabaseProvider.GetChangeRowsSql(changeLogKey);
 
 			return queryable.EnumerateValues(sql,
 					DbQueryParameter.Create("FromLastSequence", fromLastSequence), 
