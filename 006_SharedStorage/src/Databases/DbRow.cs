@@ -27,14 +27,14 @@ namespace Shared.Storage.Databases
         {
             // The array is copied only when a DateTime needs its kind changed. Otherwise the
             // caller's array is kept, and the explicit cast exposes it.
-            _values = values.Any(IsUnspecifiedDateTime) ? values.Select(v => IsUnspecifiedDateTime(v) ? (object)DateTime.SpecifyKind((DateTime)v, DateTimeKind.Unspecified) : v).ToArray() : values;
+            _values = values.Any(IsLocalOrUtcDateTime) ? values.Select(v => IsLocalOrUtcDateTime(v) ? (object)DateTime.SpecifyKind((DateTime)v, DateTimeKind.Unspecified) : v).ToArray() : values;
         }
 
         /// <summary>
-        /// Despite the name, this returns true for Local or Utc kinds, meaning the values that
-        /// still need to be made Unspecified.
+        /// True for a DateTime of Local or Utc kind, meaning a value that still needs to be made
+        /// Unspecified.
         /// </summary>
-        private static bool IsUnspecifiedDateTime(object v)
+        private static bool IsLocalOrUtcDateTime(object v)
         {
             return v is DateTime && ((DateTime)v).Kind != DateTimeKind.Unspecified;
         }
