@@ -28,7 +28,7 @@ namespace ManicTime.Client.Win.Migrator.Infrastructure
 
         public static string FormatIso8601(this DateTimeOffset time)
         {
-            return time.ToString("yyyy'-'MM'-'dd'T'HH':'mm':'ss.FFFFFFFK", CultureInfo.InvariantCulture);
+            return time.ToString(Iso8601Format, CultureInfo.InvariantCulture);
         }
 
         public static string ToSqlString(this DateTime time)
