@@ -151,11 +151,11 @@ internal partial class Program
             TextWriter error = Console.Error;
             string eventName = e.Name;
             Assembly requestingAssembly = e.RequestingAssembly;
-            string eventRequestingAssemblyNorDefault = (requestingAssembly == null) ? null : requestingAssembly.FullName;
+            string requestingAssemblyName = (requestingAssembly == null) ? null : requestingAssembly.FullName;
             string message = string.Format("Failed to resolve {0} (requesting {1}): {2}", new object[]
             {
                 eventName,
-                eventRequestingAssemblyNorDefault,
+                requestingAssemblyName,
                 ex
             });
             error.WriteLine(message);
@@ -167,9 +167,9 @@ internal partial class Program
     {
         // The path is relative to the executable's folder, so launching from another working
         // directory still finds the file.
-        string text = AppDomain.CurrentDomain.BaseDirectory;
+        string baseDirectory = AppDomain.CurrentDomain.BaseDirectory;
         string fileName = "log4net.dll";
-        FileInfo fileInfo = new FileInfo(Path.Combine(text, string.Format("{0}", fileName)));
+        FileInfo fileInfo = new FileInfo(Path.Combine(baseDirectory, string.Format("{0}", fileName)));
         if (!fileInfo.Exists)
         {
             throw new FileNotFoundException(fileInfo.FullName);
