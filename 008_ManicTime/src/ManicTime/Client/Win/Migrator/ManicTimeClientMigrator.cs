@@ -127,7 +127,7 @@ internal partial class Program
         if (pauseOnExit)
         {
             MigrationTimer.PrintElapsed(() => Stopwatch.Elapsed);
-            ConsoleOutput.WriteLine(string.Format("{0}", (object)exitCode));
+            ConsoleOutput.WriteLine(exitCode.ToString());
             Console.ReadLine();
         }
 
@@ -148,17 +148,14 @@ internal partial class Program
         }
         catch (Exception ex)
         {
-            TextWriter error = Console.Error;
-            string eventName = e.Name;
-            Assembly requestingAssembly = e.RequestingAssembly;
-            string requestingAssemblyName = (requestingAssembly == null) ? null : requestingAssembly.FullName;
+            string requestingAssemblyName = e.RequestingAssembly?.FullName;
             string message = string.Format("Failed to resolve {0} (requesting {1}): {2}", new object[]
             {
-                eventName,
+                e.Name,
                 requestingAssemblyName,
                 ex
             });
-            error.WriteLine(message);
+            Console.Error.WriteLine(message);
             return null;
         }
     }
@@ -169,7 +166,7 @@ internal partial class Program
         // directory still finds the file.
         string baseDirectory = AppDomain.CurrentDomain.BaseDirectory;
         string fileName = "log4net.dll";
-        FileInfo fileInfo = new FileInfo(Path.Combine(baseDirectory, string.Format("{0}", fileName)));
+        FileInfo fileInfo = new FileInfo(Path.Combine(baseDirectory, fileName));
         if (!fileInfo.Exists)
         {
             throw new FileNotFoundException(fileInfo.FullName);
