@@ -18,7 +18,7 @@ public partial class SourceDatabaseReader
         cancellationToken.ThrowIfCancellationRequested();
         // The scope and the connection stay open until enumeration finishes or the enumerator is
         // disposed, so callers should not hold a partly read sequence.
-        using (SingletonHolder189.Start("Reading statistics", null))
+        using (Profiler.Start("Reading statistics", null))
         using (var connection = CreateConnection(cancellationToken))
         {
             var sql = @"
@@ -52,7 +52,7 @@ public partial class SourceDatabaseReader
     public IEnumerable<SourceDbGroupStatisticsGroup> GetGlobalGroupStatisticsGroup(CancellationToken cancellationToken)
     {
         cancellationToken.ThrowIfCancellationRequested();
-        using (SingletonHolder189.Start("Reading statistics groups", null))
+        using (Profiler.Start("Reading statistics groups", null))
         using (var connection = CreateConnection(cancellationToken))
         {
             // COUNT over EndDate counts only rows whose EndDate is not null.
@@ -86,7 +86,7 @@ public partial class SourceDatabaseReader
     public IEnumerable<SourceDbGroupStatistics> GetGlobalGroupStatistics(CancellationToken cancellationToken)
     {
         cancellationToken.ThrowIfCancellationRequested();
-        using (SingletonHolder189.Start("Reading statistics", null))
+        using (Profiler.Start("Reading statistics", null))
         using (var connection = CreateConnection(cancellationToken))
         {
             var sql = @"
