@@ -35,8 +35,8 @@ public partial class SourceDatabaseReader
                 cancellationToken.ThrowIfCancellationRequested();
                 yield return new SourceDbTopStatistics
                 {
-                    Version = ValueConverter2.Convert(row[0]),
-                    DatabaseSize = ValueConverter2.Convert(row[1]),
+                    Version = ValueConverter.Convert(row[0]),
+                    DatabaseSize = ValueConverter.Convert(row[1]),
                     CyveTorVersion = NullableValueConverter.Convert(row[2], null),
                     StartDate = DateConverter.Convert(row[3])
                 };
@@ -69,8 +69,8 @@ public partial class SourceDatabaseReader
                 cancellationToken.ThrowIfCancellationRequested();
                 yield return new SourceDbGroupStatisticsGroup
                 {
-                    RowCount = ValueConverter2.Convert(row[2]),
-                    LastActiveTagTags = ValueConverter2.Convert(row[1]),
+                    RowCount = ValueConverter.Convert(row[2]),
+                    LastActiveTagTags = ValueConverter.Convert(row[1]),
                     StartDate = DateConverter.Convert(row[0]),
                     EndDate = DateConverter.Convert(row[1])
                 };
@@ -107,7 +107,7 @@ public partial class SourceDatabaseReader
                 cancellationToken.ThrowIfCancellationRequested();
                 yield return new SourceDbGroupStatistics
                 {
-                    Time = ValueConverter2.Convert(row[0]),
+                    Time = ValueConverter.Convert(row[0]),
                     Key = NullableValueConverter.Convert(row[2], null)
                 };
             }
