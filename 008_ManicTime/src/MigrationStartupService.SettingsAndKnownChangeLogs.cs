@@ -22,14 +22,14 @@ internal partial class MigrationStartupService
 	{
 		using (Profiler.Task(nameof(ApplyDatabaseVersionSetting)))
 		{
-			int? num = sourceDatabaseReader.GetSequenceValue("SourceAssignedTagsVersion", cancellationToken);
+			int? assignedTagsVersion = sourceDatabaseReader.GetSequenceValue("SourceAssignedTagsVersion", cancellationToken);
 			// A missing or zero version leaves dynamicSettings unchanged, so no
 			// SourceAssignedTagsVersion key is written.
-			if (!num.HasValue || num == 0)
+			if (!assignedTagsVersion.HasValue || assignedTagsVersion == 0)
 			{
 				return;
 			}
-			dynamicSettings = DynamicSettingsExtensions.Set(dynamicSettings, "SourceAssignedTagsVersion", (object)num.Value);
+			dynamicSettings = DynamicSettingsExtensions.Set(dynamicSettings, "SourceAssignedTagsVersion", (object)assignedTagsVersion.Value);
 		}
 	}
 
@@ -38,23 +38,23 @@ internal partial class MigrationStartupService
 		using (Profiler.Task(nameof(MigrateSettings)))
 		{
 			Tuple<int?, SettingsServerDto[]> tuple = ServerMigration.MigrateServers(sourceDatabaseReader, pinnedTagSupport, migrationInfo, cancellationToken);
-			int? item = tuple.Item1;
-			SettingsServerDto[] item2 = tuple.Item2;
-			if (item2.Any())
+			int? primaryServerId = tuple.Item1;
+			SettingsServerDto[] servers = tuple.Item2;
+			if (servers.Any())
 			{
 				// The primary server is recorded only when the source returned at least one server.
-				migrationInfo.SetPrimaryServer(item);
+				migrationInfo.SetPrimaryServer(primaryServerId);
 				// The active server becomes the user-assigned version and is removed from the
 				// rest.
-				SettingsServerDto settingsServerDto = item2.First(x => x.Id == migrationInfo.SourceServerIdToTargetServerIdMap[item.Value]);
+				SettingsServerDto settingsServerDto = servers.First(x => x.Id == migrationInfo.SourceServerIdToTargetServerIdMap[primaryServerId.Value]);
 				dynamicSettings = DynamicSettingsExtensions.Set(dynamicSettings, DynamicSettingKeys.TagSource_Migration_AssignedByUserVersion, (object)settingsServerDto);
 				// Every remaining entry is stored as the automation-assigned version; this can be
 				// an empty array when the source had only the one entry.
-				item2 = item2.Except(new SettingsServerDto[1]
+				servers = servers.Except(new SettingsServerDto[1]
 				{
 					settingsServerDto
 				}).ToArray();
-				dynamicSettings = DynamicSettingsExtensions.Set(dynamicSettings, DynamicSettingKeys.TagSource_Migration_AssignedByAutomationVersion, (object)item2);
+				dynamicSettings = DynamicSettingsExtensions.Set(dynamicSettings, DynamicSettingKeys.TagSource_Migration_AssignedByAutomationVersion, (object)servers);
 			}
 		}
 	}
@@ -68,70 +68,70 @@ internal partial class MigrationStartupService
 			if (timelineKey == ChangeLogSchemas.Document.Type.Name)
 			{
 				DocumentFolderContext folderContext = new DocumentFolderContext();
-				string[] array = new string[2]
+				string[] folderKeyHashes = new string[2]
 				{
 					DocumentFolderKeys.GetKeyHashFromKey(DocumentFolderKeys.WebSites),
 					DocumentFolderKeys.GetKeyHashFromKey(DocumentFolderKeys.Files)
 				};
-				folderContext.Folders = sourceDatabaseReader.GetFolders(array, cancellationToken).ToDictionary(folder => folder.FolderId);
-				string[] array2 = array.Where(folderContext.AllFoldersNamed).Select(DocumentFolderKeys.GetDisplayKeyFromKeyHash).ToArray();
-				if (array2.Any())
+				folderContext.Folders = sourceDatabaseReader.GetFolders(folderKeyHashes, cancellationToken).ToDictionary(folder => folder.FolderId);
+				string[] missingFolders = folderKeyHashes.Where(folderContext.AllFoldersNamed).Select(DocumentFolderKeys.GetDisplayKeyFromKeyHash).ToArray();
+				if (missingFolders.Any())
 				{
 					// Fails the whole migration when any expected document folder is missing,
-					// rather than emitting a partial change log; array2 lists each missing key by
+					// rather than emitting a partial change log; missingFolders lists each missing key by
 					// its display name.
-					throw new Exception(string.Format(Texts.StripFormatting(1241572328), string.Join(Texts.StripFormatting(1590313303), array2), "Translations:MigratedFolderNotFound_1_2"));
+					throw new Exception(string.Format(Texts.StripFormatting(1241572328), string.Join(Texts.StripFormatting(1590313303), missingFolders), "Translations:MigratedFolderNotFound_1_2"));
 				}
-				List<Change> list = new List<Change>();
-				// randomSequence and num are passed by reference, so every folder call continues
+				List<Change> changes = new List<Change>();
+				// randomSequence and counter are passed by reference, so every folder call continues
 				// the same sequence and counter instead of restarting them.
 				RandomSequence randomSequence = null;
-				int num = 0;
-				foreach (SourceFolder current in array.Select(folderContext.FindFolderNamed))
+				int counter = 0;
+				foreach (SourceFolder folder in folderKeyHashes.Select(folderContext.FindFolderNamed))
 				{
-					TryAddFolderChanges(timelineKey, current.FolderId, changeContext.Ids, folderContext.Folders, list, ref randomSequence, ref num);
+					TryAddFolderChanges(timelineKey, folder.FolderId, changeContext.Ids, folderContext.Folders, changes, ref randomSequence, ref counter);
 				}
-				return list.ToArray();
+				return changes.ToArray();
 			}
 			if (timelineKey == ChangeLogSchemas.ComputerUsage.Type.Name)
 			{
 				SourceGroupLookup groupLookup = new SourceGroupLookup();
-				string[] array3 = new string[4]
+				string[] groupKeyHashes = new string[4]
 				{
 					ComputerUsageKeys.GetKeyHashFromKey(ComputerUsageKeys.Active),
 					ComputerUsageKeys.GetKeyHashFromKey(ComputerUsageKeys.Away),
 					ComputerUsageKeys.GetKeyHashFromKey(ComputerUsageKeys.SessionLocked),
 					ComputerUsageKeys.GetKeyHashFromKey(ComputerUsageKeys.PowerOff)
 				};
-				groupLookup.Groups = sourceDatabaseReader.GetGroups(array3, cancellationToken).ToDictionary(group => group.GroupId);
-				string[] array4 = array3.Where(groupLookup.AllGroupsNamed).Select(ComputerUsageKeys.GetDisplayKeyFromKeyHash).ToArray();
-				if (array4.Any())
+				groupLookup.Groups = sourceDatabaseReader.GetGroups(groupKeyHashes, cancellationToken).ToDictionary(group => group.GroupId);
+				string[] missingGroups = groupKeyHashes.Where(groupLookup.AllGroupsNamed).Select(ComputerUsageKeys.GetDisplayKeyFromKeyHash).ToArray();
+				if (missingGroups.Any())
 				{
 					// Fails like the document case when any of the four computer-usage states is
 					// missing, so the log never covers only some states.
-					throw new Exception(string.Format(Texts.StripFormatting(2175352297u), string.Join(Texts.StripFormatting(1590313303), array4), "Translations:MigratedGroupNotFound_1_2"));
+					throw new Exception(string.Format(Texts.StripFormatting(2175352297u), string.Join(Texts.StripFormatting(1590313303), missingGroups), "Translations:MigratedGroupNotFound_1_2"));
 				}
-				List<Change> list2 = new List<Change>();
-				RandomSequence randomSequence2 = null;
-				int num2 = 0;
+				List<Change> changes = new List<Change>();
+				RandomSequence randomSequence = null;
+				int counter = 0;
 				// Only distinct group values that have an entry in changeContext.Ids are kept, so
 				// ReadFoldersById is queried once per referenced folder and never for folders
 				// without a known version.
-				int[] array5 = groupLookup.Groups.Values.Where(ChangeComparers.Instance.IsGroupIdValid).Select(ChangeComparers.Instance.GetGroupId).Distinct()
+				int[] folderIds = groupLookup.Groups.Values.Where(ChangeComparers.Instance.IsGroupIdValid).Select(ChangeComparers.Instance.GetGroupId).Distinct()
 					.Where(changeContext.ContainsId)
 					.ToArray();
-				Dictionary<int, SourceFolder> dictionary = new Dictionary<int, SourceFolder>();
+				Dictionary<int, SourceFolder> folders = new Dictionary<int, SourceFolder>();
 				// The source database is read only when a group refers to a tracked folder;
 				// otherwise the dictionary stays empty.
-				if (array5.Any())
+				if (folderIds.Any())
 				{
-					dictionary.AddRange(sourceDatabaseReader.GetFolders(array5, cancellationToken).ToDictionary(folder => folder.FolderId));
+					folders.AddRange(sourceDatabaseReader.GetFolders(folderIds, cancellationToken).ToDictionary(folder => folder.FolderId));
 				}
-				foreach (SourceGroup current2 in array3.Select(groupLookup.FirstGroupNamed))
+				foreach (SourceGroup group in groupKeyHashes.Select(groupLookup.FirstGroupNamed))
 				{
-					TryAddSingleGroupChanges(timelineKey, schema, current2.GroupId, changeContext.Ids, changeLogInfoVersions, hashMappings, groupLookup.Groups, dictionary, list2, userHashMappings, ref randomSequence2, ref num2);
+					TryAddSingleGroupChanges(timelineKey, schema, group.GroupId, changeContext.Ids, changeLogInfoVersions, hashMappings, groupLookup.Groups, folders, changes, userHashMappings, ref randomSequence, ref counter);
 				}
-				return list2.ToArray();
+				return changes.ToArray();
 			}
 			// Schemas other than Document and ComputerUsage yield no changes.
 			return new Change[0];
