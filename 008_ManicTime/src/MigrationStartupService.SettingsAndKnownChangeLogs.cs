@@ -29,7 +29,7 @@ internal partial class MigrationStartupService
 			{
 				return;
 			}
-			dynamicSettings = DynamicSettingsExtensions.Set(dynamicSettings, "SourceAssignedTagsVersion", (object)assignedTagsVersion.Value);
+			dynamicSettings = DynamicSettingsExtensions.Set(dynamicSettings, "SourceAssignedTagsVersion", assignedTagsVersion.Value);
 		}
 	}
 
@@ -47,14 +47,14 @@ internal partial class MigrationStartupService
 				// The active server becomes the user-assigned version and is removed from the
 				// rest.
 				SettingsServerDto settingsServerDto = servers.First(x => x.Id == migrationInfo.SourceServerIdToTargetServerIdMap[primaryServerId.Value]);
-				dynamicSettings = DynamicSettingsExtensions.Set(dynamicSettings, DynamicSettingKeys.TagSource_Migration_AssignedByUserVersion, (object)settingsServerDto);
+				dynamicSettings = DynamicSettingsExtensions.Set(dynamicSettings, DynamicSettingKeys.TagSource_Migration_AssignedByUserVersion, settingsServerDto);
 				// Every remaining entry is stored as the automation-assigned version; this can be
 				// an empty array when the source had only the one entry.
 				servers = servers.Except(new SettingsServerDto[1]
 				{
 					settingsServerDto
 				}).ToArray();
-				dynamicSettings = DynamicSettingsExtensions.Set(dynamicSettings, DynamicSettingKeys.TagSource_Migration_AssignedByAutomationVersion, (object)servers);
+				dynamicSettings = DynamicSettingsExtensions.Set(dynamicSettings, DynamicSettingKeys.TagSource_Migration_AssignedByAutomationVersion, servers);
 			}
 		}
 	}
