@@ -38,10 +38,10 @@ internal partial class MigrationStartupService : IStartupService
         // Parallel serialisation loses batch order, so the result is sorted back by the value read
         // from each serialised batch before saving.
         var targetChanges = batches
-            .Select((a, i) => ChangeComparers.Instance.ChunkChanges(a, i))
+            .Select((a, i) => ChangeSelectors.Instance.IndexBatch(a, i))
             .AsParallel()
-            .Select(a => ChangeComparers.Instance.SerializeChanges(a))
-            .OrderBy(a => ChangeComparers.Instance.ReadChangeCount(a))
+            .Select(a => ChangeSelectors.Instance.SerializeChanges(a))
+            .OrderBy(a => ChangeSelectors.Instance.GetBatchIndex(a))
             .ToArray();
 
         foreach (var targetChange in targetChanges)
@@ -55,7 +55,7 @@ internal partial class MigrationStartupService : IStartupService
             // non-empty.
             await this.coreTargetDb.SaveLastChangeLogNumAsync(reportingDatabaseTransaction, timelineKey, targetChange.Item2.Last().ChangeId.Sequence, affectedCount, cancellationToken).ConfigureAwait(false);
 
-            insertedRows += targetChange.Item2.Count(a => ChangeComparers.Instance.IsActivityChange(a));
+            insertedRows += targetChange.Item2.Count(a => ChangeSelectors.Instance.IsActivityChange(a));
         }
 
         return Tuple.Create(affectedCount, insertedRows);

@@ -117,7 +117,7 @@ internal partial class MigrationStartupService
 				// Only distinct group values that have an entry in changeContext.Ids are kept, so
 				// ReadFoldersById is queried once per referenced folder and never for folders
 				// without a known version.
-				int[] folderIds = groupLookup.Groups.Values.Where(ChangeComparers.Instance.IsGroupIdValid).Select(ChangeComparers.Instance.GetGroupId).Distinct()
+				int[] folderIds = groupLookup.Groups.Values.Where(ChangeSelectors.Instance.HasGroupFolderId).Select(ChangeSelectors.Instance.GetGroupFolderId).Distinct()
 					.Where(changeContext.ContainsId)
 					.ToArray();
 				Dictionary<int, SourceFolder> folders = new Dictionary<int, SourceFolder>();

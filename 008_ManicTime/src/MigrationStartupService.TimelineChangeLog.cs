@@ -66,7 +66,7 @@ partial class MigrationStartupService : IStartupService
 
             var firstCl = migratedEntities.FirstOrDefault()?.ChangeId;
             var lastCl = migratedEntities.LastOrDefault()?.ChangeId;
-            var mtLastChangeLogId = migratedEntities.Any() ? migratedEntities.Max(ChangeComparers.Instance.GetChangeRankKey) : 0;
+            var mtLastChangeLogId = migratedEntities.Any() ? migratedEntities.Max(ChangeSelectors.Instance.GetEntityId) : 0;
 
             migratedEntities.Each(onChange);
 
@@ -95,7 +95,7 @@ partial class MigrationStartupService : IStartupService
                         lastCl = migratedActivities.Last().ChangeId;
                         // Every batch replaces the last change id, so the value written to the
                         // changelog comes from the final batch.
-                        mtLastChangeLogId = migratedActivities.Max(ChangeComparers.Instance.GetChangeRankKey);
+                        mtLastChangeLogId = migratedActivities.Max(ChangeSelectors.Instance.GetEntityId);
 
                         migratedActivities.Each(onChange);
                     }
@@ -111,7 +111,7 @@ partial class MigrationStartupService : IStartupService
                     // Each batch's save runs in the background while the next batch is read and
                     // converted; only one save is ever in flight, because the previous one is
                     // awaited first.
-                    saveTask = Task.Run(() => context.ApplyChangeAsync(), context.Cancellation);
+                    saveTask = Task.Run(() => context.FlushChangesAsync(), context.Cancellation);
                     readScope = Profiler.Task("ReadActivities");
                 }
             }

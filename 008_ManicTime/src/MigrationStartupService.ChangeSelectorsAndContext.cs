@@ -23,11 +23,11 @@ using System.Threading.Tasks;
 
 internal partial class MigrationStartupService : IStartupService
 {
-    internal sealed partial class ChangeComparers
+    internal sealed partial class ChangeSelectors
     {
-        internal static readonly ChangeComparers Instance = new ChangeComparers();
+        internal static readonly ChangeSelectors Instance = new ChangeSelectors();
 
-        internal Pair<int, Change[]> ChunkChanges(Change[] changes, int index)
+        internal Pair<int, Change[]> IndexBatch(Change[] changes, int index)
         {
             return new Pair<int, Change[]>(index, changes);
         }
@@ -35,7 +35,7 @@ internal partial class MigrationStartupService : IStartupService
         /// <summary>
         /// The highest entity id among changes; the next entity gets the one after it.
         /// </summary>
-        internal int GetChangeRankKey(Change x)
+        internal int GetEntityId(Change x)
         {
             return x.EntityId;
         }
@@ -49,7 +49,7 @@ internal partial class MigrationStartupService : IStartupService
             return new Triple<int, Change[], byte[]>(change.First, change.Second, change.Second.Select(ChangeDto.CreateFrom).ToArray().SerializeChanges());
         }
 
-        internal int ReadChangeCount(Triple<int, Change[], byte[]> x)
+        internal int GetBatchIndex(Triple<int, Change[], byte[]> x)
         {
             return x.First;
         }
@@ -66,29 +66,29 @@ internal partial class MigrationStartupService : IStartupService
         /// The getter below reads Value directly and throws when GroupId is null, so it
         /// should only be called on activities that pass this check.
         /// </summary>
-        internal bool IsActivityIdValid(SourceActivity x)
+        internal bool HasActivityGroupId(SourceActivity x)
         {
             int? num = x.GroupId;
             return num.HasValue;
         }
 
-        internal int GetActivityId(SourceActivity x)
+        internal int GetActivityGroupId(SourceActivity x)
         {
             int? num = x.GroupId;
             return num.Value;
         }
 
         /// <summary>
-        /// This check guards GetActivityTagId in the same way: that getter throws when
+        /// This check guards GetActivityGroupListId in the same way: that getter throws when
         /// GroupListId is null.
         /// </summary>
-        internal bool IsActivityTagValid(SourceActivity x)
+        internal bool HasActivityGroupListId(SourceActivity x)
         {
             int? num = x.GroupListId;
             return num.HasValue;
         }
 
-        internal int GetActivityTagId(SourceActivity x)
+        internal int GetActivityGroupListId(SourceActivity x)
         {
             int? num = x.GroupListId;
             return num.Value;
@@ -103,16 +103,16 @@ internal partial class MigrationStartupService : IStartupService
         }
 
         /// <summary>
-        /// GetGroupId reads FolderId.Value, so groups without a folder must be filtered out with
+        /// GetGroupFolderId reads FolderId.Value, so groups without a folder must be filtered out with
         /// this check first. The id it returns is the folder's id, not the group's own.
         /// </summary>
-        internal bool IsGroupIdValid(SourceGroup x)
+        internal bool HasGroupFolderId(SourceGroup x)
         {
             int? num = x.FolderId;
             return num.HasValue;
         }
 
-        internal int GetGroupId(SourceGroup x)
+        internal int GetGroupFolderId(SourceGroup x)
         {
             int? num = x.FolderId;
             return num.Value;
@@ -201,7 +201,7 @@ internal partial class MigrationStartupService : IStartupService
         /// in. Item1 replaces the running change count and Item2 is added to the processed total,
         /// which is then reported through the progress callback.
         /// </summary>
-        internal async Task ApplyChangeAsync()
+        internal async Task FlushChangesAsync()
         {
             using (Profiler.Task("LoadSourceTotalTime", null))
             {
