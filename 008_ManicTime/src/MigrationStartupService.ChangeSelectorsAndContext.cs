@@ -68,14 +68,12 @@ internal partial class MigrationStartupService : IStartupService
         /// </summary>
         internal bool HasActivityGroupId(SourceActivity x)
         {
-            int? num = x.GroupId;
-            return num.HasValue;
+            return x.GroupId.HasValue;
         }
 
         internal int GetActivityGroupId(SourceActivity x)
         {
-            int? num = x.GroupId;
-            return num.Value;
+            return x.GroupId.Value;
         }
 
         /// <summary>
@@ -84,14 +82,12 @@ internal partial class MigrationStartupService : IStartupService
         /// </summary>
         internal bool HasActivityGroupListId(SourceActivity x)
         {
-            int? num = x.GroupListId;
-            return num.HasValue;
+            return x.GroupListId.HasValue;
         }
 
         internal int GetActivityGroupListId(SourceActivity x)
         {
-            int? num = x.GroupListId;
-            return num.Value;
+            return x.GroupListId.Value;
         }
 
         /// <summary>
@@ -108,14 +104,12 @@ internal partial class MigrationStartupService : IStartupService
         /// </summary>
         internal bool HasGroupFolderId(SourceGroup x)
         {
-            int? num = x.FolderId;
-            return num.HasValue;
+            return x.FolderId.HasValue;
         }
 
         internal int GetGroupFolderId(SourceGroup x)
         {
-            int? num = x.FolderId;
-            return num.Value;
+            return x.FolderId.Value;
         }
 
         /// <summary>
