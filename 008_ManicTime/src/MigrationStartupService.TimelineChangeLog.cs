@@ -18,18 +18,18 @@ using Shared.Storage.Timelines.ChangeLogs.Indexes.EntityKey;
 
 partial class MigrationStartupService : IStartupService
 {
-    public async Task<Tuple<ChangeLog, EntityKeyItem[]>> Work(Timeline mtTimeline, SourceTimeline mitTimeline,
-        Dictionary<int, int> entityIdMap, IDatabaseTransaction targetTransaction, CancellationToken cancel, int filesCount, int totalFilesCount)
+    public async Task<Tuple<ChangeLog, EntityKeyItem[]>> MigrateTimelineChangeLogAsync(Timeline timeline, SourceTimeline sourceTimeline,
+        Dictionary<int, int> entityIdMap, IDatabaseTransaction targetTransaction, CancellationToken cancellationToken, int filesCount, int totalFilesCount)
     {
         var context = new ChangeLogMigrationContext();
-        context.CurrentTimeline = mtTimeline;
+        context.CurrentTimeline = timeline;
         context.Transaction = targetTransaction;
-        context.Cancellation = cancel;
+        context.Cancellation = cancellationToken;
         context.Owner = this;
 
         using (Profiler.Task("Migrate"))
         {
-            ApplicationLog.WriteInfo("Migrate {0}", mtTimeline.Schema.Type.Name);
+            ApplicationLog.WriteInfo("Migrate {0}", timeline.Schema.Type.Name);
 
             // When there are no files, nothing is read or written and the caller gets null instead
             // of a tuple.
@@ -64,9 +64,9 @@ partial class MigrationStartupService : IStartupService
                 parentIdMap, linkIdMap, entityNames, entityKeyIds,
                 context.Cancellation);
 
-            var firstCl = migratedEntities.FirstOrDefault()?.ChangeId;
-            var lastCl = migratedEntities.LastOrDefault()?.ChangeId;
-            var mtLastChangeLogId = migratedEntities.Any() ? migratedEntities.Max(ChangeSelectors.Instance.GetEntityId) : 0;
+            var firstChangeId = migratedEntities.FirstOrDefault()?.ChangeId;
+            var lastChangeId = migratedEntities.LastOrDefault()?.ChangeId;
+            var lastEntityId = migratedEntities.Any() ? migratedEntities.Max(ChangeSelectors.Instance.GetEntityId) : 0;
 
             migratedEntities.Each(onChange);
 
@@ -74,7 +74,7 @@ partial class MigrationStartupService : IStartupService
             var readScope = Profiler.Task("ReadActivities");
             try
             {
-                foreach (var activities in sourceDatabaseReader.GetActivities(mitTimeline.TimelineId, context.Cancellation)
+                foreach (var activities in sourceDatabaseReader.GetActivities(sourceTimeline.TimelineId, context.Cancellation)
                     .Batch(ArrayAccessor.GetInt(17)))
                 {
                     // The read timer covers only the wait for the next batch, so it stops as soon
@@ -86,16 +86,16 @@ partial class MigrationStartupService : IStartupService
                     {
                         var migratedActivities = BuildChanges(timelineType, context.CurrentTimeline.Schema, activities,
                             parentIdMap, linkIdMap, entryIdMap, entityNames, entityKeyIds, entityKeys, entityIdMap,
-                            lastCl, mtLastChangeLogId,
+                            lastChangeId, lastEntityId,
                             context.Cancellation);
 
                         // The first sequence is taken from the earliest source that has one:
                         // the schema's own entities, then the first batch.
-                        firstCl = firstCl ?? migratedActivities.First().ChangeId;
-                        lastCl = migratedActivities.Last().ChangeId;
+                        firstChangeId = firstChangeId ?? migratedActivities.First().ChangeId;
+                        lastChangeId = migratedActivities.Last().ChangeId;
                         // Every batch replaces the last change id, so the value written to the
                         // changelog comes from the final batch.
-                        mtLastChangeLogId = migratedActivities.Max(ChangeSelectors.Instance.GetEntityId);
+                        lastEntityId = migratedActivities.Max(ChangeSelectors.Instance.GetEntityId);
 
                         migratedActivities.Each(onChange);
                     }
@@ -143,10 +143,10 @@ partial class MigrationStartupService : IStartupService
 
             // The range is written only when at least one change was migrated; otherwise the
             // stored changelog is left as it was.
-            if (firstCl != null)
+            if (firstChangeId != null)
             {
                 var targetChangeLog = new SqlChangeLog(
-                    context.SqlLog.ChangeLog.SetCommitedRange(firstCl, lastCl, null).SetEntityId(mtLastChangeLogId),
+                    context.SqlLog.ChangeLog.SetCommitedRange(firstChangeId, lastChangeId, null).SetEntityId(lastEntityId),
                     context.SqlLog.ContentSize);
 
                 context.SqlLog = await coreTargetDb.UpdateChangeLogAsync(context.Transaction, targetChangeLog, context.Cancellation)

@@ -198,7 +198,7 @@ internal partial class MigrationStartupService : IStartupService
         Dictionary<int, int> categoriesCache,
         CancellationToken cancellationToken)
     {
-        return Work(timeline, sourceTimeline, categoriesCache, databaseTransaction, cancellationToken, complete, count);
+        return MigrateTimelineChangeLogAsync(timeline, sourceTimeline, categoriesCache, databaseTransaction, cancellationToken, complete, count);
     }
 
     /// <summary>
