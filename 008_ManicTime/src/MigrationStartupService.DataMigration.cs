@@ -30,12 +30,12 @@ internal partial class MigrationStartupService : IStartupService
 			ApplicationLog.WriteInfo("Migrating statistics groups");
 			// Every group is read into memory before any is written. An empty array writes nothing
 			// but still logs and times the step.
-			StatisticsGroupDto[] array = StatisticsMigrator.ReadStatisticsGroups(sourceDatabaseReader, cancellationToken);
-			for (int j = 0; j < array.Length; j++)
+			StatisticsGroupDto[] statisticsGroups = StatisticsMigrator.ReadStatisticsGroups(sourceDatabaseReader, cancellationToken);
+			for (int j = 0; j < statisticsGroups.Length; j++)
 			{
-				StatisticsGroupDto source = array[j];
+				StatisticsGroupDto statisticsGroup = statisticsGroups[j];
 				// Groups are migrated one at a time in source order rather than in parallel.
-				await statisticsDb.MigrateAsync(source, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+				await statisticsDb.MigrateAsync(statisticsGroup, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
 			}
 		}
 	}
@@ -46,11 +46,11 @@ internal partial class MigrationStartupService : IStartupService
 		{
 			ApplicationLog.WriteInfo("Migrating timesheets");
 			// Unlike the other reads, the timesheet read takes migrationInfo.
-			Timesheet[] array = TimesheetMapper.ReadTimesheets(sourceDatabaseReader, migrationInfo, cancellationToken);
-			for (int j = 0; j < array.Length; j++)
+			Timesheet[] timesheets = TimesheetMapper.ReadTimesheets(sourceDatabaseReader, migrationInfo, cancellationToken);
+			for (int j = 0; j < timesheets.Length; j++)
 			{
-				Timesheet source = array[j];
-				await timesheetDb.SaveAsync(source, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+				Timesheet timesheet = timesheets[j];
+				await timesheetDb.SaveAsync(timesheet, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
 			}
 		}
 	}
