@@ -39,7 +39,7 @@ internal partial class MigrationStartupService : IStartupService
         var context = new MigrationContext();
         context.FolderIdMap = folderIdMap;
         context.GroupIdMap = groupIdMap;
-        context.IdMap = groupListIdMap;
+        context.GroupListIdMap = groupListIdMap;
 
         cancellationToken.ThrowIfCancellationRequested();
 
@@ -49,7 +49,7 @@ internal partial class MigrationStartupService : IStartupService
             .Where(sourceActivity => sourceActivity.GroupListId != null)
             .Select(sourceActivity => sourceActivity.GroupListId.Value)
             .Distinct()
-            .Where(context.HasId)
+            .Where(context.LacksGroupListId)
             .ToArray();
 
         context.GroupListMap = new Dictionary<int, SourceGroupList>();
@@ -62,7 +62,7 @@ internal partial class MigrationStartupService : IStartupService
                 sourceDatabaseReader.GetGroupLists(groupListIds, cancellationToken),
                 context.SetGroupList);
 
-            int[] missingGroupListIds = groupListIds.Where(context.HasGroupList).ToArray();
+            int[] missingGroupListIds = groupListIds.Where(context.LacksGroupList).ToArray();
 
             if (missingGroupListIds.Any())
                 ApplicationLog.WriteError(new InvalidOperationException(
@@ -78,7 +78,7 @@ internal partial class MigrationStartupService : IStartupService
             .Select(sourceActivity => sourceActivity.GroupId.Value)
             .Concat(context.GroupListMap.Values.SelectMany(groupList => groupList.GroupIds))
             .Distinct()
-            .Where(context.HasGroupId)
+            .Where(context.LacksGroupId)
             .ToArray();
 
         context.GroupMap = new Dictionary<int, SourceGroup>();
@@ -89,7 +89,7 @@ internal partial class MigrationStartupService : IStartupService
                 sourceDatabaseReader.GetGroups(groupIds, cancellationToken),
                 context.SetGroup);
 
-            int[] missingGroupIds = groupIds.Where(context.HasGroup).ToArray();
+            int[] missingGroupIds = groupIds.Where(context.LacksGroup).ToArray();
 
             if (missingGroupIds.Any())
                 ApplicationLog.WriteError(new InvalidOperationException(
@@ -104,7 +104,7 @@ internal partial class MigrationStartupService : IStartupService
             .Where(group => group.FolderId != null)
             .Select(group => group.FolderId.Value)
             .Distinct()
-            .Where(context.HasFolderId)
+            .Where(context.LacksFolderId)
             .ToArray();
 
         context.FolderMap = new Dictionary<int, SourceFolder>();
@@ -115,7 +115,7 @@ internal partial class MigrationStartupService : IStartupService
                 sourceDatabaseReader.GetFolders(folderIds, cancellationToken),
                 context.SetFolder);
 
-            int[] missingFolderIds = folderIds.Where(context.HasFolder).ToArray();
+            int[] missingFolderIds = folderIds.Where(context.LacksFolder).ToArray();
 
             if (missingFolderIds.Any())
                 ApplicationLog.WriteError(new InvalidOperationException(
@@ -155,7 +155,7 @@ internal partial class MigrationStartupService : IStartupService
                     , sourceActivity.GroupListId.Value
                     , context.FolderIdMap
                     , context.GroupIdMap
-                    , context.IdMap
+                    , context.GroupListIdMap
                     , names
                     , context.GroupListMap
                     , context.GroupMap
@@ -172,7 +172,7 @@ internal partial class MigrationStartupService : IStartupService
                 , sourceActivity
                 , names
                 , context.GroupIdMap
-                , context.IdMap
+                , context.GroupListIdMap
                 , activityChangeIds);
 
             if (valuesItem == null)

@@ -63,7 +63,7 @@ internal partial class MigrationStartupService : IStartupService
 
     internal sealed partial class SourceGroupLookup
     {
-        internal bool AllGroupsNamed(string name)
+        internal bool NoGroupNamed(string name)
         {
             // True when no group's key has this hash, including when there are no groups.
             return Groups.Values.All(a => Crypt.GetHashFromString(a.Key) != name);
@@ -80,7 +80,7 @@ internal partial class MigrationStartupService : IStartupService
     {
         public Dictionary<int, int> Lookup;
 
-        internal bool HasEntry(int id)
+        internal bool LacksEntry(int id)
         {
             // Returns true when the id is absent from Lookup.
             return !Lookup.ContainsKey(id);
@@ -101,7 +101,7 @@ internal partial class MigrationStartupService : IStartupService
 
     internal sealed class MigrationContext
     {
-        public Dictionary<int, int> IdMap;
+        public Dictionary<int, int> GroupListIdMap;
 
         public Dictionary<int, SourceGroupList> GroupListMap;
 
@@ -113,11 +113,11 @@ internal partial class MigrationStartupService : IStartupService
 
         public Dictionary<int, SourceFolder> FolderMap;
 
-        internal bool HasId(int id)
+        internal bool LacksGroupListId(int id)
         {
-            // Each Has method returns true when the key is absent, so callers use it as a "not yet
+            // Each Lacks method returns true when the key is absent, so callers use it as a "not yet
             // mapped" test.
-            return !IdMap.ContainsKey(id);
+            return !GroupListIdMap.ContainsKey(id);
         }
 
         internal void SetGroupList(SourceGroupList groupList)
@@ -127,12 +127,12 @@ internal partial class MigrationStartupService : IStartupService
             GroupListMap.Add(groupList.GroupListId, groupList);
         }
 
-        internal bool HasGroupList(int id)
+        internal bool LacksGroupList(int id)
         {
             return !GroupListMap.ContainsKey(id);
         }
 
-        internal bool HasGroupId(int id)
+        internal bool LacksGroupId(int id)
         {
             return !GroupIdMap.ContainsKey(id);
         }
@@ -142,12 +142,12 @@ internal partial class MigrationStartupService : IStartupService
             GroupMap.Add(group.GroupId, group);
         }
 
-        internal bool HasGroup(int id)
+        internal bool LacksGroup(int id)
         {
             return !GroupMap.ContainsKey(id);
         }
 
-        internal bool HasFolderId(int id)
+        internal bool LacksFolderId(int id)
         {
             return !FolderIdMap.ContainsKey(id);
         }
@@ -157,7 +157,7 @@ internal partial class MigrationStartupService : IStartupService
             FolderMap.Add(folder.FolderId, folder);
         }
 
-        internal bool HasFolder(int id)
+        internal bool LacksFolder(int id)
         {
             return !FolderMap.ContainsKey(id);
         }

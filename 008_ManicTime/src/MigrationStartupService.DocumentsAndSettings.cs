@@ -102,7 +102,7 @@ internal partial class MigrationStartupService : IStartupService
 		/// <summary>
 		/// Returns the negation of the lookup call's result for the given id.
 		/// </summary>
-		internal bool ContainsId(int id)
+		internal bool LacksId(int id)
 		{
 			return !Ids.ContainsKey(id);
 		}
@@ -119,11 +119,11 @@ internal partial class MigrationStartupService : IStartupService
 		/// <summary>
 		/// Every folder must pass the name test; an empty folder map gives true.
 		/// </summary>
-		internal bool AllFoldersNamed(string name)
+		internal bool NoFolderNamed(string name)
 		{
 			FolderNameFilter filter = new FolderNameFilter();
 			filter.Name = name;
-			return Folders.Values.All(filter.Matches);
+			return Folders.Values.All(filter.HasOtherName);
 		}
 
 		/// <summary>
@@ -143,7 +143,7 @@ internal partial class MigrationStartupService : IStartupService
 	{
 		public string Name;
 
-		internal bool Matches(SourceFolder folder)
+		internal bool HasOtherName(SourceFolder folder)
 		{
 			return Crypt.GetHashFromString(folder.Key) != Name;
 		}

@@ -74,7 +74,7 @@ internal partial class MigrationStartupService
 					DocumentFolderKeys.GetKeyHashFromKey(DocumentFolderKeys.Files)
 				};
 				folderContext.Folders = sourceDatabaseReader.GetFolders(folderKeyHashes, cancellationToken).ToDictionary(folder => folder.FolderId);
-				string[] missingFolders = folderKeyHashes.Where(folderContext.AllFoldersNamed).Select(DocumentFolderKeys.GetDisplayKeyFromKeyHash).ToArray();
+				string[] missingFolders = folderKeyHashes.Where(folderContext.NoFolderNamed).Select(DocumentFolderKeys.GetDisplayKeyFromKeyHash).ToArray();
 				if (missingFolders.Any())
 				{
 					// Fails the whole migration when any expected document folder is missing,
@@ -104,7 +104,7 @@ internal partial class MigrationStartupService
 					ComputerUsageKeys.GetKeyHashFromKey(ComputerUsageKeys.PowerOff)
 				};
 				groupLookup.Groups = sourceDatabaseReader.GetGroups(groupKeyHashes, cancellationToken).ToDictionary(group => group.GroupId);
-				string[] missingGroups = groupKeyHashes.Where(groupLookup.AllGroupsNamed).Select(ComputerUsageKeys.GetDisplayKeyFromKeyHash).ToArray();
+				string[] missingGroups = groupKeyHashes.Where(groupLookup.NoGroupNamed).Select(ComputerUsageKeys.GetDisplayKeyFromKeyHash).ToArray();
 				if (missingGroups.Any())
 				{
 					// Fails like the document case when any of the four computer-usage states is
@@ -118,7 +118,7 @@ internal partial class MigrationStartupService
 				// ReadFoldersById is queried once per referenced folder and never for folders
 				// without a known version.
 				int[] folderIds = groupLookup.Groups.Values.Where(ChangeSelectors.Instance.HasGroupFolderId).Select(ChangeSelectors.Instance.GetGroupFolderId).Distinct()
-					.Where(changeContext.ContainsId)
+					.Where(changeContext.LacksId)
 					.ToArray();
 				Dictionary<int, SourceFolder> folders = new Dictionary<int, SourceFolder>();
 				// The source database is read only when a group refers to a tracked folder;
@@ -147,7 +147,7 @@ internal partial class MigrationStartupService
 			FolderIdFilter folderFilter = new FolderIdFilter();
 			SourceFolder[] folders = sourceDatabaseReader.GetFolders(new[] { folderId }, cancellationToken).ToArray();
 			folderFilter.FolderIds = folders.Select(folder => folder.FolderId).Distinct()
-				.Where(changeContext.HasEntry)
+				.Where(changeContext.LacksEntry)
 				.ToArray();
 			// Returns no changes when none of the folders read for folderId has a version entry in
 			// the lookup.
