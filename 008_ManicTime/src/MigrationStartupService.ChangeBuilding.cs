@@ -22,13 +22,13 @@ internal partial class MigrationStartupService : IStartupService
     /// groups (including those inside the lists), then folders of the loaded groups.
     /// </summary>
     private Change[] BuildChanges(
-         string databasePath
+         string timelineType
         , ChangeLogSchema changeLogSchema
         , SourceActivity[] sourceActivities
         , Dictionary<int, int> folderIdMap
         , Dictionary<int, int> groupIdMap
         , Dictionary<int, int> groupListIdMap
-        , Dictionary<int, string> names
+        , Dictionary<int, string> groupKeyHashes
         , Dictionary<string, int> groupKeyIds
         , Dictionary<string, int> groupListKeyIds
         , Dictionary<int, int> activityChangeIds
@@ -134,12 +134,12 @@ internal partial class MigrationStartupService : IStartupService
             // for it.
             if (sourceActivity.GroupId.HasValue
                 && !TryAddSingleGroupChanges(
-                     databasePath
+                     timelineType
                     , changeLogSchema
                     , sourceActivity.GroupId.Value
                     , context.FolderIdMap
                     , context.GroupIdMap
-                    , names
+                    , groupKeyHashes
                     , context.GroupMap
                     , context.FolderMap
                     , addedChanges
@@ -150,13 +150,13 @@ internal partial class MigrationStartupService : IStartupService
 
             if (sourceActivity.GroupListId.HasValue
                 && !TryAddGroupChanges(
-                     databasePath
+                     timelineType
                     , changeLogSchema
                     , sourceActivity.GroupListId.Value
                     , context.FolderIdMap
                     , context.GroupIdMap
                     , context.GroupListIdMap
-                    , names
+                    , groupKeyHashes
                     , context.GroupListMap
                     , context.GroupMap
                     , context.FolderMap
@@ -168,9 +168,9 @@ internal partial class MigrationStartupService : IStartupService
                 continue;
 
             EntityValues valuesItem = EntityValueFactory.CreateActivity(
-                 databasePath
+                 timelineType
                 , sourceActivity
-                , names
+                , groupKeyHashes
                 , context.GroupIdMap
                 , context.GroupListIdMap
                 , activityChangeIds);
@@ -203,13 +203,13 @@ internal partial class MigrationStartupService : IStartupService
     /// Returns false when the group list, or any of its groups, cannot be resolved.
     /// </summary>
     private bool TryAddGroupChanges(
-         string databasePath
+         string timelineType
         , ChangeLogSchema changeLogSchema
         , int groupListId
         , Dictionary<int, int> folderIdMap
         , Dictionary<int, int> groupIdMap
         , Dictionary<int, int> groupListIdMap
-        , Dictionary<int, string> names
+        , Dictionary<int, string> groupKeyHashes
         , Dictionary<int, SourceGroupList> groupListMap
         , Dictionary<int, SourceGroup> groupMap
         , Dictionary<int, SourceFolder> folderMap
@@ -229,12 +229,12 @@ internal partial class MigrationStartupService : IStartupService
         foreach (int groupId in sourceGroupList.GroupIds)
         {
             if (!TryAddSingleGroupChanges(
-                     databasePath
+                     timelineType
                     , changeLogSchema
                     , groupId
                     , folderIdMap
                     , groupIdMap
-                    , names
+                    , groupKeyHashes
                     , groupMap
                     , folderMap
                     , addedChanges
@@ -287,12 +287,12 @@ internal partial class MigrationStartupService : IStartupService
     /// moves without its folder. Groups with the same key are merged into the first.
     /// </summary>
     private static bool TryAddSingleGroupChanges(
-         string databasePath
+         string timelineType
         , ChangeLogSchema changeLogSchema
         , int groupId
         , Dictionary<int, int> folderIdMap
         , Dictionary<int, int> groupIdMap
-        , Dictionary<int, string> names
+        , Dictionary<int, string> groupKeyHashes
         , Dictionary<int, SourceGroup> groupMap
         , Dictionary<int, SourceFolder> folderMap
         , List<Change> addedChanges
@@ -306,15 +306,15 @@ internal partial class MigrationStartupService : IStartupService
             return groupIdMap.ContainsKey(groupId);
 
         if (sourceGroup.FolderId.HasValue
-            && !TryAddFolderChanges(databasePath, sourceGroup.FolderId.Value, folderIdMap, folderMap, addedChanges, ref random, ref addedChangesId))
+            && !TryAddFolderChanges(timelineType, sourceGroup.FolderId.Value, folderIdMap, folderMap, addedChanges, ref random, ref addedChangesId))
             sourceGroup = sourceGroup.WithoutFolder();
 
-        EntityValues valuesItem = EntityValueFactory.CreateGroup(databasePath, sourceGroup, folderIdMap);
+        EntityValues valuesItem = EntityValueFactory.CreateGroup(timelineType, sourceGroup, folderIdMap);
         string groupKey = valuesItem.GetValue<string>(changeLogSchema.EntityTypes[EntityTypes.Group].KeyFieldName);
 
         // The old key hash is kept for the activities, which tell computer usage states apart by
         // it.
-        names[sourceGroup.GroupId] = sourceGroup.Key;
+        groupKeyHashes[sourceGroup.GroupId] = sourceGroup.Key;
         groupMap.Remove(sourceGroup.GroupId);
 
         if (groupKeyIds.TryGetValue(groupKey, out int existingGroupId))
@@ -339,7 +339,7 @@ internal partial class MigrationStartupService : IStartupService
     }
 
     private static bool TryAddFolderChanges(
-         string databasePath
+         string timelineType
         , int folderId
         , Dictionary<int, int> folderIdMap
         , Dictionary<int, SourceFolder> folderMap
@@ -358,7 +358,7 @@ internal partial class MigrationStartupService : IStartupService
             random,
             EntityTypes.Folder,
             ++addedChangesId,
-            EntityValueFactory.CreateFolder(databasePath, sourceFolder));
+            EntityValueFactory.CreateFolder(timelineType, sourceFolder));
 
         folderIdMap[sourceFolder.FolderId] = change.EntityId;
         addedChanges.Add(change);

@@ -59,13 +59,13 @@ internal partial class MigrationStartupService
 		}
 	}
 
-	private Change[] ReadChangeLogsBySchema(string timelineKey, ChangeLogSchema schema, Dictionary<int, int> changeLogInfoLastVersions, Dictionary<int, int> changeLogInfoVersions, Dictionary<int, string> hashMappings, Dictionary<string, int> userHashMappings, CancellationToken cancellationToken)
+	private Change[] ReadChangeLogsBySchema(string timelineType, ChangeLogSchema schema, Dictionary<int, int> folderIdMap, Dictionary<int, int> groupIdMap, Dictionary<int, string> groupKeyHashes, Dictionary<string, int> groupKeyIds, CancellationToken cancellationToken)
 	{
 		DocumentChangeContext changeContext = new DocumentChangeContext();
-		changeContext.Ids = changeLogInfoLastVersions;
+		changeContext.Ids = folderIdMap;
 		using (Profiler.Task(nameof(ReadChangeLogsBySchema)))
 		{
-			if (timelineKey == ChangeLogSchemas.Document.Type.Name)
+			if (timelineType == ChangeLogSchemas.Document.Type.Name)
 			{
 				DocumentFolderContext folderContext = new DocumentFolderContext();
 				string[] folderKeyHashes = new string[2]
@@ -89,22 +89,22 @@ internal partial class MigrationStartupService
 				int counter = 0;
 				foreach (SourceFolder folder in folderKeyHashes.Select(folderContext.FindFolderNamed))
 				{
-					TryAddFolderChanges(timelineKey, folder.FolderId, changeContext.Ids, folderContext.Folders, changes, ref randomSequence, ref counter);
+					TryAddFolderChanges(timelineType, folder.FolderId, changeContext.Ids, folderContext.Folders, changes, ref randomSequence, ref counter);
 				}
 				return changes.ToArray();
 			}
-			if (timelineKey == ChangeLogSchemas.ComputerUsage.Type.Name)
+			if (timelineType == ChangeLogSchemas.ComputerUsage.Type.Name)
 			{
 				SourceGroupLookup groupLookup = new SourceGroupLookup();
-				string[] groupKeyHashes = new string[4]
+				string[] computerUsageKeyHashes = new string[4]
 				{
 					ComputerUsageKeys.GetKeyHashFromKey(ComputerUsageKeys.Active),
 					ComputerUsageKeys.GetKeyHashFromKey(ComputerUsageKeys.Away),
 					ComputerUsageKeys.GetKeyHashFromKey(ComputerUsageKeys.SessionLocked),
 					ComputerUsageKeys.GetKeyHashFromKey(ComputerUsageKeys.PowerOff)
 				};
-				groupLookup.Groups = sourceDatabaseReader.GetGroups(groupKeyHashes, cancellationToken).ToDictionary(group => group.GroupId);
-				string[] missingGroups = groupKeyHashes.Where(groupLookup.NoGroupNamed).Select(ComputerUsageKeys.GetDisplayKeyFromKeyHash).ToArray();
+				groupLookup.Groups = sourceDatabaseReader.GetGroups(computerUsageKeyHashes, cancellationToken).ToDictionary(group => group.GroupId);
+				string[] missingGroups = computerUsageKeyHashes.Where(groupLookup.NoGroupNamed).Select(ComputerUsageKeys.GetDisplayKeyFromKeyHash).ToArray();
 				if (missingGroups.Any())
 				{
 					// Fails like the document case when any of the four computer-usage states is
@@ -127,9 +127,9 @@ internal partial class MigrationStartupService
 				{
 					folders.AddRange(sourceDatabaseReader.GetFolders(folderIds, cancellationToken).ToDictionary(folder => folder.FolderId));
 				}
-				foreach (SourceGroup group in groupKeyHashes.Select(groupLookup.FirstGroupNamed))
+				foreach (SourceGroup group in computerUsageKeyHashes.Select(groupLookup.FirstGroupNamed))
 				{
-					TryAddSingleGroupChanges(timelineKey, schema, group.GroupId, changeContext.Ids, changeLogInfoVersions, hashMappings, groupLookup.Groups, folders, changes, userHashMappings, ref randomSequence, ref counter);
+					TryAddSingleGroupChanges(timelineType, schema, group.GroupId, changeContext.Ids, groupIdMap, groupKeyHashes, groupLookup.Groups, folders, changes, groupKeyIds, ref randomSequence, ref counter);
 				}
 				return changes.ToArray();
 			}
@@ -138,10 +138,10 @@ internal partial class MigrationStartupService
 		}
 	}
 
-	private Change[] ReadFolderChanges(string timelineKey, int folderId, Dictionary<int, int> changeLogInfoLastVersions, RandomSequence randomSequence, int counter, CancellationToken cancellationToken)
+	private Change[] ReadFolderChanges(string timelineType, int folderId, Dictionary<int, int> folderIdMap, RandomSequence randomSequence, int counter, CancellationToken cancellationToken)
 	{
 		FolderChangeContext changeContext = new FolderChangeContext();
-		changeContext.Lookup = changeLogInfoLastVersions;
+		changeContext.Lookup = folderIdMap;
 		using (Profiler.Task(nameof(ReadFolderChanges)))
 		{
 			FolderIdFilter folderFilter = new FolderIdFilter();
@@ -160,7 +160,7 @@ internal partial class MigrationStartupService
 			{
 				// randomSequence and counter are local copies here, so their advances are not
 				// visible to the caller.
-				TryAddFolderChanges(timelineKey, folder.FolderId, changeContext.Lookup, folders.Where(folderFilter.IsListed).ToDictionary(f => f.FolderId), changes, ref randomSequence, ref counter);
+				TryAddFolderChanges(timelineType, folder.FolderId, changeContext.Lookup, folders.Where(folderFilter.IsListed).ToDictionary(f => f.FolderId), changes, ref randomSequence, ref counter);
 			}
 			return changes.ToArray();
 		}

@@ -19,7 +19,7 @@ using Shared.Storage.Timelines.ChangeLogs.Indexes.EntityKey;
 partial class MigrationStartupService : IStartupService
 {
     public async Task<Tuple<ChangeLog, EntityKeyItem[]>> MigrateTimelineChangeLogAsync(Timeline timeline, SourceTimeline sourceTimeline,
-        Dictionary<int, int> entityIdMap, IDatabaseTransaction targetTransaction, CancellationToken cancellationToken, int filesCount, int totalFilesCount)
+        Dictionary<int, int> activityChangeIds, IDatabaseTransaction targetTransaction, CancellationToken cancellationToken, int filesCount, int totalFilesCount)
     {
         var context = new ChangeLogMigrationContext();
         context.CurrentTimeline = timeline;
@@ -47,12 +47,12 @@ partial class MigrationStartupService : IStartupService
             context.PendingChanges = new ConcurrentQueue<Change>();
             context.EntityKeys = new List<EntityKeyItem>();
 
-            var parentIdMap = new Dictionary<int, int>();
-            var linkIdMap = new Dictionary<int, int>();
-            var entryIdMap = new Dictionary<int, int>();
-            var entityNames = new Dictionary<int, string>();
-            var entityKeyIds = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
-            var entityKeys = new Dictionary<string, int>();
+            var folderIdMap = new Dictionary<int, int>();
+            var groupIdMap = new Dictionary<int, int>();
+            var groupListIdMap = new Dictionary<int, int>();
+            var groupKeyHashes = new Dictionary<int, string>();
+            var groupKeyIds = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
+            var groupListKeyIds = new Dictionary<string, int>();
 
             Action<Change> onChange = context.ApplyChange;
 
@@ -61,7 +61,7 @@ partial class MigrationStartupService : IStartupService
             // The entities a schema always has (the document folders, the computer usage groups)
             // come first.
             var migratedEntities = ReadChangeLogsBySchema(timelineType, context.CurrentTimeline.Schema,
-                parentIdMap, linkIdMap, entityNames, entityKeyIds,
+                folderIdMap, groupIdMap, groupKeyHashes, groupKeyIds,
                 context.Cancellation);
 
             var firstChangeId = migratedEntities.FirstOrDefault()?.ChangeId;
@@ -85,7 +85,7 @@ partial class MigrationStartupService : IStartupService
                     using (Profiler.Task("CreateEntityMigratedEvents"))
                     {
                         var migratedActivities = BuildChanges(timelineType, context.CurrentTimeline.Schema, activities,
-                            parentIdMap, linkIdMap, entryIdMap, entityNames, entityKeyIds, entityKeys, entityIdMap,
+                            folderIdMap, groupIdMap, groupListIdMap, groupKeyHashes, groupKeyIds, groupListKeyIds, activityChangeIds,
                             lastChangeId, lastEntityId,
                             context.Cancellation);
 
