@@ -37,7 +37,7 @@ internal partial class MigrationStartupService
 	{
 		using (Profiler.Task(nameof(MigrateSettings)))
 		{
-			Tuple<int?, SettingsServerDto[]> tuple = ServerMigration.MigrateServers(sourceDatabaseReader, pinnedTagSupport, migrationInfo, cancellationToken);
+			Tuple<int?, SettingsServerDto[]> tuple = ServerMigration.MigrateServers(sourceDatabaseReader, serverPasswordConverter, migrationInfo, cancellationToken);
 			int? primaryServerId = tuple.Item1;
 			SettingsServerDto[] servers = tuple.Item2;
 			if (servers.Any())

@@ -19,7 +19,7 @@ using Shared.Storage.Timelines.ChangeLogs.Indexes.EntityKey;
 partial class MigrationStartupService : IStartupService
 {
     public async Task<Tuple<ChangeLog, EntityKeyItem[]>> MigrateTimelineChangeLogAsync(Timeline timeline, SourceTimeline sourceTimeline,
-        Dictionary<int, int> activityChangeIds, IDatabaseTransaction targetTransaction, CancellationToken cancellationToken, int filesCount, int totalFilesCount)
+        Dictionary<int, int> activityChangeIds, IDatabaseTransaction targetTransaction, CancellationToken cancellationToken, int activityCount, int totalActivityCount)
     {
         var context = new ChangeLogMigrationContext();
         context.CurrentTimeline = timeline;
@@ -31,14 +31,14 @@ partial class MigrationStartupService : IStartupService
         {
             ApplicationLog.WriteInfo("Migrate {0}", timeline.Schema.Type.Name);
 
-            // When there are no files, nothing is read or written and the caller gets null instead
+            // When there are no activities, nothing is read or written and the caller gets null instead
             // of a tuple.
-            if (filesCount == 0)
+            if (activityCount == 0)
                 return null;
 
             // The child reporter gets this timeline's share of the 99 percent left after copying the
             // old database; for example, 5 of 20 activities gives 24.75.
-            context.ProgressCallback = progressReport.GetReporter(filesCount, 99.0 * filesCount / totalFilesCount);
+            context.ProgressCallback = progressReport.GetReporter(activityCount, 99.0 * activityCount / totalActivityCount);
 
             context.SqlLog = await coreTargetDb.GetChangeLogAsync(context.Transaction, context.CurrentTimeline.PublicChangeLogKey, context.Cancellation)
                 .ConfigureAwait(false);
@@ -139,7 +139,7 @@ partial class MigrationStartupService : IStartupService
                 context.ChangeCount = saveResult.Item1;
             }
 
-            context.ProgressCallback(filesCount);
+            context.ProgressCallback(activityCount);
 
             // The range is written only when at least one change was migrated; otherwise the
             // stored changelog is left as it was.

@@ -43,37 +43,37 @@ internal partial class MigrationStartupService : IStartupService
     public MigrationStartupService(
         MigrateConfiguration parameters,
         SqliteSqlDatabaseProvider sqlDatabaseProvider,
-        TargetCoreDatabase targetTimelineSplitIndexes,
+        TargetCoreDatabase targetCoreDatabase,
         IDeviceInfoReader deviceInfoReader,
         ITimelineService targetTimelineService,
-        IChangeLogEntityKeyIndexDatabase intervalIndexDatabase,
+        IChangeLogEntityKeyIndexDatabase entityKeyIndexDatabase,
         GlobalAppSettings targetGlobalAppSettings,
         ProgressReport progressReport,
-        StatisticsDatabase gridColumnLayout,
-        TimesheetDatabase layouts,
+        StatisticsDatabase statisticsDatabase,
+        TimesheetDatabase timesheetDatabase,
         LastActiveTagDatabase lastActiveTagDatabase,
         RecentSearchesDatabase recentSearchesDatabase,
-        QuickBooksSettingsDatabase quickBooksSettings,
+        QuickBooksSettingsDatabase quickBooksSettingsDatabase,
         SettingsDatabase settingsDatabase,
         TagSourceInstanceDatabase tagSourceInstanceDatabase,
         TagCombinationListDatabase tagCombinationListDatabase,
-        IStringConverter pinnedTagDatabaseAccessor)
+        IStringConverter stringConverter)
     {
-        coreTargetDb = targetTimelineSplitIndexes;
+        coreTargetDb = targetCoreDatabase;
         deviceInfo = deviceInfoReader;
         timelines = targetTimelineService;
-        changeLogIndex = intervalIndexDatabase;
+        changeLogIndex = entityKeyIndexDatabase;
         appSettings = targetGlobalAppSettings;
         this.progressReport = progressReport;
-        statisticsDb = gridColumnLayout;
-        timesheetDb = layouts;
+        statisticsDb = statisticsDatabase;
+        timesheetDb = timesheetDatabase;
         lastActiveTagDb = lastActiveTagDatabase;
         recentSearchesDb = recentSearchesDatabase;
-        quickBooksDb = quickBooksSettings;
+        quickBooksDb = quickBooksSettingsDatabase;
         settingsDb = settingsDatabase;
         tagInstanceDb = tagSourceInstanceDatabase;
         tagCombinationDb = tagCombinationListDatabase;
-        pinnedTagSupport = pinnedTagDatabaseAccessor;
+        serverPasswordConverter = stringConverter;
 
         // The target connection string comes from the "DatabaseConnectionString" key in the global
         // settings snapshot, and it is paired with the same password that opens the source
@@ -108,7 +108,7 @@ internal partial class MigrationStartupService : IStartupService
     private readonly SettingsDatabase settingsDb;
     private readonly TagSourceInstanceDatabase tagInstanceDb;
     private readonly TagCombinationListDatabase tagCombinationDb;
-    private readonly IStringConverter pinnedTagSupport;
+    private readonly IStringConverter serverPasswordConverter;
     private readonly SourceDatabaseReader sourceDatabaseReader;
 
     private const double percentThreshold = 95d;
@@ -185,7 +185,7 @@ internal partial class MigrationStartupService : IStartupService
     }
 
     /// <summary>
-    /// The change log of one timeline is read inside the caller's transaction. The categoriesCache
+    /// The change log of one timeline is read inside the caller's transaction. The activityChangeIds
     /// dictionary is passed by reference, so id mappings added during one call are seen by later
     /// calls that receive the same dictionary.
     /// </summary>
@@ -193,12 +193,12 @@ internal partial class MigrationStartupService : IStartupService
         IDatabaseTransaction databaseTransaction,
         SourceTimeline sourceTimeline,
         Timeline timeline,
-        int complete,
-        int count,
-        Dictionary<int, int> categoriesCache,
+        int activityCount,
+        int totalActivityCount,
+        Dictionary<int, int> activityChangeIds,
         CancellationToken cancellationToken)
     {
-        return MigrateTimelineChangeLogAsync(timeline, sourceTimeline, categoriesCache, databaseTransaction, cancellationToken, complete, count);
+        return MigrateTimelineChangeLogAsync(timeline, sourceTimeline, activityChangeIds, databaseTransaction, cancellationToken, activityCount, totalActivityCount);
     }
 
     /// <summary>
