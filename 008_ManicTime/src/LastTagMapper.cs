@@ -14,30 +14,30 @@ internal class LastTagMapper
 {
   public static LastActiveTagController MapLastActiveTag(SourceDatabaseReader sourceDatabaseReader, CancellationToken cancellationToken)
   {
-    SourceLastActiveTagController local = sourceDatabaseReader.GetLastActiveTagController(cancellationToken);
-    if (local == null)
+    SourceLastActiveTagController source = sourceDatabaseReader.GetLastActiveTagController(cancellationToken);
+    if (source == null)
       return (LastActiveTagController) null;
     // The controller is built only from the source record; the null check above means this never
     // receives a null record.
-    return new LastActiveTagController(local.Name);
+    return new LastActiveTagController(source.Name);
   }
 
   public static LastStopwatchTag MapLastStopwatchTag(SourceDatabaseReader sourceDatabaseReader, CancellationToken cancellationToken)
   {
-    SourceLastStopwatchTag local = sourceDatabaseReader.GetLastStopwatchTag(cancellationToken);
-    if (local == null)
+    SourceLastStopwatchTag source = sourceDatabaseReader.GetLastStopwatchTag(cancellationToken);
+    if (source == null)
       return (LastStopwatchTag) null;
     // Both arguments come from the same source record, so a single read feeds the whole target
     // object.
-    return new LastStopwatchTag(local.Tags, local.Notes);
+    return new LastStopwatchTag(source.Tags, source.Notes);
   }
 
   public static LastTimerDurations MapLastTimerDurations(SourceDatabaseReader sourceDatabaseReader, CancellationToken cancellationToken)
   {
-    SourceLastTimerDurations local = sourceDatabaseReader.GetLastTimerDurations(cancellationToken);
-    if (local == null)
+    SourceLastTimerDurations source = sourceDatabaseReader.GetLastTimerDurations(cancellationToken);
+    if (source == null)
       return (LastTimerDurations) null;
-    List<SourceLastDurationKeyValuePair> list = local.DurationList;
+    List<SourceLastDurationKeyValuePair> list = source.DurationList;
     // The selector delegate is created once and stored in a static field, so later calls reuse it
     // instead of allocating a new delegate.
     Func<SourceLastDurationKeyValuePair, LastDurationKeyValuePair> selector = LastTagMapper.DurationPairConverter.CachedDurationSelector;
@@ -52,12 +52,12 @@ internal class LastTagMapper
 
   public static LastPomodoroTag MapLastPomodoroTag(SourceDatabaseReader sourceDatabaseReader, CancellationToken cancellationToken)
   {
-    SourceLastPomodoroTag local = sourceDatabaseReader.GetLastPomodoroTag(cancellationToken);
-    if (local == null)
+    SourceLastPomodoroTag source = sourceDatabaseReader.GetLastPomodoroTag(cancellationToken);
+    if (source == null)
       return (LastPomodoroTag) null;
     // Two values are each built from a pair of fields of the same source record and then combined
     // into one tag.
-    return new LastPomodoroTag(new TagNoteCombination(local.WorkTags, local.WorkNotes), new TagNoteCombination(local.BreakTags, local.BreakNotes));
+    return new LastPomodoroTag(new TagNoteCombination(source.WorkTags, source.WorkNotes), new TagNoteCombination(source.BreakTags, source.BreakNotes));
   }
 
   [Serializable]
