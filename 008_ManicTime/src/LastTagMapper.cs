@@ -16,7 +16,7 @@ internal class LastTagMapper
   {
     SourceLastActiveTagController source = sourceDatabaseReader.GetLastActiveTagController(cancellationToken);
     if (source == null)
-      return (LastActiveTagController) null;
+      return null;
     // The controller is built only from the source record; the null check above means this never
     // receives a null record.
     return new LastActiveTagController(source.Name);
@@ -26,7 +26,7 @@ internal class LastTagMapper
   {
     SourceLastStopwatchTag source = sourceDatabaseReader.GetLastStopwatchTag(cancellationToken);
     if (source == null)
-      return (LastStopwatchTag) null;
+      return null;
     // Both arguments come from the same source record, so a single read feeds the whole target
     // object.
     return new LastStopwatchTag(source.Tags, source.Notes);
@@ -36,8 +36,7 @@ internal class LastTagMapper
   {
     SourceLastTimerDurations source = sourceDatabaseReader.GetLastTimerDurations(cancellationToken);
     if (source == null)
-      return (LastTimerDurations) null;
-    List<SourceLastDurationKeyValuePair> list = source.DurationList;
+      return null;
     // The selector delegate is created once and stored in a static field, so later calls reuse it
     // instead of allocating a new delegate.
     Func<SourceLastDurationKeyValuePair, LastDurationKeyValuePair> selector = LastTagMapper.DurationPairConverter.CachedDurationSelector;
@@ -47,14 +46,14 @@ internal class LastTagMapper
       LastTagMapper.DurationPairConverter.CachedDurationSelector = selector;
     }
     // Pairs keep their source order; an empty source list yields an empty target list, not null.
-    return new LastTimerDurations(((IEnumerable<SourceLastDurationKeyValuePair>) list).Select<SourceLastDurationKeyValuePair, LastDurationKeyValuePair>(selector).ToList<LastDurationKeyValuePair>());
+    return new LastTimerDurations(source.DurationList.Select(selector).ToList());
   }
 
   public static LastPomodoroTag MapLastPomodoroTag(SourceDatabaseReader sourceDatabaseReader, CancellationToken cancellationToken)
   {
     SourceLastPomodoroTag source = sourceDatabaseReader.GetLastPomodoroTag(cancellationToken);
     if (source == null)
-      return (LastPomodoroTag) null;
+      return null;
     // Two values are each built from a pair of fields of the same source record and then combined
     // into one tag.
     return new LastPomodoroTag(new TagNoteCombination(source.WorkTags, source.WorkNotes), new TagNoteCombination(source.BreakTags, source.BreakNotes));
