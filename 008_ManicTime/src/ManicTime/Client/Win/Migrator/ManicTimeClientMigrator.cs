@@ -74,9 +74,9 @@ namespace ManicTime.Client.Win.Migrator
     /// <summary>
     /// Updates dynamic settings, forcing the installation directory as default.
     /// </summary>
-    public class MigratorSettingsSourceSource : MemorySettingsSource, IDynamicSettingsSourceUpdater
+    public class MigratorSettingsSource : MemorySettingsSource, IDynamicSettingsSourceUpdater
     {
-        public MigratorSettingsSourceSource(DynamicSettings settings) : base(settings)
+        public MigratorSettingsSource(DynamicSettings settings) : base(settings)
         {
         }
 

@@ -34,7 +34,7 @@ internal partial class Program
                 .WithAssembly(typeof(SqliteDatabaseProvider).Assembly)
                 .WithAssembly(typeof(MigratorModule).Assembly)
                 .WithInstance(commandLine)
-                .WithInstance(new GlobalAppSettings(new MigratorSettingsSourceSource(commandLine.Settings)))
+                .WithInstance(new GlobalAppSettings(new MigratorSettingsSource(commandLine.Settings)))
                 .Configure();
 
             return await serviceLocator.GetInstance<ApplicationController>().RunAsync(cancellationToken).ConfigureAwait(false);
