@@ -32,8 +32,8 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source
                     // Picks the newest saved value of this setting: rows are matched by the text
                     // pattern in Description and the highest Sequence wins, so older copies of the
                     // same setting are ignored.
-                    var txt = "SELECT TOP(1) Description FROM [SchemaMigration] WHERE Description LIKE '%Type\":\"ApplicationSetting%\"Name\":\"ManicTime/LastPomodoroTag%' ORDER BY Sequence DESC";
-                    var data = conn.ExecuteScalar<string>(txt);
+                    var sql = "SELECT TOP(1) Description FROM [SchemaMigration] WHERE Description LIKE '%Type\":\"ApplicationSetting%\"Name\":\"ManicTime/LastPomodoroTag%' ORDER BY Sequence DESC";
+                    var data = conn.ExecuteScalar<string>(sql);
                     // No matching row means the setting was never saved, so the caller gets null
                     // rather than an empty object.
                     if (data is not null)
@@ -57,8 +57,8 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source
                     cancellationToken.ThrowIfCancellationRequested();
                     // Same newest-row-wins lookup as the pomodoro tag, keyed on the recent
                     // searches setting name.
-                    var txt = "SELECT TOP(1) Description FROM [SchemaMigration] WHERE Description LIKE '%Type\":\"ApplicationSetting%\"Name\":\"ManicTime/RecentSearches%' ORDER BY Sequence DESC";
-                    var data = conn.ExecuteScalar<string>(txt);
+                    var sql = "SELECT TOP(1) Description FROM [SchemaMigration] WHERE Description LIKE '%Type\":\"ApplicationSetting%\"Name\":\"ManicTime/RecentSearches%' ORDER BY Sequence DESC";
+                    var data = conn.ExecuteScalar<string>(sql);
                     if (data is not null)
                     {
                         return JsonConvert.DeserializeObject<ManicTime.Client.Win.Migrator.Commands.Migrate.Source.RecentSearch.SourceRecentSearches>(data);
@@ -78,8 +78,8 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source
                     cancellationToken.ThrowIfCancellationRequested();
                     // Same newest-row-wins lookup, keyed on the QuickBooks export plugin settings
                     // name.
-                    var txt = "SELECT TOP(1) Description FROM [SchemaMigration] WHERE Description LIKE '%Type\":\"ApplicationSetting%\"Name\":\"ManicTime/Export/QuickBooks/Plugin/Settings%' ORDER BY Sequence DESC";
-                    var data = conn.ExecuteScalar<string>(txt);
+                    var sql = "SELECT TOP(1) Description FROM [SchemaMigration] WHERE Description LIKE '%Type\":\"ApplicationSetting%\"Name\":\"ManicTime/Export/QuickBooks/Plugin/Settings%' ORDER BY Sequence DESC";
+                    var data = conn.ExecuteScalar<string>(sql);
                     if (data is not null)
                     {
                         return JsonConvert.DeserializeObject<ManicTime.Client.Win.Migrator.Commands.Migrate.Source.QuickBooksExport.SourceQuickBooksExportSettings>(data);
