@@ -111,19 +111,19 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Target.Core
             else if (timelineType == ChangeLogSchemas.Application.Type.Name)
             {
                 var im = values.SingleOrDefault(x => x.Key == "CisInstanceId");
-                var oim = (string) im.Value;
-                var omn = (string) values.SingleOrDefault(x => x.Key == "CisMachineName").Value;
-                var oName = (string) values.SingleOrDefault(x => x.Key == "Name").Value;
+                var instanceId = (string) im.Value;
+                var machineName = (string) values.SingleOrDefault(x => x.Key == "CisMachineName").Value;
+                var oldName = (string) values.SingleOrDefault(x => x.Key == "Name").Value;
                 // Key example: instance "A" with machine "PC1" gives "A, CminstanceId:PC1"; with
                 // no machine name the old Name value takes its place. Without an instance the
                 // group's own key stays.
-                key = oim == null ? group.Key : string.Concat(oim, ", CminstanceId:", string.IsNullOrEmpty(omn) ? oName : omn);
-                name = oName ?? group.DisplayName;
+                key = instanceId == null ? group.Key : string.Concat(instanceId, ", CminstanceId:", string.IsNullOrEmpty(machineName) ? oldName : machineName);
+                name = oldName ?? group.DisplayName;
                 displayName = string.IsNullOrEmpty(group.DisplayName) || name == group.DisplayName ? null : group.DisplayName;
 
                 // The machine name now lives in the key, so its pair is dropped from the values
                 // only when it was present.
-                if (omn != null)
+                if (machineName != null)
                     values = values.Where(x => x.Key != "CisMachineName").ToArray();
             }
             else if (timelineType == ChangeLogSchemas.Document.Type.Name)
