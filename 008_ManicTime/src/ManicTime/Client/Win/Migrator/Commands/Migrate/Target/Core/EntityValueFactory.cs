@@ -110,8 +110,7 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Target.Core
             }
             else if (timelineType == ChangeLogSchemas.Application.Type.Name)
             {
-                var im = values.SingleOrDefault(x => x.Key == "CisInstanceId");
-                var instanceId = (string) im.Value;
+                var instanceId = (string) values.SingleOrDefault(x => x.Key == "CisInstanceId").Value;
                 var machineName = (string) values.SingleOrDefault(x => x.Key == "CisMachineName").Value;
                 var oldName = (string) values.SingleOrDefault(x => x.Key == "Name").Value;
                 // Key example: instance "A" with machine "PC1" gives "A, CminstanceId:PC1"; with
