@@ -13,22 +13,22 @@ using Shared.Storage.Timelines.ChangeLogs.Schema;
 
 internal static partial class StatisticsMigrator
 {
-	private static readonly BiDictionary<TargetKind, string> ItemTypeTable = new BiDictionary<TargetKind, string>();
+	private static readonly BiDictionary<StatisticsItemType, string> ItemTypeTable = new BiDictionary<StatisticsItemType, string>();
 
 	static StatisticsMigrator()
 	{
-		ItemTypeTable.Add(TargetKind.Primary, "StatisticsItemType.Activity");
-		ItemTypeTable.Add(TargetKind.Secondary, "StatisticsItemType.Application");
-		ItemTypeTable.Add(TargetKind.Tertiary, "StatisticsItemType.Document");
-		ItemTypeTable.Add(TargetKind.Quaternary, "StatisticsItemType.Tag");
+		ItemTypeTable.Add(StatisticsItemType.Activity, "StatisticsItemType.Activity");
+		ItemTypeTable.Add(StatisticsItemType.Application, "StatisticsItemType.Application");
+		ItemTypeTable.Add(StatisticsItemType.Document, "StatisticsItemType.Document");
+		ItemTypeTable.Add(StatisticsItemType.Tag, "StatisticsItemType.Tag");
 	}
 
-	internal enum TargetKind
+	internal enum StatisticsItemType
 	{
-		Primary = 0,
-		Secondary = 1,
-		Tertiary = 2,
-		Quaternary = 3
+		Activity = 0,
+		Application = 1,
+		Document = 2,
+		Tag = 3
 	}
 
 	public static StatisticsGroupDto[] ReadStatisticsGroups(SourceDatabaseReader sourceDatabaseReader, CancellationToken  cancellationToken)
@@ -37,7 +37,7 @@ internal static partial class StatisticsMigrator
 		var sourceStatistics = sourceDatabaseReader.GetStatistics(cancellationToken).ToArray();
 		var sourceTopStatistics = sourceDatabaseReader.GetTopStatistics(cancellationToken).ToArray();
 		var sourceGroupStatistics = sourceDatabaseReader.GetGroupStatistics(cancellationToken).ToArray();
-		var sourceGroupsStatisticsesGroups = sourceDatabaseReader.GetGroupStatisticsGroup(cancellationToken).ToArray();
+		var sourceGroupStatisticsGroups = sourceDatabaseReader.GetGroupStatisticsGroup(cancellationToken).ToArray();
 		var sourceTimelines = sourceDatabaseReader.GetTimelines(cancellationToken).ToArray();
 
 		List<StatisticsGroupDto> statisticsGroups = new List<StatisticsGroupDto>();
@@ -56,7 +56,7 @@ internal static partial class StatisticsMigrator
 
 				// A fresh Guid per item means the same source data produces different ids on every
 				// run.
-				var joinedId = Guid.NewGuid();
+				var statisticsId = Guid.NewGuid();
 
 				var timelineIdentifier = sourceTimeline != null ? GetTimelineIdentifier(sourceTimeline) : null;
 
@@ -64,14 +64,14 @@ internal static partial class StatisticsMigrator
 				// tables is written only as a group statistic.
 				if (sourceGroupStatistic != null)
 				{
-					var idFilter = sourceGroupsStatisticsesGroups
+					var groupLinks = sourceGroupStatisticsGroups
 						.Where(s => s.GroupStatisticsId == sourceStatisticsItem.StatisticsId)
 						.ToArray();
-					var sourceGroupIds = idFilter
+					var sourceGroupIds = groupLinks
 						.Where(s => s.GroupId != null)
 						.Select(s => s.GroupId.Value)
 						.ToArray();
-					var sourceFolderIds = idFilter
+					var sourceFolderIds = groupLinks
 						.Where(s => s.FolderId != null)
 						.Select(s => s.FolderId.Value)
 						.ToArray();
@@ -82,13 +82,13 @@ internal static partial class StatisticsMigrator
 						? sourceDatabaseReader.GetGroups(sourceGroupIds, cancellationToken).ToArray()
 						: new SourceGroup[0];
 
-					var sourceFolderGroupIds = sourceGroups.Where(s => s.FolderId != null).Select(s => s.FolderId.Value).ToArray();
+					var sourceGroupFolderIds = sourceGroups.Where(s => s.FolderId != null).Select(s => s.FolderId.Value).ToArray();
 
 					// The folders of the groups and the linked folders share one lookup; ids missing
 					// from the result map to null through GetValueOrDefault.
-					var sourceGroupFolders = !sourceFolderGroupIds.Any() && !sourceFolderIds.Any()
+					var sourceGroupFolders = !sourceGroupFolderIds.Any() && !sourceFolderIds.Any()
 						? new Dictionary<int, string>()
-						: sourceDatabaseReader.GetFolders(sourceFolderGroupIds.Union(sourceFolderIds).Distinct().ToArray(), cancellationToken)
+						: sourceDatabaseReader.GetFolders(sourceGroupFolderIds.Union(sourceFolderIds).Distinct().ToArray(), cancellationToken)
 						.ToDictionary(s => s.FolderId, s => GetFolderIdentifier(timelineIdentifier, s));
 
 					var groupIdentifiers = sourceGroups.Select(s => new StatisticsGroupKeyDto(
@@ -101,7 +101,7 @@ internal static partial class StatisticsMigrator
 					var folders = sourceFolderIds.Select(s => sourceGroupFolders.GetValueOrDefault(s)).ToArray();
 
 					statisticsItems.Add(StatisticsDto.CreateGroupStatisticsDto(
-						$"{joinedId}",
+						$"{statisticsId}",
 						sourceStatisticsItem.Name,
 						sourceStatisticsItem.Color,
 						timelineIdentifier,
@@ -174,19 +174,19 @@ internal static partial class StatisticsMigrator
 
 	private static string GetFolderIdentifier(string timelineIdentifier, SourceFolder folder)
 	{
-		string timelineIdentifierToUse;
-		string groupName;
+		string key;
+		string name;
 		string friendlyName;
-		EntityValueFactory.CreateFolderValues(timelineIdentifier, folder, out timelineIdentifierToUse, out groupName, out friendlyName);
+		EntityValueFactory.CreateFolderValues(timelineIdentifier, folder, out key, out name, out friendlyName);
 
-		return timelineIdentifierToUse;
+		return key;
 	}
 
-	private static int GetKeyType(string timelineId)
+	private static int GetKeyType(string topType)
 	{
 		// Throws when the identifier is not one of the four registered item types; the cast relies
-		// on TargetKind values 0 to 3.
-		return (int) ItemTypeTable[timelineId];
+		// on StatisticsItemType values 0 to 3.
+		return (int) ItemTypeTable[topType];
 	}
 
 	private static string GetTimelineIdentifier(SourceTimeline timeline)
