@@ -18,12 +18,12 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Target.Plugins.ServerTi
             sourceAddress = sourceTimeline.SourceAddress;
 
             // Any '?' in the key part gives more than two pieces and the timeline is rejected.
-            string[] array = sourceAddress.Split(new [] { '?' });
-            if (array.Length != 2)
+            string[] parts = sourceAddress.Split(new [] { '?' });
+            if (parts.Length != 2)
                 return false;
 
             int timelineId;
-            if (!Int32.TryParse(array[0], out timelineId))
+            if (!Int32.TryParse(parts[0], out timelineId))
                 return false;
 
             string originalTimelineKey;
@@ -32,7 +32,7 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Target.Plugins.ServerTi
 
             // The key is set before the duplicate check, so a rejected duplicate still hands back
             // its key.
-            string targetKey = array[1];
+            string targetKey = parts[1];
             timelineKey = targetKey;
             
 
