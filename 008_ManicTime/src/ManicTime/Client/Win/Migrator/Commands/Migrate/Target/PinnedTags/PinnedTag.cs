@@ -63,14 +63,14 @@ internal class PinnedTagMapper
   {
     SourcePinnedTag[] sourcePinnedTags = sourceDatabaseReader.GetPinnedTags(cancellationToken);
     if (sourcePinnedTags == null)
-      return (PinnedTag[]) null;
-    return ((IEnumerable<SourcePinnedTag>) sourcePinnedTags).Select<SourcePinnedTag, PinnedTag>(new Func<SourcePinnedTag, PinnedTag>(ConvertPinnedTag)).ToArray<PinnedTag>();
+      return null;
+    return sourcePinnedTags.Select(ConvertPinnedTag).ToArray();
   }
 
   private static PinnedTag ConvertPinnedTag(SourcePinnedTag x)
   {
     // The tag list is copied so that adding the billable label leaves the source array untouched.
-    List<string> source = ((IEnumerable<string>) x.Tags).ToList<string>();
+    List<string> source = x.Tags.ToList();
     // Billable pins get the billable label added to their tags.
     if (x.IsBillable)
       source.Add(TagLabels.Billable);
