@@ -67,20 +67,20 @@ internal class PinnedTagMapper
     return sourcePinnedTags.Select(ConvertPinnedTag).ToArray();
   }
 
-  private static PinnedTag ConvertPinnedTag(SourcePinnedTag x)
+  private static PinnedTag ConvertPinnedTag(SourcePinnedTag sourcePinnedTag)
   {
     // The tag list is copied so that adding the billable label leaves the source array untouched.
-    List<string> source = x.Tags.ToList();
+    List<string> tags = sourcePinnedTag.Tags.ToList();
     // Billable pins get the billable label added to their tags.
-    if (x.IsBillable)
-      source.Add(TagLabels.Billable);
+    if (sourcePinnedTag.IsBillable)
+      tags.Add(TagLabels.Billable);
     // Notes that fail the check are stored as null; PinIndex is carried over unchanged to keep pin
     // order.
-    return new PinnedTag { Tags = source.ToArray()
+    return new PinnedTag { Tags = tags.ToArray()
     , 
-    Notes = (string.IsNullOrEmpty(x.Notes) ? null : x.Notes)
+    Notes = (string.IsNullOrEmpty(sourcePinnedTag.Notes) ? null : sourcePinnedTag.Notes)
     , 
-    PinIndex = x.PinIndex };
+    PinIndex = sourcePinnedTag.PinIndex };
   }
 }
 
