@@ -33,7 +33,7 @@ namespace ManicTime.Client.Win.Migrator
 		{
 			if (string.Equals(commandLineParserResult.ExecutableUiFilePath, CommandLineArgs.ConfigPath))
 			{
-				InstalledStartupServices.RegisterConfigPath(startupServiceRegistry);
+				InstalledStartupServices.RegisterStartupServices(startupServiceRegistry);
 			}
 			else
 			{

@@ -8,7 +8,7 @@ namespace ManicTime.Client.Win.Migrator
     /// </summary>
     public static class InstalledStartupServices
     {
-        public static void RegisterConfigPath(IStartupServiceRegistry startupServiceRegistry)
+        public static void RegisterStartupServices(IStartupServiceRegistry startupServiceRegistry)
         {
             startupServiceRegistry.AddMigrateCommandStartupServices();
         }
