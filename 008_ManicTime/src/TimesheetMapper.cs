@@ -67,7 +67,7 @@ internal static class TimesheetMapper
   private static bool TryUseTimelineName(string filter, MigrationInfo migrationInfo, out string result)
   {
     int id;
-    string labelPath;
+    string schemaName;
     result = null;
     if (!filter.Contains(':'))
       return false;
@@ -77,10 +77,10 @@ internal static class TimesheetMapper
       return false;
     if (!int.TryParse(parts[0], out id))
       return false;
-    ViewTimeline labelTimeline;
-    if (!migrationInfo.SourceTimelineIdToTargetTimelineMap.TryGetValue(id, out labelTimeline))
+    ViewTimeline viewTimeline;
+    if (!migrationInfo.SourceTimelineIdToTargetTimelineMap.TryGetValue(id, out viewTimeline))
       return false;
-    labelPath = labelTimeline.SchemaName;
+    schemaName = viewTimeline.SchemaName;
     string timelineName = parts[1];
     result = timelineName;
     // When a migrated timeline already has this name, report no match so the filter falls through
@@ -88,7 +88,7 @@ internal static class TimesheetMapper
     if (migrationInfo.SourceTimelineIdToTargetTimelineMap.Values.Any(x => x.DisplayName == timelineName))
       return false;
     // For example, id 5 of schema "ManicTime/Tags" and name "Work" gives "Timeline:ManicTime/Tags/Work".
-    result = string.Concat("Timeline:", labelPath, "/", result);
+    result = string.Concat("Timeline:", schemaName, "/", result);
     return true;
   }
 
