@@ -60,10 +60,10 @@ internal partial class MigrationStartupService : IStartupService
 
 			if (!string.IsNullOrEmpty(sourceSettings.ServerUrl))
 			{
-				// The URL is copied only when the old client had the server explicitly turned off,
-				// or had no flag at all while still pointing at the default server URL.
-				if (sourceSettings.ServerEnabled == false
-					|| (!sourceSettings.ServerEnabled.HasValue && sourceSettings.ServerUrl == ServerSettings.Default.Url))
+				// The URL is copied only when the old client had the server turned on, or had no
+				// flag at all while pointing at a server other than the default one.
+				if (sourceSettings.ServerEnabled == true
+					|| (!sourceSettings.ServerEnabled.HasValue && sourceSettings.ServerUrl != ServerSettings.Default.Url))
 				{
 					using (IGlobalAppSettingsUpdater updater = await appSettings.GetUpdaterAsync(cancellationToken).ConfigureAwait(false))
 					{
